@@ -1,0 +1,248 @@
+using System;
+using System.IO;
+using System.Collections;
+using System.Collections.Generic;
+using System.ServiceProcess;
+using GalreTix.DataCollectors;
+using System.Xml;
+
+using PerfMonitor.Services;
+using GalreTix.APPInterfaces;
+
+namespace GalreTix.Apps
+{
+    class XchgMonitor : IAPPMonitor
+    {
+        App xchgApp;
+        IPerformanceMonitorService xchgService;
+
+        string lastCreatedJSONNum;
+
+        public string monitorType
+        {
+            get;
+            set;
+        }
+
+        public XchgMonitor()
+        {
+            xchgService = new PerformanceMonitorService();
+        }
+
+        public int AppPollInterval
+        {
+            get; set;
+        }
+
+        public DateTime lastAppDCTime
+        {
+            get; set;
+        }
+
+        public bool Init()
+        {
+            Global.log.PrintText("Init Xchg....", LogLevel.Error);
+            xchgApp = new App();
+            lastCreatedJSONNum = DataCollection.GetJSONElementKey("MSEXCHANGE", "MSEXCHANGE", "LastCreatedJSONNum");
+            if (!string.IsNullOrEmpty(lastCreatedJSONNum))
+            {
+                string version = DataCollection.GetJSONElementKey("MSEXCHANGE", "MSEXCHANGE", "VERSION");
+                if (version.Contains("15.0."))
+                {
+                    xchgApp.Initialise("MSEXCHANGE", lastCreatedJSONNum, "Xchg13MetricsConfig.xml", null, null);
+                }
+                else if (version.Contains("15.1."))
+                {
+                    xchgApp.Initialise("MSEXCHANGE", lastCreatedJSONNum, "Xchg16MetricsConfig.xml", null, null);
+                }
+                else if (version.Contains("15.2."))
+                {
+                    xchgApp.Initialise("MSEXCHANGE", lastCreatedJSONNum, "Xchg19MetricsConfig.xml", null, null);
+                }
+                return true;
+            }
+            return false;
+        }
+
+        public void CollectData()
+        {
+            string activated = DataCollection.GetJSONElementKey("MSEXCHANGE", "MSEXCHANGE", "MONITORACTIVATED");
+            AppPollInterval = Util.GetPollInterval("MSEXCHANGE", "MSEXCHANGE");
+            if (activated.Equals("TRUE"))
+            {
+                Global.log.PrintText("MSEXCHANGE DC started ", LogLevel.Data);
+                xchgService.Start(xchgApp.xmlName);
+                xchgService.RecordData();
+                string json = xchgService.Export();
+                Global.log.PrintText("MSEXCHANGE DC Ends", LogLevel.Data);
+                Global.log.PrintText(json, LogLevel.Data);
+                Global.log.PrintText("CollectData :: Record data over", LogLevel.Error);
+                if (!string.IsNullOrEmpty(json))
+                {
+                    string DCData = UpdateData(json);
+                    Global.log.PrintText("json data updated .....", LogLevel.Error);
+                    xchgApp.WriteFile(DCData, false);
+                    Global.log.PrintText("CollectData :: write data over", LogLevel.Error);
+                }
+                else
+                {
+                    GalreTix.Global.log.PrintText("CollectData :: UpdateJson -> json is NULL", LogLevel.Error);
+                }
+                xchgService.ResetData();
+                xchgApp.ClearDCErrors();
+
+            }
+            else
+            {
+                Global.log.PrintText("CollectData :: Monitor Activated is " + activated, LogLevel.Error);
+            }
+        }
+
+        public void UpdateAppConfig()
+        {
+            xchgService.Stop();
+            
+            Global.log.PrintText("Updated conf file for ...... XCHG", LogLevel.Error);
+        }
+
+        private string UpdateData(string json)
+        {
+            Global.log.PrintText("Updating json data .....", LogLevel.Error);
+            Hashtable root = JSONAdaptor.JSONFormatter.Instance.ToObject(json) as Hashtable;
+            xchgApp.DCErrors.Add("Perfmon", Util.GetPerfmonErrorFromPerfDic(Util.HashTableToDictionary(root)));
+            try
+            {
+                AddSumMetrics(root);
+                if (!Global.skipDC)
+                    AddAssetDetails(root);
+            }
+            catch (Exception e)
+            {
+                Global.log.PrintText("UpdateData :: " + e.Message, LogLevel.Error);
+            }
+            root.Add("DCError", xchgApp.DCErrors);
+           
+            string data = JSONAdaptor.JSONFormatter.Instance.ToJSON(root);
+            return data;
+        }
+        private void AddSumMetrics(Hashtable root)
+        {
+            try
+            {
+                if (root.Contains("XCHG"))
+                {
+                    Global.log.PrintText("insisde AddSumMetrics ......", LogLevel.Error);
+                    Hashtable xchg = root["XCHG"] as Hashtable;
+                    //Ex	RdQL	Add
+                    String ARDQL = Math.Add(Convert.ToString(xchg["EARDQL"]), Convert.ToString(xchg["IARDQL"]));
+                    if (!string.IsNullOrEmpty(ARDQL))
+                    {
+                        xchg.Add("ARDQL", ARDQL);
+                    }
+                    //Ex	LQL	Add
+                    String LDQL = Math.Add(Convert.ToString(xchg["ELDQL"]), Convert.ToString(xchg["ILDQL"]));
+                    if (!string.IsNullOrEmpty(LDQL))
+                    {
+                        xchg.Add("LDQL", LDQL);
+                    }
+                    //Ex	ADQL	Add
+                    String ADQL = Math.Add(Convert.ToString(xchg["EADQL"]), Convert.ToString(xchg["IADQL"]));
+                    if (!string.IsNullOrEmpty(ADQL))
+                    {
+                        xchg.Add("ADQL", ADQL);
+                    }
+                    root.Remove("XCHG");
+                    root.Add("XCHG", xchg);
+                }
+            }
+            catch (Exception e)
+            {
+                Global.log.PrintText("AddSumMetrics :: " + e.Message, LogLevel.Error);
+            }
+        }
+
+        private void AddAssetDetails(Hashtable root)
+        {
+            try
+            {
+                if (Directory.Exists(Global.powershellTempDir))
+                {
+                    String[] exdscFiles = Directory.GetFiles(Global.powershellTempDir, "XCHG*");
+                    if (exdscFiles.Length > 0)
+                    {
+                        Global.log.PrintText("AddAssetDetails :: Asset files found!!!", LogLevel.Error);
+                        if (root == null)
+                            root = new Hashtable();
+                        Hashtable xchg = null;
+                        if (root.Contains("XCHG"))
+                        {
+                            xchg = root["XCHG"] as Hashtable;
+                        }
+                        else
+                        {
+                            root.Add("mid", DataCollection.GetJSONElementKey("MSEXCHANGE", "MSEXCHANGE", "MONKEY"));
+                            xchg = new Hashtable();
+                        }
+                        for (int i = 0; i < exdscFiles.Length; i++)
+                        {
+                            Global.log.PrintText("AddAssetDetails :: xchg file - " + exdscFiles[i], LogLevel.Error);
+                            XmlDocument exdoc = new XmlDocument();
+                            exdoc.XmlResolver = null;
+                            exdoc.Load(exdscFiles[i]);
+                            XmlNode objectsRoot = exdoc.SelectSingleNode("Objects");
+                            ParseObjects(objectsRoot, xchg);
+                            File.Delete(exdscFiles[i]);
+                        }
+                        if (root.Contains("XCHG"))
+                        {
+                            root.Remove("XCHG");
+                        }
+                        root.Add("XCHG", xchg);
+                        Directory.Delete(Global.powershellTempDir);
+                    }
+                    else
+                    {
+                        Global.log.PrintText("AddAssetDetails :: No asset files found!!!", LogLevel.Error);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Global.log.PrintText("AddAssetDetails :: " + e.Message, LogLevel.Error);
+            }
+        }
+
+        private void ParseObjects(XmlNode objectsNode, Hashtable xchg)
+        {
+            try
+            {
+                if (objectsNode == null)
+                {
+                    return;
+                }
+                XmlNodeList objectNodes = objectsNode.SelectNodes("Object");
+                foreach(XmlNode objectNode in objectNodes)
+                {
+                    XmlNodeList propertyNodes = objectNode.SelectNodes("Property");
+                    foreach(XmlNode node in propertyNodes)
+                    {
+                        string prop = XMLUtil.GetAttributeValue(node, "Name", null);
+                        if (!string.IsNullOrEmpty(prop))
+                        {
+                            string val = node.InnerText;
+                            if (!string.IsNullOrEmpty(val))
+                            {
+                                xchg[prop] = val;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Global.log.PrintText("ParseObjects :: " + e.Message, LogLevel.Error);
+            }
+        }
+
+    }
+}

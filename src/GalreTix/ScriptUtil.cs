@@ -1,0 +1,375 @@
+namespace Script
+{
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Text;
+    using GalreTix;
+
+    class ScriptUtil
+    {
+        internal bool isPSV2;
+
+        public ScriptUtil()
+        {
+            isPSV2 = false;
+        }
+
+        private static string GetScriptType(String scriptFile)
+        {
+            string scriptType = "";
+
+            try
+            {
+                if (! string.IsNullOrEmpty(scriptFile))
+                {
+                    string extn = Util.GetStringAfterFromLast(scriptFile, ".");
+                    if (! string.IsNullOrEmpty(extn))
+                    {
+                        if (String.Equals(extn, "ps1", StringComparison.OrdinalIgnoreCase))
+                        {
+                            scriptType = "ps";
+                        }
+                        else if (String.Equals(extn, "vbs", StringComparison.OrdinalIgnoreCase))
+                        {
+                            scriptType = "vb";
+                        }
+                    }
+                    else
+                    {
+                        Global.log.PrintText("GetScriptType :: extn is null or empty!!!", Logger.LOG_LEVEL_DEBUG);
+                    }
+                }
+                else
+                {
+                    Global.log.PrintText("GetScriptType :: scriptFileName is null or empty!!!", Logger.LOG_LEVEL_DEBUG);
+                }
+            }
+            catch(Exception e)
+            {
+                Global.log.PrintText("GetScriptType :: Exception - " + e.Message, Logger.LOG_LEVEL_DEBUG);
+            }
+
+            return scriptType;
+        }
+
+        private static int GetTimeout(String timeoutStr)
+        {
+            int timeout = Global.scriptTimeout;
+
+            try
+            {
+                if (! string.IsNullOrEmpty(timeoutStr))
+                {
+                    int tout = Convert.ToInt32(timeoutStr);
+                    if (tout != 0 && tout > 0)
+                    {
+                        timeout = tout;
+                    }
+                }
+
+                Global.log.PrintText("ExecuteScript :: timeout - " + timeout, Logger.LOG_LEVEL_DEBUG);
+            }
+            catch(Exception e)
+            {
+                Global.log.PrintText("GetTimeout :: Exception -> " + e.Message, Logger.LOG_LEVEL_DEBUG);
+            }
+
+            return timeout;
+        }
+
+        public static string ExecuteScript(String scriptFile, String cmdArgs, String timeoutStr, ref String error)
+        {
+            string output = String.Empty;
+            Process p = new Process();
+            bool isTimeout = false;
+
+            try
+            {
+                if (String.IsNullOrEmpty(scriptFile))
+                {
+                    return null;
+                }
+
+                string scriptType = GetScriptType(scriptFile);
+                int timeout = GetTimeout(timeoutStr);
+
+                if (scriptFile == "-")
+                {
+                    Global.log.PrintText("ExecuteScript :: Going to execute powershell command.....", Logger.LOG_LEVEL_DEBUG);
+                    p.StartInfo.FileName = "Powershell.exe";
+                    p.StartInfo.Arguments = "\"" + cmdArgs + "\"";
+                }
+                if (String.Equals(scriptType, "ps", StringComparison.OrdinalIgnoreCase))
+                {
+                    Global.log.PrintText("ExecuteScript :: Going to execute powershell script.....", Logger.LOG_LEVEL_DEBUG);
+                    string args = "&'" + scriptFile + "'";
+
+                    if (! string.IsNullOrEmpty(cmdArgs))
+                    {
+                        args = args + " " + cmdArgs;
+                        Global.log.PrintText("ExecuteScript :: cmdArgs - " + args, Logger.LOG_LEVEL_DEBUG);
+                    }
+
+                    p.StartInfo.FileName = "Powershell.exe";
+                    p.StartInfo.Arguments = " -ExecutionPolicy RemoteSigned \"" + args + "\"";
+                }
+                else if (string.Equals(scriptType, "vb", StringComparison.OrdinalIgnoreCase))
+                {
+                    Global.log.PrintText("ExecuteScript :: Going to execute vb script.....", Logger.LOG_LEVEL_DEBUG);
+                    string args = "\"" + scriptFile + "\"";
+                    if (!string.IsNullOrEmpty(cmdArgs))
+                    {
+                        args = args + " " + cmdArgs;
+                    }
+
+                    Global.log.PrintText("Print :: args - " + args, Logger.LOG_LEVEL_DEBUG);
+                    p.StartInfo.FileName = "cscript";
+                    p.StartInfo.Arguments = "//Nologo //T:" + timeout + " " + args;
+
+                    Global.log.PrintText("ExecuteScript :: Arguments - " + p.StartInfo.Arguments, Logger.LOG_LEVEL_DEBUG);
+                }
+
+                p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                p.StartInfo.CreateNoWindow = true;
+                p.StartInfo.UseShellExecute = false;
+                p.StartInfo.RedirectStandardError = true;
+                p.StartInfo.RedirectStandardOutput = true;
+                p.OutputDataReceived += (sender, e) => {
+                    output += e.Data;
+                };
+                p.Start();
+
+                Global.log.PrintText("ExecuteScript :: script - " + scriptFile + " process id - " + p.Id, Logger.LOG_LEVEL_DEBUG);
+
+                p.BeginOutputReadLine();
+
+                if (! p.WaitForExit(timeout * 1000))
+                {
+                    Global.log.PrintText("ExecuteScript :: TimeOut Occurred for script:: " + scriptFile, Logger.LOG_LEVEL_DEBUG);
+                    p.Kill();
+                    Global.log.PrintText("ExecuteScript :: TimeOut Occurred and process killed", Logger.LOG_LEVEL_DEBUG);
+                    isTimeout = true;
+                }
+
+                 error = p.StandardError.ReadToEnd();
+
+                 if (error.Length > 0)
+                {
+                    Global.log.PrintText("ExecuteScript :: error for " + scriptFile + " is " + error, Logger.LOG_LEVEL_DEBUG);
+                }
+                else if (output.IndexOf(Constants.SCRIPT_TIMEOUT_1, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    output.IndexOf(Constants.SCRIPT_TIMEOUT_2, StringComparison.OrdinalIgnoreCase) >= 0)
+                {
+                    Global.log.PrintText("ExecuteScript :: execution timeout for " + scriptFile + Environment.NewLine + "error - " + output, Logger.LOG_LEVEL_DEBUG);
+                    error = Constants.STD_SCRIPT_TIMEOUT_ERR;
+                }
+                else if (output.IndexOf(Constants.STR_ERROR, StringComparison.OrdinalIgnoreCase) >= 0)
+                {
+                    Global.log.PrintText("ExecuteScript :: error in " + scriptFile + " error -> " + output, Logger.LOG_LEVEL_DEBUG);
+                }
+                else if (isTimeout)
+                {
+                    error = Constants.STD_SCRIPT_TIMEOUT_ERR_1;
+                }
+
+                p.CancelOutputRead();
+
+                // cleanup
+                p.StandardError.Close();
+                p.StandardError.Dispose();
+            }
+            catch (Exception e)
+            {
+                Global.log.PrintText("ExecuteScript :: " + e.ToString(), Logger.LOG_LEVEL_DEBUG);
+            }
+            finally
+            {
+                Util.KillProcessTree(p, true);
+                p.Close();
+            }
+
+            return output;
+        }
+
+        internal String GetScriptFile(String filePath, String fileName, bool isOpFile = false)
+        {
+            if (string.IsNullOrEmpty(fileName))
+            {
+                return null;
+            }
+
+            try
+            {
+                string path = null;
+
+                if (string.IsNullOrEmpty(filePath))
+                {
+                    if (!isOpFile)
+                    {
+                        path = Global.agentInstallDir + @"Monitoring\conf\scripts\";
+                    }
+                    else
+                    {
+                        path = Global.scriptOutputDir;
+                    }
+                }
+                else
+                {
+                    // Users relative path should start with "/". For eg. for the path "Monitoring/conf/scripts", user should specify "/Monitoring/conf/scripts"
+                    path = Global.agentInstallDir + filePath;
+                }
+
+                return path + fileName;
+            }
+            catch (Exception e)
+            {
+                Global.log.PrintText("GetScriptFile :: Exception " + e.Message, Logger.LOG_LEVEL_DEBUG);
+            }
+
+            return null;
+        }
+
+        private String GetArgs(String scriptFile, String cmdParams, int timeout)
+        {
+            try
+            {
+                StringBuilder args = new StringBuilder();
+
+                if (! string.IsNullOrEmpty(scriptFile))
+                {
+                    string scriptType = GetScriptType(scriptFile);
+                    Global.log.PrintText("GetArgs :: Script type - " + scriptType, Logger.LOG_LEVEL_DEBUG);
+
+                    if (string.Equals(scriptType, "ps"))
+                    {
+                        Global.log.PrintText("GetArgs :: Powershell script....", Logger.LOG_LEVEL_DEBUG);
+
+                        if (! isPSV2)
+                        {
+                            args.Append("/C powershell.exe -NoLogo -File \"");
+                        }
+                        else
+                        {
+                            args.Append(Constants.OS_CMD_AND_PS_PV2);
+                        }
+
+                        args.Append(scriptFile);
+                        args.Append(Constants.DOUBLE_QUOTES);
+                    }
+                    else if (string.Equals(scriptType, "vb"))
+                    {
+                        Global.log.PrintText("GetArgs :: vb script.....", Logger.LOG_LEVEL_DEBUG);
+
+                        args.Append(Constants.OS_CMD_AND_VBS);
+                        args.Append(timeout);
+                        args.Append(Constants.OS_NO_LOGO_SCRIPT);
+                        args.Append(scriptFile);
+                        args.Append(Constants.DOUBLE_QUOTES);
+                    }
+                }
+
+                if (! string.IsNullOrEmpty(cmdParams))
+                {
+                    args.Append(Constants.WHITE_SPACE);
+                    args.Append(cmdParams);
+                }
+
+                return args.ToString();
+            }
+            catch(Exception e)
+            {
+                Global.log.PrintText("GetArgs :: Exception " + e.Message, Logger.LOG_LEVEL_DEBUG);
+            }
+
+            return null;
+        }
+
+        public String ExecutePowershellXmlScript(String scriptPath, String fileName, String cmdParams, String timeoutStr, bool createOutput, String opPath = null, String opFileName = null)
+        {
+            Process process = null;
+            string error = null;
+
+            try
+            {
+                string scriptFile = GetScriptFile(scriptPath, fileName);
+
+                string opFilePath = null;
+                int timeout = GetTimeout(timeoutStr);
+                string cmdArgs = GetArgs(scriptFile, cmdParams, timeout);
+                if (createOutput)
+                {
+                    opFilePath = GetScriptFile(opPath, opFileName, true);
+                    if (! string.IsNullOrEmpty(opFilePath))
+                    {
+                        if (File.Exists(opFilePath))
+                        {
+                            File.Delete(opFilePath);
+                        }
+
+                        cmdArgs = cmdArgs + Constants.STR_REDIRECT + opFilePath + Constants.DOUBLE_QUOTES;
+                    }
+                }
+
+                Global.log.PrintText("ExecutePowershellXmlScript :: cmdargs - " + cmdArgs, Logger.LOG_LEVEL_DEBUG);
+
+                if (! string.IsNullOrEmpty(cmdArgs))
+                {
+                    process = new Process();
+                    ProcessStartInfo psi = new ProcessStartInfo();
+                    psi.FileName = Environment.SystemDirectory + "\\" + "cmd.exe";
+                    psi.Verb = "runas";
+                    psi.WindowStyle = ProcessWindowStyle.Hidden;
+                    psi.CreateNoWindow = true;
+                    psi.RedirectStandardError = true;
+                    psi.RedirectStandardOutput = true;
+                    psi.UseShellExecute = false;
+
+                    psi.Arguments = cmdArgs;
+                    process.StartInfo = psi;
+                    process.Start();
+
+                    Global.log.PrintText("ExecutePowershellXmlScript :: process id - " + process.Id, Logger.LOG_LEVEL_DEBUG);
+
+                    string ereader = process.StandardOutput.ReadToEnd();
+                    error = process.StandardError.ReadToEnd();
+
+                    if (error.Length > 0)
+                    {
+                        Global.log.PrintText("ExecutePowershellXmlScript :: " + scriptFile + " :: error - " + error, Logger.LOG_LEVEL_DEBUG);
+                    }
+                    if (ereader.Contains(Constants.SCRIPT_TIMEOUT_2))
+                    {
+                        Global.log.PrintText("ExecutePowershellXmlScript :: " + scriptFile + " timeout has happened!!!", Logger.LOG_LEVEL_DEBUG);
+                        error = Constants.STD_SCRIPT_TIMEOUT_ERR;
+                    }
+
+                    // cleanup
+                    process.StandardOutput.Close();
+                    process.StandardOutput.Dispose();
+                    process.StandardError.Close();
+                    process.StandardError.Dispose();
+                    process.Close();
+                    process.Dispose();
+
+                    if (! string.IsNullOrEmpty(opFilePath) && File.Exists(opFilePath))
+                    {
+                        Global.log.PrintText("ExecutePowershellXmlScript :: output file - " + opFilePath, Logger.LOG_LEVEL_DEBUG);
+
+                        Global.log.PrintText("ExecutePowershellXmlScript :: content - " + File.ReadAllText(opFilePath), Logger.LOG_LEVEL_DEBUG);
+                    }
+                }
+                else
+                {
+                    Global.log.PrintText("ExecutePowershellXmlScript :: Invalid cmdArgs!!!", Logger.LOG_LEVEL_DEBUG);
+                }
+            }
+            catch(Exception e)
+            {
+                Global.log.PrintText("ExecutePowershellXmlScript :: Exception - " + e.Message, Logger.LOG_LEVEL_DEBUG);
+            }
+
+            return error;
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+
+namespace GalreTix
+{
+    class Math
+    {
+        public static string Add(string valStr1,string valStr2)
+        {
+            double valDbl1 = 0;
+            double valDbl2 = 0;
+            double total = 0;
+
+            if (string.IsNullOrEmpty(valStr1))
+            {
+                if (string.IsNullOrEmpty(valStr2))
+                {
+                    return null;
+                }
+            }
+            else
+            {
+                valDbl1 = Convert.ToDouble(valStr1);
+            }
+            
+            if (!string.IsNullOrEmpty(valStr2))
+            {
+                valDbl2 = Convert.ToDouble(valStr2);
+            }
+
+            total = valDbl1 + valDbl2;
+            return total.ToString();
+        }
+    }
+}
