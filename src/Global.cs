@@ -10,6 +10,7 @@ namespace GalreTix
         internal const string regKeyName_32 = "SOFTWARE\\\\WelreRel\\\\WindowsMonitoringAgent";
 
         public const int appCount = 10;
+        internal const int ZERO = 0;
 
         internal static int logLevel = NORMAL_LEVEL;
         internal const int DEBUG_LEVEL = 4;
@@ -105,7 +106,7 @@ namespace GalreTix
                 scheduleTaskConfigFilePath = agentInstallDir + "\\Monitoring\\Apps\\ScheduledTaskConfig.txt";
                 appExecutableDirectory = System.IO.Path
                                 .GetDirectoryName(System.Reflection
-                                .Assembly.GetExecutingAssembly().CodeBase) + "\\";
+                                .Assembly.GetExecutingAssembly().Location) + "\\";
                 appExecutableDirectory = appExecutableDirectory.StartsWith("file:\\") ? appExecutableDirectory.Substring("file:\\".Length) : appExecutableDirectory;
                 appMonitorDetailsPath = appExecutableDirectory + "AppMonitorDetails.txt";
                 scriptDir = agentInstallDir + "Monitoring\\conf\\scripts\\";

@@ -27,6 +27,8 @@ namespace GalreTix
         {
             serviceThread = new Thread(ServiceMethod);
             serviceThread.Start();
+            watcherThread = new Thread(() => WatcherUtil.StartWatcher(this));
+            watcherThread.Start();
         }
 
         internal void StopMonitoring()

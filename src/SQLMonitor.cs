@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections;
 using System.IO;
 using PerfMonitor.Services;
-using DotnetAgent.Applications;
 using GalreTix.APPInterfaces;
 using DotNetAgent.Util;
 using JSONAdaptor;

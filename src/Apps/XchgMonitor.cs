@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections;
 using System.Collections.Generic;
 using System.ServiceProcess;
-using GalreTix.DataCollectors;
 using System.Xml;
 
 using PerfMonitor.Services;

@@ -6,6 +6,28 @@ namespace GalreTix
     {
         public const int debuglevel = 3;
 
+        public const string SHAREPOINT = "SHAREPOINT";
+        public const string SHAREPOINT_10_XML = "SharePoint10MetricsConfig.xml";
+        public const string SHAREPOINT_13_XML = "SharePoint13MetricsConfig.xml";
+        public const string SHAREPOINT_16_XML = "SharePoint16MetricsConfig.xml";
+        public const string VERSION = "VERSION";
+        public const string MONKEY = "MONKEY";
+        public const string MONITOR_ACTIVATED = "MONITORACTIVATED";
+        public const string LAST_CREATED_JSON_NUM = "LastCreatedJSONNum";
+        public const string DCERROR = "DCError";
+        public const string STR_TRUE = "TRUE";
+        public const string STR_ERROR = "Error";
+        public const string SCRIPT_TIMEOUT_1 = "Script execution time was exceeded";
+        public const string SCRIPT_TIMEOUT_2 = "Timeout has occurred";
+        public const string STD_SCRIPT_TIMEOUT_ERR = "Script execution time was exceeded.Timeout has occurred!!!!";
+        public const string STD_SCRIPT_TIMEOUT_ERR_1 = "Script did not finish in time and was killed";
+        public const string OS_CMD_AND_PS_PV2 = "/C powershell.exe -Version 2 -NoLogo -File \"";
+        public const string OS_CMD_AND_VBS = "/C cscript //T:";
+        public const string OS_NO_LOGO_SCRIPT = " //Nologo \"";
+        public const string STR_REDIRECT = " > \"";
+        public const string DOUBLE_QUOTES = "\"";
+        public const string WHITE_SPACE = " ";
+
         public class cryptographicHash
         {
             public const string md5 = "MD5";

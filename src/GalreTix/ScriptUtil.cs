@@ -1,4 +1,4 @@
-namespace Script
+namespace GalreTix.Script
 {
     using System;
     using System.Diagnostics;

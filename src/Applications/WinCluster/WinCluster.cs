@@ -6,8 +6,7 @@ using System.IO;
 using System.Threading;
 using GalreTix;
 using GalreTix.APPInterfaces;
-using GalreTix.PerfMonitor.Services;
-using GalreTix.PerfMonitor;
+using PerfMonitor.Services;
 using GalreTix.Script;
 using JSONAdaptor;
 

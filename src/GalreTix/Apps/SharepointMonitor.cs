@@ -51,13 +51,13 @@ namespace GalreTix.Apps
                     case "2016":
                         dynPlaceValues["[VER]"] = "16";
                         ps.isPSV2 = false;
-                        sharepointApp.Initialise(Constants.SHAREPOINT, lastCreatedJSONNum, Constants.SHAREPOINT_16_XML, processNames:null, dynPlaceValues:null);
+                        sharepointApp.Initialise(Constants.SHAREPOINT, lastCreatedJSONNum, Constants.SHAREPOINT_16_XML, replacePatterns: null);
                         break;
 
                     case "2013":
                         dynPlaceValues["[VER]"] = "15";
                         ps.isPSV2 = false;
-                        sharepointApp.Initialise(Constants.SHAREPOINT, lastCreatedJSONNum, Constants.SHAREPOINT_13_XML, processNames: null, dynPlaceValues: null);
+                        sharepointApp.Initialise(Constants.SHAREPOINT, lastCreatedJSONNum, Constants.SHAREPOINT_13_XML, replacePatterns: null);
                         break;
 
                     case "2010":

@@ -1,4 +1,3 @@
-using GalreTix.Jmx;
 using GalreTix.Script;
 using GalreTix.Utils;
 using System;

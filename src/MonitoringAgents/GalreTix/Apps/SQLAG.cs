@@ -1,6 +1,4 @@
 using GalreTix.APPInterfaces;
-using GalreTix.DataCollector;
-using GalreTix.HelperClass;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,10 +6,9 @@ using System.Data.SqlClient;
 using System.Text;
 using System.Threading;
 using System.IO;
-using PerfMonitor.Models;
 using PerfMonitor.Services;
 
-using static GalreTix.HelperClass.DataCollection;
+using static GalreTix.DataCollection;
 
 namespace GalreTix.Apps
 {

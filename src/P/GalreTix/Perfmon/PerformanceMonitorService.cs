@@ -12,6 +12,7 @@ using DotNetAgent.Util;
 using System.Text.RegularExpressions;
 using JSONAdaptor;
 using System.Management;
+using PerfMonitor.Model;
 
 namespace GalreTix.Perfmon
 {
@@ -44,6 +45,7 @@ namespace GalreTix.Perfmon
         private string xmlstring;
         private Dictionary<string, CounterSample> previousCounterSample;
         private string counterDataType;
+        private string errorMsg;
 
         public PerformanceMonitorService()
         {
@@ -85,6 +87,53 @@ namespace GalreTix.Perfmon
                 pmrDoc.LoadXml(xmlstring);
                 ParsePerfmonCollector(pmrDoc);
             }
+        }
+
+        public void Start(string xmlName)
+        {
+            Start(new PerfMonServiceConfig(xmlName, null));
+        }
+
+        public void Start(PerfMonServiceConfig config)
+        {
+            try
+            {
+                xmlstring = File.ReadAllText(Global.appExecutableDirectory + config.xmlName);
+                if (config.replacePatterns != null)
+                {
+                    foreach (String key in config.replacePatterns.Keys)
+                    {
+                        xmlstring = xmlstring.Replace(key, config.replacePatterns[key]);
+                    }
+                }
+                errorMsg = null;
+            }
+            catch (Exception e)
+            {
+                xmlstring = String.Empty;
+                errorMsg = e.Message;
+                perfmonJson = JSONFormatter.Instance.ToJSON(new Hashtable { { "ErrCode", 1 }, { "Msg", errorMsg } });
+                Global.log.PrintText("Start :: " + config.xmlName + " :: " + e.Message, 2);
+            }
+            if (previousCounterSample == null)
+            {
+                previousCounterSample = new Dictionary<string, CounterSample>();
+            }
+        }
+
+        public void RecordData()
+        {
+            Start();
+        }
+
+        public void ResetData()
+        {
+            perfmonJson = String.Empty;
+        }
+
+        public void Stop()
+        {
+            previousCounterSample?.Clear();
         }
 
         public String Export()
@@ -140,6 +189,7 @@ namespace GalreTix.Perfmon
 
             catch (Exception e)
             {
+                errorMsg = e.Message;
                 Global.log.PrintText("  ParsePerfmonCollector.... :: " + e.ToString(), 2);
 
             }
@@ -468,6 +518,8 @@ namespace GalreTix.Perfmon
 
                 Global.log.PrintText("Adding mid perfmon ::" + e.ToString(), 2);
             }
+            jsonHash["ErrCode"] = errorMsg == null ? (object)"-" : 1;
+            jsonHash["Msg"] = errorMsg ?? "";
             return JSONFormatter.Instance.ToJSON(jsonHash);
         }
 

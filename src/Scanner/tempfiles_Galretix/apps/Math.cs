@@ -4,6 +4,16 @@ namespace GalreTix
 {
     class Math
     {
+        public static double Round(double value, int digits = 0)
+        {
+            return System.Math.Round(value, digits);
+        }
+
+        public static double Ceiling(double value)
+        {
+            return System.Math.Ceiling(value);
+        }
+
         public static string Add(string valStr1,string valStr2)
         {
             double valDbl1 = 0;

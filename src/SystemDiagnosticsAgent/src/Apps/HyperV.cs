@@ -107,7 +107,7 @@ namespace GalreTix.Apps
 				h = JSONAdaptor.JSONFormatter.Instance.ToObject(json)as Hashtable;
 				Dictionary<string, object> jsonObj = Util.HashTableToDictionary(h);
 				if (Global.osName.Contains("Windows Server 2008")) {
-					jsonString=Script.ScriptUtil.ExecuteScript(Global.scriptDir+"GetHyperv.vbs", "localhost","90",out errorOutput);
+					jsonString=Script.ScriptUtil.ExecuteScript(Global.scriptDir+"GetHyperv.vbs", "localhost","90",ref errorOutput);
 					if (!string.IsNullOrEmpty(errorOutput)) {
 						Global.log.PrintText("HYPERV :: UpdateData :: error - "+errorOutput, 2);
 						hyperVApp.DCErrors.Add("GetHyperv.vbs", errorOutput);
@@ -115,7 +115,7 @@ namespace GalreTix.Apps
 				}else{
 					string quotedMonDir = "'" + Global.monDir + @"bin\data\" + "'";
 					string args = quotedMonDir + " " + Global.scriptTimeout.ToString();
-					jsonString=Script.ScriptUtil.ExecuteScript(Global.scriptDir+"GetHyperv.ps1",args, null,out errorOutput);
+					jsonString=Script.ScriptUtil.ExecuteScript(Global.scriptDir+"GetHyperv.ps1",args, null,ref errorOutput);
 					if (!string.IsNullOrEmpty(errorOutput)) {
 						Global.log.PrintText("HYPERV :: UpdateData :: error - "+errorOutput, 2);
 						hyperVApp.DCErrors.Add("GetHyperv.ps1", errorOutput);

@@ -100,7 +100,7 @@ namespace GalreTix.Apps
 					string scheduleTasksStr = Global.scheduledTaskConfStr;
 					string encodedScheduleTasksStr = scheduleTasksStr.Replace("'", "''").Replace("\"", "`\"");
 					string args = "'" + encodedScheduleTasksStr + "' " + "'" + Global.scriptTimeout.ToString()  + "' ";
-					result=Script.ScriptUtil.ExecuteScript(Global.scriptDir+"GetScheduledTaskDetails.ps1", args,Global.scriptTimeout.ToString(),out errorOutput);
+					result=Script.ScriptUtil.ExecuteScript(Global.scriptDir+"GetScheduledTaskDetails.ps1", args,Global.scriptTimeout.ToString(),ref errorOutput);
 					Dictionary<string,object> errors = new Dictionary<string, object>();
 					if (!string.IsNullOrEmpty(errorOutput)) {
 						Global.log.PrintText("ScheduledTaskMonitor :: UpdateData :: error - "+errorOutput, 2);

@@ -8,13 +8,12 @@ using System.Text;
 using System.Data;
 using System.Data.SqlClient;
 using System.Xml;
-using APMInsightService;
 using System.Threading;
 using System.Management;
 using System.Text.RegularExpressions;
 using JSONAdaptor;
 using DotNetAgent.Util;
-using Script;
+using GalreTix.Script;
 
 namespace GalreTix
 {

@@ -11,7 +11,6 @@ using System.Net.Sockets;
 using System.Management;
 using DotNetAgent.Util;
 using JSONFormatter = JSONAdaptor.JSONFormatter;
-using PerfMonitorNS;
 using System.Net.NetworkInformation;
 
 namespace GalreTix.Apps

@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using GalreTix;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GalreTix.Tests
+{
+    // An agent installation made by a test: its folder, its registry values (in a registry of the test run's own) and Global.Init.
+    static class Agent
+    {
+        static Agent()
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NewFolder());
+        }
+
+        internal static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "galretix-test-" + Guid.NewGuid().ToString("N")) + "/";
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        internal static string Create(string appDetailsJson, IDictionary<string, string> monitoringValues = null)
+        {
+            string dir = NewFolder();
+            Directory.CreateDirectory(dir + "Monitoring/Apps");
+            File.WriteAllText(dir + "Monitoring/Apps/APPDetails.txt", appDetailsJson, Encoding.Unicode);
+            SetValues(Global.regKeyName_64, new Dictionary<string, string> {
+                { "AgentInstallDir", dir }, { "AgentLogLevel", "4" }, { "IsAppConfigUpdated", "FALSE" } });
+            var monitoring = new Dictionary<string, string> { { "MonitoringAgentKey", "key" }, { "AppDCInterval", "5" }, { "AppConfigUpdated", "false" } };
+            foreach (var pair in monitoringValues ?? new Dictionary<string, string>())
+            {
+                monitoring[pair.Key] = pair.Value;
+            }
+            SetValues(Global.regKeyName_64 + "\\Monitoring", monitoring);
+            new Global().Init();
+            return dir;
+        }
+
+        internal static void SetValues(string key, IDictionary<string, string> values)
+        {
+            using (RegistryKey regKey = Registry.LocalMachine.CreateSubKey(key))
+            {
+                foreach (var pair in values)
+                {
+                    regKey.SetValue(pair.Key, pair.Value);
+                }
+            }
+        }
+
+        internal static string ReadValue(string key, string name)
+        {
+            using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(key))
+            {
+                return regKey.GetValue(name) as string;
+            }
+        }
+
+        // The data files written for an app, newest last, as the text that the agent wrote.
+        internal static List<string> DataFiles(string dir, string appName)
+        {
+            string dataDir = dir + "Monitoring/bin/AppData";
+            var files = new List<string>(Directory.Exists(dataDir) ? Directory.GetFiles(dataDir, appName + "_*.txt") : new string[0]);
+            files.Sort((a, b) => File.GetLastWriteTimeUtc(a).CompareTo(File.GetLastWriteTimeUtc(b)));
+            return files.ConvertAll(f => File.ReadAllText(f, Encoding.Unicode));
+        }
+    }
+}
