@@ -16,6 +16,12 @@ namespace GalreTix.Tests
         static Agent()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NewFolder());
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs", "bin")))
+            {
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            }
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
 
         internal static string NewFolder()
@@ -29,6 +35,8 @@ namespace GalreTix.Tests
         {
             string dir = NewFolder();
             Directory.CreateDirectory(dir + "Monitoring/Apps");
+            Directory.CreateDirectory(dir + "host/scripts");
+            Environment.SetEnvironmentVariable("HOST_STANDIN_DIR", dir + "host");
             File.WriteAllText(dir + "Monitoring/Apps/APPDetails.txt", appDetailsJson, Encoding.Unicode);
             SetValues(Global.regKeyName_64, new Dictionary<string, string> {
                 { "AgentInstallDir", dir }, { "AgentLogLevel", "4" }, { "IsAppConfigUpdated", "FALSE" } });
@@ -39,7 +47,15 @@ namespace GalreTix.Tests
             }
             SetValues(Global.regKeyName_64 + "\\Monitoring", monitoring);
             new Global().Init();
+            DataCollection.configJSONObj = JSONAdaptor.JSONFormatter.Instance.ToObject(appDetailsJson) as System.Collections.ArrayList;
+            Global.skipDC = false;
             return dir;
+        }
+
+        // The host's state for the stand-ins: a file under the agent's host folder.
+        internal static void Host(string dir, string file, string text)
+        {
+            File.WriteAllText(dir + "host/" + file, text);
         }
 
         internal static void SetValues(string key, IDictionary<string, string> values)
