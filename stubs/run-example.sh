@@ -5,10 +5,13 @@
 set -euo pipefail
 stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 exe="$stubs/../src/bin/Release/net48/GalreTix.exe"
-[ -f "$exe" ] || dotnet build "$stubs/../src/GalreTix.csproj" -c Release >/dev/null
+dotnet build "$stubs/../src/GalreTix.csproj" -c Release >/dev/null
 scratch=${1:-$(mktemp -d /tmp/galretix-example.XXXX)}
-mkdir -p "$scratch"
+mkdir -p "$scratch" && scratch=$(cd "$scratch" && pwd)
 cp -r "$stubs/example/agent" "$stubs/example/registry" "$scratch/"
+for dll in Lower Higher; do
+  dotnet build "$stubs/CryptoUtil/$dll" -c Release -o "$scratch/agent/Monitoring/bin/Site24x7CryptoUtil" >/dev/null
+done
 sed -i "s|@AGENT_DIR@|$scratch/agent/|" "$scratch/registry/LocalMachine/software/wow6432node/welrerel/windowsmonitoringagent/values.xml"
 export MONO_IOMAP=all MONO_REGISTRY_PATH="$scratch/registry" HOST_STANDIN_DIR="${HOST_STANDIN_DIR:-$stubs/host}"
 export PATH="$stubs/bin:$PATH"

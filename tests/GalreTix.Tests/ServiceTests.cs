@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using System.Diagnostics;
 using System.Threading;
 using GalreTix;
@@ -8,6 +11,15 @@ namespace GalreTix.Tests
 {
     public class ServiceTests
     {
+        static void WaitFor(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed.TotalSeconds < 30)
+            {
+                Thread.Sleep(200);
+            }
+        }
+
         internal const string WinBackupApp = "[{\"NAME\":\"WINBACKUP\",\"Elements\":[{\"ELEMENTNAME\":\"WINBACKUP\",\"VERSION\":\"windowsBackup\",\"MONKEY\":\"wb-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\",\"POLLINTERVAL\":\"5\"}]}]";
 
         [Fact]
@@ -17,10 +29,7 @@ namespace GalreTix.Tests
             AppMonitor monitor = new AppMonitor();
             monitor.StartMonitoring();
             Stopwatch watch = Stopwatch.StartNew();
-            while (Agent.DataFiles(dir, "WINBACKUP").Count == 0 && watch.Elapsed.TotalSeconds < 30)
-            {
-                Thread.Sleep(200);
-            }
+            WaitFor(() => Agent.DataFiles(dir, "WINBACKUP").Count > 0);
             monitor.StopMonitoring();
 
             var files = Agent.DataFiles(dir, "WINBACKUP");
@@ -30,6 +39,24 @@ namespace GalreTix.Tests
             Assert.Equal("wb-1", data["mid"]);
             Assert.True(data.ContainsKey("ST") && data.ContainsKey("DCError"));
             Assert.Equal("TRUE", Agent.ReadValue(Global.regKeyName_64, "IsValidAppStop"));
+        }
+    
+        [Fact]
+        public void AppAddedWhileRunningWithIsAppConfigUpdatedTrueStartsWritingData()
+        {
+            string dir = Agent.Create(WinBackupApp);
+            AppMonitor monitor = new AppMonitor();
+            monitor.StartMonitoring();
+            WaitFor(() => Agent.DataFiles(dir, "WINBACKUP").Count > 0);
+
+            File.WriteAllText(Global.appDetailsFilePath, WinBackupApp.TrimEnd(']') +
+                ",{\"NAME\":\"WINUPDATE\",\"Elements\":[{\"ELEMENTNAME\":\"WINUPDATE\",\"VERSION\":\"1\",\"MONKEY\":\"wu-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\",\"POLLINTERVAL\":\"5\"}]}]", Encoding.Unicode);
+            Agent.SetValues(Global.regKeyName_64, new Dictionary<string, string> { { "IsAppConfigUpdated", "TRUE" } });
+            WaitFor(() => Agent.DataFiles(dir, "WINUPDATE").Count > 0);
+            monitor.StopMonitoring();
+
+            Assert.NotEmpty(Agent.DataFiles(dir, "WINUPDATE"));
+            Assert.Equal("FALSE", Agent.ReadValue(Global.regKeyName_64, "IsAppConfigUpdated"));
         }
     }
 }

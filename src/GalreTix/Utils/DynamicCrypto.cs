@@ -38,7 +38,7 @@ namespace GalreTix.Utils
                 {
                     return;
                 }
-                if (CryptoUtilAssembly == null)
+                if (CryptoUtilAssembly == null || CryptoUtilAssembly.GetType(DynamicClasses[(int) cAlgo]) == null)
                 {
                     string fileName = Global.cryptoUtilDirPath + DynamicClasses[(int) cAlgo].Split('.')[0] + ".dll";
                     Global.log.PrintText("DynamicCrypto :: CryptoUtil dll file path - " + fileName, 2);
