@@ -4,11 +4,12 @@
 # The service stays in the foreground until stopped (Ctrl+C, or kill -TERM the mono process).
 set -euo pipefail
 stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
-exe="$stubs/../src/bin/Release/net48/GalreTix.exe"
+exe="$(dirname "$stubs")/src/bin/Release/net48/GalreTix.exe"
 dotnet build "$stubs/../src/GalreTix.csproj" -c Release >/dev/null
 scratch=${1:-$(mktemp -d /tmp/galretix-example.XXXX)}
 mkdir -p "$scratch" && scratch=$(cd "$scratch" && pwd)
 cp -r "$stubs/example/agent" "$stubs/example/registry" "$scratch/"
+ln -s Monitoring "$scratch/agent/monitoring"   # Windows paths are case-insensitive: the code also spells it "monitoring"
 for dll in Lower Higher; do
   dotnet build "$stubs/CryptoUtil/$dll" -c Release -o "$scratch/agent/Monitoring/bin/Site24x7CryptoUtil" >/dev/null
 done
@@ -16,4 +17,4 @@ sed -i "s|@AGENT_DIR@|$scratch/agent/|" "$scratch/registry/LocalMachine/software
 export MONO_IOMAP=all MONO_REGISTRY_PATH="$scratch/registry" HOST_STANDIN_DIR="${HOST_STANDIN_DIR:-$stubs/host}"
 export PATH="$stubs/bin:$PATH"
 echo "agent folder: $scratch/agent (data: Monitoring/bin/AppData, log: Monitoring/logs/Details/AppsLog.txt)"
-exec mono-service --debug -l:"$scratch/service.lock" "$exe"
+exec mono-service --debug -d:"$(dirname "$exe")" -l:"$scratch/service.lock" "$exe"

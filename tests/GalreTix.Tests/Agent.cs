@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using GalreTix;
@@ -36,6 +37,8 @@ namespace GalreTix.Tests
             string dir = NewFolder();
             Directory.CreateDirectory(dir + "Monitoring/Apps");
             Directory.CreateDirectory(dir + "host/scripts");
+            // Windows paths are case-insensitive: the code also spells the folder "monitoring".
+            Process.Start("ln", "-s Monitoring " + dir + "monitoring").WaitForExit();
             Environment.SetEnvironmentVariable("HOST_STANDIN_DIR", dir + "host");
             File.WriteAllText(dir + "Monitoring/Apps/APPDetails.txt", appDetailsJson, Encoding.Unicode);
             SetValues(Global.regKeyName_64, new Dictionary<string, string> {
@@ -77,12 +80,18 @@ namespace GalreTix.Tests
             }
         }
 
-        // The data files written for an app, newest last, as the text that the agent wrote.
+        static int Number(string file)
+        {
+            string name = Path.GetFileNameWithoutExtension(file);
+            return int.Parse(name.Substring(name.LastIndexOf('_') + 1));
+        }
+
+        // The data files written for an app, in the order of their numbers, as the text that the agent wrote.
         internal static List<string> DataFiles(string dir, string appName)
         {
             string dataDir = dir + "Monitoring/bin/AppData";
             var files = new List<string>(Directory.Exists(dataDir) ? Directory.GetFiles(dataDir, appName + "_*.txt") : new string[0]);
-            files.Sort((a, b) => File.GetLastWriteTimeUtc(a).CompareTo(File.GetLastWriteTimeUtc(b)));
+            files.Sort((a, b) => Number(a).CompareTo(Number(b)));
             return files.ConvertAll(f => File.ReadAllText(f, Encoding.Unicode));
         }
     }
