@@ -14,6 +14,8 @@ namespace GalreTix.Tests
     // An agent installation made by a test: its folder, its registry values (in a registry of the test run's own) and Global.Init.
     static class Agent
     {
+        internal static readonly string Stubs;
+
         static Agent()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NewFolder());
@@ -22,7 +24,8 @@ namespace GalreTix.Tests
             {
                 dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             }
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Stubs = Path.Combine(dir, "stubs");
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
 
         internal static string NewFolder()
@@ -36,6 +39,7 @@ namespace GalreTix.Tests
         {
             string dir = NewFolder();
             Directory.CreateDirectory(dir + "Monitoring/Apps");
+            Directory.CreateDirectory(dir + "Monitoring/conf/script-output");
             Directory.CreateDirectory(dir + "host/scripts");
             // Windows paths are case-insensitive: the code also spells the folder "monitoring".
             Process.Start("ln", "-s Monitoring " + dir + "monitoring").WaitForExit();

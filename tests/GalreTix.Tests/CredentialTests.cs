@@ -16,7 +16,6 @@ namespace GalreTix.Tests
         {
             string dir = Agent.Create(ServiceTests.WinBackupApp, new System.Collections.Generic.Dictionary<string, string> { { "CAlgo", cAlgo } });
             File.WriteAllText(Global.appConfigFilePath, credentials, Encoding.Unicode);
-            Directory.CreateDirectory(dir + "monitoring/conf/script-output");
             File.WriteAllText(dir + "monitoring/conf/script-output/Appconf.txt", Key);
             Directory.CreateDirectory(dir + "Monitoring/bin/Site24x7CryptoUtil");
             foreach (string dll in new[] { "EvsavoCryptoUtilLower.dll", "EvsavoCryptoUtilHigher.dll" })

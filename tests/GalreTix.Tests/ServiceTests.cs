@@ -22,6 +22,13 @@ namespace GalreTix.Tests
 
         internal const string WinBackupApp = "[{\"NAME\":\"WINBACKUP\",\"Elements\":[{\"ELEMENTNAME\":\"WINBACKUP\",\"VERSION\":\"windowsBackup\",\"MONKEY\":\"wb-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\",\"POLLINTERVAL\":\"5\"}]}]";
 
+        // Stops the service and waits for its thread to end, so that it runs on into no other test.
+        static void Stop(AppMonitor monitor)
+        {
+            monitor.StopMonitoring();
+            WaitFor(() => monitor.ServiceThreadStatus() == System.Threading.ThreadState.Stopped);
+        }
+
         [Fact]
         public void ServiceSkipsFirstPassThenWritesDataFileAndStops()
         {
@@ -30,7 +37,7 @@ namespace GalreTix.Tests
             monitor.StartMonitoring();
             Stopwatch watch = Stopwatch.StartNew();
             WaitFor(() => Agent.DataFiles(dir, "WINBACKUP").Count > 0);
-            monitor.StopMonitoring();
+            Stop(monitor);
 
             var files = Agent.DataFiles(dir, "WINBACKUP");
             Assert.NotEmpty(files);
@@ -53,7 +60,7 @@ namespace GalreTix.Tests
                 ",{\"NAME\":\"WINUPDATE\",\"Elements\":[{\"ELEMENTNAME\":\"WINUPDATE\",\"VERSION\":\"1\",\"MONKEY\":\"wu-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\",\"POLLINTERVAL\":\"5\"}]}]", Encoding.Unicode);
             Agent.SetValues(Global.regKeyName_64, new Dictionary<string, string> { { "IsAppConfigUpdated", "TRUE" } });
             WaitFor(() => Agent.DataFiles(dir, "WINUPDATE").Count > 0);
-            monitor.StopMonitoring();
+            Stop(monitor);
 
             Assert.NotEmpty(Agent.DataFiles(dir, "WINUPDATE"));
             Assert.Equal("FALSE", Agent.ReadValue(Global.regKeyName_64, "IsAppConfigUpdated"));

@@ -280,6 +280,7 @@ namespace GalreTix
                         SQLcon = SqlOpenConnection();
                         if (SQLcon == null) {
                             conServName = null;
+                            connectionStrings.Remove(instanceName);
                             Global.log.PrintText("ConnectAndCollectData :: useCompName true", LogLevel.INFO);
                             ConstructMSSQLConnectionString(true);
                             SQLcon = SqlOpenConnection();
@@ -319,6 +320,7 @@ namespace GalreTix
                         tempSqlCon = SqlOpenConnection();
                         if (tempSqlCon == null) {
                             conServName = null;
+                            connectionStrings.Remove(instanceName);
                             Global.log.PrintText("ConnectAndCollectData :: useCompName true", LogLevel.INFO);
                             ConstructMSSQLConnectionString(true);
                             tempSqlCon = SqlOpenConnection();

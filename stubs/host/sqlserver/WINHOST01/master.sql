@@ -14,3 +14,22 @@ INSERT INTO msdb.sysjobs VALUES (1, 'Nightly backup'), (2, 'Index rebuild'), (3,
 INSERT INTO msdb.sysjobhistory VALUES (1, 0, 1, 20261209, 220000), (2, 0, 0, 20261209, 230000), (3, 0, 4, 20261210, 10000), (3, 1, 1, 20261210, 10000);
 CREATE TABLE sys.dm_os_performance_counters (object_name TEXT, counter_name TEXT, instance_name TEXT, cntr_value INT, cntr_type INT);
 INSERT INTO sys.dm_os_performance_counters VALUES ('SQLServer:General Statistics', 'User Connections', '', 3, 65792);
+-- Availability group AG1: WINHOST01 (primary) and WINHOST02 (secondary), with SalesDB in it.
+CREATE TABLE sys.availability_groups (group_id INT, name TEXT, cluster_type_desc TEXT, failure_condition_level INT, health_check_timeout INT, automated_backup_preference_desc TEXT);
+INSERT INTO sys.availability_groups VALUES (1, 'AG1', 'wsfc', 3, 30000, 'secondary');
+CREATE TABLE sys.dm_hadr_cluster (cluster_name TEXT, quorum_type_desc TEXT);
+INSERT INTO sys.dm_hadr_cluster VALUES ('WINCLUSTER', 'NODE_MAJORITY');
+CREATE TABLE sys.dm_hadr_availability_group_states (group_id INT, primary_replica TEXT, synchronization_health_desc TEXT);
+INSERT INTO sys.dm_hadr_availability_group_states VALUES (1, 'WINHOST01', 'HEALTHY');
+CREATE TABLE sys.availability_replicas (replica_id INT, group_id INT, replica_server_name TEXT, availability_mode_desc TEXT);
+INSERT INTO sys.availability_replicas VALUES (11, 1, 'WINHOST01', 'SYNCHRONOUS_COMMIT'), (12, 1, 'WINHOST02', 'ASYNCHRONOUS_COMMIT');
+CREATE TABLE sys.dm_hadr_availability_replica_cluster_states (replica_id INT, group_id INT, replica_server_name TEXT, join_state_desc TEXT);
+INSERT INTO sys.dm_hadr_availability_replica_cluster_states VALUES (11, 1, 'WINHOST01', 'JOINED_STANDALONE'), (12, 1, 'WINHOST02', 'JOINED_STANDALONE');
+CREATE TABLE sys.dm_hadr_availability_replica_states (replica_id INT, group_id INT, role_desc TEXT, connected_state_desc TEXT, synchronization_health_desc TEXT);
+INSERT INTO sys.dm_hadr_availability_replica_states VALUES (11, 1, 'PRIMARY', 'CONNECTED', 'HEALTHY'), (12, 1, 'SECONDARY', 'CONNECTED', 'PARTIALLY_HEALTHY');
+CREATE TABLE sys.availability_databases_cluster (group_id INT, group_database_id INT, database_name TEXT);
+INSERT INTO sys.availability_databases_cluster VALUES (1, 101, 'SalesDB');
+CREATE TABLE sys.dm_hadr_database_replica_cluster_states (replica_id INT, group_database_id INT, database_name TEXT);
+INSERT INTO sys.dm_hadr_database_replica_cluster_states VALUES (11, 101, 'SalesDB'), (12, 101, 'SalesDB');
+CREATE TABLE sys.dm_hadr_database_replica_states (replica_id INT, group_id INT, group_database_id INT, is_local INT, synchronization_state_desc TEXT, log_send_queue_size INT);
+INSERT INTO sys.dm_hadr_database_replica_states VALUES (11, 1, 101, 1, 'SYNCHRONIZED', 0), (12, 1, 101, 0, 'SYNCHRONIZING', 420);
