@@ -132,20 +132,21 @@ namespace GalreTix.Apps
                 {
                     Global.log.PrintText("insisde AddSumMetrics ......", LogLevel.Error);
                     Hashtable xchg = root["XCHG"] as Hashtable;
+                    Hashtable total = xchg["Total"] as Hashtable ?? xchg;
                     //Ex	RdQL	Add
-                    String ARDQL = Math.Add(Convert.ToString(xchg["EARDQL"]), Convert.ToString(xchg["IARDQL"]));
+                    String ARDQL = Math.Add(Convert.ToString(total["EARDQL"]), Convert.ToString(total["IARDQL"]));
                     if (!string.IsNullOrEmpty(ARDQL))
                     {
                         xchg.Add("ARDQL", ARDQL);
                     }
                     //Ex	LQL	Add
-                    String LDQL = Math.Add(Convert.ToString(xchg["ELDQL"]), Convert.ToString(xchg["ILDQL"]));
+                    String LDQL = Math.Add(Convert.ToString(total["ELDQL"]), Convert.ToString(total["ILDQL"]));
                     if (!string.IsNullOrEmpty(LDQL))
                     {
                         xchg.Add("LDQL", LDQL);
                     }
                     //Ex	ADQL	Add
-                    String ADQL = Math.Add(Convert.ToString(xchg["EADQL"]), Convert.ToString(xchg["IADQL"]));
+                    String ADQL = Math.Add(Convert.ToString(total["EADQL"]), Convert.ToString(total["IADQL"]));
                     if (!string.IsNullOrEmpty(ADQL))
                     {
                         xchg.Add("ADQL", ADQL);

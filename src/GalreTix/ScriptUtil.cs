@@ -151,6 +151,10 @@ namespace GalreTix.Script
                     Global.log.PrintText("ExecuteScript :: TimeOut Occurred and process killed", Logger.LOG_LEVEL_DEBUG);
                     isTimeout = true;
                 }
+                else
+                {
+                    p.WaitForExit(); // the asynchronous output handlers finish only then
+                }
 
                  error = p.StandardError.ReadToEnd();
 

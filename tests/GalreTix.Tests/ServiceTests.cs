@@ -29,32 +29,21 @@ namespace GalreTix.Tests
             WaitFor(() => monitor.ServiceThreadStatus() == System.Threading.ThreadState.Stopped);
         }
 
+        // One service for the whole run: its watcher thread and flags are static, as in the agent.
         [Fact]
-        public void ServiceSkipsFirstPassThenWritesDataFileAndStops()
+        public void ServiceSkipsFirstPassWritesDataReloadsAddedAppsAndStops()
         {
             string dir = Agent.Create(WinBackupApp);
+            Agent.Host(dir, "apminsight.json", "{\"sites\":[{\"name\":\"Shop\",\"apmKey\":\"k1\"}]}");
             AppMonitor monitor = new AppMonitor();
             monitor.StartMonitoring();
             Stopwatch watch = Stopwatch.StartNew();
             WaitFor(() => Agent.DataFiles(dir, "WINBACKUP").Count > 0);
-            Stop(monitor);
-
-            var files = Agent.DataFiles(dir, "WINBACKUP");
-            Assert.NotEmpty(files);
-            Assert.True(watch.Elapsed.TotalSeconds >= 5, "the first pass is skipped, then the agent sleeps before the next");
-            var data = Util.JSONStringToDictionary(files[0]);
-            Assert.Equal("wb-1", data["mid"]);
-            Assert.True(data.ContainsKey("ST") && data.ContainsKey("DCError"));
-            Assert.Equal("TRUE", Agent.ReadValue(Global.regKeyName_64, "IsValidAppStop"));
-        }
-    
-        [Fact]
-        public void AppAddedWhileRunningWithIsAppConfigUpdatedTrueStartsWritingData()
-        {
-            string dir = Agent.Create(WinBackupApp);
-            AppMonitor monitor = new AppMonitor();
-            monitor.StartMonitoring();
-            WaitFor(() => Agent.DataFiles(dir, "WINBACKUP").Count > 0);
+            double firstData = watch.Elapsed.TotalSeconds;
+            var data = Util.JSONStringToDictionary(Agent.DataFiles(dir, "WINBACKUP")[0]);
+            string apmFile = dir + "Monitoring/apminsight/data/ApmData.txt";
+            WaitFor(() => File.Exists(apmFile));
+            DateTime apmWritten = File.GetLastWriteTimeUtc(apmFile);
 
             File.WriteAllText(Global.appDetailsFilePath, WinBackupApp.TrimEnd(']') +
                 ",{\"NAME\":\"WINUPDATE\",\"Elements\":[{\"ELEMENTNAME\":\"WINUPDATE\",\"VERSION\":\"1\",\"MONKEY\":\"wu-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\",\"POLLINTERVAL\":\"5\"}]}]", Encoding.Unicode);
@@ -62,8 +51,14 @@ namespace GalreTix.Tests
             WaitFor(() => Agent.DataFiles(dir, "WINUPDATE").Count > 0);
             Stop(monitor);
 
+            Assert.True(firstData >= 5, "the first pass is skipped, then the agent sleeps before the next");
+            Assert.Equal("wb-1", data["mid"]);
+            Assert.True(data.ContainsKey("ST") && data.ContainsKey("DCError"));
+            Assert.Contains("\"apmKey\":\"k1\"", File.ReadAllText(apmFile, Encoding.Unicode));
+            Assert.Equal(apmWritten, File.GetLastWriteTimeUtc(apmFile));
             Assert.NotEmpty(Agent.DataFiles(dir, "WINUPDATE"));
             Assert.Equal("FALSE", Agent.ReadValue(Global.regKeyName_64, "IsAppConfigUpdated"));
+            Assert.Equal("TRUE", Agent.ReadValue(Global.regKeyName_64, "IsValidAppStop"));
         }
     }
 }
