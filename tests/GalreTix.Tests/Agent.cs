@@ -91,12 +91,19 @@ namespace GalreTix.Tests
         }
 
         // The data files written for an app, in the order of their numbers, as the text that the agent wrote.
-        internal static List<string> DataFiles(string dir, string appName)
+        internal static List<string> DataFiles(string dir, string appName, string folder = "AppData")
         {
-            string dataDir = dir + "Monitoring/bin/AppData";
+            string dataDir = dir + "Monitoring/bin/" + folder;
             var files = new List<string>(Directory.Exists(dataDir) ? Directory.GetFiles(dataDir, appName + "_*.txt") : new string[0]);
             files.Sort((a, b) => Number(a).CompareTo(Number(b)));
             return files.ConvertAll(f => File.ReadAllText(f, Encoding.Unicode));
+        }
+
+        // The newest data file written for an app.
+        internal static Dictionary<string, object> LastData(string dir, string appName, string folder = "AppData")
+        {
+            var files = DataFiles(dir, appName, folder);
+            return Util.JSONStringToDictionary(files[files.Count - 1]);
         }
     }
 }

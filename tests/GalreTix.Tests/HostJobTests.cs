@@ -12,11 +12,6 @@ namespace GalreTix.Tests
 {
     public class HostJobTests
     {
-        static Dictionary<string, object> Last(string dir, string app)
-        {
-            var files = Agent.DataFiles(dir, app);
-            return Util.JSONStringToDictionary(files[files.Count - 1]);
-        }
 
         [Fact]
         public void WinBackupMergesBackupDataWithServicesAndIdsThenSendsOnlyDisksWhenUnchanged()
@@ -31,7 +26,7 @@ namespace GalreTix.Tests
             Assert.True(app.Init());
 
             app.CollectData();
-            var data = Last(dir, "WINBACKUP");
+            var data = Agent.LastData(dir, "WINBACKUP");
             Assert.Equal("0", data["LBS"]);
             Assert.Equal("3001", ((IDictionary)((IDictionary)data["DISKS"])["C:"])["DISKS"]);
             Assert.Equal(0, data["ST"]);
@@ -41,7 +36,7 @@ namespace GalreTix.Tests
             Assert.Equal("backup catalog locked", ((Dictionary<string, object>)data["DCError"])["GetWindowsBackup.ps1"]);
 
             app.CollectData();
-            data = Last(dir, "WINBACKUP");
+            data = Agent.LastData(dir, "WINBACKUP");
             Assert.False(data.ContainsKey("LBS"));
             Assert.True(data.ContainsKey("DISKS"));
         }
@@ -57,7 +52,7 @@ namespace GalreTix.Tests
             Assert.True(app.Init());
 
             app.CollectData();
-            var data = Last(dir, "WINUPDATE");
+            var data = Agent.LastData(dir, "WINUPDATE");
             Assert.Equal("100", data["LastUpdateTime"]);
             Assert.Equal("90", data["SucessUpdateTime"]);
             Assert.Equal("1", data["RR"]);
@@ -83,7 +78,7 @@ namespace GalreTix.Tests
             Assert.True(app.Init());
 
             app.CollectData();
-            var backup = Last(dir, "SCHEDULEDTASK_@t-1@");
+            var backup = Agent.LastData(dir, "SCHEDULEDTASK_@t-1@");
             var executions = (ArrayList)backup["executions"];
             Assert.Equal(2, executions.Count);
             Assert.Equal("t-1", ((Hashtable)executions[0])["mid"]);

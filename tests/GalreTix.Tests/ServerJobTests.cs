@@ -33,11 +33,6 @@ namespace GalreTix.Tests
             return dir;
         }
 
-        static Dictionary<string, object> Last(string dir, string app)
-        {
-            var files = Agent.DataFiles(dir, app);
-            return Util.JSONStringToDictionary(files[files.Count - 1]);
-        }
 
         static string Metrics(string groups)
         {
@@ -87,7 +82,7 @@ namespace GalreTix.Tests
 
             app.CollectData();
 
-            var data = Last(dir, "IISSERVER");
+            var data = Agent.LastData(dir, "IISSERVER");
             var iis = (IDictionary)data["IIS"];
             Assert.Equal(3, iis["SC"]);
             Assert.Equal(2, iis["APC"]);
@@ -129,7 +124,7 @@ namespace GalreTix.Tests
 
             app.CollectData();
 
-            var xchg = (IDictionary)Last(dir, "MSEXCHANGE")["XCHG"];
+            var xchg = (IDictionary)Agent.LastData(dir, "MSEXCHANGE")["XCHG"];
             var total = (IDictionary)xchg["Total"];
             Assert.Equal(GalreTix.Math.Add(Convert.ToString(total["EARDQL"]), Convert.ToString(total["IARDQL"])), xchg["ARDQL"]);
             Assert.Equal("Standard", xchg["Edition"]);
@@ -148,7 +143,7 @@ namespace GalreTix.Tests
 
             app.CollectData();
 
-            var data = Last(dir, "SHAREPOINT");
+            var data = Agent.LastData(dir, "SHAREPOINT");
             var sp = (IDictionary)data["SP"];
             Assert.Equal(0, sp["ST"]);
             Assert.Equal(1, sp["adminSt"]);
@@ -170,9 +165,9 @@ namespace GalreTix.Tests
             Assert.True(app.Init());
 
             app.CollectData();
-            var first = Last(dir, "WINFOCLUSTER");
+            var first = Agent.LastData(dir, "WINFOCLUSTER");
             app.CollectData();
-            var second = Last(dir, "WINFOCLUSTER");
+            var second = Agent.LastData(dir, "WINFOCLUSTER");
             string configFile = dir + "Monitoring/bin/ClusterData/configOnChange.txt";
             for (int i = 0; i < 50 && !File.Exists(configFile); i++) Thread.Sleep(100);
             app.UpdateAppConfig();
@@ -197,7 +192,7 @@ namespace GalreTix.Tests
 
             app.CollectData();
 
-            var data = Last(dir, "HYPERV");
+            var data = Agent.LastData(dir, "HYPERV");
             Assert.Equal(1, ((IDictionary)data["HyperV"])["ST"]);
             Assert.Equal(0, ((IDictionary)data["HyperV"])["HHS"]);
             Assert.Equal("Running", ((IDictionary)((IDictionary)data["VM"])["web01"])["ST"]);
@@ -227,7 +222,7 @@ namespace GalreTix.Tests
             app.CollectData();
             Global.plusPerfmon = false;
 
-            var data = Last(dir, "ADSERVER");
+            var data = Agent.LastData(dir, "ADSERVER");
             var total = (IDictionary)((IDictionary)data["AD"])["Total"];
             Assert.Equal(2, total["SMSM"]);
             Assert.Equal(10, total["SMSU"]);

@@ -30,11 +30,6 @@ namespace GalreTix.Tests
             Agent.Host(dir, "sqlserver/" + server + "/" + database + ".sql", script);
         }
 
-        static Dictionary<string, object> Last(string dir, string app, string folder = "AppData")
-        {
-            string[] files = Directory.GetFiles(dir + "Monitoring/bin/" + folder, app + "_*.txt").OrderBy(f => f).ToArray();
-            return Util.JSONStringToDictionary(File.ReadAllText(files.Last(), Encoding.Unicode));
-        }
 
         [Fact]
         public void SqlInsightCollectsQueriesSplitsJobsAndMasksQueryText()
@@ -51,7 +46,7 @@ namespace GalreTix.Tests
 
             app.CollectData();
 
-            var data = Last(dir, "SQLINSIGHT_@SQLSERVER@");
+            var data = Agent.LastData(dir, "SQLINSIGHT_@SQLSERVER@");
             Assert.Equal(1, data["St"]);
             Assert.Equal("2", ((IDictionary)((IList)data["Sessions"])[0])["US"]);
             Assert.Equal("ok", ((IDictionary)((IList)data["JOBS"])[0])["name"]);
@@ -73,7 +68,7 @@ namespace GalreTix.Tests
 
             app.CollectData();
 
-            var data = Last(dir, "SQLSERVER_@SQLSERVER@");
+            var data = Agent.LastData(dir, "SQLSERVER_@SQLSERVER@");
             var sql = (IDictionary)data["SQL"];
             Assert.Equal(1, sql["ST"]);
             Assert.Equal(0, sql["SAST"]);
@@ -104,7 +99,7 @@ namespace GalreTix.Tests
             app.CollectData();
             Global.maxDBDCFileSize = 150 * 1024;
 
-            var data = Last(dir, "SQLSERVER_@remote1@");
+            var data = Agent.LastData(dir, "SQLSERVER_@remote1@");
             Assert.Equal("7", ((IDictionary)((IDictionary)data["SQL"])["Total"])["UC"]);
             Assert.Equal("2048", ((IDictionary)((IDictionary)data["DATABASES"])["A"])["DFS"]);
             string discovery = File.ReadAllText(dir + "Monitoring/conf/script-output/ChildDiscovery@SQLSERVER@MSSQL_DATABASE@remote1@.txt", Encoding.Unicode);
@@ -140,7 +135,7 @@ namespace GalreTix.Tests
             SQLAG.DiscoverSQLAGWithChild();
             app.UpdateAppConfig();
 
-            var data = Last(dir, "SQLAG_AG1", "DBData");
+            var data = Agent.LastData(dir, "SQLAG_AG1", "DBData");
             Assert.Equal("2", ((IDictionary)data["AG_Details"])["RC"]);
             Assert.Equal("PRIMARY", ((IDictionary)((IDictionary)data["AG_Replica"])["HOST1"])["Rd"]);
             Assert.Equal("HOST1", data["repname"]);

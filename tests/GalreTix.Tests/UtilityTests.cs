@@ -12,7 +12,7 @@ namespace GalreTix.Tests
     public class UtilityTests
     {
         [Fact]
-        public void RestCallReturnsCsvThatParsesIntoColumns()
+        public async Task RestCallReturnsCsvThatParsesIntoColumns()
         {
             var listener = new HttpListener();
             int port = new Random().Next(20000, 40000);
@@ -31,7 +31,7 @@ namespace GalreTix.Tests
 
             string uri = RESTAPIUtility.FormatConfigUri("http://127.0.0.1:" + port + "/report/$today");
             APIResponse response = RESTAPIUtility.InvokeRestMethod(uri, new Dictionary<string, string> { { "X-Token", "abc" } });
-            server.Wait(5000);
+            await server;
             listener.Stop();
 
             Assert.Equal(200, response.ResponseCode);
