@@ -42,13 +42,18 @@ namespace GalreTix.Tests
         const string Cpu = "<Category Name=\"Processor\" HasInstances=\"true\"><Instances>{2}</Instances><Counter Name=\"% Processor Time\" DisplayName=\"{0}\" Type=\"float\"/><Counter Name=\"% User Time\" DisplayName=\"{1}\" Type=\"float\"/></Category>";
 
         [Fact]
-        public void PerfmonCollectorSelectsInstancesAndAppliesFactorsAndTypes()
+        public void PerfmonCollectorSelectsInstancesAppliesFactorsAndTypesAndComputesRawDeltas()
         {
             string dir = CreateAgent(ServiceTests.WinBackupApp, "t.xml", Metrics(
                 "<Group Name=\"Cpu\">" + string.Format(Cpu, "PT", "UT", "<Instance Pattern=\"[0-9]*\"/><Instance Name=\"_Total\"/>") + "</Group>" +
-                "<Group Name=\"Mem\"><Category Name=\"Mono Memory\"><Counter Name=\"Total Physical Memory\" DisplayName=\"MB\" Factor=\"1048576\" Type=\"long\"/></Category></Group>"));
+                "<Group Name=\"Mem\"><Category Name=\"Mono Memory\"><Counter Name=\"Total Physical Memory\" DisplayName=\"MB\" Factor=\"1048576\" Type=\"long\"/></Category></Group>" +
+                "<Group Name=\"Raw\"><Category Name=\"Processor\" HasInstances=\"true\"><Instances><Instance Name=\"_Total\"/></Instances><Counter Name=\"% Processor Time\" DisplayName=\"RPT\" IsRawData=\"true\" Type=\"float\"/></Category></Group>"));
             var service = new PerfMonitor.Services.PerformanceMonitorService();
 
+            service.Start("t.xml");
+            service.RecordData();
+            service.ResetData();
+            Thread.Sleep(300);
             service.Start("t.xml");
             service.RecordData();
             var data = Util.JSONStringToDictionary(service.Export());
@@ -64,6 +69,8 @@ namespace GalreTix.Tests
             double mb = Convert.ToDouble(((IDictionary)((IDictionary)data["Mem"])["Total"])["MB"]);
             double expected = new System.Diagnostics.PerformanceCounter("Mono Memory", "Total Physical Memory").NextValue() / 1048576;
             Assert.Equal(Math.Round(expected), mb);
+            double delta = Convert.ToDouble(((IDictionary)((IDictionary)data["Raw"])["Total"])["RPT"]);
+            Assert.InRange(delta, 0, 100);
             Assert.Equal("-", data["ErrCode"]);
             Assert.Equal(1, missing["ErrCode"]);
             Assert.Contains("missing.xml", (string)missing["Msg"]);
@@ -232,6 +239,26 @@ namespace GalreTix.Tests
             Assert.Equal(0, data["KDC"]);
             Assert.Equal("ADSERVER-1", data["mid"]);
             Assert.Contains("\"ComputerCount\":42", File.ReadAllText(Global.adSamInfoFilePath.Replace('\\', '/'), Encoding.Unicode));
+        }
+
+        [Fact]
+        public void BizTalkLimitsItsChildrenAndReportsItsProcessDown()
+        {
+            string groups = string.Concat(new[] { "ReceiveLocations", "ReceivePorts", "Orchestrations", "SendPorts", "HostInstances", "MessageBoxGeneral", "MessageBoxHost", "Host" }
+                .Select(g => "<Group Name=\"" + g + "\"><Category Name=\"Process\" HasInstances=\"true\"><Instances><Instance Pattern=\"*\"/></Instances><Counter Name=\"Working Set\" DisplayName=\"WS\" Type=\"long\"/></Category></Group>"));
+            string dir = CreateAgent(App("BizTalk", "BTSERVER"), "AppMonitorDetails.txt", "{\"BizTalk\":[{\"perfmonxml\":\"bts.xml\"}]}", "bts.xml", "<Metrics Name=\"BTS\" MaxInstance=\"1000\">" + groups + "</Metrics>");
+            Global.appChildDataCount = 4;
+            var app = new ApplicationMonitor();
+            Assert.True(app.Init());
+
+            app.CollectData();
+            Global.appChildDataCount = 100;
+
+            var data = Agent.LastData(dir, "BTSERVER");
+            Assert.Equal(2, ((IDictionary)data["ReceiveLocations"]).Count);
+            Assert.Equal(2, ((IDictionary)data["Host"]).Count);
+            Assert.Equal(0, data["ST"]);
+            Assert.Equal("12202", data["EC"]);
         }
 
         [Fact]
