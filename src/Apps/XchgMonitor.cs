@@ -119,6 +119,8 @@ namespace GalreTix.Apps
             {
                 Global.log.PrintText("UpdateData :: " + e.Message, LogLevel.Error);
             }
+            if (!root.Contains("mid") || root["mid"] == null)
+                root["mid"] = DataCollection.GetJSONElementKey("MSEXCHANGE", "MSEXCHANGE", "MONKEY");
             root.Add("DCError", xchgApp.DCErrors);
            
             string data = JSONAdaptor.JSONFormatter.Instance.ToJSON(root);

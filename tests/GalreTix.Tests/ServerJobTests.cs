@@ -136,6 +136,7 @@ namespace GalreTix.Tests
             Assert.Equal(GalreTix.Math.Add(Convert.ToString(total["EARDQL"]), Convert.ToString(total["IARDQL"])), xchg["ARDQL"]);
             Assert.Equal("Standard", xchg["Edition"]);
             Assert.False(Directory.Exists(dir + "Monitoring/conf/PSTemp"));
+            Assert.Equal("MSEXCHANGE-1", Agent.LastData(dir, "MSEXCHANGE")["mid"]);
         }
 
         [Fact]
