@@ -249,6 +249,9 @@ namespace GalreTix.Tests
                 .Select(g => "<Group Name=\"" + g + "\"><Category Name=\"Process\" HasInstances=\"true\"><Instances><Instance Pattern=\"*\"/></Instances><Counter Name=\"Working Set\" DisplayName=\"WS\" Type=\"long\"/></Category></Group>"));
             string dir = CreateAgent(App("BizTalk", "BTSERVER"), "AppMonitorDetails.txt", "{\"BizTalk\":[{\"perfmonxml\":\"bts.xml\"}]}", "bts.xml", "<Metrics Name=\"BTS\" MaxInstance=\"1000\">" + groups + "</Metrics>");
             Global.appChildDataCount = 4;
+            string self = new System.Diagnostics.PerformanceCounterCategory("Process").GetInstanceNames().First(n => n.StartsWith(System.Diagnostics.Process.GetCurrentProcess().Id + "/"));
+            Directory.CreateDirectory(dir + "Monitoring/bin/AppBin");
+            File.WriteAllText(dir + "Monitoring/bin/AppBin/BTSERVER_ID.info", "{\"SendPorts\":{\"auto_discovery\":\"false\",\"" + self + "\":\"sp-1\"}}", Encoding.Unicode);
             var app = new ApplicationMonitor();
             Assert.True(app.Init());
 
@@ -257,6 +260,7 @@ namespace GalreTix.Tests
 
             var data = Agent.LastData(dir, "BTSERVER");
             Assert.Equal(2, ((IDictionary)data["ReceiveLocations"]).Count);
+            Assert.Equal(new[] { self }, ((IDictionary)data["SendPorts"]).Keys.Cast<string>());
             Assert.Equal(2, ((IDictionary)data["Host"]).Count);
             Assert.Equal(0, data["ST"]);
             Assert.Equal("12202", data["EC"]);

@@ -580,7 +580,7 @@ namespace GalreTix.Apps
                                                   "MessageBoxGeneral", "MessageBoxHost",  "Host"}; 
             
 
-            string dataPath = Global.agentInstallDir + "monitoring\\bin\\AppBin\\BTSERVER_ID.info";
+            string dataPath = "BTSERVER_ID.info";
 
             Hashtable storedBTSData = null;
             try
