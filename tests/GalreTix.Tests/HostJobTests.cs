@@ -47,7 +47,7 @@ namespace GalreTix.Tests
             string dir = Agent.Create("[{\"NAME\":\"WINUPDATE\",\"Elements\":[{\"ELEMENTNAME\":\"WINUPDATE\",\"VERSION\":\"1\",\"MONKEY\":\"wu-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\"}]}]");
             Agent.Host(dir, "services.txt", "wuauserv Running\n");
             Agent.Host(dir, "scripts/GetWindowsUpdateHistory.ps1.out", "{\"Time\":\"100\",\"isRebootPending\":\"TRUE\",\"updatetime\":{\"LastUpdateTime\":\"100\",\"SucessUpdateTime\":\"90\"},\"updates\":{\"KB1\":{\"HResult\":\"0x80240016\"}}}");
-            Agent.Host(dir, "scripts/WindowsPendingUpdate.ps1.out", "{\"Security\":[{\"KB\":\"KB2\"},{\"KB\":\"KB3\"}],\"Critical\":[]}");
+            Agent.Host(dir, "scripts/WindowsPendingUpdate.ps1.out", "{\"Security\":[{\"KB\":\"KB2\"},{\"KB\":\"KB3\"}],\"Critical\":[],\"Definition\":[]}");
             var app = new WinUpdate();
             Assert.True(app.Init());
 
@@ -64,6 +64,15 @@ namespace GalreTix.Tests
             Assert.Equal(1, data["WUSST"]);
             Assert.Equal("-", data["EC"]);
             Assert.Contains("\"prevlastupdatetime\":\"100\"", File.ReadAllText(dir + "monitoring/conf/updates/WinUpdatesDCHistory.txt"));
+
+            Agent.Host(dir, "scripts/WindowsPendingUpdate.ps1.err", "update service stopped; the previous list is kept");
+            app.CollectData();
+            Assert.False(Agent.LastData(dir, "WINUPDATE").ContainsKey("PendingUpdates"));
+            File.Delete(dir + "host/scripts/WindowsPendingUpdate.ps1.err");
+            Agent.Host(dir, "scripts/WindowsPendingUpdate.ps1.out", "{\"Security\":[{\"KB\":\"KB4\"}],\"Critical\":[]}");
+            app.CollectData();
+            Assert.Contains("KB4", JSONAdaptor.JSONFormatter.Instance.ToJSON(Agent.LastData(dir, "WINUPDATE")["PendingUpdates"]));
+            Assert.Contains("KB4", File.ReadAllText(dir + "monitoring/conf/updates/WinUpdatesDCHistory.txt"));
         }
 
         [Fact]

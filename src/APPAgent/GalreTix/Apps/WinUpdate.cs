@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.ServiceProcess;
+using Newtonsoft.Json.Linq;
 
 namespace GalreTix.Apps
 {
@@ -264,7 +265,7 @@ namespace GalreTix.Apps
                             }
                             dataDic.Add("Total", allPageCount);
 
-                            if ((prevPendingupdateCount == null) || Object.Equals(prevPendingupdateCount, htPending))
+                            if ((prevPendingupdateCount == null) || !JToken.DeepEquals(JToken.FromObject(prevPendingupdateCount), htPending == null ? null : JToken.FromObject(htPending)))
                             {
                                 Global.log.PrintText("WinUpdate :: prevPendingupdateCount is diff", (int)LogLevelType.INFO);
                                 prevPendingupdateCount = htPending;
