@@ -122,6 +122,26 @@ namespace GalreTix.Tests
         }
 
         [Fact]
+        public void RemoteNamedInstanceConnectsToHostAndInstanceAndAnUnreachableServerIsDown()
+        {
+            string element = "{\"ELEMENTNAME\":\"{0}\",\"MONKEY\":\"{1}\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\",\"isRemote\":\"true\"}";
+            string dir = CreateAgent("[{\"NAME\":\"SQLSERVER\",\"Elements\":[" + element.Replace("{0}", "REPORTING@dbfarm02").Replace("{1}", "n-1") + "," + element.Replace("{0}", "remote1").Replace("{1}", "r-1") + "]}]", "dbfarm02/REPORTING",
+                Databases + "CREATE TABLE sys.dm_os_performance_counters (object_name TEXT, counter_name TEXT, instance_name TEXT, cntr_value INT, cntr_type INT);" +
+                "INSERT INTO sys.dm_os_performance_counters VALUES ('SQLServer:General Statistics', 'User Connections', '', 9, 65792);");
+            ((Hashtable)Global.AppConfiguration["SQLINSIGHT"])["REPORTING@dbfarm02"] = new Hashtable { { "host", "dbfarm02" }, { "port", "1433" }, { "isRemote", "true" }, { "authtype", "SQL Server Authentication" }, { "UserName", "sa" }, { "password", "pw" } };
+            Agent.SetValues(Global.sqlMonitoringRegKey, new Dictionary<string, string> { { "SQLINSTANCES", "NULL" }, { "SQLREMOTEINSTANCES", "REPORTING@dbfarm02,remote1" } });
+            var app = new SQLMonitor();
+            Assert.True(app.Init());
+
+            app.CollectData();
+
+            var named = (IDictionary)Agent.LastData(dir, "SQLSERVER_@REPORTING@dbfarm02@")["SQL"];
+            Assert.Equal(1, named["ST"]);
+            Assert.Equal("9", ((IDictionary)named["Total"])["UC"]);
+            Assert.Equal(0, Agent.LastData(dir, "SQLSERVER_@remote1@")["ST"]);
+        }
+
+        [Fact]
         public void AvailabilityGroupIsCollectedDiscoveredAndItsConfigWritten()
         {
             string dir = CreateAgent("[{\"NAME\":\"SQLAG\",\"Elements\":[{\"ELEMENTNAME\":\"SQLSERVER@AG1\",\"InstanceName\":\"SQLSERVER\",\"ReplicaName\":\"HOST1\",\"MONKEY\":\"ag-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\",\"SendAGConfig\":\"TRUE\",\"IsChildDiscover\":\"TRUE\"}]}]", "HOST1",

@@ -170,7 +170,7 @@ namespace GalreTix
                                 }
                                 else
                                 {
-                                    conString = $"Server= {conServName}\\{instanceName}; Database= master; Integrated Security=false; User id={userName};password={password};";
+                                    conString = $"Server= {conServName}\\{instanceName.Split('@')[0]}; Database= master; Integrated Security=false; User id={userName};password={password};";
                                 }
                             }
                             else if (instanceName == "SQLSERVER")

@@ -81,7 +81,7 @@ namespace GalreTix.Apps
                 if (serverData != null)
                 {
                     Global.log.PrintText("SQLRemote :: CollectData :: status success", 2);
-                    status = 1;
+                    status = serverData.Count > 0 ? 1 : 0;
 
                 }
                 if (serverData != null && serverData.ContainsKey("Perf"))
