@@ -58,7 +58,7 @@ namespace GalreTix.Utils
             using (Rijndael rijAlg = Rijndael.Create())
             {
                 rijAlg.Key = CreateHashKey(key);
-                Global.log.PrintText("key - " + rijAlg.Key + "size - " + rijAlg.KeySize, 2);
+                Global.log?.PrintText("key - " + rijAlg.Key + "size - " + rijAlg.KeySize, 2);
                 rijAlg.Mode = CipherMode.ECB;
                 rijAlg.Padding = PaddingMode.PKCS7;
                 ICryptoTransform encryptor = rijAlg.CreateEncryptor();

@@ -49,8 +49,6 @@ namespace GalreTix.Tests
         [Fact]
         public void EcbCiphersRoundTrip()
         {
-            Agent.Create(ServiceTests.WinBackupApp);
-
             string aes = AES.EncryptECB("secret text", "key");
             string des = DES.EncryptECB("secret text", "8bytekey");
 
