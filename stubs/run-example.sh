@@ -14,6 +14,7 @@ cp -r "$stubs/example/agent" "$stubs/example/registry" "$scratch/"
 mkdir -p "$scratch/agent/Monitoring/bin/AppBin" && cp "$(dirname "$exe")"/*.xml "$scratch/agent/Monitoring/bin/AppBin/"   # as the installer does
 [ "${2:-}" = servers ] && cp "$stubs/example/APPDetails.servers.txt" "$scratch/agent/Monitoring/Apps/APPDetails.txt"
 ln -s Monitoring "$scratch/agent/monitoring"   # Windows paths are case-insensitive: the code also spells it "monitoring"
+ln -s AppBin "$scratch/agent/Monitoring/bin/Appbin"   # and "Appbin" (WinBackup and IIS copy their conf files there)
 for dll in Lower Higher; do
   dotnet build "$stubs/CryptoUtil/$dll" -c Release -o "$scratch/agent/Monitoring/bin/Site24x7CryptoUtil" >/dev/null
 done
