@@ -75,7 +75,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("PrintText :: Exception -> " + e.Message);
+                Console.WriteLine("PrintText :: Exception -> " + e.Message);
             }
         }
 

@@ -60,5 +60,17 @@ namespace GalreTix.Tests
             Assert.Equal("FALSE", Agent.ReadValue(Global.regKeyName_64, "IsAppConfigUpdated"));
             Assert.Equal("TRUE", Agent.ReadValue(Global.regKeyName_64, "IsValidAppStop"));
         }
+
+        [Fact]
+        public void ALogFileThatCannotBeWrittenIsPassedOver()
+        {
+            string dir = Agent.Create(WinBackupApp);
+            Global.logFilePath = dir + "missing/AppsLog.txt";
+            Global.log = new Log();
+
+            Global.log.PrintText("lost");
+
+            Assert.False(File.Exists(Global.logFilePath));
+        }
     }
 }
