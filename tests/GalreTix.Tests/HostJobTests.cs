@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Diagnostics;
 using System.Linq;
 using System.Collections.Generic;
 using System.IO;
@@ -121,6 +122,24 @@ namespace GalreTix.Tests
 
             Assert.Equal("{\"a\":1}", output);
             Assert.Equal("access denied", error);
+        }
+
+        [Fact]
+        public void KillingAProcessTreeEndsItsChildrenAndTheProcessItselfWhenAsked()
+        {
+            string dir = Agent.Create(ServiceTests.WinBackupApp);
+            Process parent = Process.Start("sleep", "30"), child = Process.Start("sleep", "30"), single = Process.Start("sleep", "30");
+            Directory.CreateDirectory(dir + "host/wmi");
+            Agent.Host(dir, "wmi/Win32_Process.json", "[{\"ProcessID\":" + child.Id + ",\"ParentProcessID\":" + parent.Id + "}]");
+
+            Util.KillProcessTree(parent, false);
+            Assert.True(child.WaitForExit(5000));
+            Assert.False(parent.HasExited);
+            Util.KillProcessTree(parent, true);
+            Util.KillProcess(single);
+
+            Assert.True(parent.WaitForExit(5000));
+            Assert.True(single.WaitForExit(5000));
         }
 
         [Fact]

@@ -505,6 +505,7 @@ namespace GalreTix
             try {
 
                 Process proc = Process.GetProcessById(pid);
+                proc.Kill();
                 proc.Close();
             } catch (Exception ex) {
                 Global.log.PrintText("KillProcessAndChildren.... " + ex.ToString(), 2);
@@ -515,6 +516,7 @@ namespace GalreTix
         {
             try {
                 Process proc = Process.GetProcessById(process.Id);
+                proc.Kill();
                 proc.Close();
             } catch (Exception ex) {
                 Global.log.PrintText("KillProcessAndChildren.... " + ex.ToString(), 2);
