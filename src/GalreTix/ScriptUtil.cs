@@ -143,6 +143,7 @@ namespace GalreTix.Script
                 Global.log.PrintText("ExecuteScript :: script - " + scriptFile + " process id - " + p.Id, Logger.LOG_LEVEL_DEBUG);
 
                 p.BeginOutputReadLine();
+                var errorRead = p.StandardError.ReadToEndAsync();
 
                 if (! p.WaitForExit(timeout * 1000))
                 {
@@ -156,7 +157,7 @@ namespace GalreTix.Script
                     p.WaitForExit(); // the asynchronous output handlers finish only then
                 }
 
-                 error = p.StandardError.ReadToEnd();
+                 error = errorRead.Result;
 
                  if (error.Length > 0)
                 {
@@ -335,14 +336,21 @@ namespace GalreTix.Script
 
                     Global.log.PrintText("ExecutePowershellXmlScript :: process id - " + process.Id, Logger.LOG_LEVEL_DEBUG);
 
-                    string ereader = process.StandardOutput.ReadToEnd();
-                    error = process.StandardError.ReadToEnd();
+                    var errorRead = process.StandardError.ReadToEndAsync();
+                    var outputRead = process.StandardOutput.ReadToEndAsync();
+                    bool isTimeout = ! process.WaitForExit(timeout * 1000);
+                    if (isTimeout)
+                    {
+                        Util.KillProcessTree(process, true);
+                    }
+                    string ereader = outputRead.Result;
+                    error = errorRead.Result;
 
                     if (error.Length > 0)
                     {
                         Global.log.PrintText("ExecutePowershellXmlScript :: " + scriptFile + " :: error - " + error, Logger.LOG_LEVEL_DEBUG);
                     }
-                    if (ereader.Contains(Constants.SCRIPT_TIMEOUT_2))
+                    if (isTimeout || ereader.Contains(Constants.SCRIPT_TIMEOUT_2))
                     {
                         Global.log.PrintText("ExecutePowershellXmlScript :: " + scriptFile + " timeout has happened!!!", Logger.LOG_LEVEL_DEBUG);
                         error = Constants.STD_SCRIPT_TIMEOUT_ERR;

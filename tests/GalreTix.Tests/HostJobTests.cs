@@ -122,6 +122,12 @@ namespace GalreTix.Tests
 
             Assert.Equal("{\"a\":1}", output);
             Assert.Equal("access denied", error);
+            string longError = new string('e', 200000);
+            Agent.Host(dir, "scripts/Long.vbs.err", longError);
+            Stopwatch watch = Stopwatch.StartNew();
+            ScriptUtil.ExecuteScript(Global.scriptDir + "Long.vbs", "localhost", "5", ref error);
+            Assert.True(watch.Elapsed.TotalSeconds < 5, "the script ends without waiting for its timeout");
+            Assert.Equal(longError, error);
         }
 
         [Fact]
