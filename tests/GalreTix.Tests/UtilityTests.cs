@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
@@ -18,25 +19,31 @@ namespace GalreTix.Tests
             int port = new Random().Next(20000, 40000);
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
-            string seenHeader = null, seenPath = null;
+            string seenHeader = null, seenPath = null, seenBody = null;
             Task server = Task.Run(() =>
             {
                 var context = listener.GetContext();
                 seenHeader = context.Request.Headers["X-Token"];
                 seenPath = context.Request.Url.AbsolutePath;
-                byte[] body = Encoding.UTF8.GetBytes("Name,Size\nC:,\"1,024\"\nD:,512\n");
+                byte[] body = Encoding.UTF8.GetBytes("Name,Size\nC:,\"1,024\"\nshort row\nD:,512\n");
                 context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+                context = listener.GetContext();
+                seenBody = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 context.Response.Close();
             });
 
             string uri = RESTAPIUtility.FormatConfigUri("http://127.0.0.1:" + port + "/report/$today");
             APIResponse response = RESTAPIUtility.InvokeRestMethod(uri, new Dictionary<string, string> { { "X-Token", "abc" } });
+            RESTAPIUtility.InvokeRestMethod("http://127.0.0.1:" + port + "/post", null, "{\"q\":\"a b&c=é\"}", "POST");
             await server;
             listener.Stop();
 
             Assert.Equal(200, response.ResponseCode);
             Assert.Equal("abc", seenHeader);
             Assert.Equal("/report/" + DateTime.Now.ToString("yyyy-MM-dd"), seenPath);
+            Assert.Equal("{\"q\":\"a b&c=é\"}", seenBody);
+            Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
             var csv = (CSVFormatter)RESTAPIUtility.ParseResponse(response.Response, "csv");
             Assert.Equal(new[] { "C:", "D:" }, csv.GetColumn("NAME"));
             Assert.Equal(new[] { "D:", "512" }, csv.GetRow(1));

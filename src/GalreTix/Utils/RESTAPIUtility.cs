@@ -20,7 +20,7 @@ namespace GalreTix.Utils
                 HttpWebRequest request = WebRequest.Create(uri) as HttpWebRequest;
                 request.Method = methodType;
 
-                System.Net.ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(RESTAPIUtility.ValidateCertificate);
+                request.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(RESTAPIUtility.ValidateCertificate);
 
                 events.AppendLine("Web request created for " + uri + " with method : " + methodType);
 
@@ -46,9 +46,8 @@ namespace GalreTix.Utils
                 {
                     if (!string.IsNullOrEmpty(payload))
                     {
-                        payload = Uri.EscapeDataString(payload);
                         var stuffStream = request.GetRequestStream();
-                        var stuff = System.Text.Encoding.Unicode.GetBytes(payload);
+                        var stuff = System.Text.Encoding.UTF8.GetBytes(payload);
                         stuffStream.Write(stuff, 0, stuff.Length);
                         events.AppendLine("The payload has been successfully appended to the request!");
                     }

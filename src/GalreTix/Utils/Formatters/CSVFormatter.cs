@@ -147,6 +147,7 @@ namespace GalreTix.Utils.Formatters
                     format.keyValueCollection[i - 1] = colValues;
                 }
             }
+            format.keyValueCollection = format.keyValueCollection.Where(row => row != null).ToArray();
 
             return format;
         }
