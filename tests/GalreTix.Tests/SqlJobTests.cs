@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using GalreTix.Apps;
 using Xunit;
@@ -150,6 +151,12 @@ namespace GalreTix.Tests
             ((Hashtable)((Hashtable)Global.AppConfiguration["SQLINSIGHT"])["SQLSERVER"])["version"] = "15.0";
             var app = new SQLAG();
             Assert.True(app.Init());
+            MethodInfo startConfigThread = typeof(SQLAG).GetMethod("CheckAndStartConfigThread", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo configThread = typeof(SQLAG).GetField("configOnChangeThread", BindingFlags.NonPublic | BindingFlags.Instance);
+            startConfigThread.Invoke(app, null);
+            object running = configThread.GetValue(app);
+            startConfigThread.Invoke(app, null);
+            Assert.Same(running, configThread.GetValue(app));
 
             app.CollectData();
             SQLAG.DiscoverSQLAGWithChild();

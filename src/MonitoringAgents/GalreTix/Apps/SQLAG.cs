@@ -591,7 +591,7 @@ namespace GalreTix.Apps
         {
             try
             {
-                if (configOnChangeThread == null || (configOnChangeThread.ThreadState != ThreadState.Unstarted && configOnChangeThread.ThreadState != ThreadState.WaitSleepJoin))
+                if (configOnChangeThread == null || (configOnChangeThread.ThreadState != ThreadState.Unstarted && configOnChangeThread.ThreadState != ThreadState.WaitSleepJoin && configOnChangeThread.ThreadState != ThreadState.Running))
                 {
                     if (configOnChangeThread != null)
                     {
