@@ -163,6 +163,7 @@ namespace GalreTix.Apps
                     if (monitorActivated.Equals("TRUE"))
                     {
                         Dictionary<String, Object> perfmonHT = null;
+                        strjson = "";
 
                         Global.jsonOuter.Clear();
                         //Clear last MSSQL

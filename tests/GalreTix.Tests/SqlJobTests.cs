@@ -143,6 +143,27 @@ namespace GalreTix.Tests
         }
 
         [Fact]
+        public void AnInstanceWhoseCountersAreGoneGetsNoDataOfTheInstanceBeforeIt()
+        {
+            string element = "{\"ELEMENTNAME\":\"{0}\",\"MONKEY\":\"{0}-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\",\"isRemote\":\"true\"}";
+            string counters = Databases + "CREATE TABLE sys.dm_os_performance_counters (object_name TEXT, counter_name TEXT, instance_name TEXT, cntr_value INT, cntr_type INT);";
+            string userConnections = "INSERT INTO sys.dm_os_performance_counters VALUES ('SQLServer:General Statistics', 'User Connections', '', 9, 65792);";
+            string dir = CreateAgent("[{\"NAME\":\"SQLSERVER\",\"Elements\":[" + element.Replace("{0}", "remote2") + "," + element.Replace("{0}", "remote1") + "]}]", "remote2", counters + userConnections);
+            Sql(dir, "remote1", "master", counters + userConnections);
+            ((Hashtable)Global.AppConfiguration["SQLINSIGHT"])["remote2"] = ((Hashtable)Global.AppConfiguration["SQLINSIGHT"])["remote1"];
+            Agent.SetValues(Global.sqlMonitoringRegKey, new Dictionary<string, string> { { "SQLINSTANCES", "NULL" }, { "SQLREMOTEINSTANCES", "remote2,remote1" } });
+            var app = new SQLMonitor();
+            Assert.True(app.Init());
+
+            app.CollectData();
+            Sql(dir, "remote1", "master", counters);
+            app.CollectData();
+
+            Assert.Equal(2, Agent.DataFiles(dir, "SQLSERVER_@remote2@").Count);
+            Assert.All(Agent.DataFiles(dir, "SQLSERVER_@remote1@"), file => Assert.Contains("\"mid\":\"remote1-1\"", file));
+        }
+
+        [Fact]
         public void AvailabilityGroupIsCollectedDiscoveredAndItsConfigWritten()
         {
             string dir = CreateAgent("[{\"NAME\":\"SQLAG\",\"Elements\":[{\"ELEMENTNAME\":\"SQLSERVER@AG1\",\"InstanceName\":\"SQLSERVER\",\"ReplicaName\":\"HOST1\",\"MONKEY\":\"ag-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\",\"SendAGConfig\":\"TRUE\",\"IsChildDiscover\":\"TRUE\"}]}]", "HOST1",
