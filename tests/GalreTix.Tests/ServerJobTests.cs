@@ -277,6 +277,11 @@ namespace GalreTix.Tests
             Assert.Equal(2, ((IDictionary)((IDictionary)merged["Wmi"])["i"])["b"]);
             Assert.Equal("y", merged["mid"]);
             Assert.Equal("3", merged["n"]);
+            merged = Util.JSONStringToDictionary(JSonUtil.MergeJson("{\"G\":{\"i\":{\"a\":1}}}", "{\"G\":{\"i\":{\"b\":2},\"j\":{\"c\":3}}}"));
+            var group = (IDictionary)merged["G"];
+            Assert.Equal(1, ((IDictionary)group["i"])["a"]);
+            Assert.Equal(2, ((IDictionary)group["i"])["b"]);
+            Assert.Equal(3, ((IDictionary)group["j"])["c"]);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace GalreTix.Utils
 
             if (HashTables.ContainsKey(key))
             {
-                Hashtable preValue = new Hashtable(HashTables[key] as Dictionary <string,object>);
+                Hashtable preValue = new Hashtable(HashTables[key] as IDictionary);
 
                 foreach (string  str in value.Keys)
                 {
@@ -24,7 +24,7 @@ namespace GalreTix.Utils
                         if (value[str].GetType() == typeof(Hashtable))
                         {
                             // Recursively adding sub-Hash
-                            AddtoHash(ref preValue, str, new Hashtable(value[str]as Dictionary <string,object>));
+                            AddtoHash(ref preValue, str, value[str] as Hashtable);
                         }
                         else
                         {
