@@ -154,17 +154,23 @@ namespace GalreTix.Tests
             string dir = Agent.Create(ServiceTests.WinBackupApp);
             Directory.CreateDirectory(dir + "host/wmi");
             Agent.Host(dir, "wmi/Win32_LogicalDisk.json",
-                "[{\"Name\":\"C:\",\"FreeSpace\":41,\"DriveType\":3},{\"Name\":\"D:\",\"FreeSpace\":0,\"DriveType\":5},{\"Name\":\"E:\",\"FreeSpace\":402,\"DriveType\":3}]");
+                "[{\"Name\":\"C:\",\"FreeSpace\":41,\"DriveType\":3},{\"Name\":\"D:\",\"FreeSpace\":0,\"DriveType\":5},{\"Name\":\"E:\",\"FreeSpace\":402,\"DriveType\":3},{\"Name\":\"F:\",\"FreeSpace\":7,\"DriveType\":null}]");
             Global.appExecutableDirectory = dir;
             File.WriteAllText(dir + "Disks.info", "{\"mid\":\"m-1\",\"Disks\":{\"C:\":\"id-c\"}}", Encoding.Unicode);
+            string types = "<Class Name=\"Win32_LogicalDisk\" Query=\"SELECT Name, DriveType FROM Win32_LogicalDisk\"><Counter Name=\"DriveType\" DisplayName=\"type\" ValueReplace=\"TRUE\"{0}><Value ActualValue=\"3\" DesiredValue=\"{1}\"/></Counter>" +
+                "<Instances InstanceColumn=\"Name\"><Instance Pattern=\"*:\"/></Instances></Class>";
             File.WriteAllText(dir + "Disks.xml",
-                "<WMICollector InfoFile=\"Disks.info\" Timeoutsec=\"10\"><NameSpace Path=\"root\\cimv2\"><Group Name=\"Disks\">" +
+                "<WMICollector InfoFile=\"Disks.info\" Timeoutsec=\"10\"><NameSpace Path=\"root\\cimv2\"><Group Name=\"Failing\">" +
+                "<Class Name=\"Win32_LogicalDisk\" Query=\"SELECT Name FROM\"><Counter Name=\"Name\" DisplayName=\"name\"/></Class>" +
+                "<Class Name=\"Win32_LogicalDisk\" Query=\"SELECT Name FROM Win32_LogicalDisk\"><Counter Name=\"DriveType\" DisplayName=\"type\" ValueReplace=\"TRUE\"/><Counter Name=\"DriveType\" DisplayName=\"twice\"/></Class></Group>" +
+                "<Group Name=\"Types\">" + string.Format(types, "", "30") + "</Group><Group Name=\"Labels\">" + string.Format(types, " DefaultType=\"FALSE\"", "Local") + "</Group><Group Name=\"Disks\">" +
                 "<Class Name=\"Win32_LogicalDisk\" Query=\"SELECT Name, FreeSpace, DriveType FROM Win32_LogicalDisk WHERE DriveType = 3\">" +
                 "<Counter Name=\"Name\" DisplayName=\"name\"/><Counter Name=\"FreeSpace\" DisplayName=\"free\"/>" +
                 "<Counter Name=\"DriveType\" DisplayName=\"type\" ValueReplace=\"TRUE\" DefaultType=\"FALSE\"><Value ActualValue=\"3\" DesiredValue=\"Local\"/></Counter>" +
                 "<Instances InstanceColumn=\"Name\"><Instance Pattern=\"*:\"/></Instances></Class></Group></NameSpace></WMICollector>");
             var wmi = new WMIExecution("Disks.xml");
 
+            wmi.Start();
             wmi.Start();
             var data = Util.JSONStringToDictionary(wmi.Export());
 
@@ -175,7 +181,12 @@ namespace GalreTix.Tests
             Assert.Equal("Local", c["type"]);
             Assert.Equal("id-c", c["Disks"]);
             Assert.Equal("m-1", data["mid"]);
-            Assert.Equal("", wmi.executionErrors.ToString());
+            Assert.Equal("SELECT Name FROM->Invalid query SELECT Name FROM", wmi.executionErrors.ToString());
+            var replaced = (Dictionary<string, object>)data["Types"];
+            Assert.Equal(30, ((Dictionary<string, object>)replaced["C:"])["type"]);
+            Assert.Equal(5, ((Dictionary<string, object>)replaced["D:"])["type"]);
+            Assert.True(replaced.ContainsKey("F:"));
+            Assert.Equal(5, ((Dictionary<string, object>)((Dictionary<string, object>)data["Labels"])["D:"])["type"]);
         }
     }
 }

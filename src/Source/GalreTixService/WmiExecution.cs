@@ -69,7 +69,6 @@ namespace GalreTix.WMI
             XmlDocument xdoc = new XmlDocument();
             xdoc.XmlResolver = null;
             xdoc.LoadXml(xmlstring);
-            ParseWMICollector(xdoc);
 
             XmlReader readerVariable = new XmlTextReader(new StringReader(xmlstring));
 
@@ -85,7 +84,7 @@ namespace GalreTix.WMI
                     executionErrors.Capacity = 0;
                 }
             }
-
+            ParseWMICollector(xdoc);
         }
 
         public string Export()
@@ -295,12 +294,16 @@ namespace GalreTix.WMI
                     }
                 }
                 executequery(wminamespace, query);
-                namelist.Clear();
-                instancePaternList.Clear();
             }
             catch (Exception e)
             {
                 Global.log.PrintText("Parse Class in XML..... " + e.Message, LogLevel.Error);
+            }
+            finally
+            {
+                namelist.Clear();
+                instancePaternList.Clear();
+                valueDictionary.Clear();
             }
         }
 
@@ -452,9 +455,9 @@ namespace GalreTix.WMI
                         string actualValue = Convert.ToString(obj[varname]);
                         if (valueTypeChange)
                         {
-                            flag = (string)valueCounter[actualValue];
+                            flag = (string)valueCounter[actualValue] ?? String.Empty;
                         }
-                        else
+                        else if (valueCounter.ContainsKey(actualValue))
                         {
                             Type type = obj[varname].GetType();
                             obj[varname] = Convert.ChangeType(valueCounter[actualValue], type);
