@@ -119,6 +119,7 @@ namespace GalreTix
                     foreach (Hashtable ele in elementList)
                     {
                         MonkeyId = ele["MONKEY"] as string;
+                        found = false;
                         foreach (Hashtable applicationList in configJSONObj)
                         {
                             var appsList = SimpleJSON.ConvertHashTableToDictionary(applicationList);
@@ -436,7 +437,6 @@ namespace GalreTix
                     Global.log.PrintText("StartDC :: App File updated...... Getting new json collected - " + Global.appDetailsFilePath, 2);
                     instancesJson = File.ReadAllText(Global.appDetailsFilePath, Encoding.Unicode);
                     Global.log.PrintText("StartDC :: New json data - " + instancesJson, 2);
-                    configJSONObj = JSONFormatter.Instance.ToObject(instancesJson) as ArrayList;
                     bool.TryParse(Util.ReadReg(Global.regKeyName, "ClusterPerf", false), out GalreTix.Apps.WinCluster.sendperf);
                     bool.TryParse(Util.ReadReg(Global.regKeyName, "ClusterConfig", false), out GalreTix.Apps.WinCluster.sendconfig);
                     UpdateAppObjects();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Diagnostics;
+using System.Reflection;
 using System.Threading;
 using GalreTix;
 using Xunit;
@@ -59,6 +60,27 @@ namespace GalreTix.Tests
             Assert.NotEmpty(Agent.DataFiles(dir, "WINUPDATE"));
             Assert.Equal("FALSE", Agent.ReadValue(Global.regKeyName_64, "IsAppConfigUpdated"));
             Assert.Equal("TRUE", Agent.ReadValue(Global.regKeyName_64, "IsValidAppStop"));
+        }
+
+        static string Tasks(params string[] names)
+        {
+            return "[{\"NAME\":\"SCHEDULEDTASK\",\"Elements\":[" + string.Join(",", Array.ConvertAll(names, name =>
+                "{\"ELEMENTNAME\":\"" + name + "\",\"MONKEY\":\"" + name + "-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\"}")) + "]}]";
+        }
+
+        [Fact]
+        public void AReloadStartsTheScheduledTasksThatTakeThePlaceOfOthers()
+        {
+            string dir = Agent.Create(Tasks("Backup", "Cleanup"));
+            Agent.Host(dir, "scripts/GetScheduledTaskDetails.ps1.out", "{\"Backup\":[],\"Cleanup\":[],\"Archive\":[]}");
+            var collection = new DataCollection();
+            typeof(DataCollection).GetMethod("InitAllAppObjects", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(collection, null);
+
+            File.WriteAllText(Global.appDetailsFilePath, Tasks("Backup", "Archive"), Encoding.Unicode);
+            Agent.SetValues(Global.regKeyName_64, new Dictionary<string, string> { { "IsAppConfigUpdated", "TRUE" } });
+            collection.StartDC();
+
+            Assert.Single(Agent.DataFiles(dir, "SCHEDULEDTASK_@Archive-1@"));
         }
 
         [Fact]

@@ -194,6 +194,7 @@ namespace GalreTix.Apps
 			bool isElementAdded = false;
 			try
 			{
+				scheduledTasks.Clear();
 				foreach (Hashtable dbList in DataCollection.configJSONObj) {
 					Dictionary<string, object> jsondata = JSONAdaptor.JSONParser.SimpleJSON.ConvertHashTableToDictionary(dbList);		
   					String nameOfTheMonitor = (String)jsondata["NAME"];	
