@@ -143,14 +143,15 @@ namespace GalreTix.Tests
         }
 
         [Fact]
-        public void AnInstanceWhoseCountersAreGoneGetsNoDataOfTheInstanceBeforeIt()
+        public void RemoteInstancesReportTheCountersTheyHaveAndNoneOfAnotherInstance()
         {
             string element = "{\"ELEMENTNAME\":\"{0}\",\"MONKEY\":\"{0}-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\",\"isRemote\":\"true\"}";
             string counters = Databases + "CREATE TABLE sys.dm_os_performance_counters (object_name TEXT, counter_name TEXT, instance_name TEXT, cntr_value INT, cntr_type INT);";
             string userConnections = "INSERT INTO sys.dm_os_performance_counters VALUES ('SQLServer:General Statistics', 'User Connections', '', 9, 65792);";
-            string dir = CreateAgent("[{\"NAME\":\"SQLSERVER\",\"Elements\":[" + element.Replace("{0}", "remote2") + "," + element.Replace("{0}", "remote1") + "]}]", "remote2", counters + userConnections);
+            string dir = CreateAgent("[{\"NAME\":\"SQLSERVER\",\"Elements\":[" + element.Replace("{0}", "remote2") + "," + element.Replace("{0}", "remote1") + "]}]", "remote2",
+                counters + "INSERT INTO sys.dm_os_performance_counters VALUES ('SQLServer:Buffer Manager', 'Page life expectancy', '', 300, 65792);");
             Sql(dir, "remote1", "master", counters + userConnections);
-            ((Hashtable)Global.AppConfiguration["SQLINSIGHT"])["remote2"] = ((Hashtable)Global.AppConfiguration["SQLINSIGHT"])["remote1"];
+            ((Hashtable)Global.AppConfiguration["SQLINSIGHT"])["remote2"] = new Hashtable(((Hashtable)Global.AppConfiguration["SQLINSIGHT"])["remote1"] as Hashtable) { ["host"] = "remote2" };
             Agent.SetValues(Global.sqlMonitoringRegKey, new Dictionary<string, string> { { "SQLINSTANCES", "NULL" }, { "SQLREMOTEINSTANCES", "remote2,remote1" } });
             var app = new SQLMonitor();
             Assert.True(app.Init());
@@ -160,6 +161,7 @@ namespace GalreTix.Tests
             app.CollectData();
 
             Assert.Equal(2, Agent.DataFiles(dir, "SQLSERVER_@remote2@").Count);
+            Assert.Equal("300", ((IDictionary)((IDictionary)Agent.LastData(dir, "SQLSERVER_@remote2@")["SQL"])["Total"])["PLE"]);
             Assert.All(Agent.DataFiles(dir, "SQLSERVER_@remote1@"), file => Assert.Contains("\"mid\":\"remote1-1\"", file));
         }
 

@@ -385,7 +385,7 @@ namespace GalreTix.Apps
                             if (!perfData.ContainsKey(category))
                             {
                                 Global.log.PrintText("ProcessAndGetData :: No data for " + category + "skipping processing", 2);
-                                break;
+                                continue;
                             }
                             Dictionary<string, object> catMetricsDic = categoryDic[category] as Dictionary<string, object>;
                             List<string> instancesList = catMetricsDic["instancesList"] as List<string>;
