@@ -11,7 +11,7 @@ namespace GalreTix.Tests
         public void ParsedValuesKeepTheTypesThatCallersTest()
         {
             Agent.Create(ServiceTests.WinBackupApp);
-            var data = Util.JSONStringToDictionary("{\"i\":7,\"big\":4294967296,\"f\":2.5,\"s\":\"2024-01-01T00:00:00\",\"b\":true,\"o\":{\"a\":[1,{\"x\":\"y\"}]}}");
+            var data = Util.JSONStringToDictionary("{\"i\":7,\"big\":4294967296,\"f\":2.5,\"s\":\"2024-01-01T00:00:00\",\"b\":true,\"o\":{\"a\":[1,{\"x\":\"y\"}]},\"n\":null}");
 
             Assert.IsType<int>(data["i"]);
             Assert.IsType<double>(data["big"]);
@@ -22,6 +22,17 @@ namespace GalreTix.Tests
             var nested = Assert.IsType<Dictionary<string, object>>(data["o"]);
             var list = Assert.IsType<ArrayList>(nested["a"]);
             Assert.Equal("y", ((Hashtable)list[1])["x"]);
+            Assert.Null(data["n"]);
+        }
+
+        [Fact]
+        public void MergedDictionariesJoinTheListsThatBothHold()
+        {
+            Agent.Create(ServiceTests.WinBackupApp);
+
+            var merged = Util.MergeDictionaries(new Dictionary<string, object> { { "l", new ArrayList { 1, 2 } } }, new Dictionary<string, object> { { "l", new ArrayList { 2, 3 } } });
+
+            Assert.Equal(new ArrayList { 1, 2, 3 }, merged["l"]);
         }
 
         [Fact]

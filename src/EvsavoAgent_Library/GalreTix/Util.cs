@@ -232,7 +232,7 @@ namespace GalreTix
                                     var newEnumerable = mergedDic[key] as IEnumerable;
                                     var origEnumerable = newKeyValue as IEnumerable;
 
-                                    MergeEnumerables(newEnumerable, origEnumerable);
+                                    mergedDic[key] = MergeEnumerables(newEnumerable, origEnumerable);
                                 }
                             }
 
@@ -286,7 +286,7 @@ namespace GalreTix
 
             try { 
                 foreach (var key in hashTable.Keys) {
-                    if(hashTable[key].GetType() == typeof(Hashtable)) {
+                    if(hashTable[key] is Hashtable) {
                         dic.Add((string)key, HashTableToDictionary(hashTable[key] as Hashtable));
                     } else {
                         dic.Add((string)key, hashTable[key]);
