@@ -35,7 +35,7 @@ namespace GalreTix.Tests
         [Fact]
         public void SqlInsightCollectsQueriesSplitsJobsAndMasksQueryText()
         {
-            string dir = CreateAgent("[{\"NAME\":\"SQLINSIGHT\",\"Elements\":[{\"ELEMENTNAME\":\"SQLSERVER\",\"MONKEY\":\"in-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\"}]}]", "HOST1",
+            string dir = CreateAgent("[{\"NAME\":\"SQLINSIGHT\",\"Elements\":[{\"ELEMENTNAME\":\"remote1\",\"MONKEY\":\"in-0\",\"LastCreatedJSONNum\":\"0\"},{\"ELEMENTNAME\":\"SQLSERVER\",\"MONKEY\":\"in-1\",\"MONITORACTIVATED\":\"TRUE\",\"LastCreatedJSONNum\":\"0\"}]}]", "HOST1",
                 "ATTACH DATABASE ':memory:' AS msdb; CREATE TABLE sys.dm_exec_sessions (session_id INT, is_user_process INT); INSERT INTO sys.dm_exec_sessions VALUES (51, 1), (52, 1);" + Databases +
                 "CREATE TABLE sys.objects (object_id INT, name TEXT); CREATE TABLE sys.sql_modules (object_id INT, definition TEXT); INSERT INTO sys.objects VALUES (1, 'p'); INSERT INTO sys.sql_modules VALUES (1, 'SELECT a FROM t WHERE b = ''x'' AND c > 42');" +
                 "CREATE TABLE msdb.sysjobs (job_id INT, name TEXT); CREATE TABLE msdb.sysjobhistory (job_id INT, step_id INT, run_status INT, run_date INT, run_time INT);" +

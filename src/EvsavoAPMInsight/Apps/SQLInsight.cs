@@ -98,9 +98,9 @@ namespace GalreTix.Apps
 
         public void CollectData()
         {
-            try
+            for (instanceNumber = 0; instanceNumber < instances.Count; instanceNumber++)
             {
-                for (instanceNumber = 0; instanceNumber < instances.Count; instanceNumber++)
+                try
                 {
                     finalData.Clear();
                     exceptions.Clear();
@@ -130,7 +130,7 @@ namespace GalreTix.Apps
                         sqlUtil[instanceNumber].ConnectAndCollectData(ref finalData, ref exceptions, false, null, null);
                         Global.log.PrintText("CollectData :: 3", 2);
 
-                        sqlInsightApp[instanceNumber].DCErrors.Add("Exceptions", exceptions);
+                        sqlInsightApp[instanceNumber].DCErrors["Exceptions"] = exceptions;
 
                         UpdateJobs(ref finalData);
                         Global.log.PrintText("CollectData :: 4", 2);
@@ -152,11 +152,10 @@ namespace GalreTix.Apps
                         Global.log.PrintText("SQLInsight :: CollectData :: " + instances[instanceNumber] + " Monitor Activated is " + monitorActivated, 2);
                     }
                 }
-
-            }
-            catch (Exception ex)
-            {
-                Global.log.PrintText("SQLInsightCollectData :: Exception - " + ex.Message, 2);
+                catch (Exception ex)
+                {
+                    Global.log.PrintText("SQLInsightCollectData :: Exception - " + ex.Message, 2);
+                }
             }
         }
 
