@@ -172,7 +172,7 @@ namespace GalreTix
                             }
                             else
                             {
-                                propDict.Add(keyName, rowDict);
+                                propDict[keyName] = rowDict;
                             }
                         }
                     }

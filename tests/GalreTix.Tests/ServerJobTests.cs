@@ -159,6 +159,11 @@ namespace GalreTix.Tests
             Assert.Equal("10004", sp["EC"]);
             Assert.True(((IDictionary)sp["Total"]).Contains("PT"));
             Assert.Equal("SHAREPOINT-1", data["mid"]);
+            File.WriteAllText(dir + "farm.xml", "<Objects><Object><Property Name=\"Url\">a</Property></Object><Object><Property Name=\"Url\">b</Property></Object>" +
+                "<Object><Property Name=\"Id\">7</Property><Property Name=\"Url\">c</Property></Object></Objects>");
+            var farm = XMLUtil.ConvertPSXmlToDic(dir + "farm.xml", new ArrayList { "Id" }, "Farm");
+            Assert.Equal("b", ((IDictionary)farm["Farm"])["Url"]);
+            Assert.Equal("c", ((IDictionary)farm["7"])["Url"]);
         }
 
         [Fact]
