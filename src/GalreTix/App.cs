@@ -37,40 +37,40 @@ namespace GalreTix
             {
                 this.name = name;
                 this.xmlName = xmlName;
-                Global.log.PrintText("Initialise :: " + this.xmlName, Log.Level.DEBUG);
+                Global.log.PrintText("Initialise :: " + this.xmlName, Global.NORMAL_LEVEL);
 
                 this.fileCount = Convert.ToInt32(fileCount);
-                Global.log.PrintText("Initialise :: " + this.name, Log.Level.DEBUG);
+                Global.log.PrintText("Initialise :: " + this.name, Global.NORMAL_LEVEL);
 
                 if (!string.IsNullOrEmpty(directoryPath))
                 {
-                    Global.log.PrintText("AppUtil :: folderName - " + directoryPath, Log.Level.DEBUG);
+                    Global.log.PrintText("AppUtil :: folderName - " + directoryPath, Global.NORMAL_LEVEL);
                     this.directoryPath = directoryPath;
                 }
                 else
                 {
-                    Global.log.PrintText("AppUtil :: folderName is NULL... Hence assigning - " + Global.filePath, Log.Level.TEMP);
+                    Global.log.PrintText("AppUtil :: folderName is NULL... Hence assigning - " + Global.filePath, Global.DEBUG_LEVEL);
                     this.directoryPath = Global.filePath ;   
                 }
               
                 if (replacePatterns != null && replacePatterns.Count != 0)
                 {
                     config = new PerfMonServiceConfig(xmlName, replacePatterns);
-                    Global.log.PrintText("AppUtil :: Initialise :: " + this.name + " config successfully initialised", Log.Level.DEBUG);
+                    Global.log.PrintText("AppUtil :: Initialise :: " + this.name + " config successfully initialised", Global.NORMAL_LEVEL);
                 }
                 else
                 {
                     config = null;
-                    Global.log.PrintText("AppUtil :: Initialise :: " + this.name + " config is null", Log.Level.DEBUG);
+                    Global.log.PrintText("AppUtil :: Initialise :: " + this.name + " config is null", Global.NORMAL_LEVEL);
                 }
 
                 DCErrors = new Dictionary<string, object>();
 
-                Global.log.PrintText("AppUtil :: Initialise :: " + this.name + " successfully initialised", Log.Level.DEBUG);
+                Global.log.PrintText("AppUtil :: Initialise :: " + this.name + " successfully initialised", Global.NORMAL_LEVEL);
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Initialise :: App -> " + this.AppName + "Exception -> " + e.Message, Log.Level.DEBUG);
+                Global.log.PrintText("Initialise :: App -> " + this.AppName + "Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -82,25 +82,25 @@ namespace GalreTix
 
                 if (!Directory.Exists(directoryPath))
                 {
-                    Global.log.PrintText(directoryPath + " Directory created.....", Log.Level.DEBUG);
+                    Global.log.PrintText(directoryPath + " Directory created.....", Global.NORMAL_LEVEL);
                     Directory.CreateDirectory(directoryPath);
                 }
                 if(Global.skipDC)
                 {
-                    Global.log.PrintText("AppUtil :: WriteFile :: skipDC - true", Log.Level.DEBUG);
-                    Global.log.PrintText("AppUtil :: WriteFile :: skipping file - " + fileName, Log.Level.DEBUG);
+                    Global.log.PrintText("AppUtil :: WriteFile :: skipDC - true", Global.NORMAL_LEVEL);
+                    Global.log.PrintText("AppUtil :: WriteFile :: skipping file - " + fileName, Global.NORMAL_LEVEL);
                     return;
                 }
               
                 if (!string.IsNullOrEmpty(jsonData))
                 {
                     File.WriteAllText(fileName, jsonData, new UnicodeEncoding(false,false));
-                    Global.log.PrintText("AppUtil :: WriteFile :: Successfully File written" + fileName,Log.Level.DEBUG);
-                    Global.log.PrintText("AppUtil :: WriteFile :: " + jsonData, Log.Level.TEMP);
+                    Global.log.PrintText("AppUtil :: WriteFile :: Successfully File written" + fileName,Global.NORMAL_LEVEL);
+                    Global.log.PrintText("AppUtil :: WriteFile :: " + jsonData, Global.DEBUG_LEVEL);
                 }
                 else
                 {
-                    Global.log.PrintText("Error  AppUtil :: WriteFile :: Json data is null", Log.Level.DEBUG);
+                    Global.log.PrintText("Error  AppUtil :: WriteFile :: Json data is null", Global.NORMAL_LEVEL);
                 }
 
                 //For Handling QA Automation
@@ -111,7 +111,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("WriteFile :: Exception -> " + e.Message,Log.Level.DEBUG);
+                Global.log.PrintText("WriteFile :: Exception -> " + e.Message,Global.NORMAL_LEVEL);
             }
             
         }
@@ -124,23 +124,23 @@ namespace GalreTix
                 string filePath = fileName.Replace("\\AppData\\","\\QA_Automation\\AppData\\");
                 if (!Directory.Exists(Global.qaDir))
                 {
-                    Global.log.PrintText(Global.qaDir + " Directory created.....", Log.Level.DEBUG);
+                    Global.log.PrintText(Global.qaDir + " Directory created.....", Global.NORMAL_LEVEL);
                     Directory.CreateDirectory(Global.qaDir);
                 }
                 if (!string.IsNullOrEmpty(jsonData))
                 {
                     File.WriteAllText(filePath, jsonData, new UnicodeEncoding(false, false));
-                    Global.log.PrintText("WriteFileToQA :: WriteFile :: Successfully File written" + filePath, Log.Level.DEBUG);
+                    Global.log.PrintText("WriteFileToQA :: WriteFile :: Successfully File written" + filePath, Global.NORMAL_LEVEL);
                 }
                 else
                 {
-                    Global.log.PrintText("Error  AppUtil :: WriteFile :: Json data is null", Log.Level.DEBUG);
+                    Global.log.PrintText("Error  AppUtil :: WriteFile :: Json data is null", Global.NORMAL_LEVEL);
                 }
 
             }
             catch(Exception e)
             {
-                Global.log.PrintText("WriteFileToQA :: Exception -> " + e.Message, Log.Level.DEBUG);
+                Global.log.PrintText("WriteFileToQA :: Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
             
         }
@@ -163,7 +163,7 @@ namespace GalreTix
                 fileName = directoryPath + name + "_" + Global.monAgentKey + "_" + fileCount + ".txt";
             }
 
-            Global.log.PrintText("AppUtil :: GetFileName :: FileName...... " + fileName, Log.Level.DEBUG);
+            Global.log.PrintText("AppUtil :: GetFileName :: FileName...... " + fileName, Global.NORMAL_LEVEL);
         }
 
          public void ClearDCErrors()
@@ -172,13 +172,13 @@ namespace GalreTix
              {
                  if (DCErrors != null)
                  {
-                     Global.log.PrintText("DCErrors :: " + JSONFormatter.Instance.ToJSON(DCErrors),Log.Level.DEBUG);
+                     Global.log.PrintText("DCErrors :: " + JSONFormatter.Instance.ToJSON(DCErrors),Global.NORMAL_LEVEL);
                      DCErrors.Clear();
                  }
              }
              catch (Exception e)
              {
-                 Global.log.PrintText("ClearDCErrors :: App -> " + AppName + "Exception -> " + e.Message, Log.Level.DEBUG);
+                 Global.log.PrintText("ClearDCErrors :: App -> " + AppName + "Exception -> " + e.Message, Global.NORMAL_LEVEL);
              }
          }
 
@@ -188,7 +188,7 @@ namespace GalreTix
             {
                 if (data == null || string.IsNullOrEmpty(key) || !data.ContainsKey(key))
                 {
-                    Global.log.PrintText("SplitDataBasedOnSize :: key not found in the dictionary", Log.Level.DEBUG);
+                    Global.log.PrintText("SplitDataBasedOnSize :: key not found in the dictionary", Global.NORMAL_LEVEL);
                     return;
                 }
 
@@ -247,7 +247,7 @@ namespace GalreTix
             }
             catch(Exception e)
             {
-                Global.log.PrintText("SplitDataBasedOnSize :: Exception - " + e.ToString(), Log.Level.DEBUG);
+                Global.log.PrintText("SplitDataBasedOnSize :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 

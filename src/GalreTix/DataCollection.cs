@@ -47,7 +47,7 @@ namespace GalreTix
                             if (!string.IsNullOrEmpty(instanceName) && eleName.Equals(instanceName) && i.ContainsKey(keyName))
                             {
                                 keyVal = i[keyName] as string;
-                                Global.log.PrintText("GetJSONElementKey :: Get success " + app+"-"+keyName+"-"+keyVal, 2);
+                                Global.log.PrintText("GetJSONElementKey :: Get success " + app+"-"+keyName+"-"+keyVal, Global.NORMAL_LEVEL);
                                 break;
                             }
                         }
@@ -55,7 +55,7 @@ namespace GalreTix
                 }
                 catch (Exception ex)
                 {
-                    Global.log.PrintText("GetJSONElementKey :: " + ex.ToString(), 2);
+                    Global.log.PrintText("GetJSONElementKey :: " + ex.ToString(), Global.NORMAL_LEVEL);
                 }
             }
             return keyVal;
@@ -82,7 +82,7 @@ namespace GalreTix
                             {
                                 var d = i;
                                 d[keyName] = value;
-                                Global.log.PrintText("Set success " + keyName + "-" + d[keyName], 2);
+                                Global.log.PrintText("Set success " + keyName + "-" + d[keyName], Global.NORMAL_LEVEL);
                                 instanceList.Add(new Hashtable(d));
                             }
                             else
@@ -102,7 +102,7 @@ namespace GalreTix
                 }
                 catch (Exception ex)
                 {
-                    Global.log.PrintText("SetJSONElementKey" + ex.ToString(), 2);
+                    Global.log.PrintText("SetJSONElementKey" + ex.ToString(), Global.NORMAL_LEVEL);
                 }
             }
         }
@@ -140,7 +140,7 @@ namespace GalreTix
                                     }
                                 }
                             }
-                            Global.log.PrintText("CheckScheduledTaskObjects :: SCHEDULEDTASK  found :: " + found, 2);
+                            Global.log.PrintText("CheckScheduledTaskObjects :: SCHEDULEDTASK  found :: " + found, Global.NORMAL_LEVEL);
                             }
                         }
                         if (!found)
@@ -153,7 +153,7 @@ namespace GalreTix
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("CheckScheduledTaskObjects" + ex.ToString(), 2);
+                Global.log.PrintText("CheckScheduledTaskObjects" + ex.ToString(), Global.NORMAL_LEVEL);
 
             }
             return found;
@@ -174,11 +174,11 @@ namespace GalreTix
                         String appName = appsList["NAME"] as string;
                         if (app.Equals(appName))
                         {
-                            Global.log.PrintText("ReturnElementCount :: " + appName, 2);
+                            Global.log.PrintText("ReturnElementCount :: " + appName, Global.NORMAL_LEVEL);
                             var elementList = appsList["Elements"] as ArrayList;
                             if (elementCount != elementList.Count)
                             {
-                                Global.log.PrintText("ReturnElementCount :: " + app + " found :: " + found, 2);
+                                Global.log.PrintText("ReturnElementCount :: " + app + " found :: " + found, Global.NORMAL_LEVEL);
                                 return found;
                             }
 
@@ -190,20 +190,20 @@ namespace GalreTix
                             found = CheckScheduledTaskObjects(app,elementList);
 
                             elementCountAgent = elementList.Count;
-                            Global.log.PrintText("ReturnElementCount :: " + app + " found :: " + elementCountAgent, 2);
-                            Global.log.PrintText("ReturnElementCount :: " + app + " found :: " + found, 2);
+                            Global.log.PrintText("ReturnElementCount :: " + app + " found :: " + elementCountAgent, Global.NORMAL_LEVEL);
+                            Global.log.PrintText("ReturnElementCount :: " + app + " found :: " + found, Global.NORMAL_LEVEL);
 
                         }
                     }
                     catch (Exception ex)
                     {
-                        Global.log.PrintText("ReturnElementCount " + ex.ToString(), 2);
+                        Global.log.PrintText("ReturnElementCount " + ex.ToString(), Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("ReturnElementCount " + ex.ToString(), 2);
+                Global.log.PrintText("ReturnElementCount " + ex.ToString(), Global.NORMAL_LEVEL);
 
             }
 
@@ -229,18 +229,18 @@ namespace GalreTix
                             {
                                 return true;
                             }
-                            Global.log.PrintText("CheckForGivenJsonApp :: " + app + " found", 2);
+                            Global.log.PrintText("CheckForGivenJsonApp :: " + app + " found", Global.NORMAL_LEVEL);
                         }
                     }
                     catch (Exception ex)
                     {
-                        Global.log.PrintText("CheckForGivenJsonApp   " + ex.ToString(), 2);
+                        Global.log.PrintText("CheckForGivenJsonApp   " + ex.ToString(), Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("CheckForGivenJsonApp " + ex.ToString(), 2);
+                Global.log.PrintText("CheckForGivenJsonApp " + ex.ToString(), Global.NORMAL_LEVEL);
 
             }
             return false;
@@ -257,20 +257,20 @@ namespace GalreTix
                         String appName = appsList["NAME"] as string;
                         if (app.Equals(appName))
                         {
-                            Global.log.PrintText("CheckForJSONApp :: " + app + " found", 2);
+                            Global.log.PrintText("CheckForJSONApp :: " + app + " found", Global.NORMAL_LEVEL);
                             return true;
                         }
                     }
                     catch (Exception ex)
                     {
-                        Global.log.PrintText("CheckForJSONApp   " + ex.ToString(), 2);
+                        Global.log.PrintText("CheckForJSONApp   " + ex.ToString(), Global.NORMAL_LEVEL);
                     }
                 }
-                Global.log.PrintText("CheckForJSONApp :: " + app + "Not found", 2);
+                Global.log.PrintText("CheckForJSONApp :: " + app + "Not found", Global.NORMAL_LEVEL);
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("CheckForJSONApp " + ex.ToString(), 2);
+                Global.log.PrintText("CheckForJSONApp " + ex.ToString(), Global.NORMAL_LEVEL);
 
             }
             return false;
@@ -279,25 +279,25 @@ namespace GalreTix
         {
             try
             {
-                Global.log.PrintText("inside PArseApps", 2);
+                Global.log.PrintText("inside PArseApps", Global.NORMAL_LEVEL);
 
                 CryptoUtil.CheckAndLoadCryptoAlgorithm();
-                Global.log.PrintText("inside PArseApps 1", 2);
+                Global.log.PrintText("inside PArseApps 1", Global.NORMAL_LEVEL);
 
                 Util.CheckAndLoadAppConfig(true);
-                Global.log.PrintText("inside PArseApps 2", 2);
+                Global.log.PrintText("inside PArseApps 2", Global.NORMAL_LEVEL);
 
                 instancesJson = File.ReadAllText(Global.appDetailsFilePath, Encoding.Unicode);
-                Global.log.PrintText("print :: instancesJson - " + instancesJson, 2);
+                Global.log.PrintText("print :: instancesJson - " + instancesJson, Global.NORMAL_LEVEL);
                 //Check for SQLAG Discovery
                 if (!string.IsNullOrEmpty(instancesJson))
                 {
-                    Global.log.PrintText("inside PArseApps 3", 2);
+                    Global.log.PrintText("inside PArseApps 3", Global.NORMAL_LEVEL);
 
                     configJSONObj = JSONFormatter.Instance.ToObject(instancesJson) as ArrayList;
                     if (CheckForGivenJsonApp("SQLAG", "IsDiscover", "TRUE"))
                     {
-                        Global.log.PrintText("DiscoverSQLAG :: Calling SQLAG Discovery !!!", 2);
+                        Global.log.PrintText("DiscoverSQLAG :: Calling SQLAG Discovery !!!", Global.NORMAL_LEVEL);
                         //It will call DisoverSQLAG function from SQLAG class
                         GalreTix.Apps.SQLAG.DiscoverSQLAGWithChild();
                         Util.WriteReg(Global.regKeyName, "IsAppConfigUpdated", ("WAIT"));
@@ -306,22 +306,22 @@ namespace GalreTix
                 }
                 else
                 {
-                    Global.log.PrintText("SQLAG :: appdetails json is null", 2);
+                    Global.log.PrintText("SQLAG :: appdetails json is null", Global.NORMAL_LEVEL);
 
                 }
                 //End for SQLAG Discovery
 
-                Global.log.PrintText("inside PArseApps 4", 2);
+                Global.log.PrintText("inside PArseApps 4", Global.NORMAL_LEVEL);
 
                 if (Global.agentInstallDir != null && Global.monAgentKey != null)
                 {
 					int Triesmax = 1;
                     Util.WriteDWORDReg(Global.monAgentKeyName, "LastAppDCTime", 0);
-                    Global.log.PrintText("ParseApps :: ISAppConfigUpdated - " + Util.ReadReg(Global.regKeyName, "IsAppConfigUpdated", false), 2);
+                    Global.log.PrintText("ParseApps :: ISAppConfigUpdated - " + Util.ReadReg(Global.regKeyName, "IsAppConfigUpdated", false), Global.NORMAL_LEVEL);
 
                     while (Util.ReadReg(Global.regKeyName, "IsAppConfigUpdated", false).Equals("WAIT"))
                     {
-                        Global.log.PrintText("isAppConfigUpdated is \"WAIT\".....", 2);
+                        Global.log.PrintText("isAppConfigUpdated is \"WAIT\".....", Global.NORMAL_LEVEL);
                         Triesmax++;
                         if(Triesmax>10)
                         {
@@ -338,14 +338,14 @@ namespace GalreTix
                         {
                             Directory.Delete(Global.filePath, true);
                         }
-                        Global.log.PrintText(Global.filePath + " Directory created.....", 2);
+                        Global.log.PrintText(Global.filePath + " Directory created.....", Global.NORMAL_LEVEL);
                         Directory.CreateDirectory(Global.filePath);
                         if (!Directory.Exists(Global.apmFilePath))
                         {
-                            Global.log.PrintText(Global.apmFilePath + " Directory created.....", 2);
+                            Global.log.PrintText(Global.apmFilePath + " Directory created.....", Global.NORMAL_LEVEL);
                             Directory.CreateDirectory(Global.apmFilePath);
                         }
-                        Global.log.PrintText("ParseApps :: going to skip first dC......", 2);
+                        Global.log.PrintText("ParseApps :: going to skip first dC......", Global.NORMAL_LEVEL);
                         Global.skipDC = true;
                         StartDC();
                         Global.skipDC = false;
@@ -354,40 +354,40 @@ namespace GalreTix
 
                         GC.Collect();
 
-                        Global.log.PrintText("ParseApps :: first dc skipped", 2);
+                        Global.log.PrintText("ParseApps :: first dc skipped", Global.NORMAL_LEVEL);
 
-                        Global.log.PrintText("ParseApps :: sleeping for 5 secs", 2);
+                        Global.log.PrintText("ParseApps :: sleeping for 5 secs", Global.NORMAL_LEVEL);
                         Thread.Sleep(5000);
 
                         UpdateGlobalPollInterval();
 
-                        Global.log.PrintText("ParseApps :: Global Poll Interval :: " + Global.pollInterval, 2);
-                        Global.log.PrintText("ParseApps :: Global wait Interval :: " + Global.waitInterval, 2);
+                        Global.log.PrintText("ParseApps :: Global Poll Interval :: " + Global.pollInterval, Global.NORMAL_LEVEL);
+                        Global.log.PrintText("ParseApps :: Global wait Interval :: " + Global.waitInterval, Global.NORMAL_LEVEL);
 
                         while (AppMonitor.runServiceThread)
                         {
                             //clear the last output
                             Global.sqlClusterInfo.Clear();
 
-                            Global.log.PrintText("ParseApps :: 1", 2);
+                            Global.log.PrintText("ParseApps :: 1", Global.NORMAL_LEVEL);
                             DateTime startTime = DateTime.Now;
-                            Global.log.PrintText("ParseApps :: 2", 2);
+                            Global.log.PrintText("ParseApps :: 2", Global.NORMAL_LEVEL);
                             StartDC();
-                            Global.log.PrintText("ParseApps :: 3", 2);
+                            Global.log.PrintText("ParseApps :: 3", Global.NORMAL_LEVEL);
 
-                            Global.log.PrintText("ParseApps :: 3", 2);
+                            Global.log.PrintText("ParseApps :: 3", Global.NORMAL_LEVEL);
 
                             APMCollectData();
 
-                            Global.log.PrintText("ParseApps :: 4", 2);
+                            Global.log.PrintText("ParseApps :: 4", Global.NORMAL_LEVEL);
                             Global.log.CheckLogs();
-                            Global.log.PrintText("ParseApps :: 5", 2);
+                            Global.log.PrintText("ParseApps :: 5", Global.NORMAL_LEVEL);
 
-                            Global.log.PrintText("Waitinterval " + Global.waitInterval, 2);
+                            Global.log.PrintText("Waitinterval " + Global.waitInterval, Global.NORMAL_LEVEL);
 
                             double timToSleep = Global.waitInterval - DateTime.Now.Subtract(startTime).TotalMilliseconds;
-                            Global.log.PrintText("ParseApps :: 6", 2);
-                            Global.log.PrintHeader("*************** Data Collection Over - Sleep for " + timToSleep + " TotalMilliseconds ***************", 2);
+                            Global.log.PrintText("ParseApps :: 6", Global.NORMAL_LEVEL);
+                            Global.log.PrintHeader("*************** Data Collection Over - Sleep for " + timToSleep + " TotalMilliseconds ***************", Global.NORMAL_LEVEL);
                             if (timToSleep > 0)
                             {
                                 while (timToSleep > 0 && AppMonitor.runServiceThread)
@@ -406,20 +406,20 @@ namespace GalreTix
                             }
                             else
                             {
-                                Global.log.PrintText("Error :: timdiff is negative!!!", 2);
+                                Global.log.PrintText("Error :: timdiff is negative!!!", Global.NORMAL_LEVEL);
                             }
-                            Global.log.PrintText("ParseApps :: 7", 2);
+                            Global.log.PrintText("ParseApps :: 7", Global.NORMAL_LEVEL);
                             Global.onStart = false;
-                            Global.log.PrintHeader("*************** Next data Collection Started ***************", 2);
+                            Global.log.PrintHeader("*************** Next data Collection Started ***************", Global.NORMAL_LEVEL);
                         }
                         AppMonitor.runServiceThread = true;
-                        Global.log.PrintText("ParseApps :: runServiceThread terminated peacefully!!!", 2);
+                        Global.log.PrintText("ParseApps :: runServiceThread terminated peacefully!!!", Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("ParseApps :: " + ex.ToString(), 2);
+                Global.log.PrintText("ParseApps :: " + ex.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -431,12 +431,12 @@ namespace GalreTix
                 Global.dctime = DateTime.Now;
                 Util.WriteDWORDReg(Global.monAgentKeyName, "LastAppDCTime", (int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
                 string isUpdated = Util.ReadReg(Global.regKeyName, "IsAppConfigUpdated", false);
-                Global.log.PrintText("StartDC :: ISAppConfigUpdated - " + isUpdated, 2);
+                Global.log.PrintText("StartDC :: ISAppConfigUpdated - " + isUpdated, Global.NORMAL_LEVEL);
                 if (isUpdated.Equals("TRUE", StringComparison.OrdinalIgnoreCase))
                 {
-                    Global.log.PrintText("StartDC :: App File updated...... Getting new json collected - " + Global.appDetailsFilePath, 2);
+                    Global.log.PrintText("StartDC :: App File updated...... Getting new json collected - " + Global.appDetailsFilePath, Global.NORMAL_LEVEL);
                     instancesJson = File.ReadAllText(Global.appDetailsFilePath, Encoding.Unicode);
-                    Global.log.PrintText("StartDC :: New json data - " + instancesJson, 2);
+                    Global.log.PrintText("StartDC :: New json data - " + instancesJson, Global.NORMAL_LEVEL);
                     bool.TryParse(Util.ReadReg(Global.regKeyName, "ClusterPerf", false), out GalreTix.Apps.WinCluster.sendperf);
                     bool.TryParse(Util.ReadReg(Global.regKeyName, "ClusterConfig", false), out GalreTix.Apps.WinCluster.sendconfig);
                     UpdateAppObjects();
@@ -447,7 +447,7 @@ namespace GalreTix
                 {
                     bool.TryParse(Util.ReadReg(Global.regKeyName, "ClusterPerf", false), out GalreTix.Apps.WinCluster.sendperf);
                     bool.TryParse(Util.ReadReg(Global.regKeyName, "ClusterConfig", false), out GalreTix.Apps.WinCluster.sendconfig);
-                    Global.log.PrintText("StartDC :: calling initalizing app objects .....", 2);
+                    Global.log.PrintText("StartDC :: calling initalizing app objects .....", Global.NORMAL_LEVEL);
                     UpdateAppObjects();
                 }
                 Util.CheckAndLoadAppConfig(false);
@@ -458,19 +458,19 @@ namespace GalreTix
                     {
                         for (int i = 0; i < appsCount && appsInit[i]; i++)
                         {
-                            Global.log.PrintText("StartDC :: i - " + i, 2);
-                            Global.log.PrintText("StartDC :: Current App - " + apps[i].monitorType, 2);
+                            Global.log.PrintText("StartDC :: i - " + i, Global.NORMAL_LEVEL);
+                            Global.log.PrintText("StartDC :: Current App - " + apps[i].monitorType, Global.NORMAL_LEVEL);
                             double timToSleep = apps[i].AppPollInterval - DateTime.Now.Subtract(apps[i].lastAppDCTime).TotalMilliseconds;
                             if (Global.skipDC || apps[i].lastAppDCTime == DateTime.MinValue || timToSleep<=60000)
                             {
-                                Global.log.PrintText("StartDC :: Last DC Time :- " + apps[i].lastAppDCTime + " Poll Interval :- " + apps[i].AppPollInterval + " Difference Poll Interval : -  " + timToSleep, 2);
+                                Global.log.PrintText("StartDC :: Last DC Time :- " + apps[i].lastAppDCTime + " Poll Interval :- " + apps[i].AppPollInterval + " Difference Poll Interval : -  " + timToSleep, Global.NORMAL_LEVEL);
                                 if (Global.skipDC != true)
                                 {
                                     apps[i].lastAppDCTime = DateTime.Now;
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("StartDC :: lastAppDCTime - MinValue", 2);
+                                    Global.log.PrintText("StartDC :: lastAppDCTime - MinValue", Global.NORMAL_LEVEL);
                                     apps[i].lastAppDCTime = DateTime.MinValue;
                                 }
                                 apps[i].CollectData();
@@ -478,10 +478,10 @@ namespace GalreTix
                             }
                             else
                             {
-                                Global.log.PrintText("StartDC :: apps[i].AppPollInterval - " + apps[i].AppPollInterval, 2);
-                                Global.log.PrintText("StartDC :: apps[i].lastAppDCTime - " + apps[i].lastAppDCTime, 2);
-                                Global.log.PrintText("StartDC :: diff - " + timToSleep, 2);
-                                Global.log.PrintText("StartDC :: Global.skipDC - " + Global.skipDC, 2);
+                                Global.log.PrintText("StartDC :: apps[i].AppPollInterval - " + apps[i].AppPollInterval, Global.NORMAL_LEVEL);
+                                Global.log.PrintText("StartDC :: apps[i].lastAppDCTime - " + apps[i].lastAppDCTime, Global.NORMAL_LEVEL);
+                                Global.log.PrintText("StartDC :: diff - " + timToSleep, Global.NORMAL_LEVEL);
+                                Global.log.PrintText("StartDC :: Global.skipDC - " + Global.skipDC, Global.NORMAL_LEVEL);
                             }
                         }
                         if (isAppConfigUpdated==true)
@@ -492,17 +492,17 @@ namespace GalreTix
                     }
                     catch (Exception ex)
                     {
-                        Global.log.PrintText("Exception in Collect Data..... " + ex.ToString(), 2);
+                        Global.log.PrintText("Exception in Collect Data..... " + ex.ToString(), Global.NORMAL_LEVEL);
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("Error ParseApps :: AppDetails File is empty", 2);
+                    Global.log.PrintText("Error ParseApps :: AppDetails File is empty", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("StartDC :: " + ex.ToString(), 2);
+                Global.log.PrintText("StartDC :: " + ex.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -521,26 +521,26 @@ namespace GalreTix
                 }
                 catch (Exception ex)
                 {
-                    Global.log.PrintText("Exception in UpdateAppConfig....." + ex.ToString(), 2);
+                    Global.log.PrintText("Exception in UpdateAppConfig....." + ex.ToString(), Global.NORMAL_LEVEL);
                 }
                 Util.WriteReg(Global.regKeyName, "IsAppConfigUpdated", ("FALSE"));
             }
 
             if (!isrestart)
             {
-                Global.log.PrintHeader(" AGENT LOGGING STOPPED ", 2);
+                Global.log.PrintHeader(" AGENT LOGGING STOPPED ", Global.NORMAL_LEVEL);
             }
         }
         private bool InitAllAppObjects()
         {
             bool.TryParse(Util.ReadReg(Global.regKeyName, "ClusterPerf", false), out GalreTix.Apps.WinCluster.sendperf);
             bool.TryParse(Util.ReadReg(Global.regKeyName, "ClusterConfig", false), out GalreTix.Apps.WinCluster.sendconfig);
-            Global.log.PrintText("InitAllAppObjects :: appDetailsFilePath - " + Global.appDetailsFilePath, 2);
+            Global.log.PrintText("InitAllAppObjects :: appDetailsFilePath - " + Global.appDetailsFilePath, Global.NORMAL_LEVEL);
             instancesJson = File.ReadAllText(Global.appDetailsFilePath, Encoding.Unicode);
 
             if (instancesJson != null)
             {
-                Global.log.PrintHeader("InitAllAppObjects :: " + instancesJson, 2);
+                Global.log.PrintHeader("InitAllAppObjects :: " + instancesJson, Global.NORMAL_LEVEL);
                 configJSONObj = JSONFormatter.Instance.ToObject(instancesJson) as ArrayList;
                 apps = new IAPPMonitor[10];
                 appsInit = new bool[10];
@@ -551,16 +551,16 @@ namespace GalreTix
                     try
                     {
                         String appName = appsList["NAME"] as string;
-                        Global.log.PrintText("InitAllAppObjects :: NAME - " + appName, 2);
+                        Global.log.PrintText("InitAllAppObjects :: NAME - " + appName, Global.NORMAL_LEVEL);
                         InitAppObjects(appName);
 
                     }
                     catch (Exception ex)
                     {
-                        Global.log.PrintText("InitAllAppObjects   " + ex.ToString(), 2);
+                        Global.log.PrintText("InitAllAppObjects   " + ex.ToString(), Global.NORMAL_LEVEL);
                     }
                 }
-                Global.log.PrintText("InitAllAppObjects :: " + appsCount + " Apps found", 2);
+                Global.log.PrintText("InitAllAppObjects :: " + appsCount + " Apps found", Global.NORMAL_LEVEL);
 
                 if (CheckAppDetailsfile())
                 {
@@ -575,17 +575,17 @@ namespace GalreTix
 
                 if(GalreTix.Apps.ApplicationMonitor.appCount>0)
                 {
-                    Global.log.PrintText("InitAppObjects :: " + (appsCount + GalreTix.Apps.ApplicationMonitor.appCount - 1) + " Apps found", 2);
+                    Global.log.PrintText("InitAppObjects :: " + (appsCount + GalreTix.Apps.ApplicationMonitor.appCount - 1) + " Apps found", Global.NORMAL_LEVEL);
                 }
 
                 else
                 {
-                    Global.log.PrintText("InitAppObjects :: " + appsCount+ " Apps found", 2);
+                    Global.log.PrintText("InitAppObjects :: " + appsCount+ " Apps found", Global.NORMAL_LEVEL);
                 }
             }
             else
             {
-                Global.log.PrintText("Error InitAppObjects :: AppDetails File is empty", 2);
+                Global.log.PrintText("Error InitAppObjects :: AppDetails File is empty", Global.NORMAL_LEVEL);
                 return false;
             }
             return true;
@@ -595,7 +595,7 @@ namespace GalreTix
         {
             try
             {
-                Global.log.PrintText("InitAppObjects :: appName - " + appName, 2);
+                Global.log.PrintText("InitAppObjects :: appName - " + appName, Global.NORMAL_LEVEL);
                 bool found = false;
                 if (appName.Equals("SQLAG"))
                 {
@@ -607,7 +607,7 @@ namespace GalreTix
 
                 if (appName.Equals("BizTalk") || appName.Equals("AD") || appName.Equals("SKYPEB"))
                 {
-                    Global.log.PrintText("InitAppObjects :: returning as app is ApplicationMonitor", 2);
+                    Global.log.PrintText("InitAppObjects :: returning as app is ApplicationMonitor", Global.NORMAL_LEVEL);
                     return;
                 }
                 if (appName.Equals("IIS"))
@@ -680,23 +680,23 @@ namespace GalreTix
                     found = true;
                     appsCount++;
                 }
-                Global.log.PrintText("InitAppObjects :: appsCount - " + appsCount, 4);
+                Global.log.PrintText("InitAppObjects :: appsCount - " + appsCount, Global.DEBUG_LEVEL);
                 if (found == true)
                 {
-                    Global.log.PrintText("InitAppObjects :: found true", 2);
+                    Global.log.PrintText("InitAppObjects :: found true", Global.NORMAL_LEVEL);
                     appsInit[appsCount - 1] = false;
                     appsInit[appsCount - 1] = apps[appsCount - 1].Init();
                     if (appsCount > 0 && appsInit[appsCount - 1] == false)
                     {
-                        Global.log.PrintText("InitAppObjects :: returned false.", 2);
+                        Global.log.PrintText("InitAppObjects :: returned false.", Global.NORMAL_LEVEL);
                         appsCount--;
                     }
                 }
-                Global.log.PrintText("InitAppObjects :: final appsCount - " + appsCount, 4);
+                Global.log.PrintText("InitAppObjects :: final appsCount - " + appsCount, Global.DEBUG_LEVEL);
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("InitAppObjects :: error on :: " + ex.ToString(), 2);
+                Global.log.PrintText("InitAppObjects :: error on :: " + ex.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -706,9 +706,9 @@ namespace GalreTix
             {
                 Hashtable configJsonList = new Hashtable();
                 int j = 0;
-                Global.log.PrintText("UpdateAppObjects :: configJSONObj " + configJSONObj.ToString(), 4);
+                Global.log.PrintText("UpdateAppObjects :: configJSONObj " + configJSONObj.ToString(), Global.DEBUG_LEVEL);
                 ArrayList oldConfigJsonObj = new ArrayList(configJSONObj);
-                Global.log.PrintText("UpdateAppObjects :: oldConfigJsonObj - " + oldConfigJsonObj.ToString(), 4);
+                Global.log.PrintText("UpdateAppObjects :: oldConfigJsonObj - " + oldConfigJsonObj.ToString(), Global.DEBUG_LEVEL);
                 instancesJson = File.ReadAllText(Global.appDetailsFilePath, Encoding.Unicode);
 
                 configJSONObj.Clear();
@@ -723,19 +723,19 @@ namespace GalreTix
                         var elementList = appsList["Elements"] as ArrayList;
                         String appName = appsList["NAME"] as string;
                         j = 0;
-                        Global.log.PrintText("UpdateAppObjects :: current appsCount - " + appsCount, 2);
+                        Global.log.PrintText("UpdateAppObjects :: current appsCount - " + appsCount, Global.NORMAL_LEVEL);
                         for (int i = 0; i < appsCount; i++)
                         {
 
                             if (apps[i].monitorType.Equals(appName))
                             {
-                                Global.log.PrintText("UpdateAppObjects :: appName - " + appName + "already present", 2);
+                                Global.log.PrintText("UpdateAppObjects :: appName - " + appName + "already present", Global.NORMAL_LEVEL);
                                 bool found = ReturnElementCount(oldConfigJsonObj, appName, elementList.Count);
                                 if (!found)
                                 {
                                     if (apps[i].Init() == true)
                                     {
-                                        Global.log.PrintText("UpdateAppObjects :: " + appName + " Reinitiated Successfully :: ", 2);
+                                        Global.log.PrintText("UpdateAppObjects :: " + appName + " Reinitiated Successfully :: ", Global.NORMAL_LEVEL);
                                     }
                                 }
                                 j++;
@@ -745,24 +745,24 @@ namespace GalreTix
                         }
                         if (j == 0)
                         {
-                            Global.log.PrintText("UpdateAppObjects :: " + appName + " :: Initiating new Object !!!", 2);
+                            Global.log.PrintText("UpdateAppObjects :: " + appName + " :: Initiating new Object !!!", Global.NORMAL_LEVEL);
                             InitAppObjects(appName);
 
 
                         }
-                        Global.log.PrintText("UpdateAppObjects :: 8", 2);
+                        Global.log.PrintText("UpdateAppObjects :: 8", Global.NORMAL_LEVEL);
 
                     }
                     catch (Exception ex)
                     {
 
-                        Global.log.PrintText("UpdateAppObjects :: error in parsing apps :: " + ex.ToString(), 2);
+                        Global.log.PrintText("UpdateAppObjects :: error in parsing apps :: " + ex.ToString(), Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("UpdateAppObjects :: error on :: " + ex.ToString(), 2);
+                Global.log.PrintText("UpdateAppObjects :: error on :: " + ex.ToString(), Global.NORMAL_LEVEL);
             }
 
         }
@@ -783,18 +783,18 @@ namespace GalreTix
                     apmInsightData = data;
                     string sFile = Global.apmFilePath + "ApmData.txt";
                     File.WriteAllText(sFile, data, new UnicodeEncoding(false, false));
-                    Global.log.PrintText("APMCollectData :: WriteFile :: Successfully File written " + sFile, 2);
-                    Global.log.PrintText("APMCollectData :: WriteFile :: " + data, 2);
+                    Global.log.PrintText("APMCollectData :: WriteFile :: Successfully File written " + sFile, Global.NORMAL_LEVEL);
+                    Global.log.PrintText("APMCollectData :: WriteFile :: " + data, Global.NORMAL_LEVEL);
                 }
                 else
                 {
-                    Global.log.PrintText("No change in IIS Mapping data " + data, 2);
+                    Global.log.PrintText("No change in IIS Mapping data " + data, Global.NORMAL_LEVEL);
                 }
 
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("APMCollectData :: exception - " + ex.Message, 2);
+                Global.log.PrintText("APMCollectData :: exception - " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -823,7 +823,7 @@ namespace GalreTix
                 }
                 catch (Exception ex)
                 {
-                    Global.log.PrintText("CheckAppDetailsfile......." + ex.ToString(), 2);
+                    Global.log.PrintText("CheckAppDetailsfile......." + ex.ToString(), Global.NORMAL_LEVEL);
                 }
             }
             return found;
@@ -839,12 +839,12 @@ namespace GalreTix
                     gcd = GetPollIntervalGCD(apps[i].AppPollInterval, gcd); 
                 }
                 Global.waitInterval = gcd;
-                Global.log.PrintText("UpdateGlobalPollInterval :: Global Poll Interval :: " + Global.pollInterval, 2);
+                Global.log.PrintText("UpdateGlobalPollInterval :: Global Poll Interval :: " + Global.pollInterval, Global.NORMAL_LEVEL);
                 isAppConfigUpdated = false;
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("UpdateGlobalPollInterval......." + ex.ToString(), 2);
+                Global.log.PrintText("UpdateGlobalPollInterval......." + ex.ToString(), Global.NORMAL_LEVEL);
             }
         }
 

@@ -18,12 +18,6 @@ namespace GalreTix
     }
     class Log
     {
-        internal static class Level
-        {
-            internal const int DEBUG = Global.NORMAL_LEVEL;
-            internal const int TEMP = Global.DEBUG_LEVEL;
-        }
-
         string logFilePath;
         private object thisLock = new Object();
         public Log()

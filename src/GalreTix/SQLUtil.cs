@@ -40,7 +40,7 @@ namespace GalreTix
                 this.queryFile = queryFile;
                 this.replacePatterns = replacePatterns;
             } catch (Exception e) {
-                Global.log.PrintText("SQLUtil :: Exception - " + e.Message, LogLevel.ERROR);
+                Global.log.PrintText("SQLUtil :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
         }
@@ -56,7 +56,7 @@ namespace GalreTix
                 }
                 return new KeyValuePair<bool, string>(false, "Cannot use database - " + dbName);
             } catch (Exception e) {
-                Global.log.PrintText("ChangeDatabaseConnection :: database name - " + dbName + " :: Exception - " + e.ToString(), LogLevel.ERROR);
+                Global.log.PrintText("ChangeDatabaseConnection :: database name - " + dbName + " :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
                 return new KeyValuePair<bool, string>(false, e.ToString());
             }
         }
@@ -71,28 +71,28 @@ namespace GalreTix
                         return;
                     }
 
-                    Global.log.PrintText("GetSQLClusterData :: Going to collect cluster Data....." + instance, LogLevel.INFO);
+                    Global.log.PrintText("GetSQLClusterData :: Going to collect cluster Data....." + instance, Global.NORMAL_LEVEL);
                     string args = "\"" + instance + "\" '" + Global.monDir + "bin\\data' " + Global.scriptTimeout;
                     string result = ScriptUtil.ExecuteScript(Global.scriptDir + "SQLCluster.ps1", args, null, ref error);   
-                    Global.log.PrintText("GetSQLClusterData :: script output - " + result, LogLevel.INFO);
+                    Global.log.PrintText("GetSQLClusterData :: script output - " + result, Global.NORMAL_LEVEL);
 
                     string clusterFilePath = Global.scriptOutputDir + "SQLCluster_" + instance + ".txt";
 
                     if (File.Exists(clusterFilePath)) {
                         string clusterData = File.ReadAllText(clusterFilePath);
-                        Global.log.PrintText("GetSQLClusterData :: cluster data - " + clusterData, LogLevel.TRACE);
+                        Global.log.PrintText("GetSQLClusterData :: cluster data - " + clusterData, Global.DEBUG_LEVEL);
                         File.Delete(clusterFilePath);
                         Global.sqlClusterInfo.Add(instance, JSONFormatter.Instance.ToObject(clusterData) as Hashtable);
                     } else {
-                        Global.log.PrintText("GetSQLClusterData :: Error :: Output file not found......" + instance, LogLevel.ERROR);
+                        Global.log.PrintText("GetSQLClusterData :: Error :: Output file not found......" + instance, Global.NORMAL_LEVEL);
                     }
 
                 } else {
-                    Global.log.PrintText("GetSQLClusterData :: instance is NULL!!!", LogLevel.ERROR);
+                    Global.log.PrintText("GetSQLClusterData :: instance is NULL!!!", Global.NORMAL_LEVEL);
                 }
 
             }catch(Exception e){
-                Global.log.PrintText("GetSQLClusterData :: Exception -> " + e.Message, LogLevel.ERROR);
+                Global.log.PrintText("GetSQLClusterData :: Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -104,10 +104,10 @@ namespace GalreTix
 
             try
             {
-                Global.log.PrintText("ConstructMSSQLConnectionString -> "+instanceName, LogLevel.INFO);
+                Global.log.PrintText("ConstructMSSQLConnectionString -> "+instanceName, Global.NORMAL_LEVEL);
 
                 if(connectionStrings.ContainsKey(instanceName)) {
-                    Global.log.PrintText("ConstructMSSQLConnectionString :: already connection string present. Hence returning.", LogLevel.INFO);
+                    Global.log.PrintText("ConstructMSSQLConnectionString :: already connection string present. Hence returning.", Global.NORMAL_LEVEL);
                     return;
 
                 }
@@ -149,19 +149,19 @@ namespace GalreTix
                             {
                                 if (instanceDetails["isRemote"].ToString().Equals("true",StringComparison.OrdinalIgnoreCase))
                                 {
-                                    Global.log.PrintText("ConstructMSSQLConnectionString :: isRemote is true", LogLevel.INFO);
+                                    Global.log.PrintText("ConstructMSSQLConnectionString :: isRemote is true", Global.NORMAL_LEVEL);
                                     isRemote = true;
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("ConstructMSSQLConnectionString :: isRemote is false", LogLevel.INFO);
+                                    Global.log.PrintText("ConstructMSSQLConnectionString :: isRemote is false", Global.NORMAL_LEVEL);
                                     isRemote = false;
                                 }
                             }
 
                             if (isRemote == true)
                             {       
-                                Global.log.PrintText("ConstructMSSQLConnectionString :: constructing Remote Connnection string.....", LogLevel.INFO);
+                                Global.log.PrintText("ConstructMSSQLConnectionString :: constructing Remote Connnection string.....", Global.NORMAL_LEVEL);
 
                                 if (conServName.Equals(instanceName,StringComparison.OrdinalIgnoreCase))
                                 {
@@ -198,19 +198,19 @@ namespace GalreTix
 
                             conString += $"Max Pool Size={5};Connection Lifetime={60}";
 
-                            Global.log.PrintText("ConstructMSSQLConnectionString :: connection string changed successfully " , LogLevel.INFO);
+                            Global.log.PrintText("ConstructMSSQLConnectionString :: connection string changed successfully " , Global.NORMAL_LEVEL);
                         }
                     }
                     if(conString != null) {
                         connectionStrings.Add(instanceName, conString);
                     }
                 } else {
-                    Global.log.PrintText("ConstructMSSQLConnectionString :: auth Type is empty!", LogLevel.ERROR);
+                    Global.log.PrintText("ConstructMSSQLConnectionString :: auth Type is empty!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ConstructMSSQLConnectionString :: Exception - " + e, LogLevel.ERROR);
+                Global.log.PrintText("ConstructMSSQLConnectionString :: Exception - " + e, Global.NORMAL_LEVEL);
             }
         }
 
@@ -223,20 +223,20 @@ namespace GalreTix
                     if (SQLcon != null) {
                         try {
                             SQLcon.Open();
-                            Global.log.PrintText("SqlOpenConnection :: SqlConnection Opened Successfully", LogLevel.INFO);
+                            Global.log.PrintText("SqlOpenConnection :: SqlConnection Opened Successfully", Global.NORMAL_LEVEL);
                             return SQLcon;
                         } catch (Exception e) {
-                            Global.log.PrintText("SqlOpenConnection :: " + e.ToString(), LogLevel.ERROR);
+                            Global.log.PrintText("SqlOpenConnection :: " + e.ToString(), Global.NORMAL_LEVEL);
                         }
                     } else {
-                        Global.log.PrintText("SqlOpenConnection :: SQLcon is null!!!", LogLevel.ERROR);
+                        Global.log.PrintText("SqlOpenConnection :: SQLcon is null!!!", Global.NORMAL_LEVEL);
                     }
                 
                 } else {
-                    Global.log.PrintText("SqlOpenConnection :: Connection String is null!!!", LogLevel.ERROR);
+                    Global.log.PrintText("SqlOpenConnection :: Connection String is null!!!", Global.NORMAL_LEVEL);
                 }
             } catch (Exception e) {
-                Global.log.PrintText("SqlOpenConnection :: Exception - " + e.Message, LogLevel.ERROR);
+                Global.log.PrintText("SqlOpenConnection :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return null;
@@ -247,7 +247,7 @@ namespace GalreTix
                 connectionStrings.Clear();
                 SqlConnection.ClearAllPools();
             } catch (Exception e) {
-                Global.log.PrintText("ResetAllConnections :: " + e.ToString(), LogLevel.ERROR);
+                Global.log.PrintText("ResetAllConnections :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -258,11 +258,11 @@ namespace GalreTix
                 sqlCon.Close();
                 sqlCon.Dispose();
                 sqlCon = null;
-                Global.log.PrintText("SQLCloseConnection :: SqlConnection closed Successfully", LogLevel.INFO);
+                Global.log.PrintText("SQLCloseConnection :: SqlConnection closed Successfully", Global.NORMAL_LEVEL);
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQLCloseConnection :: " + e.ToString(), LogLevel.ERROR);
+                Global.log.PrintText("SQLCloseConnection :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -275,22 +275,22 @@ namespace GalreTix
                 {
                     lock (executionLock) {
                         ConstructMSSQLConnectionString();
-                        Global.log.PrintText("ConnectAndCollectData ---:: " + instanceName, LogLevel.INFO);
+                        Global.log.PrintText("ConnectAndCollectData ---:: " + instanceName, Global.NORMAL_LEVEL);
 
                         SQLcon = SqlOpenConnection();
                         if (SQLcon == null) {
                             conServName = null;
                             connectionStrings.Remove(instanceName);
-                            Global.log.PrintText("ConnectAndCollectData :: useCompName true", LogLevel.INFO);
+                            Global.log.PrintText("ConnectAndCollectData :: useCompName true", Global.NORMAL_LEVEL);
                             ConstructMSSQLConnectionString(true);
                             SQLcon = SqlOpenConnection();
                         }
                     }
                 } else {
-                    Global.log.PrintText("GetSQLConnection :: instanceName is null!!!", LogLevel.ERROR);
+                    Global.log.PrintText("GetSQLConnection :: instanceName is null!!!", Global.NORMAL_LEVEL);
                 }
             } catch (Exception e) {
-                Global.log.PrintText("GetSQLConnection :: " + e.ToString(), LogLevel.ERROR);
+                Global.log.PrintText("GetSQLConnection :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
 
             return SQLcon;
@@ -307,27 +307,27 @@ namespace GalreTix
                     this.collectConfig = collectConfig;
 
                     if (string.IsNullOrEmpty(instanceName)) {
-                        Global.log.PrintText("ConnectAndCollectData :: instanceName is null", LogLevel.ERROR);
+                        Global.log.PrintText("ConnectAndCollectData :: instanceName is null", Global.NORMAL_LEVEL);
                         return;
                     }
 
                     SqlConnection tempSqlCon = null;
                     if (sqlCon == null) {
-                        Global.log.PrintText("ConnectAndCollectData :: creating new connection ...", LogLevel.INFO);
+                        Global.log.PrintText("ConnectAndCollectData :: creating new connection ...", Global.NORMAL_LEVEL);
                         ConstructMSSQLConnectionString();
-                        Global.log.PrintText("ConnectAndCollectData ---:: " + instanceName, LogLevel.INFO);
+                        Global.log.PrintText("ConnectAndCollectData ---:: " + instanceName, Global.NORMAL_LEVEL);
 
                         tempSqlCon = SqlOpenConnection();
                         if (tempSqlCon == null) {
                             conServName = null;
                             connectionStrings.Remove(instanceName);
-                            Global.log.PrintText("ConnectAndCollectData :: useCompName true", LogLevel.INFO);
+                            Global.log.PrintText("ConnectAndCollectData :: useCompName true", Global.NORMAL_LEVEL);
                             ConstructMSSQLConnectionString(true);
                             tempSqlCon = SqlOpenConnection();
                         }
                         newConn = true;
                     } else {
-                        Global.log.PrintText("ConnectAndCollectData :: using existing connection ...", LogLevel.INFO);
+                        Global.log.PrintText("ConnectAndCollectData :: using existing connection ...", Global.NORMAL_LEVEL);
                         tempSqlCon = sqlCon;                
                     }
 
@@ -335,7 +335,7 @@ namespace GalreTix
                     {
                         LoadQueriesXml(tempSqlCon, ref finalData, databases);
                         if (newConn) {
-                            Global.log.PrintText("ConnectAndCollectData :: closing sql connection", LogLevel.INFO);
+                            Global.log.PrintText("ConnectAndCollectData :: closing sql connection", Global.NORMAL_LEVEL);
                             SQLCloseConnection(tempSqlCon);
                         }
                     }
@@ -343,7 +343,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ConnectAndCollectData :: Exception - " + e.Message, LogLevel.ERROR);
+                Global.log.PrintText("ConnectAndCollectData :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -352,7 +352,7 @@ namespace GalreTix
             try {
                  
                 if (databases == null || databases.Count == 0) {
-                    Global.log.PrintText("ConnectAndCollectInThreads :: databases is null for the instance - " + instanceName, LogLevel.ERROR);
+                    Global.log.PrintText("ConnectAndCollectInThreads :: databases is null for the instance - " + instanceName, Global.NORMAL_LEVEL);
                     return;
                 }
 
@@ -375,28 +375,28 @@ namespace GalreTix
 
                 ThreadPool.SetMaxThreads(Global.maxThreads, Global.maxThreads);
                 
-                Global.log.PrintText("Going to create threads for individual databases DC for instance - " + instanceName, LogLevel.INFO);
+                Global.log.PrintText("Going to create threads for individual databases DC for instance - " + instanceName, Global.NORMAL_LEVEL);
                 for (i = 0; i < numThreads; i++) {
                     doneEvents[i] = new ManualResetEvent(false);
                     ThreadPool.QueueUserWorkItem(new WaitCallback(SingleThreadDC), new object[]{finalThreadData, exceptions, threadData[i], doneEvents[i]});
                 }
 
-                Global.log.PrintText("Queued all the required thread for data collection :: instance - " + instanceName, LogLevel.INFO);
+                Global.log.PrintText("Queued all the required thread for data collection :: instance - " + instanceName, Global.NORMAL_LEVEL);
                 WaitHandle.WaitAll(doneEvents);
 
-                Global.log.PrintText("Threads are closed and DC is completed for individual databases :: instance - " + instanceName, LogLevel.INFO);
+                Global.log.PrintText("Threads are closed and DC is completed for individual databases :: instance - " + instanceName, Global.NORMAL_LEVEL);
                 
                 ThreadPool.GetAvailableThreads(out workerThreads, out completionPortThreads);
-                Global.log.PrintText(string.Format("After thread DC completed :: Instance - {0} :: inProgressThreads - {1} :: Total Opened Threads - {2} :: Used and Closed Threads - {3} :: WorkerThreads - {4} :: CompletionPortThreads - {5}", instanceName, inProgressThreads, numThreads, totalUsedThreads, workerThreads, completionPortThreads), LogLevel.INFO);
+                Global.log.PrintText(string.Format("After thread DC completed :: Instance - {0} :: inProgressThreads - {1} :: Total Opened Threads - {2} :: Used and Closed Threads - {3} :: WorkerThreads - {4} :: CompletionPortThreads - {5}", instanceName, inProgressThreads, numThreads, totalUsedThreads, workerThreads, completionPortThreads), Global.NORMAL_LEVEL);
             }catch(Exception e) {
-                Global.log.PrintText("ConnectAndCollectInThreads :: Exception - " + e.Message, LogLevel.ERROR);
+                Global.log.PrintText("ConnectAndCollectInThreads :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
         private void SingleThreadDC(Object obj)
         {
             try {
-                Global.log.PrintText(string.Format(" Thread started :: Instance - {0} :: Thread ID - {1} :: inProgressThreads - {2} :: totalUsedThreads - {3}", instanceName, Thread.CurrentThread.ManagedThreadId, inProgressThreads, totalUsedThreads), LogLevel.INFO);
+                Global.log.PrintText(string.Format(" Thread started :: Instance - {0} :: Thread ID - {1} :: inProgressThreads - {2} :: totalUsedThreads - {3}", instanceName, Thread.CurrentThread.ManagedThreadId, inProgressThreads, totalUsedThreads), Global.NORMAL_LEVEL);
                 Interlocked.Increment(ref inProgressThreads);
                 Interlocked.Increment(ref totalUsedThreads);
                 object[] genericObj = obj as object[];
@@ -409,13 +409,13 @@ namespace GalreTix
                     print += tkey + ",";
                 }
 
-                Global.log.PrintText("Thread ID - " + Thread.CurrentThread.ManagedThreadId + " :: instance name - " + instanceName + " :: databases - " + print, LogLevel.INFO);
+                Global.log.PrintText("Thread ID - " + Thread.CurrentThread.ManagedThreadId + " :: instance name - " + instanceName + " :: databases - " + print, Global.NORMAL_LEVEL);
                 ConnectAndCollectData(ref tfinalData, ref texceptions, false, td, null);
-                Global.log.PrintText("Thread ended :: Thread ID - " + Thread.CurrentThread.ManagedThreadId, LogLevel.INFO);
+                Global.log.PrintText("Thread ended :: Thread ID - " + Thread.CurrentThread.ManagedThreadId, Global.NORMAL_LEVEL);
                 Interlocked.Decrement(ref inProgressThreads);               
                 tdoneEvents.Set();
             } catch (Exception e) {
-                Global.log.PrintText("SingleThreadDC :: Exception - " + e.Message, LogLevel.ERROR);
+                Global.log.PrintText("SingleThreadDC :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -437,13 +437,13 @@ namespace GalreTix
                         dbData.Add("ConST", 0);
                         finalData[dbName] = dbData;
                         exceptions.Add(returnPair.Value);
-                        Global.log.PrintText("CollectIndividualDBDC :: Can't ChangeDatabaseConnection - " + returnPair.Value, LogLevel.ERROR);
+                        Global.log.PrintText("CollectIndividualDBDC :: Can't ChangeDatabaseConnection - " + returnPair.Value, Global.NORMAL_LEVEL);
                     }
                 }
 
                 ChangeDatabaseConnection(sqlCon, "master");
             } catch (Exception e) {
-                Global.log.PrintText("ConnectAndCollectThreads :: Exception - " + e.Message, LogLevel.ERROR);
+                Global.log.PrintText("ConnectAndCollectThreads :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -452,13 +452,13 @@ namespace GalreTix
             try
             {
                 if(string.IsNullOrEmpty(query)) {
-                    Global.log.PrintText("ConnectAndCollectData :: query is null", LogLevel.ERROR);
+                    Global.log.PrintText("ConnectAndCollectData :: query is null", Global.NORMAL_LEVEL);
                     return;
                 }
 
                 if (string.IsNullOrEmpty(instanceName))
                 {
-                    Global.log.PrintText("ConnectAndCollectData :: instanceName is null", LogLevel.ERROR);
+                    Global.log.PrintText("ConnectAndCollectData :: instanceName is null", Global.NORMAL_LEVEL);
                     return;
                 }
 
@@ -468,13 +468,13 @@ namespace GalreTix
                     if (sqlCon != null) {
                         ExecuteAndUpdateJSONString(sqlCon, query, orgMetricName, newMetricName,null, JSONKeyName, ref finalData);
                     } else {
-                        Global.log.PrintText("ConnectAndExecuteQuery :: sqlCon is null", LogLevel.ERROR);
+                        Global.log.PrintText("ConnectAndExecuteQuery :: sqlCon is null", Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ConnectAndExecuteQuery :: Exception - " + e.Message, LogLevel.ERROR);            
+                Global.log.PrintText("ConnectAndExecuteQuery :: Exception - " + e.Message, Global.NORMAL_LEVEL);            
             }
         }
 
@@ -492,10 +492,10 @@ namespace GalreTix
                         ParseQueries(sqlCon, queriesNode, ref finalData);
                     }
                 } else {
-                    Global.log.PrintText ("LoadQueriesXml :: xdoc is null .. ", LogLevel.ERROR);
+                    Global.log.PrintText ("LoadQueriesXml :: xdoc is null .. ", Global.NORMAL_LEVEL);
                 } 
             } catch(Exception e) {
-                Global.log.PrintText("LoadQueriesXml ::" + e.Message, LogLevel.ERROR);
+                Global.log.PrintText("LoadQueriesXml ::" + e.Message, Global.NORMAL_LEVEL);
             }
 
         }
@@ -505,32 +505,32 @@ namespace GalreTix
             try {
 
                 if (queriesNode == null) {
-                    Global.log.PrintText ("ParseQueries :: Queries Node is NULL", LogLevel.ERROR);
+                    Global.log.PrintText ("ParseQueries :: Queries Node is NULL", Global.NORMAL_LEVEL);
                     return;
                 }
                 List<string> orgMetricName = new List<string> (), newMetricName = new List<string>(), isRawData = new List<string>();
 
-                Global.log.PrintText("ParseQueries :: collectConfig - " + collectConfig, LogLevel.INFO);
+                Global.log.PrintText("ParseQueries :: collectConfig - " + collectConfig, Global.NORMAL_LEVEL);
                 foreach (XmlNode node in queriesNode) {
                     string rootName=string.Empty,groupName = string.Empty;
                     if (node.NodeType != XmlNodeType.Comment) {
                         string JSONKeyName = XMLUtil.GetAttributeValue(node, "Name", null);
-                        Global.log.PrintText ("ParseQueries :: Name - " + JSONKeyName, LogLevel.INFO);
+                        Global.log.PrintText ("ParseQueries :: Name - " + JSONKeyName, Global.NORMAL_LEVEL);
 
                         string query = XMLUtil.GetAttributeValue(node, "Value", Global.queryReplacePatterns);
                         if (collectConfig) {
                             string isConfig = XMLUtil.GetAttributeValue(node, "IsConfig", null);
-                            Global.log.PrintText("ParseQueries :: isConfig - " + isConfig, LogLevel.INFO);
+                            Global.log.PrintText("ParseQueries :: isConfig - " + isConfig, Global.NORMAL_LEVEL);
                             if (string.IsNullOrEmpty(isConfig) || !string.Equals(isConfig, "true", StringComparison.OrdinalIgnoreCase)) {
                                 continue;
                             }
-                            Global.log.PrintText("ParseQueries :: going to collect config - " + JSONKeyName, LogLevel.INFO);
+                            Global.log.PrintText("ParseQueries :: going to collect config - " + JSONKeyName, Global.NORMAL_LEVEL);
                         }
 
                         string addIds = XMLUtil.GetAttributeValue(node, "AddNumbering",null);
                         bool addNumbering = false;
                         if (!string.IsNullOrEmpty(addIds) && string.Equals(addIds, "true", StringComparison.OrdinalIgnoreCase)) {
-                            Global.log.PrintText("ParseQueries :: addNumbering - true", LogLevel.TRACE);
+                            Global.log.PrintText("ParseQueries :: addNumbering - true", Global.DEBUG_LEVEL);
                             addNumbering = true;
                         }
 
@@ -538,14 +538,14 @@ namespace GalreTix
                         string isRoot = XMLUtil.GetAttributeValue(node, "IsRoot", null);
                         if (!string.IsNullOrEmpty(isRoot) && string.Equals(isRoot, "true", StringComparison.OrdinalIgnoreCase))
                         {
-                            Global.log.PrintText("ParseQueries :: isRoot - true , return as dict", LogLevel.TRACE);
+                            Global.log.PrintText("ParseQueries :: isRoot - true , return as dict", Global.DEBUG_LEVEL);
                             rootName = JSONKeyName;
                         }
 
                         if (replacePatterns != null) {
                             foreach(var pKey in replacePatterns.Keys) {
                                 if(query.Contains(pKey)) {
-                                    Global.log.PrintText("ParseQueries :: replacing - " + pKey + " with - " + replacePatterns[pKey], LogLevel.INFO);
+                                    Global.log.PrintText("ParseQueries :: replacing - " + pKey + " with - " + replacePatterns[pKey], Global.NORMAL_LEVEL);
                                     query = query.Replace(pKey, replacePatterns[pKey]);
                                 }
                             }
@@ -553,21 +553,21 @@ namespace GalreTix
 
                         bool onStart = false;
                         string onStartS = XMLUtil.GetAttributeValue(node, "onStart", null);
-                        Global.log.PrintText("Name - " + JSONKeyName, LogLevel.INFO);
+                        Global.log.PrintText("Name - " + JSONKeyName, Global.NORMAL_LEVEL);
 
                         if (!string.IsNullOrEmpty(query)) {
                             string[] queryWords = query.Split(';');
                             int error = 0;
                             foreach(string w in queryWords) {
                                 if (!w.StartsWith("select", StringComparison.OrdinalIgnoreCase)) {
-                                    Global.log.PrintText("SECURITY ERROR ParseQueries :: query segment - " + w, LogLevel.ERROR);
+                                    Global.log.PrintText("SECURITY ERROR ParseQueries :: query segment - " + w, Global.NORMAL_LEVEL);
                                     error++;
                                     break;
                                 }                                
                             }
 
                             if(error != 0) {
-                                Global.log.PrintText("SECURITY ERROR ParseQueries :: skipping non SELECT query - " + query, LogLevel.ERROR);
+                                Global.log.PrintText("SECURITY ERROR ParseQueries :: skipping non SELECT query - " + query, Global.NORMAL_LEVEL);
                                 continue;
                             }
                         }
@@ -601,13 +601,13 @@ namespace GalreTix
                                     isRoot = XMLUtil.GetAttributeValue(colNode, "IsRoot", null);
                                     if (!string.IsNullOrEmpty(isRoot) && string.Equals(isRoot, "true", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        Global.log.PrintText("ParseQueries :: isRoot true - " + newName, LogLevel.INFO);
+                                        Global.log.PrintText("ParseQueries :: isRoot true - " + newName, Global.NORMAL_LEVEL);
                                         rootName = newName;
                                     }
                                     string groupInternal = XMLUtil.GetAttributeValue(colNode, "Group", null);
                                     if (!string.IsNullOrEmpty(groupInternal) && string.Equals(groupInternal, "true", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        Global.log.PrintText("ParseQueries :: Group true - " + newName, LogLevel.INFO);
+                                        Global.log.PrintText("ParseQueries :: Group true - " + newName, Global.NORMAL_LEVEL);
                                         groupName = newName;
                                     }
                                 }
@@ -617,21 +617,21 @@ namespace GalreTix
                                 if(orgMetricName.Count > 0 && newMetricName.Count > 0) {
                                     ExecuteAndUpdateJSONString(sqlCon, query, orgMetricName, newMetricName, isRawData, JSONKeyName, ref finalData, rootName,groupName, addNumbering, maintainDataType != null && maintainDataType.Equals("True", StringComparison.OrdinalIgnoreCase));
                                 } else {
-                                    Global.log.PrintText("Error ParseQueries :: Invalid cols specified.....", LogLevel.ERROR);
+                                    Global.log.PrintText("Error ParseQueries :: Invalid cols specified.....", Global.NORMAL_LEVEL);
                                 }
                             } else {
-                                Global.log.PrintText ("Error ParseQueries :: Invalid name and value attributes specified for query......", LogLevel.ERROR);
+                                Global.log.PrintText ("Error ParseQueries :: Invalid name and value attributes specified for query......", Global.NORMAL_LEVEL);
                             }
                             orgMetricName.Clear ();
                             newMetricName.Clear ();
                             isRawData.Clear ();
                         } else {
-                            Global.log.PrintText("ParseQueries :: name - " + JSONKeyName + " onstart - " + onStart + " Global.onStart - " + Global.onStart, LogLevel.INFO);
+                            Global.log.PrintText("ParseQueries :: name - " + JSONKeyName + " onstart - " + onStart + " Global.onStart - " + Global.onStart, Global.NORMAL_LEVEL);
                         }
                     }
                 }
             } catch (Exception e) {
-                Global.log.PrintText("ParseQueries :: Exception - " + e.Message, LogLevel.ERROR);
+                Global.log.PrintText("ParseQueries :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -644,7 +644,7 @@ namespace GalreTix
                 string rootMetricVal = string.Empty, groupMetricVal = string.Empty;
                 if (orgMetricName.Count != newMetricName.Count)
                 {
-                    Global.log.PrintText("ERROR  ExecuteAndUpdateJSONString :: orgMetricName and newMetricName count mismatch for " + JSONKeyName, LogLevel.ERROR);
+                    Global.log.PrintText("ERROR  ExecuteAndUpdateJSONString :: orgMetricName and newMetricName count mismatch for " + JSONKeyName, Global.NORMAL_LEVEL);
                 }
                 else
                 {
@@ -656,9 +656,9 @@ namespace GalreTix
                                 try {
                                     SQLCloseConnection(sqlCon);
                                     sqlCon = SqlOpenConnection();
-                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: Reopening connection - "+ JSONKeyName, LogLevel.INFO);
+                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: Reopening connection - "+ JSONKeyName, Global.NORMAL_LEVEL);
                                 } catch (Exception e) { 
-                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: Reopening connection - " + JSONKeyName + "...... " + e.ToString(), LogLevel.ERROR);
+                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: Reopening connection - " + JSONKeyName + "...... " + e.ToString(), Global.NORMAL_LEVEL);
                                     exceptions.Add(e.ToString());
                                 }
                             }
@@ -694,7 +694,7 @@ namespace GalreTix
                                                 string val = reader[orgMetricName[i]].ToString();
                                                 if (newMetricName[i].ToLower() == "query")
                                                 {
-                                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: masking sql query.....", LogLevel.TRACE);
+                                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: masking sql query.....", Global.DEBUG_LEVEL);
                                                     tempDic.Add(newMetricName[i], GetMaskedSql(val));
                                                 }
                                                 else {
@@ -709,7 +709,7 @@ namespace GalreTix
                                                     if (!string.IsNullOrEmpty(groupName) && newMetricName[i].Equals(groupName))
                                                     {
                                                         groupMetricVal = val;
-                                                        Global.log.PrintText("ExecuteAndUpdateJSONString :: groupMetricVal - " + groupMetricVal, LogLevel.TRACE);
+                                                        Global.log.PrintText("ExecuteAndUpdateJSONString :: groupMetricVal - " + groupMetricVal, Global.DEBUG_LEVEL);
                                                     }
                                                     else
                                                     {
@@ -750,31 +750,31 @@ namespace GalreTix
                                     }
                                     else if(groupDic.Count > 0)
                                     {
-                                            Global.log.PrintText("ExecuteAndUpdateJSONString :: adding groupDic - " + JSONKeyName, LogLevel.INFO);
+                                            Global.log.PrintText("ExecuteAndUpdateJSONString :: adding groupDic - " + JSONKeyName, Global.NORMAL_LEVEL);
                                             finalData.Add(JSONKeyName,groupDic);
                                     }
                                     else if (string.IsNullOrEmpty (rootName)) {
                                             finalData.Add(JSONKeyName, finalList);
                                     }                                    
-                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: " + JSONKeyName + " data collected Successfully", LogLevel.TRACE);
+                                    Global.log.PrintText("ExecuteAndUpdateJSONString :: " + JSONKeyName + " data collected Successfully", Global.DEBUG_LEVEL);
                                 }
                             }
                         }
                         else
                         {
-                            Global.log.PrintText("ExecuteAndUpdateJSONString :: sqlCon or query is null", LogLevel.ERROR);
+                            Global.log.PrintText("ExecuteAndUpdateJSONString :: sqlCon or query is null", Global.NORMAL_LEVEL);
                         }
                     }
                     catch (Exception e)
                     {
-                        Global.log.PrintText("ExecuteAndUpdateJSONString :: Exception - " + JSONKeyName + "...... " + e.ToString(), LogLevel.ERROR);
+                        Global.log.PrintText("ExecuteAndUpdateJSONString :: Exception - " + JSONKeyName + "...... " + e.ToString(), Global.NORMAL_LEVEL);
                         exceptions.Add(e.ToString());
                     }
                 }
             }
             catch (Exception e)
             {
-               Global.log.PrintText("ExecuteAndUpdateJSONString :: Exception - " + e.Message, LogLevel.ERROR);
+               Global.log.PrintText("ExecuteAndUpdateJSONString :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -784,7 +784,7 @@ namespace GalreTix
             {
                 if (groupDic == null || metric == null)
                 {
-                    Global.log.PrintText("AddToGroupData :: input params null ... hence returning", LogLevel.ERROR);
+                    Global.log.PrintText("AddToGroupData :: input params null ... hence returning", Global.NORMAL_LEVEL);
                     return;
                 }
                 if (!string.IsNullOrEmpty(groupMetricVal))
@@ -806,7 +806,7 @@ namespace GalreTix
             }
             catch(Exception e)
             {
-                Global.log.PrintText("AddToGroupData:: Exception - " + e.Message, LogLevel.ERROR);
+                Global.log.PrintText("AddToGroupData:: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -824,7 +824,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("UpdateRawDataMap :: Exception - " + e.Message, LogLevel.ERROR);
+                Global.log.PrintText("UpdateRawDataMap :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return newValue;
@@ -900,7 +900,7 @@ namespace GalreTix
                     }
                 }
             } catch (Exception e) {
-                Global.log.PrintText("GetMaskedSql :: Exception - " + e.Message, LogLevel.ERROR);
+                Global.log.PrintText("GetMaskedSql :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return output.ToString();

@@ -28,19 +28,19 @@ namespace GalreTix
             try
             {
                 if(string.IsNullOrEmpty(serviceName)) {
-                    Global.log.PrintText("IsServiceRunning :: serviceName is null!!!", 2);
+                    Global.log.PrintText("IsServiceRunning :: serviceName is null!!!", Global.NORMAL_LEVEL);
                     return i;
                 }
                                     
                 ServiceController service = new ServiceController(serviceName);
                 if (service.Status.Equals(ServiceControllerStatus.Running))
                 {
-                    Global.log.PrintText("IsServiceRunning :: "+service.DisplayName+ " is UP", 2);
+                    Global.log.PrintText("IsServiceRunning :: "+service.DisplayName+ " is UP", Global.NORMAL_LEVEL);
                     i= 1;
                 }
                 else
                 {
-                    Global.log.PrintText("IsServiceRunning :: " + service.DisplayName + " is DOWN", 2);
+                    Global.log.PrintText("IsServiceRunning :: " + service.DisplayName + " is DOWN", Global.NORMAL_LEVEL);
                     i=0;
                 }
  
@@ -49,7 +49,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("IsServiceRunning :: Exception ..... " + e.Message, 2);
+                Global.log.PrintText("IsServiceRunning :: Exception ..... " + e.Message, Global.NORMAL_LEVEL);
             }
             return i;
         }
@@ -62,19 +62,19 @@ namespace GalreTix
                 {
                     foreach (string servKey in services.Keys)
                     {
-                        Global.log.PrintText("GetServicesStatus :: " + servKey + " st - " + Util.IsServiceRunning(servKey), 2);
+                        Global.log.PrintText("GetServicesStatus :: " + servKey + " st - " + Util.IsServiceRunning(servKey), Global.NORMAL_LEVEL);
                         serviceSt.Add(services[servKey], Util.IsServiceRunning(servKey));
                     }
                     
                 }
                 else
                 {
-                    Global.log.PrintText("GetServicesStatus :: serviceList is null!!!", 2);
+                    Global.log.PrintText("GetServicesStatus :: serviceList is null!!!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetServicesStatus :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetServicesStatus :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -102,7 +102,7 @@ namespace GalreTix
                             if (toReplace) {
                                 regValue = Regex.Replace(regValue, @"[^\u0021-\u007F]", string.Empty);
                             }
-                            Global.log.PrintText("ReadReg :: " + valueName + "-" + regValue, 2);
+                            Global.log.PrintText("ReadReg :: " + valueName + "-" + regValue, Global.NORMAL_LEVEL);
                         }
                     }
                     regSubKey.Close();
@@ -110,14 +110,14 @@ namespace GalreTix
                 }
                 else
                 {
-                    Global.log.PrintText("Error ReadRegSZ :: Key not found ..... " + key + " " + valueName, 2);
+                    Global.log.PrintText("Error ReadRegSZ :: Key not found ..... " + key + " " + valueName, Global.NORMAL_LEVEL);
                     return null;
                 }
             }
             catch (Exception e)
             {
                 if (Global.log != null) {
-                    Global.log.PrintText("ReadReg :: " + key + "...... " + e.ToString(), 2);
+                    Global.log.PrintText("ReadReg :: " + key + "...... " + e.ToString(), Global.NORMAL_LEVEL);
                 }
             }
             return regValue;
@@ -137,20 +137,20 @@ namespace GalreTix
                             rKey.Close();
                         }
                         else {
-                            Global.log.PrintText("Error WriteRegSZ :: Key not found ..... " + key + " " + valueName, 2);
+                            Global.log.PrintText("Error WriteRegSZ :: Key not found ..... " + key + " " + valueName, Global.NORMAL_LEVEL);
                         }
                     }
                     catch (Exception e) {
                         if (Global.log != null) {
-                            Global.log.PrintText("WriteReg :: " + key + "...... " + e.ToString(), 2);
+                            Global.log.PrintText("WriteReg :: " + key + "...... " + e.ToString(), Global.NORMAL_LEVEL);
                         }
                     }
                 } else {
-                    Global.log.PrintText("WriteReg :: new value is null", 2);
+                    Global.log.PrintText("WriteReg :: new value is null", Global.NORMAL_LEVEL);
                 } 
             }
             catch(Exception e) {
-                Global.log.PrintText("WriteReg :: Exception " + e.Message, 2);
+                Global.log.PrintText("WriteReg :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
          }
 
@@ -170,20 +170,20 @@ namespace GalreTix
                     }
                     else
                     {
-                        Global.log.PrintText("Error WriteDWORDReg :: Key not found ..... " + key + " " + valueName, 2);
+                        Global.log.PrintText("Error WriteDWORDReg :: Key not found ..... " + key + " " + valueName, Global.NORMAL_LEVEL);
                     }
                 }
                 catch (Exception e)
                 {
                     if (Global.log != null)
                     {
-                        Global.log.PrintText("WriteDWORDReg :: " + key + "...... " + e.ToString(), 2);
+                        Global.log.PrintText("WriteDWORDReg :: " + key + "...... " + e.ToString(), Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("WriteDWORDReg :: Exception " + e.Message, 2);
+                Global.log.PrintText("WriteDWORDReg :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -243,16 +243,16 @@ namespace GalreTix
                         }
                     }
                 }else if(originalDictionary != null && newDictionary == null) {
-                    Global.log.PrintText("MergeDictionaries :: newDictionary is null.....", 2);
+                    Global.log.PrintText("MergeDictionaries :: newDictionary is null.....", Global.NORMAL_LEVEL);
                     mergedDic = originalDictionary as Dictionary<string, object>;                   
                 }else if(originalDictionary == null && newDictionary != null) {
-                    Global.log.PrintText("MergeDictionaries :: original dictionary is null.....", 2);
+                    Global.log.PrintText("MergeDictionaries :: original dictionary is null.....", Global.NORMAL_LEVEL);
                     mergedDic = newDictionary as Dictionary<string, object>;
                 }
 
             }
             catch (Exception e) {
-                Global.log.PrintText("MergeDictionaries :: Exception " + e.Message, 2);
+                Global.log.PrintText("MergeDictionaries :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return mergedDic;
@@ -273,7 +273,7 @@ namespace GalreTix
                 }
             }
             catch (Exception e) {
-                Global.log.PrintText("MergeEnumerables :: Exception -> " + e.Message, 2);
+                Global.log.PrintText("MergeEnumerables :: Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
             return mergedList;
         }
@@ -294,7 +294,7 @@ namespace GalreTix
                 }
             }
             catch (Exception e) {
-                Global.log.PrintText("HashTableToDictionary :: Exception " + e.Message, 2);
+                Global.log.PrintText("HashTableToDictionary :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return dic;
@@ -317,7 +317,7 @@ namespace GalreTix
                     dic = HashTableToDictionary(hashTable);
                 }
             }catch(Exception e) {
-                Global.log.PrintText("JSONStringToDictionary :: Exception " + e.Message, 2);
+                Global.log.PrintText("JSONStringToDictionary :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return dic;
@@ -326,10 +326,10 @@ namespace GalreTix
 
         public static Dictionary<string, object> JsonFromFileToDic(String file)
         {
-            Global.log.PrintText("JsonFromFileToDic :: file - " + file, 2);
+            Global.log.PrintText("JsonFromFileToDic :: file - " + file, Global.NORMAL_LEVEL);
             Dictionary<string, object> perfJsonDic = null;
             if (string.IsNullOrEmpty(file) || !File.Exists(file)) {
-                Global.log.PrintText("ConvertPSXmlToDic :: file not found!!!", 2);
+                Global.log.PrintText("ConvertPSXmlToDic :: file not found!!!", Global.NORMAL_LEVEL);
                 return perfJsonDic;
             }
             string perJsonStr = File.ReadAllText(file);
@@ -348,10 +348,10 @@ namespace GalreTix
             try
             {
                 string file = filePath + fileName;
-                Global.log.PrintText("HashTableFromFile :: file - " + file, 2);
+                Global.log.PrintText("HashTableFromFile :: file - " + file, Global.NORMAL_LEVEL);
                 if (File.Exists(file))
                 {
-                    Global.log.PrintText("HashTableFromFile :: File Exists", 2);
+                    Global.log.PrintText("HashTableFromFile :: File Exists", Global.NORMAL_LEVEL);
                     string fileString = null;
                     fileHashTable = new Hashtable();
                     try
@@ -365,13 +365,13 @@ namespace GalreTix
                     }
                     catch (Exception e)
                     {
-                        Global.log.PrintText("HashTableFromFile :: Exception..... " + e.ToString(), 2);
+                        Global.log.PrintText("HashTableFromFile :: Exception..... " + e.ToString(), Global.NORMAL_LEVEL);
                     }        
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("HashTableFromFile :: Exception -> " + e.Message, 2);
+                Global.log.PrintText("HashTableFromFile :: Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
             return fileHashTable;
         }
@@ -380,10 +380,10 @@ namespace GalreTix
         {
             try {
 
-                Global.log.PrintText("idsHash count - "+ idsHash.Count + " data count - "+ categoryDic.Count +" idGroup - "+idGroup, 4);
+                Global.log.PrintText("idsHash count - "+ idsHash.Count + " data count - "+ categoryDic.Count +" idGroup - "+idGroup, Global.DEBUG_LEVEL);
 
                 if (idsHash == null || categoryDic == null || string.IsNullOrEmpty(idGroup)) {
-                    Global.log.PrintText("MapCategoryIds :: one of the params is null.....", 2);
+                    Global.log.PrintText("MapCategoryIds :: one of the params is null.....", Global.NORMAL_LEVEL);
                     return;
                 }
 
@@ -391,10 +391,10 @@ namespace GalreTix
                     Hashtable categoryIdHash = idsHash[idGroup] as Hashtable;
 
                     if (categoryIdHash.Keys.Count == 0) {
-                        Global.log.PrintText("MapCategoryIds :: going to map empty ids.....", 2);
+                        Global.log.PrintText("MapCategoryIds :: going to map empty ids.....", Global.NORMAL_LEVEL);
                         // set empty id ids
                         foreach (string key in categoryDic.Keys) {
-                            Global.log.PrintText("MapCategoryIds :: Mapping empty ids..... key - "+ key, 4);
+                            Global.log.PrintText("MapCategoryIds :: Mapping empty ids..... key - "+ key, Global.DEBUG_LEVEL);
                             var instanceDic = categoryDic[key] as Dictionary<string, object>;
 
                             if (!instanceDic.ContainsKey(idGroup)) {
@@ -403,7 +403,7 @@ namespace GalreTix
                         }                        
                     }
                     else {
-                        Global.log.PrintText("MapCategoryIds :: going to map actual ids.....", 2);
+                        Global.log.PrintText("MapCategoryIds :: going to map actual ids.....", Global.NORMAL_LEVEL);
                         foreach (string mapKey in categoryIdHash.Keys) {
                             string mapVal = categoryIdHash[mapKey] as string;
                             
@@ -413,11 +413,11 @@ namespace GalreTix
 
                                     var instanceDic = categoryDic[mapKey] as Dictionary<string, object>;
                                     if (!instanceDic.ContainsKey(idGroup)) {
-                                        Global.log.PrintText("MapCategoryIds :: adding ids", 4);
+                                        Global.log.PrintText("MapCategoryIds :: adding ids", Global.DEBUG_LEVEL);
                                         instanceDic.Add(idGroup, mapVal);
                                     }
                                     else {
-                                        Global.log.PrintText("MapCategoryIds :: Already key is mapped!!! - " + idGroup, 2);
+                                        Global.log.PrintText("MapCategoryIds :: Already key is mapped!!! - " + idGroup, Global.NORMAL_LEVEL);
                                         // already ids are updated
                                         break;
                                     }
@@ -427,7 +427,7 @@ namespace GalreTix
                                     if (toAddDelete) {
                                         // deleted databases, so we need to delete it from database using the id mapping
                                         // Requires custom hashtable with "deleted" => "true" for deleting the instance
-                                        Global.log.PrintText("MapCategoryIds :: adding deleted entry - "+ mapKey, 2);
+                                        Global.log.PrintText("MapCategoryIds :: adding deleted entry - "+ mapKey, Global.NORMAL_LEVEL);
                                         Dictionary<string, object> customEle = new Dictionary<string, object>()
                                         {
                                             { idGroup, mapVal },
@@ -441,7 +441,7 @@ namespace GalreTix
                     }
                 }
             } catch (Exception e) {
-                Global.log.PrintText("MapCategoryIds :: Exception - " + e.Message, 2);
+                Global.log.PrintText("MapCategoryIds :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -468,7 +468,7 @@ namespace GalreTix
                     KillProcessAndChildren(Convert.ToInt32(mo["ProcessID"]));
                 }
             } catch (Exception ex) {
-                Global.log.PrintText("Utils  KillProcessChildren .... " + ex.ToString(), 2);
+                Global.log.PrintText("Utils  KillProcessChildren .... " + ex.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -485,7 +485,7 @@ namespace GalreTix
                 }
             }
             catch (Exception e) {
-                Global.log.PrintText("KillProcessTree :: Exception - " + e.Message, 2);
+                Global.log.PrintText("KillProcessTree :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -500,7 +500,7 @@ namespace GalreTix
                 }
             }
             catch (Exception ex) {
-                Global.log.PrintText("KillProcessAndChildren WMI.... " + ex.ToString(), 2);
+                Global.log.PrintText("KillProcessAndChildren WMI.... " + ex.ToString(), Global.NORMAL_LEVEL);
             }
             try {
 
@@ -508,7 +508,7 @@ namespace GalreTix
                 proc.Kill();
                 proc.Close();
             } catch (Exception ex) {
-                Global.log.PrintText("KillProcessAndChildren.... " + ex.ToString(), 2);
+                Global.log.PrintText("KillProcessAndChildren.... " + ex.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -519,7 +519,7 @@ namespace GalreTix
                 proc.Kill();
                 proc.Close();
             } catch (Exception ex) {
-                Global.log.PrintText("KillProcessAndChildren.... " + ex.ToString(), 2);
+                Global.log.PrintText("KillProcessAndChildren.... " + ex.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -536,24 +536,24 @@ namespace GalreTix
                             foreach (string queryKey in dataDic.Keys) {
 
                                 if (idsHash.ContainsKey(queryKey)) {
-                                    Global.log.PrintText("MapIds :: Going to map ids for category - " + queryKey, 2);
+                                    Global.log.PrintText("MapIds :: Going to map ids for category - " + queryKey, Global.NORMAL_LEVEL);
                                     if(dataDic[queryKey] is IDictionary) {
                                         MapCategoryIds(idsHash, dataDic[queryKey] as Dictionary<string, object>, queryKey, toAddDelete);
                                     }else {
-                                        Global.log.PrintText("MapIds :: skipping id mapping as object is not Dictionary", 2);
+                                        Global.log.PrintText("MapIds :: skipping id mapping as object is not Dictionary", Global.NORMAL_LEVEL);
                                     }
                                 }
                                 else {
-                                    Global.log.PrintText("MapIds :: ids for category " + queryKey + " not present", 4);
+                                    Global.log.PrintText("MapIds :: ids for category " + queryKey + " not present", Global.DEBUG_LEVEL);
                                 }
                             }
                         }
                         else {
-                            Global.log.PrintText("MapIds :: idsHash is NULL!!!", 2);
+                            Global.log.PrintText("MapIds :: idsHash is NULL!!!", Global.NORMAL_LEVEL);
                         }
                     }
                     else {
-                        Global.log.PrintText("MapIds :: idFile doesn't exist!!!", 2);
+                        Global.log.PrintText("MapIds :: idFile doesn't exist!!!", Global.NORMAL_LEVEL);
                     }
 
                     if (!string.IsNullOrEmpty(monKey) && (!dataDic.ContainsKey("mid") || dataDic["mid"] == null)) {
@@ -561,10 +561,10 @@ namespace GalreTix
                     }
                 }
                 else {
-                    Global.log.PrintText("MapIds :: datadic is null!!!", 2);
+                    Global.log.PrintText("MapIds :: datadic is null!!!", Global.NORMAL_LEVEL);
                 }
             } catch (Exception e) {
-                Global.log.PrintText("MapIds :: Exception - " + e.Message, 2);
+                Global.log.PrintText("MapIds :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -591,7 +591,7 @@ namespace GalreTix
                     }
                 }
             } catch (Exception e) {
-                Global.log.PrintText("  GetFirstNElementsDic :: Exception - " + e.Message, 2);
+                Global.log.PrintText("  GetFirstNElementsDic :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return null;
@@ -613,12 +613,12 @@ namespace GalreTix
                 if(dataDic != null) {
                     if (isAutoDiscovery) {
                         // Limit to first n entries
-                        Global.log.PrintText("FilterChildDataDic :: auto discover is on - Limiting to n - "+childCount, 2);
+                        Global.log.PrintText("FilterChildDataDic :: auto discover is on - Limiting to n - "+childCount, Global.NORMAL_LEVEL);
                         filteredDic = GetFirstNElementsDic(dataDic, childCount);
                     }
                     else {
 
-                        Global.log.PrintText("FilterChildDataDic :: auto discover is off - filtering dic", 2);
+                        Global.log.PrintText("FilterChildDataDic :: auto discover is off - filtering dic", Global.NORMAL_LEVEL);
                         if (filterDic != null) {
                             // Filter only the key specified
                             filteredDic = new Dictionary<string, object>();
@@ -627,7 +627,7 @@ namespace GalreTix
                                 if (dataDic.ContainsKey(filterKey.Key)) {
                                     filteredDic.Add(filterKey.Key, dataDic[filterKey.Key]);
                                 }else {
-                                    Global.log.PrintText("FilterChildDataDic :: key - "+filterKey.Key+ " not found", 4);
+                                    Global.log.PrintText("FilterChildDataDic :: key - "+filterKey.Key+ " not found", Global.DEBUG_LEVEL);
                                 }
                             }
                         }
@@ -638,7 +638,7 @@ namespace GalreTix
                     filteredDic.Remove("auto_discovery");
                 }
             } catch (Exception e) {
-                Global.log.PrintText("  FilterChildDataDic :: Exception - " + e.Message, 2);
+                Global.log.PrintText("  FilterChildDataDic :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return filteredDic;
@@ -649,14 +649,14 @@ namespace GalreTix
                 if (File.Exists(file)) {
                     DateTime lastWriteTime = File.GetLastWriteTime(file);
                     if (DateTime.Now.Subtract(lastWriteTime).TotalSeconds >= interval) {
-                        Global.log.PrintText("IsFileUpdated :: returning false.....", 4);
+                        Global.log.PrintText("IsFileUpdated :: returning false.....", Global.DEBUG_LEVEL);
                         return false; // old file
                     }
                 } else {
-                    Global.log.PrintText("  IsFileUpdated :: file not present - " + file, 2);
+                    Global.log.PrintText("  IsFileUpdated :: file not present - " + file, Global.NORMAL_LEVEL);
                 }
             } catch (Exception e) {
-                Global.log.PrintText("  IsFileUpdated :: Exception - " + e.Message, 2);
+                Global.log.PrintText("  IsFileUpdated :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return true; // not able to figure out so returning true
@@ -675,13 +675,13 @@ namespace GalreTix
                         return JSONAdaptor.JSONFormatter.Instance.ToObject(fileString) as Hashtable;
                     }
                     else {
-                        Global.log.PrintText("ReadConfigFile :: File - " + file + " is empty", 2);
+                        Global.log.PrintText("ReadConfigFile :: File - " + file + " is empty", Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("  ReadConfigFile :: Exception - " + e.Message, 2);
+                Global.log.PrintText("  ReadConfigFile :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return null;
         }
@@ -701,7 +701,7 @@ namespace GalreTix
                 }
                 result = value.Substring(adjustedPosA);
             }catch(Exception e) {
-                Global.log.PrintText("GetStringAfterFromLast :: Exception -> " + e.Message, 2);
+                Global.log.PrintText("GetStringAfterFromLast :: Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
             return result;
         }
@@ -714,7 +714,7 @@ namespace GalreTix
                     error = perfJsonDic["Msg"].ToString();
                 }
             } catch (Exception e) {
-                Global.log.PrintText("GetPerfmonErrorFromPerfDic :: Exception -> " + e.Message, 2);
+                Global.log.PrintText("GetPerfmonErrorFromPerfDic :: Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return error;
@@ -783,18 +783,18 @@ namespace GalreTix
                         }
                         if (dataHash.ContainsKey("isRemote")) {
                             isRemote = dataHash["isRemote"].ToString();
-                            Global.log.PrintText("CreateAppElementHash :: isRemote - " + isRemote, 2);
+                            Global.log.PrintText("CreateAppElementHash :: isRemote - " + isRemote, Global.NORMAL_LEVEL);
                             newEleHash.Add("isRemote", isRemote);
                         }
 
                         if (isRemote != null && string.Equals(isRemote, "true", StringComparison.OrdinalIgnoreCase)) {
                             if (string.Equals(InstName, host)) {
-                                Global.log.PrintText("CreateAppElementHash :: cloudSQL ElementName - " + InstName, 2);
+                                Global.log.PrintText("CreateAppElementHash :: cloudSQL ElementName - " + InstName, Global.NORMAL_LEVEL);
                                 newEleHash.Add("ElementName", InstName);
                             }
                             else {
                                 newEleHash.Add("ElementName", InstName + "@" + host);
-                                Global.log.PrintText("CreateAppElementHash :: RemoteSQL ElementName - " + InstName + "@" + host, 2);
+                                Global.log.PrintText("CreateAppElementHash :: RemoteSQL ElementName - " + InstName + "@" + host, Global.NORMAL_LEVEL);
                             }
                         }
                         else {
@@ -803,7 +803,7 @@ namespace GalreTix
                     } 
                 }
             } catch (Exception e) {
-                Global.log.PrintText("CreateAppElementHash :: Exception - " + e.Message,2);
+                Global.log.PrintText("CreateAppElementHash :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return newEleHash;
@@ -824,7 +824,7 @@ namespace GalreTix
                     }
                 }
             } catch (Exception e) {
-                Global.log.PrintText("GetDecryptedValueFromDataHash :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetDecryptedValueFromDataHash :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return value;
@@ -836,13 +836,13 @@ namespace GalreTix
             try {
                 UpdateAppConfigFromFile();
                 string appConfigJsonStr = null;
-                Global.log.PrintText("CheckAndLoadAppConfig :: isappConfigUpdated - " + Global.appConfigFilePath, 2);
+                Global.log.PrintText("CheckAndLoadAppConfig :: isappConfigUpdated - " + Global.appConfigFilePath, Global.NORMAL_LEVEL);
                 if (File.Exists(Global.appConfigFilePath))
                 {
-                    Global.log.PrintText("CheckAndLoadAppConfig :: isappConfigUpdated - 1", 2);
-                    Global.log.PrintText("CheckAndLoadAppConfig :: isappConfigUpdated - 2", 2);
+                    Global.log.PrintText("CheckAndLoadAppConfig :: isappConfigUpdated - 1", Global.NORMAL_LEVEL);
+                    Global.log.PrintText("CheckAndLoadAppConfig :: isappConfigUpdated - 2", Global.NORMAL_LEVEL);
                     string isappConfigUpdated = Util.ReadReg(Global.monAgentKeyName, "AppConfigUpdated");
-                    Global.log.PrintText("CheckAndLoadAppConfig :: isappConfigUpdated - " + isappConfigUpdated + "  -- isStart --  " +isStart, 2);
+                    Global.log.PrintText("CheckAndLoadAppConfig :: isappConfigUpdated - " + isappConfigUpdated + "  -- isStart --  " +isStart, Global.NORMAL_LEVEL);
                     if ((!string.IsNullOrEmpty(isappConfigUpdated) && isappConfigUpdated.Equals("true+", StringComparison.OrdinalIgnoreCase)) || isStart)
                     {
                         //reset ongoing/pending queries for SQL create new connections.
@@ -864,15 +864,15 @@ namespace GalreTix
                         {
                             Global.AppConfiguration.Clear();
                         }
-                        Global.log.PrintText("CheckAndLoadAppConfig :: App config File updated...... Getting new json collected - " + Global.appConfigFilePath, 2);
+                        Global.log.PrintText("CheckAndLoadAppConfig :: App config File updated...... Getting new json collected - " + Global.appConfigFilePath, Global.NORMAL_LEVEL);
                         appConfigJsonStr = File.ReadAllText(Global.appConfigFilePath, Encoding.Unicode);
                         if (!string.IsNullOrEmpty(isappConfigUpdated) && isappConfigUpdated.Equals("true+", StringComparison.OrdinalIgnoreCase))
                         {
                             Util.WriteReg(Global.monAgentKeyName, "AppConfigUpdated", "false");
                         }
-                        Global.log.PrintText("CheckAndLoadAppConfig :: New json data - " + appConfigJsonStr, 2);
+                        Global.log.PrintText("CheckAndLoadAppConfig :: New json data - " + appConfigJsonStr, Global.NORMAL_LEVEL);
                         ArrayList appConfigArrayList = JSONAdaptor.JSONFormatter.Instance.ToObject(appConfigJsonStr) as ArrayList;
-                        Global.log.PrintText("CheckAndLoadAppConfig :: New json data - " + appConfigArrayList.Count, 2);
+                        Global.log.PrintText("CheckAndLoadAppConfig :: New json data - " + appConfigArrayList.Count, Global.NORMAL_LEVEL);
                         foreach (Hashtable appConfigHash in appConfigArrayList)
                         {
                             string app = appConfigHash["NAME"].ToString();
@@ -883,10 +883,10 @@ namespace GalreTix
                                 Hashtable newEleHash = CreateAppElementHash(dataHash);
                                 eleHash.Add(newEleHash["ElementName"], newEleHash);
                             }
-                            Global.log.PrintText("CheckAndLoadAppConfig :: New json data - " + app, 2);
+                            Global.log.PrintText("CheckAndLoadAppConfig :: New json data - " + app, Global.NORMAL_LEVEL);
                             Global.AppConfiguration.Add(app, eleHash);
                         }
-                        Global.log.PrintText("CheckAndLoadAppConfig :: New json data - " + Global.AppConfiguration.Count, 4);
+                        Global.log.PrintText("CheckAndLoadAppConfig :: New json data - " + Global.AppConfiguration.Count, Global.DEBUG_LEVEL);
                     }
                     else if (!string.IsNullOrEmpty(isappConfigUpdated) && isappConfigUpdated.Equals("dbkeystrue", StringComparison.OrdinalIgnoreCase))
                     {
@@ -896,12 +896,12 @@ namespace GalreTix
                 }
                 else
                 {
-                    Global.log.PrintText("CheckAndLoadAppConfig :: appConfigFile not available!!!", 2);
+                    Global.log.PrintText("CheckAndLoadAppConfig :: appConfigFile not available!!!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("CheckAndLoadAppConfig :: Exception - " + e.Message, 2);
+                Global.log.PrintText("CheckAndLoadAppConfig :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -912,18 +912,18 @@ namespace GalreTix
                 WriteDWORDReg(Global.monAgentKeyName, "LastAppDCTime", 0);
                 while (string.IsNullOrEmpty(Global._secValue))
                 {
-                    Global.log.PrintText("Waiting for App status Init", 2);
+                    Global.log.PrintText("Waiting for App status Init", Global.NORMAL_LEVEL);
                     string appconfFile = Global.agentInstallDir + "monitoring\\conf\\script-output\\Appconf.txt";
                     if (File.Exists(appconfFile))
                     {
-                        Global.log.PrintText("GetPluginKey1::" + appconfFile, 2);
+                        Global.log.PrintText("GetPluginKey1::" + appconfFile, Global.NORMAL_LEVEL);
                         Global._secValue = File.ReadAllText(appconfFile);
                         File.Delete(appconfFile);
                         break;
                     }
                     else
                     {
-                        Global.log.PrintText("GetPluginKey2::" + appconfFile, 2);
+                        Global.log.PrintText("GetPluginKey2::" + appconfFile, Global.NORMAL_LEVEL);
                         WriteReg(Global.monAgentKeyName, "AppMonitorStatus", "TRUE");
                         Thread.Sleep(30000);
                     }
@@ -931,7 +931,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("WaitForAppKey :: Exception - " + e.Message, 2);
+                Global.log.PrintText("WaitForAppKey :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -989,7 +989,7 @@ namespace GalreTix
 
                         if (!string.IsNullOrEmpty(host) && !string.IsNullOrEmpty(InstanceName))
                         {
-                            Global.log.PrintText("print - inside if", 2);
+                            Global.log.PrintText("print - inside if", Global.NORMAL_LEVEL);
                             resultHash = new Hashtable();
                             if (fileHash.Contains("CAN"))
                             {
@@ -1013,12 +1013,12 @@ namespace GalreTix
                             if (fileHash.ContainsKey("isDiscovered"))
                             {
                                 isDiscovered = fileHash["isDiscovered"].ToString();
-                                Global.log.PrintText("print - isDiscovered - " + isDiscovered, 2);
+                                Global.log.PrintText("print - isDiscovered - " + isDiscovered, Global.NORMAL_LEVEL);
                             }
                             if (fileHash.ContainsKey("isRemote"))
                             {
                                 isRemote = fileHash["isRemote"].ToString();
-                                Global.log.PrintText("print - isRemote - " + isRemote, 2);
+                                Global.log.PrintText("print - isRemote - " + isRemote, Global.NORMAL_LEVEL);
                             }
 
                             if (fileHash.Contains("encoded.authtype"))
@@ -1084,7 +1084,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ReturnHashFromFile :: Exception - " + e.Message,2);
+                Global.log.PrintText("ReturnHashFromFile :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return resultHash;
@@ -1112,14 +1112,14 @@ namespace GalreTix
                             string filter = appName + "_@*.txt";
                             ArrayList eachAppEleList = eachAppHash["Elements"] as ArrayList;
                             DirectoryInfo di = new DirectoryInfo(appDataPath);
-                            Global.log.PrintText("UpdateAppConfigFromFile :: going to check for files - " + filter, 2);
+                            Global.log.PrintText("UpdateAppConfigFromFile :: going to check for files - " + filter, Global.NORMAL_LEVEL);
                             FileInfo[] files = di.GetFiles(filter);
                             if (files != null && files.Length > 0) {
                                 foreach (FileInfo f in files) {
                                     Hashtable newEleHash = null;
 
                                     string file = f.Name.ToString();
-                                    Global.log.PrintText("UpdateAppConfigFromFile :: fileName - " + file, 2);
+                                    Global.log.PrintText("UpdateAppConfigFromFile :: fileName - " + file, Global.NORMAL_LEVEL);
                                     newEleHash = GetHashFromCredFile(f);
                                     if (newEleHash != null) {
                                         bool newHashMatched = false;
@@ -1130,7 +1130,7 @@ namespace GalreTix
                                         else if (newEleHash.Contains("InstanceName")) {
                                             newInstName = newEleHash["InstanceName"] as string;
                                         }
-                                        Global.log.PrintText("UpdateAppConfigFromFile :: adding newEleHash for " + newInstName, 2);
+                                        Global.log.PrintText("UpdateAppConfigFromFile :: adding newEleHash for " + newInstName, Global.NORMAL_LEVEL);
                                         foreach (Hashtable eachEle in eachAppEleList) {
                                             if (eachEle != null) {
                                                 string existingInstName = null;
@@ -1143,7 +1143,7 @@ namespace GalreTix
                                                 if (string.Equals(newInstName, existingInstName)) {
                                                     // EleMatched Found so removing the existing and adding the new one
                                                     newHashMatched = true;
-                                                    Global.log.PrintText("UpdateAppConfigFromFile :: Replacing new Hash", 2);
+                                                    Global.log.PrintText("UpdateAppConfigFromFile :: Replacing new Hash", Global.NORMAL_LEVEL);
                                                     eachAppEleList.Remove(eachEle);
                                                     eachAppEleList.Add(newEleHash);
                                                     isDataUpdated = true;
@@ -1155,19 +1155,19 @@ namespace GalreTix
 
                                         if (!newHashMatched) {
                                             // No existing Hash matched so adding it to the list
-                                            Global.log.PrintText("UpdateAppConfigFromFile :: adding new Hash", 2);
+                                            Global.log.PrintText("UpdateAppConfigFromFile :: adding new Hash", Global.NORMAL_LEVEL);
                                             eachAppEleList.Add(newEleHash);
                                             isDataUpdated = true;
                                             File.Delete(f.FullName);
                                         }
                                     }
                                     else {
-                                        Global.log.PrintText("UpdateAppConfigFromFile :: newEleHash is null", 2);
+                                        Global.log.PrintText("UpdateAppConfigFromFile :: newEleHash is null", Global.NORMAL_LEVEL);
                                     }
                                 }
                             }
                             else {
-                                Global.log.PrintText("UpdateAppConfigFromFile :: No files found for - " + appName, 2);
+                                Global.log.PrintText("UpdateAppConfigFromFile :: No files found for - " + appName, Global.NORMAL_LEVEL);
                             }
                             Hashtable custAppHash = new Hashtable();
                             custAppHash.Add("NAME", appName);
@@ -1186,12 +1186,12 @@ namespace GalreTix
                 }
                 else
                 {
-                    Global.log.PrintText("UpdateAppConfigFromFile :: AppConfDetails file doesn't exit !!! ", 2);
+                    Global.log.PrintText("UpdateAppConfigFromFile :: AppConfDetails file doesn't exit !!! ", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("UpdateAppConfigFromFile :: Exception - " + e.Message, 2);
+                Global.log.PrintText("UpdateAppConfigFromFile :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -1206,7 +1206,7 @@ namespace GalreTix
                 }
                 retVal = retVal * 1000;
             }catch(Exception e) {
-                Global.log.PrintText("GetPollInterval :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetPollInterval :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return retVal;
@@ -1219,11 +1219,11 @@ namespace GalreTix
                 {
                     if (!File.Exists(Global.databasesFilePath))
                     {
-                        Global.log.PrintText("UpdateDatabaseKeysFromFile :: Databases.txt file not found", 2);
+                        Global.log.PrintText("UpdateDatabaseKeysFromFile :: Databases.txt file not found", Global.NORMAL_LEVEL);
                         return;
                     }
 
-                    Global.log.PrintText("Reading Json File for Databases ..... ", 2);
+                    Global.log.PrintText("Reading Json File for Databases ..... ", Global.NORMAL_LEVEL);
                     String databasesJsonStr = File.ReadAllText(Global.databasesFilePath, Encoding.Unicode);
                     if (databasesJsonStr != null)
                     {
@@ -1231,20 +1231,20 @@ namespace GalreTix
                         if (individualDatabaseMapping != null)
                         {
                             Global.DatabaseKeys = individualDatabaseMapping;
-                        Global.log.PrintText("UpdateDatabaseKeysFromFile :: updated IndividualDatabaseMapping", 2);
+                        Global.log.PrintText("UpdateDatabaseKeysFromFile :: updated IndividualDatabaseMapping", Global.NORMAL_LEVEL);
                         }
                         else
                         {
-                        Global.log.PrintText("UpdateDatabaseKeysFromFile :: instance keys is obtained as null", 2);
+                        Global.log.PrintText("UpdateDatabaseKeysFromFile :: instance keys is obtained as null", Global.NORMAL_LEVEL);
                         }
                     }
                     else
                     {
-                        Global.log.PrintText("UpdateDatabaseKeysFromFile :: databasesJsonStr is null", 2);
+                        Global.log.PrintText("UpdateDatabaseKeysFromFile :: databasesJsonStr is null", Global.NORMAL_LEVEL);
                     }
 
                 } catch (Exception e) {
-                Global.log.PrintText("UpdateDatabaseKeysFromFile :: Exception - " + e.Message, 2);
+                Global.log.PrintText("UpdateDatabaseKeysFromFile :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                 }
            
         }
@@ -1256,12 +1256,12 @@ namespace GalreTix
             try {
 
                 if (string.IsNullOrEmpty(xmlFile)) {
-                    Global.log.PrintText("LoadXmlFile :: xmlFile is null.. hence returning", 2);
+                    Global.log.PrintText("LoadXmlFile :: xmlFile is null.. hence returning", Global.NORMAL_LEVEL);
                     return;
                 }
-                Global.log.PrintText("LoadXmlFile :: xml file - " + xmlFile, 2);
+                Global.log.PrintText("LoadXmlFile :: xml file - " + xmlFile, Global.NORMAL_LEVEL);
                 if (xdoc == null) {
-                    Global.log.PrintText("LoadXmlFile :: xdoc is null.Loading xml....", 2);
+                    Global.log.PrintText("LoadXmlFile :: xdoc is null.Loading xml....", Global.NORMAL_LEVEL);
                     xdoc = new XmlDocument();
                     xdoc.XmlResolver = null;
                     string xmlDir = Path.GetDirectoryName(xmlFile);
@@ -1274,14 +1274,14 @@ namespace GalreTix
                     if(Directory.Exists(xmlDir) && File.Exists(xmlFile)) {
                         xdoc.Load(xmlFile);
                     }else {
-                        Global.log.PrintText("LoadXmlFile :: " + xmlFile + " not found in " + xmlDir, 2);
+                        Global.log.PrintText("LoadXmlFile :: " + xmlFile + " not found in " + xmlDir, Global.NORMAL_LEVEL);
                     }
                 }
                 else {
-                    Global.log.PrintText("LoadXmlFile :: Skipping as xdoc is already loaded ", 2);
+                    Global.log.PrintText("LoadXmlFile :: Skipping as xdoc is already loaded ", Global.NORMAL_LEVEL);
                 }
             }catch(Exception e) {
-                Global.log.PrintText("LoadXmlFile :: Exception - " + e.Message, 2);
+                Global.log.PrintText("LoadXmlFile :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
     }

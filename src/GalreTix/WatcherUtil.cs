@@ -18,7 +18,7 @@ namespace GalreTix
                     int Compare = (int)(DateTime.Now - Global.dctime).TotalMinutes;
                     if (Compare > 7)
                     {
-                        Global.log.PrintText("last DC before " + Compare + "Min", LogLevel.Error);
+                        Global.log.PrintText("last DC before " + Compare + "Min", Global.NORMAL_LEVEL);
                         mon.RestartMonitoring();
                     }
                 }
@@ -31,12 +31,12 @@ namespace GalreTix
                     case ThreadState.WaitSleepJoin:
                         break;
                     default:
-                        Global.log.PrintText("StartWatcher :: " + currentState, LogLevel.Error);
+                        Global.log.PrintText("StartWatcher :: " + currentState, Global.NORMAL_LEVEL);
                         mon.RestartMonitoring();
                         break;
                 };
             };
-            Global.log.PrintText("Watcher Thread stopped  ", LogLevel.Error);
+            Global.log.PrintText("Watcher Thread stopped  ", Global.NORMAL_LEVEL);
         }
 
     }

@@ -71,15 +71,15 @@ namespace GalreTix
             Dictionary<string, object> result = null;
             try
             {
-                GalreTix.Global.log.PrintText("ConvertPSXmlToDic :: file - " + file, 2);
+                GalreTix.Global.log.PrintText("ConvertPSXmlToDic :: file - " + file, Global.NORMAL_LEVEL);
 
                 if (string.IsNullOrEmpty(file) || !File.Exists(file))
                 {
-                    GalreTix.Global.log.PrintText("ConvertPSXmlToDic :: file not found!!! - " + file, 2);
+                    GalreTix.Global.log.PrintText("ConvertPSXmlToDic :: file not found!!! - " + file, Global.NORMAL_LEVEL);
                     return null;
                 }
 
-                GalreTix.Global.log.PrintText("ConvertPSXmlToDic :: file content - " + File.ReadAllText(file), 2);
+                GalreTix.Global.log.PrintText("ConvertPSXmlToDic :: file content - " + File.ReadAllText(file), Global.NORMAL_LEVEL);
 
                 XmlDocument xmlDocument = new XmlDocument();
                 string xmlContent = File.ReadAllText(file);
@@ -91,7 +91,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                GalreTix.Global.log.PrintText("ConvertPSXmlToDic :: " + e.Message, 2);
+                GalreTix.Global.log.PrintText("ConvertPSXmlToDic :: " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return result;
@@ -181,7 +181,7 @@ namespace GalreTix
             }
             catch (Exception e)
             {
-                GalreTix.Global.log.PrintText("ParseObjects :: " + e.Message, 2);
+                GalreTix.Global.log.PrintText("ParseObjects :: " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return null;

@@ -43,12 +43,3 @@ namespace PerfMonitor.Model
         }
     }
 }
-
-namespace PerfMonitor
-{
-    enum LogLevelType
-    {
-        INFO = GalreTix.Global.NORMAL_LEVEL,
-        DEBUG = GalreTix.Global.DEBUG_LEVEL
-    }
-}

@@ -103,15 +103,15 @@ namespace GalreTix.Apps
                             wmiJson = wmiElement[i].Export();
                             apps[i].DCErrors.Add("WMI", wmiElement[i].executionErrors.ToString());
                         }
-                        Global.log.PrintText(perfmonJson, Log.Level.TEMP);
-                        Global.log.PrintText("CollectData :: Record data over For " + apps[i].AppName, Log.Level.DEBUG);
+                        Global.log.PrintText(perfmonJson, Global.DEBUG_LEVEL);
+                        Global.log.PrintText("CollectData :: Record data over For " + apps[i].AppName, Global.NORMAL_LEVEL);
 
                         if (!string.IsNullOrEmpty(perfmonJson))
                         {
                             string PerfWmiJson = JSonUtil.MergeJson(perfmonJson, wmiJson);
                             string jsonResult = UpdateData(PerfWmiJson, apps[i]);
 
-                            Global.log.PrintText("json data updated .....", Log.Level.DEBUG);
+                            Global.log.PrintText("json data updated .....", Global.NORMAL_LEVEL);
 
                             Hashtable root = JSONFormatter.Instance.ToObject(jsonResult) as Hashtable;
                             string midValue = DataCollection.GetJSONElementKey(apps[i].AppName, apps[i].name, "MONKEY");
@@ -128,11 +128,11 @@ namespace GalreTix.Apps
                             wmiJson = string.Empty;
                             perfmonJson = string.Empty;
 
-                            Global.log.PrintText("CollectData :: write data over",Log.Level.DEBUG);
+                            Global.log.PrintText("CollectData :: write data over",Global.NORMAL_LEVEL);
                         }
                         else
                         {
-                            Global.log.PrintText("CollectData :: UpdateJson -> json is NULL", Log.Level.DEBUG);
+                            Global.log.PrintText("CollectData :: UpdateJson -> json is NULL", Global.NORMAL_LEVEL);
                         }
 
                         //Reset the appService to reuse for the next app
@@ -144,13 +144,13 @@ namespace GalreTix.Apps
                     }
                     else
                     {
-                        Global.log.PrintText("CollectData :: Monitor Activated is " + APP_MONITOR_ACTIVATED, Log.Level.DEBUG);
+                        Global.log.PrintText("CollectData :: Monitor Activated is " + APP_MONITOR_ACTIVATED, Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("CollectData :: AppicationMonitor..... " + e.ToString(), Log.Level.DEBUG);
+                Global.log.PrintText("CollectData :: AppicationMonitor..... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -159,7 +159,7 @@ namespace GalreTix.Apps
             for (int i = 0; i < appCount; i++)
             {
                 DataCollection.SetJSONElementKey(apps[i].AppName, apps[i].name, "LastCreatedJSONNum", apps[i].fileCount + "");
-                Global.log.PrintText("Updated conf file for ...... " + apps[i].AppName , Log.Level.DEBUG); 
+                Global.log.PrintText("Updated conf file for ...... " + apps[i].AppName , Global.NORMAL_LEVEL); 
             }
         }
 
@@ -188,13 +188,13 @@ namespace GalreTix.Apps
                     }
                     catch (Exception e)
                     {
-                        Global.log.PrintText("Reading Json File Details..... " + e.ToString(), Log.Level.DEBUG);
+                        Global.log.PrintText("Reading Json File Details..... " + e.ToString(), Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Init Json Details..... " + e.ToString(), Log.Level.DEBUG);
+                Global.log.PrintText("Init Json Details..... " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -289,12 +289,12 @@ namespace GalreTix.Apps
                                             apps[appsCount].perfmonxml = xmlfile;
                                             dataFound = true;
 
-                                            Global.log.PrintText("GetMonitorDetails  :: " + monitorName + " found", Log.Level.DEBUG);
+                                            Global.log.PrintText("GetMonitorDetails  :: " + monitorName + " found", Global.NORMAL_LEVEL);
 
                                         }
                                         catch (Exception e)
                                         {
-                                            Global.log.PrintText("GetMonitorDetails Storing Data.... :: " + e.ToString(), Log.Level.DEBUG);
+                                            Global.log.PrintText("GetMonitorDetails Storing Data.... :: " + e.ToString(), Global.NORMAL_LEVEL);
                                         }
                                     }
                                 }
@@ -305,7 +305,7 @@ namespace GalreTix.Apps
                     }
                     catch (Exception e)
                     {
-                        Global.log.PrintText("GetMonitorDetails :: " + e.ToString(), Log.Level.DEBUG);
+                        Global.log.PrintText("GetMonitorDetails :: " + e.ToString(), Global.NORMAL_LEVEL);
                     }
 
                 }
@@ -317,7 +317,7 @@ namespace GalreTix.Apps
 
         private string UpdateData(string json, App Appsx)
         {
-            Global.log.PrintText("Updating json data .....", Log.Level.DEBUG);
+            Global.log.PrintText("Updating json data .....", Global.NORMAL_LEVEL);
 
             Hashtable rootJson = JSONFormatter.Instance.ToObject(json) as Hashtable;
 
@@ -330,7 +330,7 @@ namespace GalreTix.Apps
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("UpdateData :: " + e.Message, Log.Level.DEBUG);
+                    Global.log.PrintText("UpdateData :: " + e.Message, Global.NORMAL_LEVEL);
                 }
             }
             else if (Appsx.AppName.Equals("AD"))
@@ -342,23 +342,23 @@ namespace GalreTix.Apps
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("UpdateData :: " + e.Message, Log.Level.DEBUG);
+                    Global.log.PrintText("UpdateData :: " + e.Message, Global.NORMAL_LEVEL);
                 }
             }
             else if (Appsx.AppName.Equals("SKYPEB"))
             {
-                Global.log.PrintText("##TEST## :: skype1", Log.Level.DEBUG);
+                Global.log.PrintText("##TEST## :: skype1", Global.NORMAL_LEVEL);
                 try
                 {
-                    Global.log.PrintText("##TEST## :: skype2", Log.Level.DEBUG);
+                    Global.log.PrintText("##TEST## :: skype2", Global.NORMAL_LEVEL);
                     rootJson = JSONFormatter.Instance.ToObject(GetSkypeBServiceDetails(JSONFormatter.Instance.ToJSON(rootJson), Appsx)) as Hashtable;
-                    Global.log.PrintText("##TEST## :: skype3", Log.Level.DEBUG);
+                    Global.log.PrintText("##TEST## :: skype3", Global.NORMAL_LEVEL);
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("UpdateData :: " + e.Message, Log.Level.DEBUG);
+                    Global.log.PrintText("UpdateData :: " + e.Message, Global.NORMAL_LEVEL);
                 }
-                Global.log.PrintText("##TEST## :: skype4", Log.Level.DEBUG);
+                Global.log.PrintText("##TEST## :: skype4", Global.NORMAL_LEVEL);
             }
 
             string json2 = JSONFormatter.Instance.ToJSON(rootJson);
@@ -387,7 +387,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("AddStatusDetails :: " + e.Message, Log.Level.DEBUG);
+                Global.log.PrintText("AddStatusDetails :: " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -427,7 +427,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("AddStatusDetails :: " + e.Message, Log.Level.DEBUG);
+                Global.log.PrintText("AddStatusDetails :: " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -467,7 +467,7 @@ namespace GalreTix.Apps
             }
             catch(Exception e)
             {
-                Global.log.PrintText("ReturnUpdatedADPerf :: " + e.Message, Log.Level.DEBUG);
+                Global.log.PrintText("ReturnUpdatedADPerf :: " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -491,7 +491,7 @@ namespace GalreTix.Apps
                 if (System.IO.File.Exists(Global.adSamInfoFilePath))
                 {
                     Hashtable keyValues = JSONFormatter.Instance.ToObject(System.IO.File.ReadAllText(Global.adSamInfoFilePath, Encoding.Unicode)) as Hashtable;
-                    Global.log.PrintText("GetSAMUpdatedADJson :: 4" + System.IO.File.ReadAllText(Global.adSamInfoFilePath, Encoding.Unicode), Log.Level.DEBUG);
+                    Global.log.PrintText("GetSAMUpdatedADJson :: 4" + System.IO.File.ReadAllText(Global.adSamInfoFilePath, Encoding.Unicode), Global.NORMAL_LEVEL);
                     if (keyValues != null && keyValues.ContainsKey("ComputerCount") && keyValues.ContainsKey("UserCount"))
                     {
                         totalNewMachines = Convert.ToInt32(keyValues["ComputerCount"]);
@@ -524,7 +524,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSAMUpdatedADJson :: " + e.Message, Log.Level.DEBUG);
+                Global.log.PrintText("GetSAMUpdatedADJson :: " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return rootJson;
@@ -607,7 +607,7 @@ namespace GalreTix.Apps
 
                             if (dataDic != null)
                             {
-                                Global.log.PrintText("Biztalk :: FilterBiztalkChild :: updating dataDic..... for " + key, Log.Level.DEBUG);
+                                Global.log.PrintText("Biztalk :: FilterBiztalkChild :: updating dataDic..... for " + key, Global.NORMAL_LEVEL);
 
                                 dataHash.Remove(key);
                                 dataHash.Add(key, dataDic);
@@ -618,7 +618,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSAMUpdatedADJson :: " + e.Message, Log.Level.DEBUG);
+                Global.log.PrintText("GetSAMUpdatedADJson :: " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 

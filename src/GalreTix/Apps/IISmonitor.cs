@@ -55,13 +55,13 @@ namespace GalreTix.Apps
                 iisService.Start(iisApp.xmlName);
                 iisService.RecordData();
                 s = iisService.Export();
-                Global.log.PrintText(s, 4);
+                Global.log.PrintText(s, Global.DEBUG_LEVEL);
                 Global.log.PrintText("CollectData :: Record data over");
                 if (!String.IsNullOrEmpty(s))
                 {
                     iisApp.DCErrors.Add("Perfmon", Util.GetPerfmonErrorFromPerfDic(Util.JSONStringToDictionary(s)));
                     string fileName = UpdateData(s);
-                    Global.log.PrintText("json data updated ....." + s, 4);
+                    Global.log.PrintText("json data updated ....." + s, Global.DEBUG_LEVEL);
                     iisApp.WriteFile(fileName);
                     Global.log.PrintText("CollectData :: write data over");
                 }

@@ -67,13 +67,13 @@ namespace GalreTix.Apps
 
                 if (!Directory.Exists(clusterOnChangeDir))
                 {
-                    Global.log.PrintText($"GetSQLAG :: Going to create Cluster data directory.....", PrintStatements.Level2);
+                    Global.log.PrintText($"GetSQLAG :: Going to create Cluster data directory.....", Global.NORMAL_LEVEL);
                     Directory.CreateDirectory(clusterOnChangeDir);
                 }
             }
             catch (Exception ex)
             {
-                Global.log.PrintText($"GetSQLAG :: Exception - {ex.Message}", PrintStatements.Level2);
+                Global.log.PrintText($"GetSQLAG :: Exception - {ex.Message}", Global.NORMAL_LEVEL);
             }
         }
 
@@ -83,7 +83,7 @@ namespace GalreTix.Apps
             
             try
             {
-                Global.log.PrintText($"GetSQLAG :: inside init()", PrintStatements.Level2);
+                Global.log.PrintText($"GetSQLAG :: inside init()", Global.NORMAL_LEVEL);
 
                 if (GetSqlAGNames())
                 {
@@ -102,7 +102,7 @@ namespace GalreTix.Apps
 
                         sqlAGApp[index].instanceName = GetJSONElementKey("SQLAG", agElement[index], "InstanceName");
 
-                        Global.log.PrintText($"SQLAG :: Perfmon Services {agElement[index]}", PrintStatements.Level2);
+                        Global.log.PrintText($"SQLAG :: Perfmon Services {agElement[index]}", Global.NORMAL_LEVEL);
 
                         string lastcreatedID = GetJSONElementKey("SQLAG", agElement[index], "LastCreatedJSONNum");
 
@@ -120,12 +120,12 @@ namespace GalreTix.Apps
                             Dictionary<string, string> attributeToFind = new Dictionary<string, string>();
                             if (sqlAGApp[index].instanceName.Equals("SQLSERVER"))
                             {
-                                Global.log.PrintText($"SQLAG :: Init :: Current instance: {sqlAGApp[index].instanceName} - Default Instance", PrintStatements.Level2);
+                                Global.log.PrintText($"SQLAG :: Init :: Current instance: {sqlAGApp[index].instanceName} - Default Instance", Global.NORMAL_LEVEL);
                                 attributeToFind["[0]"] = "SQLServer";
                             }
                             else
                             {
-                                Global.log.PrintText($"SQLAG :: Init :: Current instance: {sqlAGApp[index].instanceName} - Named Instance", PrintStatements.Level2);
+                                Global.log.PrintText($"SQLAG :: Init :: Current instance: {sqlAGApp[index].instanceName} - Named Instance", Global.NORMAL_LEVEL);
                                 if (sqlAGApp[index].instanceName.Equals("_SQLSERVER"))
                                 {
                                     attributeToFind["[0]"] = "MSSQL$SQLSERVER";
@@ -141,7 +141,7 @@ namespace GalreTix.Apps
                         }
                         else
                         {
-                            Global.log.PrintText($"SQLAG :: Init :: ERROR in {agElement[index].Split('@')[1]}{sqlAGApp[index].instanceName}", PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: Init :: ERROR in {agElement[index].Split('@')[1]}{sqlAGApp[index].instanceName}", Global.NORMAL_LEVEL);
                             return false;
                         }
 
@@ -151,7 +151,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText($"GetSQLAG :: Init :: Exception - {e.Message}", PrintStatements.Level2);
+                Global.log.PrintText($"GetSQLAG :: Init :: Exception - {e.Message}", Global.NORMAL_LEVEL);
                 return false;
             }
             AppPollInterval = Global.pollInterval * 1000;
@@ -175,51 +175,51 @@ namespace GalreTix.Apps
                     Dictionary<string, object> resultData = new Dictionary<string, object>();
                     List<string> colToIgnore = new List<string>();
 
-                    Global.log.PrintHeader($"SQLAG :: CollectData :: Current SQLAG :: {agElement[index]}", PrintStatements.Level2);
+                    Global.log.PrintHeader($"SQLAG :: CollectData :: Current SQLAG :: {agElement[index]}", Global.NORMAL_LEVEL);
                     string ischildDiscover = GetJSONElementKey("SQLAG", agElement[index], "IsChildDiscover");
-                    Global.log.PrintText($"SQLAG :: CollectData :: ischildDiscover - {ischildDiscover}", PrintStatements.Level2);
+                    Global.log.PrintText($"SQLAG :: CollectData :: ischildDiscover - {ischildDiscover}", Global.NORMAL_LEVEL);
 
                     if (ischildDiscover.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) && !Global.skipDC)
                     {
-                        Global.log.PrintText("SQLAG :: CollectData :: going to start ConnectAndDiscoverSQLAGChild :: ischilddiscover - true", PrintStatements.Level2);
+                        Global.log.PrintText("SQLAG :: CollectData :: going to start ConnectAndDiscoverSQLAGChild :: ischilddiscover - true", Global.NORMAL_LEVEL);
                         ConnectAndDiscoverSQLAGChild(sqlAGApp[index].instanceName, agElement[index].Split('@')[1], sqlUtil[index]);
                     }
 
                     string monitorActivated = GetJSONElementKey("SQLAG", agElement[index], "MONITORACTIVATED");
                     if (monitorActivated.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        Global.log.PrintText($"SQLAG :: CollectData :: getting sql connection", PrintStatements.Level2);
+                        Global.log.PrintText($"SQLAG :: CollectData :: getting sql connection", Global.NORMAL_LEVEL);
                         SqlConnection sqlCon = sqlUtil[index].GetSQLConnection();
 
                         if (sqlCon != null)
                         {
-                            Global.log.PrintText($"SQLAG :: CollectData :: sqlCon opened successfully", PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: CollectData :: sqlCon opened successfully", Global.NORMAL_LEVEL);
                         }
                         else
                         {
-                            Global.log.PrintText($"SQLAG :: CollectData :: sqlCon is null", PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: CollectData :: sqlCon is null", Global.NORMAL_LEVEL);
                         }
 
-                        Global.log.PrintText($"SQLAG :: CollectData :: monitorActivated - TRUE", PrintStatements.Level2);
+                        Global.log.PrintText($"SQLAG :: CollectData :: monitorActivated - TRUE", Global.NORMAL_LEVEL);
                         string sendAGConfig = GetJSONElementKey("SQLAG", agElement[index], "SendAGConfig");
                         int sqlStatus = SQLMonitor.GetOverallStatus(sqlAGApp[index].instanceName);
 
                         if (sqlStatus != 0 && sqlStatus != -1)
                         {
-                            Global.log.PrintText($"SQLAG :: CollectData :: sql status active", PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: CollectData :: sql status active", Global.NORMAL_LEVEL);
                             anyAGOnline = true;
 
                             if ((databaseDict.Count < 0 || !databaseDict.ContainsKey(sqlAGApp[index].instanceName) || ! (databaseDict[sqlAGApp[index].instanceName] as Dictionary<string, object>).ContainsKey(agElement[index].Split('@')[1]) ))
                             {
-                                Global.log.PrintText($"SQLAG :: CollectData :: Updating DB List for - {agElement[index].Split('@')[1]}", PrintStatements.Level2);
+                                Global.log.PrintText($"SQLAG :: CollectData :: Updating DB List for - {agElement[index].Split('@')[1]}", Global.NORMAL_LEVEL);
                                 ConnectAndDiscoverSQLAGChild(sqlAGApp[index].instanceName, agElement[index].Split('@')[1], sqlUtil[index], "Database", sqlCon);
                             }
 
                             if (sendAGConfig.Equals("TRUE"))
                             {
-                                Global.log.PrintText($"SQLAG :: CollectData :: going to CheckAndStartConfigThread", PrintStatements.Level2);
+                                Global.log.PrintText($"SQLAG :: CollectData :: going to CheckAndStartConfigThread", Global.NORMAL_LEVEL);
                                 CheckAndStartConfigThread();
-                                Global.log.PrintText($"SQLAG :: CollectData :: SendAgConfig is TRUE", PrintStatements.Level2);
+                                Global.log.PrintText($"SQLAG :: CollectData :: SendAgConfig is TRUE", Global.NORMAL_LEVEL);
                                 sqlUtil[index].ConnectAndCollectData(ref resultData, ref colToIgnore, false, null, sqlCon);
                                 sqlAGApp[index].DCErrors.Add("Exceptions", colToIgnore);
 
@@ -228,7 +228,7 @@ namespace GalreTix.Apps
                                     // Check and add Query Data
                                     if (resultData != null && resultData.ContainsKey("AG_Details"))
                                     {
-                                        Global.log.PrintText($"SQLAG :: CollectData :: adding queryData - AG_Details", PrintStatements.Level2);
+                                        Global.log.PrintText($"SQLAG :: CollectData :: adding queryData - AG_Details", Global.NORMAL_LEVEL);
                                         try 
                                         { 
                                             Dictionary<string, object> mergedDic = Util.MergeDictionaries((resultData["AG_Details"] as Dictionary<string, object>), null);
@@ -236,13 +236,13 @@ namespace GalreTix.Apps
                                             // Rep and Db count is used for status threshold evaluation
                                             if (resultData.ContainsKey("AG_REP_COUNT") && resultData["AG_REP_COUNT"] != null)
                                             {
-                                                Global.log.PrintText($"SQLAG :: CollectData :: AG_REP_COUNT", PrintStatements.Level2);
+                                                Global.log.PrintText($"SQLAG :: CollectData :: AG_REP_COUNT", Global.NORMAL_LEVEL);
                                                 mergedDic = Util.MergeDictionaries(mergedDic, resultData["AG_REP_COUNT"] as Dictionary<string, object>);
                                             }
 
                                             if (resultData.ContainsKey("AG_DB_COUNT") && resultData["AG_DB_COUNT"] != null)
                                             {
-                                                Global.log.PrintText($"SQLAG :: CollectData :: AG_DB_COUNT", PrintStatements.Level2);
+                                                Global.log.PrintText($"SQLAG :: CollectData :: AG_DB_COUNT", Global.NORMAL_LEVEL);
                                                 mergedDic = Util.MergeDictionaries(mergedDic, resultData["AG_DB_COUNT"] as Dictionary<string, object>);
                                             }
 
@@ -252,29 +252,29 @@ namespace GalreTix.Apps
                                             }
                                             else
                                             {
-                                                Global.log.PrintText($"SQLAG :: CollectData :: mergedDic is null", PrintStatements.Level2);
+                                                Global.log.PrintText($"SQLAG :: CollectData :: mergedDic is null", Global.NORMAL_LEVEL);
                                             }
                                         }
                                         catch(Exception ex)
                                         {
-                                            Global.log.PrintText($"SQLAG :: CollectData :: Exception - AG_Details merging :: Message - {ex.Message}", PrintStatements.Level2);
+                                            Global.log.PrintText($"SQLAG :: CollectData :: Exception - AG_Details merging :: Message - {ex.Message}", Global.NORMAL_LEVEL);
                                         }
                                     }
 
                                     // Check and add Query Data
                                     if (resultData != null && resultData.ContainsKey("AG_Replica"))
                                     {
-                                        Global.log.PrintText($"SQLAG :: CollectData :: processing AG_Replica", PrintStatements.Level2);
+                                        Global.log.PrintText($"SQLAG :: CollectData :: processing AG_Replica", Global.NORMAL_LEVEL);
                                         // Add ReplicaRole to the Discovery Data
                                         var replicaData = resultData["AG_Replica"] as Dictionary<string, object>;
-                                        Global.log.PrintText($"SQLAG :: CollectData :: Replica - {sqlAGApp[index].repName}", PrintStatements.Level2);
+                                        Global.log.PrintText($"SQLAG :: CollectData :: Replica - {sqlAGApp[index].repName}", Global.NORMAL_LEVEL);
 
                                         if (replicaData.ContainsKey(sqlAGApp[index].repName))
                                         {
                                             var repDetails = replicaData[sqlAGApp[index].repName] as Dictionary<string, object>;
                                             if (repDetails.ContainsKey("Rd"))
                                             {
-                                                Global.log.PrintText($"SQLAG :: CollectData :: Replica Role - {replicaRole}", PrintStatements.Level2);
+                                                Global.log.PrintText($"SQLAG :: CollectData :: Replica Role - {replicaRole}", Global.NORMAL_LEVEL);
                                                 replicaRole = repDetails["Rd"].ToString();
                                             }
                                             dbDCData.Add("AG_Replica", resultData["AG_Replica"]);
@@ -282,50 +282,50 @@ namespace GalreTix.Apps
                                             // AG_Databases will be empty for secondary Replica
                                             if (resultData != null && resultData.ContainsKey("AG_Databases"))
                                             {
-                                                Global.log.PrintText($"SQLAG :: CollectData :: adding AG_Databases", PrintStatements.Level2);
+                                                Global.log.PrintText($"SQLAG :: CollectData :: adding AG_Databases", Global.NORMAL_LEVEL);
                                                 dbDCData.Add("AG_Databases", resultData["AG_Databases"]);
                                             }
                                             else
                                             {
-                                                Global.log.PrintText($"SQLAG :: CollectData :: AG_Database is empty", PrintStatements.Level2);                                                
+                                                Global.log.PrintText($"SQLAG :: CollectData :: AG_Database is empty", Global.NORMAL_LEVEL);                                                
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        Global.log.PrintText($"SQLAG :: CollectData :: data for replica {sqlAGApp[index].repName} is empty", PrintStatements.Level2);
+                                        Global.log.PrintText($"SQLAG :: CollectData :: data for replica {sqlAGApp[index].repName} is empty", Global.NORMAL_LEVEL);
                                     }
                                 }
                                 catch (System.Exception e)
                                 {
-                                    Global.log.PrintText($"SQLAG :: CollectData :: Exception - AG_Replica" + e.ToString(), PrintStatements.Level2);
+                                    Global.log.PrintText($"SQLAG :: CollectData :: Exception - AG_Replica" + e.ToString(), Global.NORMAL_LEVEL);
                                 }
                             }
                             else
                             {
-                                Global.log.PrintText($"SQLAG :: CollectData :: SendAgConfig is False !!!", PrintStatements.Level2);
+                                Global.log.PrintText($"SQLAG :: CollectData :: SendAgConfig is False !!!", Global.NORMAL_LEVEL);
                             }
 
 
                             // Collect Perfmon data
                             if (!perfmonData.ContainsKey(sqlAGApp[index].instanceName))
                             {
-                                Global.log.PrintText($"SQLAG :: CollectData :: collecting perfmon data", PrintStatements.Level2);
+                                Global.log.PrintText($"SQLAG :: CollectData :: collecting perfmon data", Global.NORMAL_LEVEL);
                                 SqlAGService[index].Start(sqlAGApp[index].config);
                                 SqlAGService[index].RecordData();
                                 string sample = SqlAGService[index].Export();
                                 // no need to stop perfmondata, but when change in AG adding reset data is needed
-                                Global.log.PrintText($"SQLAG :: CollectData :: perfData - {sample}", PrintStatements.Level2);
+                                Global.log.PrintText($"SQLAG :: CollectData :: perfData - {sample}", Global.NORMAL_LEVEL);
                                 SqlAGService[index].ResetData();
 
                                 if (!string.IsNullOrEmpty(sample))
                                 {
-                                    Global.log.PrintText($"SQLAG :: CollectData :: perfData to Dict", PrintStatements.Level2);
+                                    Global.log.PrintText($"SQLAG :: CollectData :: perfData to Dict", Global.NORMAL_LEVEL);
                                     if (JSONAdaptor.JSONFormatter.Instance.ToObject(sample) is Hashtable hashTable)
                                     {
                                         Dictionary<string, object> perfDict = Util.HashTableToDictionary(hashTable);
                                         perfmonData.Add(sqlAGApp[index].instanceName, perfDict);
-                                        Global.log.PrintText($"SQLAG :: CollectData :: perfDataDict done", PrintStatements.Level2);
+                                        Global.log.PrintText($"SQLAG :: CollectData :: perfDataDict done", Global.NORMAL_LEVEL);
                                     }
                                 }
                             }
@@ -339,7 +339,7 @@ namespace GalreTix.Apps
 
                                     if (perfData.ContainsKey("SQLAG"))
                                     {
-                                        Global.log.PrintText($"SQLAG :: CollectData :: perfmon - adding SQLAG", PrintStatements.Level2);
+                                        Global.log.PrintText($"SQLAG :: CollectData :: perfmon - adding SQLAG", Global.NORMAL_LEVEL);
                                         var AGDetailsPerfDic = perfData["SQLAG"] as Dictionary<string, object>;
                                         if (AGDetailsPerfDic.ContainsKey(agElement[index].Split('@')[1]))
                                         {
@@ -357,7 +357,7 @@ namespace GalreTix.Apps
                                                 }
                                                 else
                                                 {
-                                                    Global.log.PrintText($"SQLAG :: CollectData :: merging AG_Details - mergedDict is null", PrintStatements.Level2);
+                                                    Global.log.PrintText($"SQLAG :: CollectData :: merging AG_Details - mergedDict is null", Global.NORMAL_LEVEL);
                                                 }
                                             }
                                             else
@@ -369,7 +369,7 @@ namespace GalreTix.Apps
                                     }
                                     else
                                     {
-                                        Global.log.PrintText($"GetSQLAG :: SQLAG key not found", PrintStatements.Level2);
+                                        Global.log.PrintText($"GetSQLAG :: SQLAG key not found", Global.NORMAL_LEVEL);
                                     }
 
                                     // Add database dictionary for current instance
@@ -380,30 +380,30 @@ namespace GalreTix.Apps
                                         {
                                             if (perfData.ContainsKey("AG_Databases_Perf"))
                                             {
-                                                Global.log.PrintText($"SQLAG :: CollectData :: perfmon - adding AG_Databases_Perf", PrintStatements.Level2);
+                                                Global.log.PrintText($"SQLAG :: CollectData :: perfmon - adding AG_Databases_Perf", Global.NORMAL_LEVEL);
                                                 var agDatabasePerfDic = returnFilteredDictKeys(perfData["AG_Databases_Perf"] as Dictionary<string, object>, currentDatabaseList[agElement[index].Split('@')[1]] as List<string>);
                                                 dbDCData.Add("AG_Databases_Perf", agDatabasePerfDic);
                                             }
                                             else
                                             {
-                                                Global.log.PrintText($"GetSQLAG :: AGDatabases key not found", PrintStatements.Level2);
+                                                Global.log.PrintText($"GetSQLAG :: AGDatabases key not found", Global.NORMAL_LEVEL);
                                             }
                                         }
                                         else
                                         {
-                                            Global.log.PrintText($"GetSQLAG :: Databases List empty for :: {agElement[index].Split('@')[1]}", PrintStatements.Level2);
+                                            Global.log.PrintText($"GetSQLAG :: Databases List empty for :: {agElement[index].Split('@')[1]}", Global.NORMAL_LEVEL);
                                         }
                                     }
 
                                     if (perfData.ContainsKey("AG_Replica_Perf"))
                                     {
-                                        Global.log.PrintText($"SQLAG :: CollectData :: perfmon - adding AG_Replica_Perf", PrintStatements.Level2);
+                                        Global.log.PrintText($"SQLAG :: CollectData :: perfmon - adding AG_Replica_Perf", Global.NORMAL_LEVEL);
                                         var agReplicaPerfDic = returnFilteredDictKeys(perfData["AG_Replica_Perf"] as Dictionary<string, object>, null, agElement[index].Split('@')[1]);
                                         dbDCData.Add("AG_Replica_Perf", agReplicaPerfDic);
                                     }
                                     else
                                     {
-                                        Global.log.PrintText($"SQLAG :: CollectData :: AGReplicas key not found", PrintStatements.Level2);
+                                        Global.log.PrintText($"SQLAG :: CollectData :: AGReplicas key not found", Global.NORMAL_LEVEL);
                                     }
 
                                     dbDCData.Add("ErrCode", perfData["ErrCode"]);
@@ -413,12 +413,12 @@ namespace GalreTix.Apps
                             }
                             catch (Exception ex)
                             {
-                                Global.log.PrintText($"SQLAG :: CollectData :: Exception - perfmon parse error ......" + ex.ToString(), PrintStatements.Level2);
+                                Global.log.PrintText($"SQLAG :: CollectData :: Exception - perfmon parse error ......" + ex.ToString(), Global.NORMAL_LEVEL);
                             }
                         }
                         else
                         {
-                            Global.log.PrintText($"SQLAG :: CollectData :: {sqlAGApp[index].instanceName} :: status down ......", PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: CollectData :: {sqlAGApp[index].instanceName} :: status down ......", Global.NORMAL_LEVEL);
                         }
 
                         // Adding SQLAG Mid
@@ -436,48 +436,48 @@ namespace GalreTix.Apps
                         }
                         else
                         {
-                            Global.log.PrintText($"SQLAG :: CollectData :: SQL Cluster Data is NULL !!!", PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: CollectData :: SQL Cluster Data is NULL !!!", Global.NORMAL_LEVEL);
                         }
 
                         dbDCData.Add("ST", sqlStatus);
                         dbDCData.Add("ct", Util.GetCurrentMillis().ToString());
                         dbDCData.Add("repname", sqlAGApp[index].repName);
-                        Global.log.PrintText($"SQLAG :: CollectData :: going to map ids....", PrintStatements.Level2);
+                        Global.log.PrintText($"SQLAG :: CollectData :: going to map ids....", Global.NORMAL_LEVEL);
 
                         if (!String.IsNullOrEmpty(replicaRole) && replicaRole.Equals("PRIMARY"))
                         {
-                            Global.log.PrintText($"SQLAG :: CollectData :: replica role - PRIMARY", PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: CollectData :: replica role - PRIMARY", Global.NORMAL_LEVEL);
                             Util.MapIds(agConfigInfoFile[index], dbDCData, GetJSONElementKey("SQLAG", agElement[index], "MONKEY"), true);
                         }
                         else if (!String.IsNullOrEmpty(replicaRole) && replicaRole.Equals("SECONDARY"))
                         {
-                            Global.log.PrintText($"SQLAG :: CollectData :: replica role - SECONDARY", PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: CollectData :: replica role - SECONDARY", Global.NORMAL_LEVEL);
                             Util.MapIds(agConfigInfoFile[index], dbDCData, GetJSONElementKey("SQLAG", agElement[index], "MONKEY"));
                         }
 
                         string dcvalues = JSONAdaptor.JSONFormatter.Instance.ToJSON(dbDCData);
 
-                        Global.log.PrintText("SQLAG :: CollectData :: DC Json:: " + dcvalues, PrintStatements.Level4);
+                        Global.log.PrintText("SQLAG :: CollectData :: DC Json:: " + dcvalues, Global.DEBUG_LEVEL);
                         sqlAGApp[index].WriteFile(dcvalues);
                         
                         sqlAGApp[index].ClearDCErrors();
 
                         if (sqlCon != null)
                         {
-                            Global.log.PrintText($"SQLAG :: CollectData :: closing sqlCon", PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: CollectData :: closing sqlCon", Global.NORMAL_LEVEL);
                             sqlUtil[index].SQLCloseConnection(sqlCon);
                         } else
                         {
-                            Global.log.PrintText($"SQLAG :: CollectData :: sqlCon already closed", PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: CollectData :: sqlCon already closed", Global.NORMAL_LEVEL);
                         } 
                     }
                     else
                     {
-                        Global.log.PrintText($"SQLAG :: CollectData :: {agElement[index].Split('@')[1]}Monitor Activated is {monitorActivated}", PrintStatements.Level2);
+                        Global.log.PrintText($"SQLAG :: CollectData :: {agElement[index].Split('@')[1]}Monitor Activated is {monitorActivated}", Global.NORMAL_LEVEL);
                     }
                 }
 
-                Global.log.PrintText($"SQLAG :: CollectData :: clearing perfmonData.....", PrintStatements.Level2);
+                Global.log.PrintText($"SQLAG :: CollectData :: clearing perfmonData.....", Global.NORMAL_LEVEL);
                 perfmonData.Clear();
 
                 if (!anyAGOnline)
@@ -487,7 +487,7 @@ namespace GalreTix.Apps
             }
             catch (System.Exception e)
             {
-                Global.log.PrintText("SQLAG :: CollectData :: Exception - " + e.Message, PrintStatements.Level2);
+                Global.log.PrintText("SQLAG :: CollectData :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -520,7 +520,7 @@ namespace GalreTix.Apps
             }
             catch (Exception ex)
             {
-                Global.log.PrintText($"GetSQLAG :: returnFilteredDictKeys :: Exception - " + ex.ToString(), PrintStatements.Level2);
+                Global.log.PrintText($"GetSQLAG :: returnFilteredDictKeys :: Exception - " + ex.ToString(), Global.NORMAL_LEVEL);
             }
             return filterDict;
         }
@@ -539,26 +539,26 @@ namespace GalreTix.Apps
                         if (apps.ContainsKey("NAME"))
                         {
                             string appName = (apps["NAME"] as string);
-                            Global.log.PrintText($"GetSqlAGNames :: appName - ...." + appName, PrintStatements.Level4);
+                            Global.log.PrintText($"GetSqlAGNames :: appName - ...." + appName, Global.DEBUG_LEVEL);
                             if (appName.Equals("SQLAG") && apps.ContainsKey("Elements"))
                             {       
                                 elmList = apps["Elements"] as ArrayList;
 
                                 foreach (Hashtable elm in elmList)
                                 {
-                                    Global.log.PrintText("GetSqlAGNames :: elm[ELEMENTNAME].ToString() - ...." + elm["ELEMENTNAME"].ToString(), PrintStatements.Level4);
+                                    Global.log.PrintText("GetSqlAGNames :: elm[ELEMENTNAME].ToString() - ...." + elm["ELEMENTNAME"].ToString(), Global.DEBUG_LEVEL);
                                     agElement.Add(elm["ELEMENTNAME"].ToString());
                                 }
                                 break;
                             }
                             else
                             {
-                                Global.log.PrintText("GetSqlAGNames :: no AG present....", PrintStatements.Level2);
+                                Global.log.PrintText("GetSqlAGNames :: no AG present....", Global.NORMAL_LEVEL);
                             }
                         }
                         else
                         {
-                            Global.log.PrintText("GetSqlAGNames :: AppName is null....", PrintStatements.Level2);
+                            Global.log.PrintText("GetSqlAGNames :: AppName is null....", Global.NORMAL_LEVEL);
                         }
 
                     }
@@ -566,7 +566,7 @@ namespace GalreTix.Apps
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("GetSqlAGNames :: Exception -  " + ex.ToString(), PrintStatements.Level2);
+                Global.log.PrintText("GetSqlAGNames :: Exception -  " + ex.ToString(), Global.NORMAL_LEVEL);
                 return false;
             }
             return true;
@@ -584,7 +584,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSQLAG :: UpdateAppConfig :: Exception -> " + e.Message, PrintStatements.Level2);
+                Global.log.PrintText("GetSQLAG :: UpdateAppConfig :: Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
         }
         private void CheckAndStartConfigThread()
@@ -595,7 +595,7 @@ namespace GalreTix.Apps
                 {
                     if (configOnChangeThread != null)
                     {
-                        Global.log.PrintText("CollectData :: Going to start config on change thread ..... current state - " + configOnChangeThread.ThreadState, PrintStatements.Level2);
+                        Global.log.PrintText("CollectData :: Going to start config on change thread ..... current state - " + configOnChangeThread.ThreadState, Global.NORMAL_LEVEL);
 
                     }
 
@@ -606,7 +606,7 @@ namespace GalreTix.Apps
             }
             catch (Exception ex)
             {
-                Global.log.PrintText($"GetSQLAG :: CollectData() :: StartConfigThread - Exception - " + ex.Message, PrintStatements.Level2);
+                Global.log.PrintText($"GetSQLAG :: CollectData() :: StartConfigThread - Exception - " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -616,23 +616,23 @@ namespace GalreTix.Apps
             {
                 if (runConfigOnchange)
                 {
-                    Global.log.PrintText("StopConfigThread :: Going to stop onConfigChange thread!!!", PrintStatements.Level2);
+                    Global.log.PrintText("StopConfigThread :: Going to stop onConfigChange thread!!!", Global.NORMAL_LEVEL);
                     runConfigOnchange = false;
                     if (!configOnChangeThread.Join(5000))
                     {
-                        Global.log.PrintText("StopConfigThread :: Aborting onConfigChange thread!!!", PrintStatements.Level2);
+                        Global.log.PrintText("StopConfigThread :: Aborting onConfigChange thread!!!", Global.NORMAL_LEVEL);
                         configOnChangeThread.Abort();
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("StopConfigThread :: Already Stopped!!!", PrintStatements.Level2);
+                    Global.log.PrintText("StopConfigThread :: Already Stopped!!!", Global.NORMAL_LEVEL);
 
                 }
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("StopConfigThread :: Exception - " + ex.Message, PrintStatements.Level2);
+                Global.log.PrintText("StopConfigThread :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -653,13 +653,13 @@ namespace GalreTix.Apps
 
                             if (monitAct == "TRUE")
                             {
-                            Global.log.PrintText($"SQLAG :: ConfigOnChange :: going to collect configOnChange data!!! {agElement[index].Split('@')[1]}", PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: ConfigOnChange :: going to collect configOnChange data!!! {agElement[index].Split('@')[1]}", Global.NORMAL_LEVEL);
                             Dictionary<string, object> resultData = new Dictionary<string, object>();
                             List<string> exceptionsCheck = new List<string>();
 
                             sqlUtil[index].ConnectAndCollectData(ref resultData, ref exceptionsCheck, true);
-                            Global.log.PrintText($"SQLAG :: ConfigOnChange :: exceptionsCheck.Count - {exceptionsCheck.Count}", PrintStatements.Level2);
-                            Global.log.PrintText("SQLAG :: ConfigOnChange :: exceptions - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(exceptionsCheck), PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: ConfigOnChange :: exceptionsCheck.Count - {exceptionsCheck.Count}", Global.NORMAL_LEVEL);
+                            Global.log.PrintText("SQLAG :: ConfigOnChange :: exceptions - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(exceptionsCheck), Global.NORMAL_LEVEL);
 
                             if ((exceptionsCheck.Count <= 0) && resultData != null && resultData.ContainsKey("AG_Config"))
                             {
@@ -671,34 +671,34 @@ namespace GalreTix.Apps
 
                                 currentConfigData = JSONAdaptor.JSONFormatter.Instance.ToJSON(resultData);
                                 
-                                Global.log.PrintText($"SQLAG :: ConfigOnChange :: currentConfigData - {currentConfigData}", PrintStatements.Level4);
+                                Global.log.PrintText($"SQLAG :: ConfigOnChange :: currentConfigData - {currentConfigData}", Global.DEBUG_LEVEL);
                                 if (!string.IsNullOrEmpty(currentConfigData))
                                 {                                    
                                     if (string.IsNullOrEmpty(agConfigData[index]) || !string.Equals(currentConfigData, agConfigData[index], StringComparison.OrdinalIgnoreCase))
                                     {
-                                        Global.log.PrintText($"SQLAG :: ConfigOnChange ::  AGName :: {agElement[index].Split('@')[1]} :: Config change has occured!!! ", PrintStatements.Level2);
+                                        Global.log.PrintText($"SQLAG :: ConfigOnChange ::  AGName :: {agElement[index].Split('@')[1]} :: Config change has occured!!! ", Global.NORMAL_LEVEL);
                                         fileName = clusterOnChangeDir + "SQLAG" + "_ConfigOnChange_" + agElement[index].Split('@')[1] + ".txt";
 
-                                        Global.log.PrintText($"SQLAG :: ConfigOnChange :: config file name - {fileName}", PrintStatements.Level2);
-                                        Global.log.PrintText($"SQLAG :: ConfigOnChange :: writing config data - {currentConfigData}", PrintStatements.Level4);
+                                        Global.log.PrintText($"SQLAG :: ConfigOnChange :: config file name - {fileName}", Global.NORMAL_LEVEL);
+                                        Global.log.PrintText($"SQLAG :: ConfigOnChange :: writing config data - {currentConfigData}", Global.DEBUG_LEVEL);
                                         File.WriteAllText(fileName, currentConfigData, new UnicodeEncoding(false, false));
                                         agConfigData[index] = currentConfigData;
                                     }
                                     else
                                     {
-                                        Global.log.PrintText($"SQLAG :: ConfigOnChange ::  AGName :: {agElement[index].Split('@')[1]} :: No Config change has occured ", PrintStatements.Level2);
+                                        Global.log.PrintText($"SQLAG :: ConfigOnChange ::  AGName :: {agElement[index].Split('@')[1]} :: No Config change has occured ", Global.NORMAL_LEVEL);
                             
                                     }
                                 }
                             }
                             else
                             {
-                                Global.log.PrintText($"SQLAG :: ConfigonChange :: AGName :: {agElement[index].Split('@')[1]} :: Config Data is NULL !!!", PrintStatements.Level2);
+                                Global.log.PrintText($"SQLAG :: ConfigonChange :: AGName :: {agElement[index].Split('@')[1]} :: Config Data is NULL !!!", Global.NORMAL_LEVEL);
                             }
                         }
                         else
                         {
-                            Global.log.PrintText($"SQLAG :: Config :: Monitored activated : {monitAct}", PrintStatements.Level2);
+                            Global.log.PrintText($"SQLAG :: Config :: Monitored activated : {monitAct}", Global.NORMAL_LEVEL);
                         }
                     }
 
@@ -709,24 +709,24 @@ namespace GalreTix.Apps
                     }
                     else
                     {
-                        Global.log.PrintText($"SQLAG :: ConfigOnChange :: Error :: timdiff is negative!!!", PrintStatements.Level2);
+                        Global.log.PrintText($"SQLAG :: ConfigOnChange :: Error :: timdiff is negative!!!", Global.NORMAL_LEVEL);
                     }
 
-                    Global.log.PrintHeader($"SQLAG :: ConfigOnChange :: Next data Collection Started", PrintStatements.Level2);
+                    Global.log.PrintHeader($"SQLAG :: ConfigOnChange :: Next data Collection Started", Global.NORMAL_LEVEL);
 
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText($"GetSQLAG :: ConfigOnChange :: Exception - {e.Message}", PrintStatements.Level2);
+                    Global.log.PrintText($"GetSQLAG :: ConfigOnChange :: Exception - {e.Message}", Global.NORMAL_LEVEL);
                     runConfigOnchange = false;
                 }
             }
-            Global.log.PrintText($"GetSQLAG :: ConfigOnChange :: terminated peacefully!!!", PrintStatements.Level2);
+            Global.log.PrintText($"GetSQLAG :: ConfigOnChange :: terminated peacefully!!!", Global.NORMAL_LEVEL);
         }
 
         public static void DiscoverSQLAGWithChild()
         {
-            Global.log.PrintText($"inside DiscoverSQLAGWithChild ....", PrintStatements.Level2);
+            Global.log.PrintText($"inside DiscoverSQLAGWithChild ....", Global.NORMAL_LEVEL);
 
             try
             {
@@ -739,11 +739,11 @@ namespace GalreTix.Apps
 
                     if ((Global.AppConfiguration["SQLINSIGHT"] is Hashtable apps) && (apps.Count > 0))
                     {
-                        Global.log.PrintText($"DiscoverSQLAGWithChild :: insight cred present....", PrintStatements.Level2);
+                        Global.log.PrintText($"DiscoverSQLAGWithChild :: insight cred present....", Global.NORMAL_LEVEL);
 
                         foreach (string instance in apps.Keys)
                         {
-                            Global.log.PrintText($"DiscoverSQLAGWithChild :: instance :: " + instance, PrintStatements.Level2);
+                            Global.log.PrintText($"DiscoverSQLAGWithChild :: instance :: " + instance, Global.NORMAL_LEVEL);
                             SQLUtil sqlUtil = new SQLUtil(instance, null, null);
 
                             if (sqlUtil != null)
@@ -757,12 +757,12 @@ namespace GalreTix.Apps
                                 if (attributeToFind2.ContainsKey("isRemote"))
                                 {
                                     isRemote = attributeToFind2["isRemote"].ToString();
-                                    Global.log.PrintText("isRemote - " + isRemote, PrintStatements.Level2);
+                                    Global.log.PrintText("isRemote - " + isRemote, Global.NORMAL_LEVEL);
                                 }
 
                                 if (!string.IsNullOrEmpty(isRemote) && isRemote.Equals("True", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    Global.log.PrintText($"DiscoverSQLAGWithChild :: Remote SQL Instance .. hence skipping..", PrintStatements.Level2);
+                                    Global.log.PrintText($"DiscoverSQLAGWithChild :: Remote SQL Instance .. hence skipping..", Global.NORMAL_LEVEL);
                                     continue;
                                 }
 
@@ -776,11 +776,11 @@ namespace GalreTix.Apps
 
                                 if (sqlCon != null)
                                 {
-                                    Global.log.PrintText($"DiscoverSQLAGWithChild :: sql connection opened successfully", PrintStatements.Level2);
+                                    Global.log.PrintText($"DiscoverSQLAGWithChild :: sql connection opened successfully", Global.NORMAL_LEVEL);
                                 }
                                 else
                                 {
-                                    Global.log.PrintText($"DiscoverSQLAGWithChild :: sqlCon is null", PrintStatements.Level2);
+                                    Global.log.PrintText($"DiscoverSQLAGWithChild :: sqlCon is null", Global.NORMAL_LEVEL);
                                 }
 
                                 dnDict.Clear();
@@ -790,7 +790,7 @@ namespace GalreTix.Apps
                                     int version = int.Parse(serverVersion.Split('.')[0]);
                                     if (version < 11)
                                     {
-                                        Global.log.PrintText($"DiscoverSQLAGWithChild :: SQLInstance Version not compatible - " + instance, PrintStatements.Level2);
+                                        Global.log.PrintText($"DiscoverSQLAGWithChild :: SQLInstance Version not compatible - " + instance, Global.NORMAL_LEVEL);
                                     }
                                     else if (version >= 11 && version < 14)
                                     {
@@ -805,15 +805,15 @@ namespace GalreTix.Apps
                                 }
                                 else
                                 {
-                                    Global.log.PrintText($"DiscoverSQLAGWithChild :: ServerVerion is null !!!", PrintStatements.Level2);
+                                    Global.log.PrintText($"DiscoverSQLAGWithChild :: ServerVerion is null !!!", Global.NORMAL_LEVEL);
                                 }
 
                                 if (dnDict != null && dnDict.ContainsKey("AGDATA"))
                                 {
                                     string newDict = JSONAdaptor.JSONFormatter.Instance.ToJSON(dnDict);
-                                    Global.log.PrintText($"CollectData :: newDict - {newDict}", PrintStatements.Level4);
+                                    Global.log.PrintText($"CollectData :: newDict - {newDict}", Global.DEBUG_LEVEL);
 
-                                    Global.log.PrintText($"DiscoverSQLAGWithChild :: going to start child discovery", PrintStatements.Level2);
+                                    Global.log.PrintText($"DiscoverSQLAGWithChild :: going to start child discovery", Global.NORMAL_LEVEL);
                                     List<object> AGList = (List<object>)dnDict["AGDATA"];
                                     foreach (var x in AGList)
                                     {
@@ -822,9 +822,9 @@ namespace GalreTix.Apps
                                         {
                                             if (currentAG.ContainsKey("AGN"))
                                             {
-                                                Global.log.PrintText("DiscoverSQLAGWithChild :: going to add AGN - " + currentAG["AGN"], PrintStatements.Level2);
+                                                Global.log.PrintText("DiscoverSQLAGWithChild :: going to add AGN - " + currentAG["AGN"], Global.NORMAL_LEVEL);
                                                 agFinalList.Add(x);
-                                                Global.log.PrintText($"DiscoverSQLAGWithChild :: going to discover AG child", PrintStatements.Level2);
+                                                Global.log.PrintText($"DiscoverSQLAGWithChild :: going to discover AG child", Global.NORMAL_LEVEL);
                                                 DiscoverSQLAGChild(sqlCon, sqlUtil, currentAG["AGN"].ToString());
 
                                             }
@@ -832,7 +832,7 @@ namespace GalreTix.Apps
                                     }                                    
                                 }
 
-                                Global.log.PrintText($"DiscoverSQLAGWithChild :: closing sql connection.....", PrintStatements.Level2);
+                                Global.log.PrintText($"DiscoverSQLAGWithChild :: closing sql connection.....", Global.NORMAL_LEVEL);
                                 sqlUtil.SQLCloseConnection(sqlCon);
                             }
                         }
@@ -841,7 +841,7 @@ namespace GalreTix.Apps
 
                 if (agFinalList.Count > 0)
                 {
-                    Global.log.PrintText($"DiscoverSQLAGWithChild :: adding agFinalList to discDict", PrintStatements.Level2);
+                    Global.log.PrintText($"DiscoverSQLAGWithChild :: adding agFinalList to discDict", Global.NORMAL_LEVEL);
                     agDict.Add("isAG", "TRUE");
                     agDict.Add("AGDATA", agFinalList);
                 }
@@ -851,12 +851,12 @@ namespace GalreTix.Apps
                     agDict.Add("AGDATA", new List<string>());
                 }
 
-                Global.log.PrintText("DiscoverSQLAGWithChild :: going to write AGDiscovery.txt", PrintStatements.Level2);
+                Global.log.PrintText("DiscoverSQLAGWithChild :: going to write AGDiscovery.txt", Global.NORMAL_LEVEL);
                 File.WriteAllText(Global.scriptOutputDir + "AGDiscovery.txt", JSONAdaptor.JSONFormatter.Instance.ToJSON(agDict), new UnicodeEncoding(false, false));
             }
             catch (Exception e)
             {
-                Global.log.PrintText($"DiscoverSQLAGWithChild :: Exception - " + e.ToString(), PrintStatements.Level2);
+                Global.log.PrintText($"DiscoverSQLAGWithChild :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
             }
 
         }
@@ -865,33 +865,33 @@ namespace GalreTix.Apps
         {
             try
             {
-                Global.log.PrintText($"inside ConnectAndDiscoverSQLAGChild.....", PrintStatements.Level2);
+                Global.log.PrintText($"inside ConnectAndDiscoverSQLAGChild.....", Global.NORMAL_LEVEL);
 
                 if (string.IsNullOrEmpty(instanceName) || string.IsNullOrEmpty(agName))
                 {
-                    Global.log.PrintText($"ConnectAndDiscoverSQLAGChild :: instance name || ag name is null", PrintStatements.Level2);
+                    Global.log.PrintText($"ConnectAndDiscoverSQLAGChild :: instance name || ag name is null", Global.NORMAL_LEVEL);
                     return;
                 }
 
                 if (sqlCon == null)
                 {
-                    Global.log.PrintText($"ConnectAndDiscoverSQLAGChild :: opening new SQL connection .....", PrintStatements.Level2);
+                    Global.log.PrintText($"ConnectAndDiscoverSQLAGChild :: opening new SQL connection .....", Global.NORMAL_LEVEL);
                     SqlConnection sqlConnection = sqlUtilObj.GetSQLConnection();
 
                     if (sqlConnection != null)
                     {
-                        Global.log.PrintText($"ConnectAndDiscoverSQLAGChild :: sqlCon opened successfully", PrintStatements.Level2);
+                        Global.log.PrintText($"ConnectAndDiscoverSQLAGChild :: sqlCon opened successfully", Global.NORMAL_LEVEL);
                         DiscoverSQLAGChild(sqlConnection, sqlUtilObj, agName, childName);
                         sqlUtilObj.SQLCloseConnection(sqlConnection);
                     }
                     else
                     {
-                        Global.log.PrintText($"SQLAG :: CollectData :: sqlCon is null", PrintStatements.Level2);
+                        Global.log.PrintText($"SQLAG :: CollectData :: sqlCon is null", Global.NORMAL_LEVEL);
                     }
                 }
                 else
                 {
-                    Global.log.PrintText($"ConnectAndDiscoverSQLAGChild :: Using existing SQL connection .....", PrintStatements.Level2);
+                    Global.log.PrintText($"ConnectAndDiscoverSQLAGChild :: Using existing SQL connection .....", Global.NORMAL_LEVEL);
                     DiscoverSQLAGChild(sqlCon, sqlUtilObj, agName, childName);
                 }
 
@@ -900,7 +900,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText($"ConnectAndDiscoverSQLAGChild :: Exception - " + e.ToString(), PrintStatements.Level2);
+                Global.log.PrintText($"ConnectAndDiscoverSQLAGChild :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -910,7 +910,7 @@ namespace GalreTix.Apps
             {
                 if (sqlUtilObj != null)
                 {
-                    Global.log.PrintText($"DiscoverSQLAGChild :: starting", PrintStatements.Level2);
+                    Global.log.PrintText($"DiscoverSQLAGChild :: starting", Global.NORMAL_LEVEL);
 
                     foreach (string key in childDiscoveryQueries.Keys)
                     {
@@ -918,7 +918,7 @@ namespace GalreTix.Apps
                         {
                             string outputFile = Global.scriptOutputDir + "ChildDiscovery@SQLAG" + "@" + key + "Discovery@" + sqlUtilObj.instanceName + "@" + agName + ".txt";
 
-                            Global.log.PrintText($"DiscoverSQLAGChild :: outputFile - {outputFile}", PrintStatements.Level4);
+                            Global.log.PrintText($"DiscoverSQLAGChild :: outputFile - {outputFile}", Global.DEBUG_LEVEL);
 
                             string currentQuery = string.Empty;
                             Dictionary<string, object> resultData = new Dictionary<string, object>();
@@ -927,7 +927,7 @@ namespace GalreTix.Apps
 
                             if (!File.Exists(outputFile) || !string.IsNullOrEmpty(childName))
                             {
-                                Global.log.PrintText($"DiscoverSQLAGChild :: Executing " + key + " Discovery :: AGName :: " + agName, PrintStatements.Level2);
+                                Global.log.PrintText($"DiscoverSQLAGChild :: Executing " + key + " Discovery :: AGName :: " + agName, Global.NORMAL_LEVEL);
 
                                 currentQuery = childCurrentData["Query"] as string;
                                 currentQuery = currentQuery.Replace(toReplace, agName.Replace("'", "''"));
@@ -937,32 +937,32 @@ namespace GalreTix.Apps
                                 {
                                    if (string.IsNullOrEmpty(childName))
                                    {
-                                        Global.log.PrintText($"DiscoverSQLAGChild :: child discovery data - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(resultData["AGChild"]), PrintStatements.Level4);
+                                        Global.log.PrintText($"DiscoverSQLAGChild :: child discovery data - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(resultData["AGChild"]), Global.DEBUG_LEVEL);
                                         File.WriteAllText(outputFile, JSONAdaptor.JSONFormatter.Instance.ToJSON(resultData["AGChild"]), new UnicodeEncoding(false, false));
                                    }
 
                                     if (key.Equals("Database"))
                                     {
-                                        Global.log.PrintText($"DiscoverSQLAGChild :: Saving Database Names", PrintStatements.Level2);
+                                        Global.log.PrintText($"DiscoverSQLAGChild :: Saving Database Names", Global.NORMAL_LEVEL);
                                         UpdateSQLAGDatabaseDict(resultData["AGChild"] as List<object>, agName, sqlUtilObj.instanceName);
                                     }
                                 }
                             }
                             else
                             {
-                                Global.log.PrintText($"DiscoverSQLAGChild :: File already exists.... skipping replica child discovery ... :: " + outputFile, PrintStatements.Level2);
+                                Global.log.PrintText($"DiscoverSQLAGChild :: File already exists.... skipping replica child discovery ... :: " + outputFile, Global.NORMAL_LEVEL);
                             }
                         }
                     }
                 }
                 else
                 {
-                    Global.log.PrintText($"DiscoverSQLAGChild :: sqlUtilObj is NULL", PrintStatements.Level2);
+                    Global.log.PrintText($"DiscoverSQLAGChild :: sqlUtilObj is NULL", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText($"DiscoverSQLAGChild :: Exception - " + e.ToString(), PrintStatements.Level2);
+                Global.log.PrintText($"DiscoverSQLAGChild :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -997,12 +997,12 @@ namespace GalreTix.Apps
                         databaseDict.Add(instanceName, currentInstanceObj);
                     }
 
-                    Global.log.PrintText($"UpdateSQLAGDatabaseDict :: final database dic :: " + JSONAdaptor.JSONFormatter.Instance.ToJSON(databaseDict), PrintStatements.Level4);
+                    Global.log.PrintText($"UpdateSQLAGDatabaseDict :: final database dic :: " + JSONAdaptor.JSONFormatter.Instance.ToJSON(databaseDict), Global.DEBUG_LEVEL);
                 }                
             }
             catch (Exception e)
             {
-                Global.log.PrintText($"UpdateSQLAGDatabaseDict :: Exception -  :: " + e.ToString(), PrintStatements.Level2);
+                Global.log.PrintText($"UpdateSQLAGDatabaseDict :: Exception -  :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
     }

@@ -29,12 +29,12 @@ namespace GalreTix.Apps
 						dbNames = dbNames.Remove(dbNames.Length - 2);
 					}
 					else{
-						Global.log.PrintText("SQLDB :: Child database keys not found.",2);
+						Global.log.PrintText("SQLDB :: Child database keys not found.", Global.NORMAL_LEVEL);
 					}
 				}
 			}
 			catch(Exception ex){
-				Global.log.PrintText("SQLDB :: GetDatabaseNames :: Exception - " + ex.ToString(),2);
+				Global.log.PrintText("SQLDB :: GetDatabaseNames :: Exception - " + ex.ToString(), Global.NORMAL_LEVEL);
 			}
 			return dbNames;
 		}
@@ -45,30 +45,30 @@ namespace GalreTix.Apps
 				Hashtable instanceObj = null;
 				string monkey = DataCollection.GetJSONElementKey(dbType, instanceName, "MONKEY");
 				if(string.IsNullOrEmpty(monkey)) {
-					Global.log.PrintText("GetDatabasesList :: monkey is null ", 2); 
+					Global.log.PrintText("GetDatabasesList :: monkey is null ", Global.NORMAL_LEVEL); 
 					return null;
 				}
 				if(Global.DatabaseKeys == null || !Global.DatabaseKeys.ContainsKey(dbType)) {
-					Global.log.PrintText("SQLDB :: GetDatabasesList :: SQLSERVER not present in Global.DatabaseKeys", 2);
+					Global.log.PrintText("SQLDB :: GetDatabasesList :: SQLSERVER not present in Global.DatabaseKeys", Global.NORMAL_LEVEL);
 					return null;
 				}
 				
 				instanceObj = (Hashtable) Global.DatabaseKeys[dbType];
 				if(instanceObj == null || !instanceObj.ContainsKey(monkey)) {
-					Global.log.PrintText("SQLDB :: GetDatabasesList :: monkey not present in mssqlJSONObj for instance - " + instanceName, 2);
+					Global.log.PrintText("SQLDB :: GetDatabasesList :: monkey not present in mssqlJSONObj for instance - " + instanceName, Global.NORMAL_LEVEL);
 					return null;
 				}
 
 				mssqlObj = instanceObj[monkey] as Hashtable;
 				
 				if(mssqlObj == null || !mssqlObj.ContainsKey("MSSQL_DATABASE")) {
-					Global.log.PrintText("SQLDB :: GetDatabasesList :: MSSQL_DATABASE not present in mssqlJSONObj for instance - " + instanceName, 2);
+					Global.log.PrintText("SQLDB :: GetDatabasesList :: MSSQL_DATABASE not present in mssqlJSONObj for instance - " + instanceName, Global.NORMAL_LEVEL);
 					return null;
 				}
 				return mssqlObj["MSSQL_DATABASE"] as Hashtable;
 			}
 			catch(Exception ex) {
-				Global.log.PrintText("SQLDB :: GetDatabasesList :: Error - " + ex.ToString(), 2);
+				Global.log.PrintText("SQLDB :: GetDatabasesList :: Error - " + ex.ToString(), Global.NORMAL_LEVEL);
 			}
 			return null;
 		}
@@ -83,22 +83,22 @@ namespace GalreTix.Apps
 				Dictionary<string, object> databasesData = new Dictionary<string, object>();
 				List<string> errorList = new List<string>();
 				long currentTime = Util.GetCurrentMillis();
-				Global.log.PrintText("SQLDB :: DC started for instance - " + instanceName, 2);
+				Global.log.PrintText("SQLDB :: DC started for instance - " + instanceName, Global.NORMAL_LEVEL);
 				
 				// Getting the db's list to be monitored
 				Hashtable dbList = GetDatabasesList("SQLSERVER", instanceName);
 				Hashtable childDBHashtable = new Hashtable();
 				
 				if(dbList == null) {
-					Global.log.PrintText("SQLDB :: dbList is null :: instance - " + instanceName, 2);
+					Global.log.PrintText("SQLDB :: dbList is null :: instance - " + instanceName, Global.NORMAL_LEVEL);
 					return null;
 				}
 				string dbNames = GetDatabaseNames(dbList);
 				if(string.IsNullOrEmpty(dbNames)) {
-					Global.log.PrintText("dbNames is empty for instance - " + instanceName + ". Hence returning...", 2);
+					Global.log.PrintText("dbNames is empty for instance - " + instanceName + ". Hence returning...", Global.NORMAL_LEVEL);
 					return null;
 				}
-				Global.log.PrintText("SQLDB :: instance - " + instanceName + " :: List of dbs added for monitoring - " + dbNames, 2);
+				Global.log.PrintText("SQLDB :: instance - " + instanceName + " :: List of dbs added for monitoring - " + dbNames, Global.NORMAL_LEVEL);
 				
 				// Get the overall dbs data
 				Dictionary<string, string> staticKeyValues = new Dictionary<string, string>();
@@ -108,7 +108,7 @@ namespace GalreTix.Apps
 				sqlUtil.ConnectAndCollectData(ref overallDBData, ref errorList, false, null, null);
 				
 				if(overallDBData.Count == 0) {
-					Global.log.PrintText("overallDBData is empty for instance - " + instanceName + ". Hence returning...", 2);
+					Global.log.PrintText("overallDBData is empty for instance - " + instanceName + ". Hence returning...", Global.NORMAL_LEVEL);
 					return null;
 				}
 				Dictionary<string, object> databasesOverallData = overallDBData["DatabaseOverall"] as Dictionary<string, object>;
@@ -122,7 +122,7 @@ namespace GalreTix.Apps
 						dbHash["db"] = staticKey;
 						dbHash["cid"] = dbList[staticKey];
 						finalDatabasesData[staticKey] = dbHash;
-						Global.log.PrintText("SQLDB :: CollectData - database not present in sql server but enabled for monitoring :: instanceName - " + instanceName + " :: dbName - " + staticKey, 2);
+						Global.log.PrintText("SQLDB :: CollectData - database not present in sql server but enabled for monitoring :: instanceName - " + instanceName + " :: dbName - " + staticKey, Global.NORMAL_LEVEL);
 					}
 				}
 				
@@ -137,13 +137,13 @@ namespace GalreTix.Apps
 						finalDatabasesData[dbName] = Util.MergeDictionaries(finalDBData, overallMetricsData);
 					}
 				}
-				Global.log.PrintText("SQLDB :: CollectData - Overall DB DC completed :: instance - " + instanceName, 2);
+				Global.log.PrintText("SQLDB :: CollectData - Overall DB DC completed :: instance - " + instanceName, Global.NORMAL_LEVEL);
 				
 				// Get the other dbs metrics
 				sqlUtil.queryFile = DBQUERYFILENAME;
 				sqlUtil.xdoc = null;
 				sqlUtil.ConnectAndCollectInThreads(ref databasesData, ref errorList, false, childDBHashtable);
-				Global.log.PrintText("SQLDB :: CollectData - DBLevel DC completed :: instance - " + instanceName, 2);				
+				Global.log.PrintText("SQLDB :: CollectData - DBLevel DC completed :: instance - " + instanceName, Global.NORMAL_LEVEL);				
 				
 				finalDatabasesData = Util.MergeDictionaries(finalDatabasesData, databasesData);
 				string[] keysArray = new string[finalDatabasesData.Keys.Count];
@@ -163,21 +163,21 @@ namespace GalreTix.Apps
 						if(!perfmonHash.ContainsKey("deleted")) {							
 							 finalDatabasesData[dbName] = Util.MergeDictionaries(dbData, perfmonHash);
 						} else {
-							Global.log.PrintText("SQLDB :: CollectData :: deleted - true :: dbName - " + dbName, 2);
+							Global.log.PrintText("SQLDB :: CollectData :: deleted - true :: dbName - " + dbName, Global.NORMAL_LEVEL);
 						}
 					}	
 				}
 				UpdateDatabaseState(ref finalDatabasesData);
-				Global.log.PrintText("SQLDB :: CollectData - perfmon data added :: instance - " + instanceName, 2);				
+				Global.log.PrintText("SQLDB :: CollectData - perfmon data added :: instance - " + instanceName, Global.NORMAL_LEVEL);				
 				
 				finalData.Add("DATABASES", finalDatabasesData);
 				finalData.Add("DCError", errorList);
-				Global.log.PrintText("SQLDBCollectData :: overallDBExceptions json - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(errorList), 2);
-				Global.log.PrintText("SQLDB :: DC completed for instance - " + instanceName, 2);
+				Global.log.PrintText("SQLDBCollectData :: overallDBExceptions json - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(errorList), Global.NORMAL_LEVEL);
+				Global.log.PrintText("SQLDB :: DC completed for instance - " + instanceName, Global.NORMAL_LEVEL);
 				return finalData;
 			}
 			catch(Exception ex) {
-				Global.log.PrintText("SQLDB :: CollectData :: Exception - " + ex.ToString(), 2);
+				Global.log.PrintText("SQLDB :: CollectData :: Exception - " + ex.ToString(), Global.NORMAL_LEVEL);
 			}
 			return null;
 		}
@@ -195,12 +195,12 @@ namespace GalreTix.Apps
 							finalDatabaseData["ST"] = 1;
 						}
 					} else {
-						Global.log.PrintText("SQLDB :: UpdateDatabaseState :: metric 'DbSt' is missing for db - " + databaseName, 2);
+						Global.log.PrintText("SQLDB :: UpdateDatabaseState :: metric 'DbSt' is missing for db - " + databaseName, Global.NORMAL_LEVEL);
 					}
 				}
 			}
 			catch(Exception ex) {
-				Global.log.PrintText("SQLDB :: UpdateDatabaseState :: Exception - " + ex.ToString(), 2);
+				Global.log.PrintText("SQLDB :: UpdateDatabaseState :: Exception - " + ex.ToString(), Global.NORMAL_LEVEL);
 			}
 		}
 		#endregion

@@ -25,12 +25,12 @@ namespace GalreTix.Apps
             instanceNumber = 0;
             finalData = new Dictionary<string, object>();
             exceptions = new List<string>();
-            Global.log.PrintHeader("Init :: SQLINSIGHT :: " + instanceNumber, 2);
+            Global.log.PrintHeader("Init :: SQLINSIGHT :: " + instanceNumber, Global.NORMAL_LEVEL);
         }
 
         public bool Init()
         {
-            Global.log.PrintText("Init SQLInsight....", 2);
+            Global.log.PrintText("Init SQLInsight....", Global.NORMAL_LEVEL);
 
             ArrayList appsArray = null;
             ArrayList appNameArray = null;
@@ -66,7 +66,7 @@ namespace GalreTix.Apps
                     }
                     catch (Exception ex)
                     {
-                        Global.log.PrintText("CheckForJSONApp   " + ex.ToString(), 2);
+                        Global.log.PrintText("CheckForJSONApp   " + ex.ToString(), Global.NORMAL_LEVEL);
                     }
                 }
 
@@ -88,7 +88,7 @@ namespace GalreTix.Apps
                 }
                 else
                 {
-                    Global.log.PrintText("SQLInsight :: Init :: ERROR in " + instances[instanceNumber].ToString(), 2);
+                    Global.log.PrintText("SQLInsight :: Init :: ERROR in " + instances[instanceNumber].ToString(), Global.NORMAL_LEVEL);
                     return false;
                 }
             }
@@ -105,13 +105,13 @@ namespace GalreTix.Apps
                     finalData.Clear();
                     exceptions.Clear();
 
-                    Global.log.PrintHeader("SQLInsight :: Current instance: " + instances[instanceNumber], 2);
+                    Global.log.PrintHeader("SQLInsight :: Current instance: " + instances[instanceNumber], Global.NORMAL_LEVEL);
 
                     string monitorActivated = DataCollection.GetJSONElementKey("SQLINSIGHT", instances[instanceNumber].ToString(), "MONITORACTIVATED");
 
                     if (monitorActivated.Equals("TRUE"))
                     {
-                        Global.log.PrintText("CollectData :: 1", 2);
+                        Global.log.PrintText("CollectData :: 1", Global.NORMAL_LEVEL);
                         int isRunning = SQLMonitor.GetOverallStatus(instances[instanceNumber].ToString());
 
                         if (isRunning != 0)
@@ -121,40 +121,40 @@ namespace GalreTix.Apps
                         }
                         else
                         {
-                            Global.log.PrintText("SQLInsightCollectData :: status down :: instance - " + instances[instanceNumber], 2);
+                            Global.log.PrintText("SQLInsightCollectData :: status down :: instance - " + instances[instanceNumber], Global.NORMAL_LEVEL);
                             finalData.Add("St", 0);
                             finalData.Add("EC", "1003");
                         }
 
-                        Global.log.PrintText("CollectData :: 2", 2);
+                        Global.log.PrintText("CollectData :: 2", Global.NORMAL_LEVEL);
                         sqlUtil[instanceNumber].ConnectAndCollectData(ref finalData, ref exceptions, false, null, null);
-                        Global.log.PrintText("CollectData :: 3", 2);
+                        Global.log.PrintText("CollectData :: 3", Global.NORMAL_LEVEL);
 
                         sqlInsightApp[instanceNumber].DCErrors["Exceptions"] = exceptions;
 
                         UpdateJobs(ref finalData);
-                        Global.log.PrintText("CollectData :: 4", 2);
+                        Global.log.PrintText("CollectData :: 4", Global.NORMAL_LEVEL);
 
                         finalData.Add("mid", DataCollection.GetJSONElementKey("SQLINSIGHT", instances[instanceNumber].ToString(), "MONKEY"));
                         finalData.Add("DCError", sqlInsightApp[instanceNumber].DCErrors);
                         string strjson = JSONAdaptor.JSONFormatter.Instance.ToJSON(finalData);
-                        Global.log.PrintText("CollectData :: strjson - " + strjson, 4);
-                        Global.log.PrintText("CollectData :: Record data over", 2);
+                        Global.log.PrintText("CollectData :: strjson - " + strjson, Global.DEBUG_LEVEL);
+                        Global.log.PrintText("CollectData :: Record data over", Global.NORMAL_LEVEL);
 
                         sqlInsightApp[instanceNumber].WriteFile(strjson, false);
-                        Global.log.PrintText("CollectData :: write data over", 2);
-                        Global.log.PrintText("SQLInsight :: DC File size - " + strjson.Length * 2 + " :: instance - " + instances[instanceNumber], 2);
+                        Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
+                        Global.log.PrintText("SQLInsight :: DC File size - " + strjson.Length * 2 + " :: instance - " + instances[instanceNumber], Global.NORMAL_LEVEL);
 
                         sqlInsightApp[instanceNumber].ClearDCErrors();
                     }
                     else
                     {
-                        Global.log.PrintText("SQLInsight :: CollectData :: " + instances[instanceNumber] + " Monitor Activated is " + monitorActivated, 2);
+                        Global.log.PrintText("SQLInsight :: CollectData :: " + instances[instanceNumber] + " Monitor Activated is " + monitorActivated, Global.NORMAL_LEVEL);
                     }
                 }
                 catch (Exception ex)
                 {
-                    Global.log.PrintText("SQLInsightCollectData :: Exception - " + ex.Message, 2);
+                    Global.log.PrintText("SQLInsightCollectData :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
                 }
             }
         }
@@ -198,7 +198,7 @@ namespace GalreTix.Apps
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("SQLInsightCollectData :: UpdateJobs :: Exception - " + ex.Message, 2);
+                Global.log.PrintText("SQLInsightCollectData :: UpdateJobs :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
 

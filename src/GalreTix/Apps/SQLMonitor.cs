@@ -65,7 +65,7 @@ namespace GalreTix.Apps
         {
             try
             {
-                Global.log.PrintText("Init SQL....", 2);
+                Global.log.PrintText("Init SQL....", Global.NORMAL_LEVEL);
                 if (GetSQLInstances())
                 {
                     instanceCount = instances.Length;
@@ -86,9 +86,9 @@ namespace GalreTix.Apps
                         sqlRemoteObj[instanceItr] = null;
                         
                         sqlService[instanceItr] = new PerformanceMonitorService();
-                        Global.log.PrintText("Before regular Expression ...... " + instances[instanceItr], 2);
+                        Global.log.PrintText("Before regular Expression ...... " + instances[instanceItr], Global.NORMAL_LEVEL);
                         instances[instanceItr] = Regex.Replace(instances[instanceItr], @"[^\u0021-\u007F]", String.Empty);
-                        Global.log.PrintText("After regular Expression ...... " + instances[instanceItr], 2);
+                        Global.log.PrintText("After regular Expression ...... " + instances[instanceItr], Global.NORMAL_LEVEL);
 
                         String lastCreatedJSONNum = DataCollection.GetJSONElementKey("SQLSERVER", instances[instanceItr], "LastCreatedJSONNum");
                         if (!string.IsNullOrEmpty(lastCreatedJSONNum))
@@ -98,7 +98,7 @@ namespace GalreTix.Apps
 
                             if (instances[instanceItr].Equals("SQLSERVER"))
                             {
-                                Global.log.PrintText("Init :: Current instance: " + instances[instanceItr] + " - Default Instance", 2);
+                                Global.log.PrintText("Init :: Current instance: " + instances[instanceItr] + " - Default Instance", Global.NORMAL_LEVEL);
                                 svcNamesAndAbbrvs["[0]"] = "SQLServer";
                                 svcNamesAndAbbrvs["[1]"] = "SQLServer";
                                 svcNamesAndAbbrvs["[2]"] = "SQLAgent";
@@ -107,7 +107,7 @@ namespace GalreTix.Apps
                             }
                             else //Named Instance
                             {
-                                Global.log.PrintText("Init :: Current instance: " + instances[instanceItr] + " - Named Instance", 2);
+                                Global.log.PrintText("Init :: Current instance: " + instances[instanceItr] + " - Named Instance", Global.NORMAL_LEVEL);
                                 if (instances[instanceItr].Equals("_SQLSERVER"))
                                 {
                                     svcNamesAndAbbrvs["[0]"] = "MSSQL$_SQLSERVER";
@@ -133,7 +133,7 @@ namespace GalreTix.Apps
                         }
                         else
                         {
-                            Global.log.PrintText("Init :: ERROR in " + instances[instanceItr], 2);
+                            Global.log.PrintText("Init :: ERROR in " + instances[instanceItr], Global.NORMAL_LEVEL);
                             return false;
                         }
                     }
@@ -141,7 +141,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQL :: Init :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SQL :: Init :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                 return false;
             }
             AppPollInterval = Global.pollInterval * 1000;
@@ -158,7 +158,7 @@ namespace GalreTix.Apps
                 instanceNumber = 0;
                 while (instanceNumber < instanceCount)
                 {
-                    Global.log.PrintText("Current instance: " + instances[instanceNumber], 2);
+                    Global.log.PrintText("Current instance: " + instances[instanceNumber], Global.NORMAL_LEVEL);
                     string monitorActivated = DataCollection.GetJSONElementKey("SQLSERVER", instances[instanceNumber], "MONITORACTIVATED");
                     if (monitorActivated.Equals("TRUE"))
                     {
@@ -171,7 +171,7 @@ namespace GalreTix.Apps
                         string isRemote = DataCollection.GetJSONElementKey("SQLSERVER", instances[instanceNumber], "isRemote");
                         if (!string.IsNullOrEmpty(isRemote) && isRemote.Equals("true", StringComparison.OrdinalIgnoreCase))
                         {
-                            Global.log.PrintText("SQL :: CollectData :: isRemote true for instance - " + instances[instanceNumber], 2);
+                            Global.log.PrintText("SQL :: CollectData :: isRemote true for instance - " + instances[instanceNumber], Global.NORMAL_LEVEL);
                             try
                             {
                                 Dictionary<String, Object> dic = null;
@@ -179,22 +179,22 @@ namespace GalreTix.Apps
                                 //Check SQLRemote Obj
                                 if (sqlRemoteObj[instanceNumber] == null)
                                 {
-                                    Global.log.PrintText("SQL :: CollectData :: Remote :: initialising object for remote instance - " + instances[instanceNumber], 2);
+                                    Global.log.PrintText("SQL :: CollectData :: Remote :: initialising object for remote instance - " + instances[instanceNumber], Global.NORMAL_LEVEL);
                                     sqlRemoteObj[instanceNumber] = new SQLRemote(instances[instanceNumber]);
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("SQL :: CollectData :: Remote :: sqlRemoteObj already initialised", 2);
+                                    Global.log.PrintText("SQL :: CollectData :: Remote :: sqlRemoteObj already initialised", Global.NORMAL_LEVEL);
                                 }
                                 sqlStatus = sqlRemoteObj[instanceNumber].CollectData(ref dic, ref errList);
 
                                 if (sqlStatus != -1)
                                 {
                                     mssqlGroupMetrics.Add("ST", sqlStatus);
-                                    Global.log.PrintText("SQL :: CollectData :: Remote :: sqlStatus is " + sqlStatus.ToString(), 2);
+                                    Global.log.PrintText("SQL :: CollectData :: Remote :: sqlStatus is " + sqlStatus.ToString(), Global.NORMAL_LEVEL);
                                 }
                                 else
-                                    Global.log.PrintText("SQL :: CollectData :: Remote :: sqlStatus is -1", 2);
+                                    Global.log.PrintText("SQL :: CollectData :: Remote :: sqlStatus is -1", Global.NORMAL_LEVEL);
                                 //Add dc errors
                                 if (dic != null)
                                 {
@@ -205,7 +205,7 @@ namespace GalreTix.Apps
                             }
                             catch (Exception e)
                             {
-                                Global.log.PrintText("SQL :: CollectData :: Remote :: Exception - " + e.Message, 2);
+                                Global.log.PrintText("SQL :: CollectData :: Remote :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                             }
                         }
                         else
@@ -213,7 +213,7 @@ namespace GalreTix.Apps
                             try
                             {
                                 sqlStatus = GetStatus(instances[instanceNumber]);
-                                Global.log.PrintText("SQL :: CollectData :: sqlStatus is " + sqlStatus, 2);
+                                Global.log.PrintText("SQL :: CollectData :: sqlStatus is " + sqlStatus, Global.NORMAL_LEVEL);
                                 if (sqlStatus != 0 && sqlStatus != -1)
                                 {
                                     sqlService[instanceNumber].Start(sqlApp[instanceNumber].config);
@@ -245,7 +245,7 @@ namespace GalreTix.Apps
                                             }
                                             else
                                             {
-                                                Global.log.PrintText("CollectData :: SQL Cluster Data is null!!!", 2);
+                                                Global.log.PrintText("CollectData :: SQL Cluster Data is null!!!", Global.NORMAL_LEVEL);
                                             }
                                         }
                                     }
@@ -253,7 +253,7 @@ namespace GalreTix.Apps
                             }
                             catch (Exception e)
                             {
-                                Global.log.PrintText("SQL :: CollectData :: Exception - " + e.Message, 2);
+                                Global.log.PrintText("SQL :: CollectData :: Exception - " + e.Message, Global.NORMAL_LEVEL);
                             }
                         }
                         if (sqlStatus != 0 && sqlStatus != -1)
@@ -262,51 +262,51 @@ namespace GalreTix.Apps
                             {
                                 try
                                 {
-                                    Global.log.PrintText("SQL collect data :: updating databases", 2);
+                                    Global.log.PrintText("SQL collect data :: updating databases", Global.NORMAL_LEVEL);
                                     //Update database metrics
                                     if (perfmonHT.ContainsKey("DATABASES"))
                                     {
                                         //Re-read only if the file is changed
                                         if (sqlConfigInfoHash[instanceNumber] == null || Util.IsFileUpdated(Global.binAppDir + sqlConfigInfoFile[instanceNumber], 300))
                                         {
-                                            Global.log.PrintText("SQL collect data :: ID config file updated - " + sqlConfigInfoFile[instanceNumber], 2);
+                                            Global.log.PrintText("SQL collect data :: ID config file updated - " + sqlConfigInfoFile[instanceNumber], Global.NORMAL_LEVEL);
                                             //ID config changed
                                             sqlConfigInfoHash[instanceNumber] = Util.ReadConfigFile(sqlConfigInfoFile[instanceNumber]);
                                         }
                                         Dictionary<String, Object> updatedDBMetrics = UpdateDatabases(perfmonHT["DATABASES"] as Dictionary<String, Object>, sqlConfigInfoHash[instanceNumber]);
                                         if (updatedDBMetrics != null)
                                             perfmonHT["DATABASES"] = updatedDBMetrics;
-                                        Global.log.PrintText("SQL collect data :: databases updated", 2);
+                                        Global.log.PrintText("SQL collect data :: databases updated", Global.NORMAL_LEVEL);
                                     }
                                     //Add dc errors
                                     perfmonHT.Add("DCError", sqlApp[instanceNumber].DCErrors);
-                                    Global.log.PrintText("SQL collect data :: dc errors added", 2);
+                                    Global.log.PrintText("SQL collect data :: dc errors added", Global.NORMAL_LEVEL);
                                     //Add Version to status
                                     Dictionary<String, Object> sqlGroup;
                                     if (perfmonHT.ContainsKey("SQL"))
                                     {
-                                        Global.log.PrintText("SQLCollectData :: Adding version and status .....", 4);
+                                        Global.log.PrintText("SQLCollectData :: Adding version and status .....", Global.DEBUG_LEVEL);
                                         sqlGroup = perfmonHT["SQL"] as Dictionary<String, Object>;
                                     }
                                     else
                                     {
-                                        Global.log.PrintText("SQL collect data :: new sql group", 4);
+                                        Global.log.PrintText("SQL collect data :: new sql group", Global.DEBUG_LEVEL);
                                         sqlGroup = new Dictionary<String, Object>();
                                     }
-                                    Global.log.PrintText("SQL collect data :: adding version", 4);
+                                    Global.log.PrintText("SQL collect data :: adding version", Global.DEBUG_LEVEL);
                                     string mssqlVersion = DataCollection.GetJSONElementKey("SQLSERVER", instances[instanceNumber], "VERSION");
                                     if (mssqlVersion != null)
                                     {
                                         sqlGroup.Add("Version", mssqlVersion);
                                     }
-                                    Global.log.PrintText("SQL collect data :: adding pn", 4);
+                                    Global.log.PrintText("SQL collect data :: adding pn", Global.DEBUG_LEVEL);
                                     //Add Name
                                     string productName = DataCollection.GetJSONElementKey("SQLSERVER", instances[instanceNumber], "PRODUCTNAME");
                                     if (productName != null)
                                     {
                                         sqlGroup.Add("pn", productName);
                                     }
-                                    Global.log.PrintText("SQL collect data :: adding status", 4);
+                                    Global.log.PrintText("SQL collect data :: adding status", Global.DEBUG_LEVEL);
                                     if (mssqlGroupMetrics.ContainsKey("ST"))
                                     {
                                         sqlGroup.Add("ST", mssqlGroupMetrics["ST"]);
@@ -323,37 +323,37 @@ namespace GalreTix.Apps
                                     {
                                         sqlGroup.Add("EC", mssqlGroupMetrics["EC"]);
                                     }
-                                    Global.log.PrintText("SQL collect data :: status added", 4);
+                                    Global.log.PrintText("SQL collect data :: status added", Global.DEBUG_LEVEL);
                                     perfmonHT["SQL"] = sqlGroup;
-                                    Global.log.PrintText("SQL collect data :: adding mid", 4);
+                                    Global.log.PrintText("SQL collect data :: adding mid", Global.DEBUG_LEVEL);
                                     //Add monkey
                                     if(!perfmonHT.ContainsKey("mid") || perfmonHT["mid"] == null)
                                         perfmonHT["mid"] = DataCollection.GetJSONElementKey("SQLSERVER", instances[instanceNumber], "MONKEY");
                                     strjson = JSONFormatter.Instance.ToJSON(perfmonHT);
-                                    Global.log.PrintText("CollectData :: strjson - " + strjson, 4);
+                                    Global.log.PrintText("CollectData :: strjson - " + strjson, Global.DEBUG_LEVEL);
                                 }
                                 catch (Exception e)
                                 {
-                                    Global.log.PrintText("SQL :: CollectData :: updating perfmonHT - Exception - " + e.Message, 2);
+                                    Global.log.PrintText("SQL :: CollectData :: updating perfmonHT - Exception - " + e.Message, Global.NORMAL_LEVEL);
                                 }
                             }
                             else
                             {
-                                Global.log.PrintText("CollectData :: perfmonHT is null!!!", 2);
+                                Global.log.PrintText("CollectData :: perfmonHT is null!!!", Global.NORMAL_LEVEL);
                             }
                         }
                         else
                         {
-                            Global.log.PrintText("SQLCollectData :: status down :: instance - " + instances[instanceNumber], 2);
+                            Global.log.PrintText("SQLCollectData :: status down :: instance - " + instances[instanceNumber], Global.NORMAL_LEVEL);
                             mssqlGroupMetrics.Add("Version", DataCollection.GetJSONElementKey("SQLSERVER", instances[instanceNumber], "VERSION"));
                             mssqlGroupMetrics.Add("mid", DataCollection.GetJSONElementKey("SQLSERVER", instances[instanceNumber], "MONKEY"));
                             mssqlGroupMetrics.Add("DCError", sqlApp[instanceNumber].DCErrors);
                             strjson = JSONFormatter.Instance.ToJSON(mssqlGroupMetrics);
-                            Global.log.PrintText("CollectData :: strjson - " + strjson, 2);
+                            Global.log.PrintText("CollectData :: strjson - " + strjson, Global.NORMAL_LEVEL);
                         }
-                        Global.log.PrintText("CollectData :: update data over", 2);
+                        Global.log.PrintText("CollectData :: update data over", Global.NORMAL_LEVEL);
                         sqlApp[instanceNumber].WriteFile(strjson, false);
-                        Global.log.PrintText("CollectData :: write data over", 2);
+                        Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
                         sqlApp[instanceNumber].ClearDCErrors();
                         #region " Read SQL DB Data "
                         //Read DB data
@@ -367,19 +367,19 @@ namespace GalreTix.Apps
                             }
                         }
                         else
-                            Global.log.PrintText("CollectData :: Collect DB Data :: Db data not present", 2);
+                            Global.log.PrintText("CollectData :: Collect DB Data :: Db data not present", Global.NORMAL_LEVEL);
                         #endregion
                     }
                     else
                     {
-                        Global.log.PrintText("CollectData :: " + instances[instanceNumber] + " Monitor Activated is " + monitorActivated, 2);
+                        Global.log.PrintText("CollectData :: " + instances[instanceNumber] + " Monitor Activated is " + monitorActivated, Global.NORMAL_LEVEL);
                     }
                     instanceNumber++;
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQLCollectData :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SQLCollectData :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -388,7 +388,7 @@ namespace GalreTix.Apps
             for (int instanceItr = 0; instanceItr < instanceCount; instanceItr++)
             {
                 sqlService[instanceItr].Stop();
-                Global.log.PrintText("UpdateAppConfig :: Updated conf file for ...... " + instances[instanceItr], 2);
+                Global.log.PrintText("UpdateAppConfig :: Updated conf file for ...... " + instances[instanceItr], Global.NORMAL_LEVEL);
             }
         }
         #endregion
@@ -407,14 +407,14 @@ namespace GalreTix.Apps
                     updatedDic = Util.FilterChildDataDic(dataDic, Global.appChildDataCount, configInfoDic);
                     if (updatedDic != null)
                     {
-                        Global.log.PrintText("SQL :: UpdateDatabases :: updating dataDic.....", 2);
+                        Global.log.PrintText("SQL :: UpdateDatabases :: updating dataDic.....", Global.NORMAL_LEVEL);
                         UpdateDatabasesFileSize(ref updatedDic);
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQL :: UpdateDatabases - Exception - " + e.Message, 2);
+                Global.log.PrintText("SQL :: UpdateDatabases - Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return updatedDic;
         }
@@ -447,11 +447,11 @@ namespace GalreTix.Apps
                     }
                 }
                 else
-                    Global.log.PrintText("UpdateDatabasesFileSize :: updatedDic is null", 2);
+                    Global.log.PrintText("UpdateDatabasesFileSize :: updatedDic is null", Global.NORMAL_LEVEL);
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQL :: UpdateDatabasesFileSize - Exception -> " + e.Message, 2);
+                Global.log.PrintText("SQL :: UpdateDatabasesFileSize - Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -472,7 +472,7 @@ namespace GalreTix.Apps
                 remoteInstances = Util.ReadReg(Global.sqlMonitoringRegKey, "SQLREMOTEINSTANCES", true);
                 if (!string.IsNullOrEmpty(localInstances) && !string.Equals(localInstances, "NULL", StringComparison.OrdinalIgnoreCase))
                 {
-                    Global.log.PrintText("GetSQLInstances :: SQL Instances....." + localInstances, 2);
+                    Global.log.PrintText("GetSQLInstances :: SQL Instances....." + localInstances, Global.NORMAL_LEVEL);
                     //Get local and remote instances and write to array
                     localInstanceList = localInstances.Split(',');
                     localInstancesCount = localInstanceList.Length;
@@ -480,7 +480,7 @@ namespace GalreTix.Apps
                 }
                 if (!string.IsNullOrEmpty(remoteInstances) && !string.Equals(remoteInstances, "NULL", StringComparison.OrdinalIgnoreCase))
                 {
-                    Global.log.PrintText("GetSQLInstances :: SQL Instances....." + remoteInstances, 2);
+                    Global.log.PrintText("GetSQLInstances :: SQL Instances....." + remoteInstances, Global.NORMAL_LEVEL);
                     remoteInstanceList = remoteInstances.Split(',');
                     remoteInstancesCount = remoteInstanceList.Length;
                     
@@ -494,17 +494,17 @@ namespace GalreTix.Apps
                     if (remoteInstanceList != null)
                         remoteInstanceList.CopyTo(instances, localInstancesCount);
 
-                    Global.log.PrintText("GetSQLInstances :: OverallInstances - " + String.Join(" ", instances), 2);
+                    Global.log.PrintText("GetSQLInstances :: OverallInstances - " + String.Join(" ", instances), Global.NORMAL_LEVEL);
                     retStatus = true;
                 }
                 else
                 {
-                    Global.log.PrintText("GetSQLInstances :: No SQL Instances found!", 2);
+                    Global.log.PrintText("GetSQLInstances :: No SQL Instances found!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSQLInstances :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetSQLInstances :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return retStatus;
         }
@@ -524,7 +524,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQL :: GetOverallStatus :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SQL :: GetOverallStatus :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return sqlStatus;
         }
@@ -554,7 +554,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQLGetStatus :: " + e.ToString(), 2);
+                Global.log.PrintText("SQLGetStatus :: " + e.ToString(), Global.NORMAL_LEVEL);
                 sqlStatus = -1;
             }
 
@@ -578,11 +578,11 @@ namespace GalreTix.Apps
             {
                 if (!string.IsNullOrEmpty(instance))
                 {
-                    Global.log.PrintText("GetSQLClusterData :: Going to collect cluster Data....." + instance, 2);
+                    Global.log.PrintText("GetSQLClusterData :: Going to collect cluster Data....." + instance, Global.NORMAL_LEVEL);
                     string strArgs = "\"" + instance + "\" '" + Global.monDir + "bin\\data' " + Global.scriptTimeout;
                     string err = string.Empty;
                     string output = Script.ScriptUtil.ExecuteScript(Global.scriptDir + "SQLCluster.ps1", strArgs, null, ref err);
-                    Global.log.PrintText("GetSQLClusterData :: script output - " + output, 2);
+                    Global.log.PrintText("GetSQLClusterData :: script output - " + output, Global.NORMAL_LEVEL);
                     if (!string.IsNullOrEmpty(err))
                         sqlApp[instanceNumber].DCErrors.Add("SQLCluster.ps1", err);
                     string op_filename = Global.scriptOutputDir + "SQLCluster_" + instance + ".txt";
@@ -590,24 +590,24 @@ namespace GalreTix.Apps
                     if (File.Exists(op_filename))
                     {
                         string jsonOutput = File.ReadAllText(op_filename);
-                        Global.log.PrintText("GetSQLClusterData :: cluster data - " + jsonOutput, 4);
+                        Global.log.PrintText("GetSQLClusterData :: cluster data - " + jsonOutput, Global.DEBUG_LEVEL);
                         File.Delete(op_filename);
                         Global.sqlClusterInfo.Add(instance, JSONFormatter.Instance.ToObject(jsonOutput) as Hashtable);
                         return JSONFormatter.Instance.ToObject(jsonOutput) as Hashtable;
                     }
                     else
                     {
-                        Global.log.PrintText("GetSQLClusterData :: Error :: Output file not found......" + instance, 2);
+                        Global.log.PrintText("GetSQLClusterData :: Error :: Output file not found......" + instance, Global.NORMAL_LEVEL);
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("GetSQLClusterData :: instance is NULL!!!", 2);
+                    Global.log.PrintText("GetSQLClusterData :: instance is NULL!!!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetSQLClusterData :: Exception -> " + e.Message, 2);
+                Global.log.PrintText("GetSQLClusterData :: Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
             return null;
         }

@@ -32,13 +32,13 @@ namespace GalreTix.Apps
             {
                 if (!string.IsNullOrEmpty(instanceName))
                 {
-                    Global.log.PrintText("SQLRemote :: instanceName - " + instanceName, 2);
+                    Global.log.PrintText("SQLRemote :: instanceName - " + instanceName, Global.NORMAL_LEVEL);
                     this.instanceName = instanceName;
                     sqlMetricsConfig = new Dictionary<string, object>();
                     finalPerfData = new Dictionary<string, object>();
                     if (rawDataMap == null)
                     {
-                        Global.log.PrintText("SQLRemote :: Initialising rawDataMap", 2);
+                        Global.log.PrintText("SQLRemote :: Initialising rawDataMap", Global.NORMAL_LEVEL);
                         rawDataMap = new Dictionary<string, object>();
                     }
                     replacePatterns = new Dictionary<string, string>
@@ -51,13 +51,13 @@ namespace GalreTix.Apps
                 }
                 else
                 {
-                    Global.log.PrintText("SQLRemote :: Init :: instanceName is null", 2);
+                    Global.log.PrintText("SQLRemote :: Init :: instanceName is null", Global.NORMAL_LEVEL);
                 }
 
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQLRemote :: Init :: Exception - " + e.Message, 2);
+                Global.log.PrintText("SQLRemote :: Init :: Exception - " + e.Message, Global.NORMAL_LEVEL);
 
             }
         }
@@ -67,9 +67,9 @@ namespace GalreTix.Apps
             int status = -1;
             try
             {
-                Global.log.PrintText("SQLRemote :: inside CollectData ", 2);
+                Global.log.PrintText("SQLRemote :: inside CollectData ", Global.NORMAL_LEVEL);
                 string ischildDiscover = DataCollection.GetJSONElementKey("SQLSERVER", instanceName, "IsChildDiscover");
-                Global.log.PrintText("SQLRemote :: CollectData :: ischildDiscover - " + ischildDiscover, 2);
+                Global.log.PrintText("SQLRemote :: CollectData :: ischildDiscover - " + ischildDiscover, Global.NORMAL_LEVEL);
 
                 overallData = new Dictionary<string, object>();
                 overallExceptions = new List<string>();
@@ -77,29 +77,29 @@ namespace GalreTix.Apps
                 Dictionary<string, object> serverData = new Dictionary<string, object>();
                 SQLUtil sqlUtil = new SQLUtil(instanceName, SQLREMOTEMETRICSCONFIGXML, null);
                 sqlUtil.ConnectAndCollectData(ref serverData, ref overallExceptions, false, null, null);
-                Global.log.PrintText("SQLRemote :: CollectData :: overallExceptions json - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(overallExceptions), 2);
+                Global.log.PrintText("SQLRemote :: CollectData :: overallExceptions json - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(overallExceptions), Global.NORMAL_LEVEL);
                 if (serverData != null)
                 {
-                    Global.log.PrintText("SQLRemote :: CollectData :: status success", 2);
+                    Global.log.PrintText("SQLRemote :: CollectData :: status success", Global.NORMAL_LEVEL);
                     status = serverData.Count > 0 ? 1 : 0;
 
                 }
                 if (serverData != null && serverData.ContainsKey("Perf"))
                 {
-                    Global.log.PrintText("SQLRemote :: CollectData :: going to process perf data", 2);
+                    Global.log.PrintText("SQLRemote :: CollectData :: going to process perf data", Global.NORMAL_LEVEL);
                     perfData = serverData["Perf"] as Dictionary<string, object>;
                     ProcessPerfData();
-                    Global.log.PrintText("SQLRemote :: CollectData :: finalPerfData json - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(finalPerfData), 4);
+                    Global.log.PrintText("SQLRemote :: CollectData :: finalPerfData json - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(finalPerfData), Global.DEBUG_LEVEL);
 
                     if (!string.IsNullOrEmpty(ischildDiscover) && ischildDiscover.Contains("TRUE") && Global.skipDC == false)
                     {
-                        Global.log.PrintText("SQLRemote :: CollectData :: going to discover SQL RemoteDatabases", 2);
+                        Global.log.PrintText("SQLRemote :: CollectData :: going to discover SQL RemoteDatabases", Global.NORMAL_LEVEL);
                         string childType = ischildDiscover.Split('@')[1];
                         DiscoverSQLRemoteDatabases(childType);
                     }
                     else
                     {
-                        Global.log.PrintText("SQLRemote :: CollectData :: skiping DatabasesDiscovery", 2);
+                        Global.log.PrintText("SQLRemote :: CollectData :: skiping DatabasesDiscovery", Global.NORMAL_LEVEL);
                     }
 
                     overallData = finalPerfData;
@@ -107,14 +107,14 @@ namespace GalreTix.Apps
 
                 else
                 {
-                    Global.log.PrintText("SQLRemote :: CollectData :: PerfData is not present", 2);
+                    Global.log.PrintText("SQLRemote :: CollectData :: PerfData is not present", Global.NORMAL_LEVEL);
                 }
 
 
             }
             catch (Exception e)
             {
-                Global.log.PrintText("SQLRemote :: CollectData :: Exception - " + e.ToString(), 2);
+                Global.log.PrintText("SQLRemote :: CollectData :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return status;
         }
@@ -126,19 +126,19 @@ namespace GalreTix.Apps
                 if (perfData != null && perfData.Count > 0)
                 {
                     finalPerfData.Clear();
-                    Global.log.PrintText("ProcessPerfData :: perf data - " + JSONFormatter.Instance.ToJSON(perfData), 4);
-                    Global.log.PrintText("ProcessPerfData :: calling LoadSQLMetricsConfig", 2);
+                    Global.log.PrintText("ProcessPerfData :: perf data - " + JSONFormatter.Instance.ToJSON(perfData), Global.DEBUG_LEVEL);
+                    Global.log.PrintText("ProcessPerfData :: calling LoadSQLMetricsConfig", Global.NORMAL_LEVEL);
                     LoadSQLMetricsConfig();
                     ProcessAndGetData();
                 }
                 else
                 {
-                    Global.log.PrintText("ProcessPerfData :: perfData is null or empty", 2);
+                    Global.log.PrintText("ProcessPerfData :: perfData is null or empty", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("ProcessPerfData :: Exception - " + ex.Message, 2);
+                Global.log.PrintText("ProcessPerfData :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -148,11 +148,11 @@ namespace GalreTix.Apps
             {
                 if (sqlMetricsConfig == null || sqlMetricsConfig.Count <= 0)
                 {
-                    Global.log.PrintText("LoadSQLMetricsConfig :: loading sqlMetricsConfig....", 2);
+                    Global.log.PrintText("LoadSQLMetricsConfig :: loading sqlMetricsConfig....", Global.NORMAL_LEVEL);
                     Util.LoadXmlFile(ref xdoc, SQLMETRICSCONFIGXML);
                     if (xdoc != null)
                     {
-                        Global.log.PrintText("LoadSQLMetricsConfig :: perf xml file loaded .....", 2);
+                        Global.log.PrintText("LoadSQLMetricsConfig :: perf xml file loaded .....", Global.NORMAL_LEVEL);
                         XmlNode metricsNode = xdoc.SelectSingleNode("Metrics");
                         ProcessMetrics(metricsNode);
 
@@ -160,7 +160,7 @@ namespace GalreTix.Apps
 
                     else
                     {
-                        Global.log.PrintText("LoadSQLMetricsConfig :: xdoc is null", 2);
+                        Global.log.PrintText("LoadSQLMetricsConfig :: xdoc is null", Global.NORMAL_LEVEL);
                     }
                 }
 
@@ -168,7 +168,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("LoadSQLMetricsConfig :: Exception - " + e.Message, 2);
+                Global.log.PrintText("LoadSQLMetricsConfig :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -180,7 +180,7 @@ namespace GalreTix.Apps
                 {
                     Dictionary<string, object> groupsDic = new Dictionary<string, object>();
                     string metricsName = XMLUtil.GetAttributeValue(metricsNode, "Name", null);
-                    Global.log.PrintText("ProcessMetrics :: Processing Metrics Node...." + metricsName, 4);
+                    Global.log.PrintText("ProcessMetrics :: Processing Metrics Node...." + metricsName, Global.DEBUG_LEVEL);
                     XmlNodeList groupsList = metricsNode.SelectNodes("Group");
                     ProcessGroups(groupsList, ref groupsDic);
                     sqlMetricsConfig.Add(metricsName, groupsDic);
@@ -188,7 +188,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ProcessMetrics :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ProcessMetrics :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -203,7 +203,7 @@ namespace GalreTix.Apps
                         Dictionary<string, object> groupDic = new Dictionary<string, object>();
                         groupDic = new Dictionary<string, object>();
                         string groupName = XMLUtil.GetAttributeValue(node, "Name", null);
-                        Global.log.PrintText("ProcessGroup :: Group - " + groupName, 4);
+                        Global.log.PrintText("ProcessGroup :: Group - " + groupName, Global.DEBUG_LEVEL);
                         XmlNodeList categoriesList = node.SelectNodes("Category");
                         ProcessCategories(categoriesList, ref groupDic);
                         metricsDic.Add(groupName, groupDic);
@@ -213,7 +213,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ProcessGroup :: Exception " + e.Message, 2);
+                Global.log.PrintText("ProcessGroup :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -234,11 +234,11 @@ namespace GalreTix.Apps
                         Dictionary<string, object> counterDic = new Dictionary<string, object>();
                         string catName = XMLUtil.GetAttributeValue(catNode, "Name", replacePatterns);
                         string disName = XMLUtil.GetAttributeValue(catNode, "DisplayName", null);
-                        Global.log.PrintText("ProcessCategory :: category name - " + catName, 4);
+                        Global.log.PrintText("ProcessCategory :: category name - " + catName, Global.DEBUG_LEVEL);
                         string hasInsAvailable = XMLUtil.GetAttributeValue(catNode, "HasInstances", null);
                         if (!string.IsNullOrEmpty(hasInsAvailable) && hasInsAvailable.Equals("true", StringComparison.OrdinalIgnoreCase))
                         {
-                            Global.log.PrintText("ProcessCategory :: hasInstances - true", 4);
+                            Global.log.PrintText("ProcessCategory :: hasInstances - true", Global.DEBUG_LEVEL);
                             hasInstances = true;
                             XmlNode instancesNode = catNode.SelectSingleNode("Instances");
                             if (instancesNode != null)
@@ -251,7 +251,7 @@ namespace GalreTix.Apps
                             }
                         }
 
-                        Global.log.PrintText("ProcessCategory :: processing counters ...", 4);
+                        Global.log.PrintText("ProcessCategory :: processing counters ...", Global.DEBUG_LEVEL);
                         XmlNodeList counterNodes = catNode.SelectNodes("Counter");
                         ProcessCounters(counterNodes, ref counterDic);
 
@@ -267,7 +267,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ProcessCategory :: Exception " + e.Message, 2);
+                Global.log.PrintText("ProcessCategory :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -280,7 +280,7 @@ namespace GalreTix.Apps
                     foreach (XmlNode node in instanceNodes)
                     {
                         string insName = XMLUtil.GetAttributeValue(node, "Name", null);
-                        Global.log.PrintText("ProcessInstance:: instanceName - " + insName, 4);
+                        Global.log.PrintText("ProcessInstance:: instanceName - " + insName, Global.DEBUG_LEVEL);
                         string pattern = XMLUtil.GetAttributeValue(node, "Pattern", null);
 
                         if (insName.Equals("_Total", StringComparison.OrdinalIgnoreCase))
@@ -290,14 +290,14 @@ namespace GalreTix.Apps
 
                         if (!string.IsNullOrEmpty(pattern) && pattern.Equals("*"))
                         {
-                            Global.log.PrintText("ProcessInstance :: instanceName is *. Setting all Instances to true", 4);
+                            Global.log.PrintText("ProcessInstance :: instanceName is *. Setting all Instances to true", Global.DEBUG_LEVEL);
                             allInstances = true;
                             instancesList.Clear();
 
                         }
                         else if (!string.IsNullOrEmpty(insName))
                         {
-                            Global.log.PrintText("ProcessInstance :: adding instance - " + insName, 4);
+                            Global.log.PrintText("ProcessInstance :: adding instance - " + insName, Global.DEBUG_LEVEL);
                             if (!instancesList.Contains(insName))
                             {
 
@@ -309,7 +309,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ProcessInstance :: Exception " + e.Message, 2);
+                Global.log.PrintText("ProcessInstance :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -350,7 +350,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ProcessCounter :: Exception " + e.Message, 2);
+                Global.log.PrintText("ProcessCounter :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -360,31 +360,31 @@ namespace GalreTix.Apps
             {
                 if (sqlMetricsConfig == null || sqlMetricsConfig.Count <= 0)
                 {
-                    Global.log.PrintText("ProcessAndGetData :: sqlMetricsConfig is null or empty. Hence returning.....", 2);
+                    Global.log.PrintText("ProcessAndGetData :: sqlMetricsConfig is null or empty. Hence returning.....", Global.NORMAL_LEVEL);
                     return;
                 }
 
                 if (perfData == null || perfData.Count <= 0)
                 {
-                    Global.log.PrintText("ProcessAndGetData :: perfData is null or empty. Hence returning.....", 2);
+                    Global.log.PrintText("ProcessAndGetData :: perfData is null or empty. Hence returning.....", Global.NORMAL_LEVEL);
                     return;
                 }
-                Global.log.PrintText("inside ProcessAndGetData", 2);
+                Global.log.PrintText("inside ProcessAndGetData", Global.NORMAL_LEVEL);
 
                 foreach (string metricsName in sqlMetricsConfig.Keys)
                 {
                     Dictionary<string, object> groupsDic = sqlMetricsConfig[metricsName] as Dictionary<string, object>;
                     foreach (string group in groupsDic.Keys)
                     {
-                        Global.log.PrintText("ProcessAndGetData :: group - " + group, 2);
+                        Global.log.PrintText("ProcessAndGetData :: group - " + group, Global.NORMAL_LEVEL);
                         Dictionary<string, object> categoryDic = groupsDic[group] as Dictionary<string, object>;
                         Dictionary<string, object> outputDic = new Dictionary<string, object>();
                         foreach (string category in categoryDic.Keys)
                         {
-                            Global.log.PrintText("ProcessAndGetData :: category - " + category, 2);
+                            Global.log.PrintText("ProcessAndGetData :: category - " + category, Global.NORMAL_LEVEL);
                             if (!perfData.ContainsKey(category))
                             {
-                                Global.log.PrintText("ProcessAndGetData :: No data for " + category + "skipping processing", 2);
+                                Global.log.PrintText("ProcessAndGetData :: No data for " + category + "skipping processing", Global.NORMAL_LEVEL);
                                 continue;
                             }
                             Dictionary<string, object> catMetricsDic = categoryDic[category] as Dictionary<string, object>;
@@ -406,7 +406,7 @@ namespace GalreTix.Apps
                                     {
                                         instance = "Total";
                                     }
-                                    Global.log.PrintText("ProcessAndGetData :: counter - " + counterName + " instance - " + instance, 4);
+                                    Global.log.PrintText("ProcessAndGetData :: counter - " + counterName + " instance - " + instance, Global.DEBUG_LEVEL);
 
                                     if (countersDic.ContainsKey(counterName))
                                     {
@@ -415,7 +415,7 @@ namespace GalreTix.Apps
                                         string val = GetCounterValue(categoryDataList, category, catInsDic, categoryData, instance);
                                         if (!allInstances && instancesList.Count > 0 && instancesList.Contains(instance))
                                         {
-                                            Global.log.PrintText("ProcessAndGetData :: updating values - addInstance true", 4);
+                                            Global.log.PrintText("ProcessAndGetData :: updating values - addInstance true", Global.DEBUG_LEVEL);
                                             addInstance = true;
                                         }
 
@@ -423,7 +423,7 @@ namespace GalreTix.Apps
                                         if (catInsDic.ContainsKey("Factor"))
                                         {
                                             string factorStr = catInsDic["Factor"].ToString();
-                                            Global.log.PrintText("print - factor - " + factorStr, 4);
+                                            Global.log.PrintText("print - factor - " + factorStr, Global.DEBUG_LEVEL);
                                             string type = catInsDic["Type"].ToString();
                                             valStr = FactorizeValue(factorStr, type, val);
                                         }
@@ -461,7 +461,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ProcessAndGetData :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ProcessAndGetData :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -473,7 +473,7 @@ namespace GalreTix.Apps
             {
                 if (string.IsNullOrEmpty(factorStr) || string.IsNullOrEmpty(curValStr))
                 {
-                    Global.log.PrintText("FactorizeValue :: input params null. Hence returning", 2);
+                    Global.log.PrintText("FactorizeValue :: input params null. Hence returning", Global.NORMAL_LEVEL);
                     return "";
                 }
                 double floatVal = 0;
@@ -504,7 +504,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("FactorizeValue :: Exception - " + e.Message, 2);
+                Global.log.PrintText("FactorizeValue :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return val;
         }
@@ -516,7 +516,7 @@ namespace GalreTix.Apps
             {
                 if (string.IsNullOrEmpty(category) || counterDic == null || counterDataDic == null)
                 {
-                    Global.log.PrintText("GetCounterValue :: input params are null. Hence returning", 2);
+                    Global.log.PrintText("GetCounterValue :: input params are null. Hence returning", Global.NORMAL_LEVEL);
                     return val;
                 }
                 string counter = counterDataDic["Counter"].ToString();
@@ -536,7 +536,7 @@ namespace GalreTix.Apps
                     {
                         //PERF_LARGE_RAW_FRACTION
                         case "537003264":
-                            Global.log.PrintText("GetCounterValue :: PERF_LARGE_RAW_FRACTION", 4);
+                            Global.log.PrintText("GetCounterValue :: PERF_LARGE_RAW_FRACTION", Global.DEBUG_LEVEL);
                             string aVal = GetBaseCounterValue(categoryDataList, counter, instance);
                             double dVal2 = double.Parse(aVal);
 
@@ -548,7 +548,7 @@ namespace GalreTix.Apps
 
                         //PERF_AVERAGE_BULK
                         case "1073874176":
-                            Global.log.PrintText("GetCounterValue :: PERF_AVERAGE_BULK", 4);
+                            Global.log.PrintText("GetCounterValue :: PERF_AVERAGE_BULK", Global.DEBUG_LEVEL);
                             string baseCounter = counter + " Base";
                             string aVal2 = GetBaseCounterValue(categoryDataList, counter, instance);
                             double dVal3 = double.Parse(aVal2);
@@ -568,7 +568,7 @@ namespace GalreTix.Apps
 
                         //PERF_COUNTER_BULK_COUNT
                         case "272696576":
-                            Global.log.PrintText("GetCounterValue :: PERF_COUNTER_BULK_COUNT", 4);
+                            Global.log.PrintText("GetCounterValue :: PERF_COUNTER_BULK_COUNT", Global.DEBUG_LEVEL);
                             rawMap = GetFromRawDataMap(counter, category, instance);
                             if (rawMap != null)
                             {
@@ -576,8 +576,8 @@ namespace GalreTix.Apps
                                 double dRawVal = double.Parse(rawVal);
                                 double prevTimeStamp = (double)rawMap["Time"];
                                 double curTimeStamp = (DateTime.Now - DateTime.MinValue).TotalSeconds;
-                                Global.log.PrintText("GetCounterValue :: prevtimeStamp - " + prevTimeStamp, 4);
-                                Global.log.PrintText("GetCounterValue :: curTimeStamp - " + curTimeStamp, 4);
+                                Global.log.PrintText("GetCounterValue :: prevtimeStamp - " + prevTimeStamp, Global.DEBUG_LEVEL);
+                                Global.log.PrintText("GetCounterValue :: curTimeStamp - " + curTimeStamp, Global.DEBUG_LEVEL);
 
                                 double timeDif = curTimeStamp - prevTimeStamp;
                                 resVal = (curDoubleVal - dRawVal) / timeDif;
@@ -607,7 +607,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetCounterValue :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetCounterValue :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return val;
         }
@@ -618,7 +618,7 @@ namespace GalreTix.Apps
             {
                 if (rawDataMap == null || string.IsNullOrEmpty(counter) || string.IsNullOrEmpty(category))
                 {
-                    Global.log.PrintText("GetFromRawDataMap :: input params are null. Hence returning", 2);
+                    Global.log.PrintText("GetFromRawDataMap :: input params are null. Hence returning", Global.NORMAL_LEVEL);
                     return null;
                 }
 
@@ -648,12 +648,12 @@ namespace GalreTix.Apps
                 }
                 else
                 {
-                    Global.log.PrintText("GetFromRawDataMap :: category -" + category + " not present in rawDataMap", 2);
+                    Global.log.PrintText("GetFromRawDataMap :: category -" + category + " not present in rawDataMap", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetFromRawDataMap :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetFromRawDataMap :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return null;
         }
@@ -664,7 +664,7 @@ namespace GalreTix.Apps
             {
                 if (string.IsNullOrEmpty(counterName) || string.IsNullOrEmpty(val) || string.IsNullOrEmpty(category))
                 {
-                    Global.log.PrintText("UpdateRawDataMap :: input params are null.Hence returning", 2);
+                    Global.log.PrintText("UpdateRawDataMap :: input params are null.Hence returning", Global.NORMAL_LEVEL);
                     return;
                 }
 
@@ -715,7 +715,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("UpdateRawDataMap :: Exception - " + e.Message, 2);
+                Global.log.PrintText("UpdateRawDataMap :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -725,7 +725,7 @@ namespace GalreTix.Apps
             {
                 if (categoryDataList == null || string.IsNullOrEmpty(counter))
                 {
-                    Global.log.PrintText("GetBaseCounter :: input params are null. Hence returning....", 2);
+                    Global.log.PrintText("GetBaseCounter :: input params are null. Hence returning....", Global.NORMAL_LEVEL);
                     return null;
                 }
                 string baseCounter = "";
@@ -738,8 +738,8 @@ namespace GalreTix.Apps
                     baseCounter = counter + " Base";
                 }
 
-                Global.log.PrintText("GetBaseCounterValue :: base counter name - " + baseCounter, 4);
-                Global.log.PrintText("GetBaseCounterValue :: instance name - " + instance, 4);
+                Global.log.PrintText("GetBaseCounterValue :: base counter name - " + baseCounter, Global.DEBUG_LEVEL);
+                Global.log.PrintText("GetBaseCounterValue :: instance name - " + instance, Global.DEBUG_LEVEL);
 
                 foreach (object counterObj in categoryDataList)
                 {
@@ -779,7 +779,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetBaseCounter :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetBaseCounter :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return null;
         }
@@ -788,12 +788,12 @@ namespace GalreTix.Apps
         {
             try
             {
-                Global.log.PrintText("inside DiscoverSQLRemoteDatabases", 2);
+                Global.log.PrintText("inside DiscoverSQLRemoteDatabases", Global.NORMAL_LEVEL);
 
-                Global.log.PrintText("DiscoverSQLRemoteDatabases :: childType - " + childType, 2);
+                Global.log.PrintText("DiscoverSQLRemoteDatabases :: childType - " + childType, Global.NORMAL_LEVEL);
                 if (string.IsNullOrEmpty(childType))
                 {
-                    Global.log.PrintText("DiscoverSQLRemoteDatabases :: empty Childtype - assigning default value to childtype - MSSQL_DATABASE", 2);
+                    Global.log.PrintText("DiscoverSQLRemoteDatabases :: empty Childtype - assigning default value to childtype - MSSQL_DATABASE", Global.NORMAL_LEVEL);
                     childType = "MSSQL_DATABASE";
                 }
                 if (finalPerfData != null && finalPerfData.ContainsKey("DATABASES"))
@@ -821,7 +821,7 @@ namespace GalreTix.Apps
 
                     if (arrayList.Count > 0)
                     {
-                        Global.log.PrintText("DiscoverSQLRemoteDatabases :: Writing File - " + file, 2);
+                        Global.log.PrintText("DiscoverSQLRemoteDatabases :: Writing File - " + file, Global.NORMAL_LEVEL);
                         File.WriteAllText(file, JSONFormatter.Instance.ToJSON(arrayList), new UnicodeEncoding(false, false));
                         DataCollection.SetJSONElementKey("SQLSERVER", instanceName, "IsChildDiscover", "FALSE");
                     }
@@ -829,12 +829,12 @@ namespace GalreTix.Apps
                 }
                 else
                 {
-                    Global.log.PrintText("DiscoverSQLRemoteDatabases :: Databases not present in finalPerfData", 2);
+                    Global.log.PrintText("DiscoverSQLRemoteDatabases :: Databases not present in finalPerfData", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("DiscoverSQLRemoteDatabases :: Exception - " + e.Message, 2);
+                Global.log.PrintText("DiscoverSQLRemoteDatabases :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
     }

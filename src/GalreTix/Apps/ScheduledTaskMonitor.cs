@@ -45,29 +45,29 @@ namespace GalreTix.Apps
 					//configFile
 					UpdateScheduleTaskConfig();
 					
-					Global.log.PrintText("Scheduled TasksCount ..... "+scheduledTaskCount,2);
+					Global.log.PrintText("Scheduled TasksCount ..... "+scheduledTaskCount, Global.NORMAL_LEVEL);
 					
 					for(taskNumber=0;taskNumber<scheduledTaskCount;taskNumber++)
 					{
 						scheduledTaskApp[taskNumber] = new App();
-						Global.log.PrintText("Scheduled TaskName ..... "+scheduledTasks[taskNumber],2);
+						Global.log.PrintText("Scheduled TaskName ..... "+scheduledTasks[taskNumber], Global.NORMAL_LEVEL);
 						string lastCreatedJSONNum = DataCollection.GetJSONElementKey("SCHEDULEDTASK", scheduledTasks[taskNumber], "LastCreatedJSONNum");
 						if (!String.IsNullOrEmpty(lastCreatedJSONNum)) {
 							string monkey= DataCollection.GetJSONElementKey("SCHEDULEDTASK",scheduledTasks[taskNumber],"MONKEY");
 							scheduledTaskApp[taskNumber].Initialise("SCHEDULEDTASK_@"+monkey+"@", lastCreatedJSONNum, null,null,null);
 						}else{
-							Global.log.PrintText("Init :: ERROR in "+scheduledTasks[taskNumber],2);
+							Global.log.PrintText("Init :: ERROR in "+scheduledTasks[taskNumber], Global.NORMAL_LEVEL);
 							return false;
 						}
 					}
 				}else{
-					Global.log.PrintText("Init :: No ScheduledTasks Available ......",2);
+					Global.log.PrintText("Init :: No ScheduledTasks Available ......", Global.NORMAL_LEVEL);
 					return false;
 				}
 			}
 			catch(Exception ex)
 			{
-				Global.log.PrintText("ScheduledTask :: Init :: Exception - "+ex.Message,2);
+				Global.log.PrintText("ScheduledTask :: Init :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
 			}	
 			AppPollInterval = Global.pollInterval*1000;
 			return true;
@@ -91,7 +91,7 @@ namespace GalreTix.Apps
 					if (monitorActivated.Equals("TRUE")) {
 						updatedArray.Add(new Hashtable(taskConfHash));
 					}else{
-						Global.log.PrintText("CollectData :: "+key+" Monitor Activated is "+monitorActivated,2);
+						Global.log.PrintText("CollectData :: "+key+" Monitor Activated is "+monitorActivated, Global.NORMAL_LEVEL);
 					}
 				}
 				string updatedSchedTaskConfStr=JSONAdaptor.JSONFormatter.Instance.ToJSON(updatedArray);
@@ -103,17 +103,17 @@ namespace GalreTix.Apps
 					result=Script.ScriptUtil.ExecuteScript(Global.scriptDir+"GetScheduledTaskDetails.ps1", args,Global.scriptTimeout.ToString(),ref errorOutput);
 					Dictionary<string,object> errors = new Dictionary<string, object>();
 					if (!string.IsNullOrEmpty(errorOutput)) {
-						Global.log.PrintText("ScheduledTaskMonitor :: UpdateData :: error - "+errorOutput, 2);
+						Global.log.PrintText("ScheduledTaskMonitor :: UpdateData :: error - "+errorOutput, Global.NORMAL_LEVEL);
 						try{
-						Global.log.PrintText("ScheduledTaskMonitor CollectData :: ScheduledTaskDetails - "+errorOutput,2);
+						Global.log.PrintText("ScheduledTaskMonitor CollectData :: ScheduledTaskDetails - "+errorOutput, Global.NORMAL_LEVEL);
 						errors.Add("GetScheduledTaskDetails.ps1",errorOutput);
 						}catch(Exception ex){
-							Global.log.PrintText("ScheduledTaskMonitor CollectData :: DcError :: Exception - "+ex.Message,2);
+							Global.log.PrintText("ScheduledTaskMonitor CollectData :: DcError :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
 						}
 					}
 					if(!string.IsNullOrEmpty(result))
 					{
-						Global.log.PrintText("Scheduled Tasks :: Data - "+result,2);
+						Global.log.PrintText("Scheduled Tasks :: Data - "+result, Global.NORMAL_LEVEL);
 						jsonObj = Util.JSONStringToDictionary(result);	
 					}
 					for (taskNumber = 0; taskNumber < scheduledTaskCount; taskNumber++) {
@@ -131,14 +131,14 @@ namespace GalreTix.Apps
 									if(tt_nrt.Equals("-")){
 									tt_nrt = "0";
 									}
-									Global.log.PrintText("data :: NRT - "+tt_nrt, 2);
+									Global.log.PrintText("data :: NRT - "+tt_nrt, Global.NORMAL_LEVEL);
 								}
 								if (taskdataDic.ContainsKey("lastruntime")) {
 									tt_lrt = taskdataDic["lastruntime"] as string;
 									if(tt_lrt.Equals("-")){
 									tt_lrt = "0";
 									}
-									Global.log.PrintText("data :: LRT - "+tt_lrt, 2);
+									Global.log.PrintText("data :: LRT - "+tt_lrt, Global.NORMAL_LEVEL);
 								}
 								setNRT = false;
 							}
@@ -162,11 +162,11 @@ namespace GalreTix.Apps
 						//writing file
 						string strJSON=JSONAdaptor.JSONFormatter.Instance.ToJSON(appendToTaskData);
 						scheduledTaskApp[taskNumber].WriteFile(strJSON,false);
-						Global.log.PrintText("CollectData :: write data over",2);
+						Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
 					}
 					if (isConfUpdated) {
 						Global.scheduledTaskConfStr=JSONAdaptor.JSONFormatter.Instance.ToJSON(scheduledTaskConfArray);
-						Global.log.PrintText("UpdateScheduleConfig ::  array  " + Global.scheduledTaskConfStr,2);
+						Global.log.PrintText("UpdateScheduleConfig ::  array  " + Global.scheduledTaskConfStr, Global.NORMAL_LEVEL);
 						File.WriteAllText(Global.scheduleTaskConfigFilePath, Global.scheduledTaskConfStr, new UnicodeEncoding(false, false));
 					}
 					if (errors != null) {
@@ -174,12 +174,12 @@ namespace GalreTix.Apps
 						errors = null;
 					}
 				}else{
-					Global.log.PrintText("Scheduled TaskCount ..... "+updatedArray.Count,2);
+					Global.log.PrintText("Scheduled TaskCount ..... "+updatedArray.Count, Global.NORMAL_LEVEL);
 				}
 			}
 			catch(Exception ex)
 			{
-				Global.log.PrintText("ScheduledTask CollectData :: Exception - "+ex.Message,2);
+				Global.log.PrintText("ScheduledTask CollectData :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
 			}	
 		}
 		
@@ -218,7 +218,7 @@ namespace GalreTix.Apps
 			}
 			catch(Exception ex)
 			{
-				Global.log.PrintText("GetScheduledTasks :: "+ex.ToString(),2);
+				Global.log.PrintText("GetScheduledTasks :: "+ex.ToString(), Global.NORMAL_LEVEL);
 			}
 			return isElementAdded;
 		}
@@ -265,18 +265,18 @@ namespace GalreTix.Apps
 					}
 				}
 				Global.scheduledTaskConfStr=JSONAdaptor.JSONFormatter.Instance.ToJSON(scheduleTaskConfArray);
-				Global.log.PrintText("UpdateScheduleConfig ::  array  " + Global.scheduledTaskConfStr,2);
+				Global.log.PrintText("UpdateScheduleConfig ::  array  " + Global.scheduledTaskConfStr, Global.NORMAL_LEVEL);
 				if (File.Exists(Global.scheduleTaskConfigFilePath)) {
-					Global.log.PrintText("UpdateScheduleConfig :: file is Deleted",2);
+					Global.log.PrintText("UpdateScheduleConfig :: file is Deleted", Global.NORMAL_LEVEL);
 					File.Delete(Global.scheduleTaskConfigFilePath);
 				}
 				File.WriteAllText(Global.scheduleTaskConfigFilePath, Global.scheduledTaskConfStr, new UnicodeEncoding(false, false));
-				Global.log.PrintText("UpdateScheduleConfig :: WriteFile :: Successfully File written "+Global.scheduleTaskConfigFilePath,2);
+				Global.log.PrintText("UpdateScheduleConfig :: WriteFile :: Successfully File written "+Global.scheduleTaskConfigFilePath, Global.NORMAL_LEVEL);
 				
 			}
 			catch(Exception ex)
 			{
-				Global.log.PrintText("UpdateScheduleConfig :: "+ex.ToString(),2);
+				Global.log.PrintText("UpdateScheduleConfig :: "+ex.ToString(), Global.NORMAL_LEVEL);
 			}
 		}
 	   #endregion

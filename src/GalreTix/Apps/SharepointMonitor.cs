@@ -35,7 +35,7 @@ namespace GalreTix.Apps
 
         public bool Init()
         {
-            Global.log.PrintText("Init Sharepoint....",Logger.LOG_LEVEL_DEBUG);
+            Global.log.PrintText("Init Sharepoint....",Global.NORMAL_LEVEL);
 
             sharepointApp = new App();
 
@@ -77,7 +77,7 @@ namespace GalreTix.Apps
             }
             else
             {
-                Global.log.PrintText("Print - returning false", Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("Print - returning false", Global.NORMAL_LEVEL);
                 return false;
             }
         }
@@ -86,7 +86,7 @@ namespace GalreTix.Apps
         {
             try
             {
-                Global.log.PrintText("Print - inside Collect data", Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("Print - inside Collect data", Global.NORMAL_LEVEL);
                 String enableMonitor = DataCollection.GetJSONElementKey(Constants.SHAREPOINT, Constants.SHAREPOINT, Constants.MONITOR_ACTIVATED);
                 AppPollInterval = Util.GetPollInterval(Constants.SHAREPOINT, Constants.SHAREPOINT);
 
@@ -104,17 +104,17 @@ namespace GalreTix.Apps
                     sharepointService.RecordData();
 
                     string data = sharepointService.Export();
-                    Global.log.PrintText(data,Logger.LOG_LEVEL_MAX);
+                    Global.log.PrintText(data,Global.DEBUG_LEVEL);
 
-                    Global.log.PrintText("CollectData :: Record data over", Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("CollectData :: Record data over", Global.NORMAL_LEVEL);
 
                     string modData = UpdateData(data);
 
-                    Global.log.PrintText("json data updated .....", Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("json data updated .....", Global.NORMAL_LEVEL);
 
                     sharepointApp.WriteFile(modData, false);
 
-                    Global.log.PrintText("CollectData :: write data over", Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
 
                     // Reset all the counters!!!
                     sharepointService.ResetData();
@@ -122,24 +122,24 @@ namespace GalreTix.Apps
                 }
                 else
                 {
-                    Global.log.PrintText("CollectData :: Monitor Activated is " + enableMonitor, Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("CollectData :: Monitor Activated is " + enableMonitor, Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("CollectData :: Exception - " + ex.Message, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("CollectData :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
 
         public void UpdateAppConfig()
         {
             sharepointService.Stop();
-            Global.log.PrintText("Updated conf file for ...... SHAREPOINT", Logger.LOG_LEVEL_DEBUG);
+            Global.log.PrintText("Updated conf file for ...... SHAREPOINT", Global.NORMAL_LEVEL);
         }
 
         private string UpdateData(string json)
         {
-            Global.log.PrintText("Updating json data .....", Logger.LOG_LEVEL_DEBUG);
+            Global.log.PrintText("Updating json data .....", Global.NORMAL_LEVEL);
 
             try
             {
@@ -148,11 +148,11 @@ namespace GalreTix.Apps
                 sharepointApp.DCErrors.Add("Perfmon", Util.GetPerfmonErrorFromPerfDic(dataDic));
 
                 String psFile = Global.binAppDir + "SharePointPS.xml";
-                Global.log.PrintText("UpdateData :: PSFile - " + psFile, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("UpdateData :: PSFile - " + psFile, Global.NORMAL_LEVEL);
 
                 Dictionary<String, Object> psOutputDic = ps.ParsePSXML(psFile, sharepointApp);
 
-                Global.log.PrintText("MergeDictionaries :: " + JSONAdaptor.JSONFormatter.Instance.ToJSON(dataDic), Logger.LOG_LEVEL_MAX);
+                Global.log.PrintText("MergeDictionaries :: " + JSONAdaptor.JSONFormatter.Instance.ToJSON(dataDic), Global.DEBUG_LEVEL);
                 dataDic = Util.MergeDictionaries(dataDic, psOutputDic);
                 if (dataDic == null)
                 {
@@ -171,7 +171,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("UpdateData :: " + e.Message, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("UpdateData :: " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return json;
@@ -183,7 +183,7 @@ namespace GalreTix.Apps
             {
                 Dictionary<String, Object> serviceStDic = new Dictionary<string, object>();
                 GetStatus(serviceStDic);
-                Global.log.PrintText("UpdateData :: serviceStDic - " + serviceStDic.Count, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("UpdateData :: serviceStDic - " + serviceStDic.Count, Global.NORMAL_LEVEL);
 
                 // Setting Error code
                 if (serviceStDic.ContainsKey("ST") && Convert.ToInt32(serviceStDic["ST"]) == 0)
@@ -205,7 +205,7 @@ namespace GalreTix.Apps
             }
             catch(Exception e)
             {
-                Global.log.PrintText("AddServicesData ::  Exception - " + e.Message, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("AddServicesData ::  Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -220,7 +220,7 @@ namespace GalreTix.Apps
                 switch (version)
                 {
                     case "2016":
-                        Global.log.PrintText("GetStatus :: Version - 2016", Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("GetStatus :: Version - 2016", Global.NORMAL_LEVEL);
                         stValues = new Dictionary<string, string>
                         {
                             {"W3SVC", "ST"},
@@ -235,7 +235,7 @@ namespace GalreTix.Apps
                         };
                         break;
                     case "2013":
-                        Global.log.PrintText("GetStatus :: Version - 2013", Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("GetStatus :: Version - 2013", Global.NORMAL_LEVEL);
                         stValues = new Dictionary<string, string>
                         {
                             {"W3SVC", "ST"},
@@ -249,7 +249,7 @@ namespace GalreTix.Apps
                         };
                         break;
                     case "2010":
-                        Global.log.PrintText("GetStatus :: Version - 2010", Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("GetStatus :: Version - 2010", Global.NORMAL_LEVEL);
                         stValues = new Dictionary<string, string>
                         {
                             {"W3SVC", "ST"},
@@ -264,7 +264,7 @@ namespace GalreTix.Apps
                         break;
 
                     case "2007":
-                        Global.log.PrintText("GetStatus :: Version - 2007", Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("GetStatus :: Version - 2007", Global.NORMAL_LEVEL);
                         stValues = new Dictionary<string, string>
                         {
                             {"W3SVC", "ST"},
@@ -277,7 +277,7 @@ namespace GalreTix.Apps
                         };
                         break;
                     default:
-                        Global.log.PrintText("GetStatus :: Invalid Vesrion!!!", Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("GetStatus :: Invalid Vesrion!!!", Global.NORMAL_LEVEL);
                     break;
                 }
 
@@ -288,7 +288,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetStatus :: Exception - " + e.Message, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("GetStatus :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return st;

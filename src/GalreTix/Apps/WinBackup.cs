@@ -30,7 +30,7 @@ namespace GalreTix.Apps
             string winBackupConfigFile = Global.agentInstallDir + "winbackup.conf";
             if (File.Exists(winBackupConfigFile))
             {
-                Global.log.PrintText("WinBackup :: going to replace winbackup.conf file.....", 2);
+                Global.log.PrintText("WinBackup :: going to replace winbackup.conf file.....", Global.NORMAL_LEVEL);
                 File.Copy(winBackupConfigFile, configFile, true);
                 File.Delete(winBackupConfigFile);
             }
@@ -43,7 +43,7 @@ namespace GalreTix.Apps
 
         public bool Init()
         {
-            Global.log.PrintText("Init WinBackup....", 2);
+            Global.log.PrintText("Init WinBackup....", Global.NORMAL_LEVEL);
             winBackupApp = new App();
             lastCreatedJSONNum = DataCollection.GetJSONElementKey("WINBACKUP", "WINBACKUP", "LastCreatedJSONNum");
             version = DataCollection.GetJSONElementKey("WINBACKUP", "WINBACKUP", "VERSION");
@@ -52,7 +52,7 @@ namespace GalreTix.Apps
                 winBackupApp.Initialise("WINBACKUP", lastCreatedJSONNum, null, null, null);
                 return true;
             }
-            Global.log.PrintText("Print - returning false", 2);
+            Global.log.PrintText("Print - returning false", Global.NORMAL_LEVEL);
             return false;
         }
 
@@ -63,7 +63,7 @@ namespace GalreTix.Apps
                 string jsonString = null;
                 string log = string.Empty;
                 Dictionary<string, object> perfDataDic = new Dictionary<string, object>();
-                Global.log.PrintText("WINBACKUP - Print - inside Collect data", 2);
+                Global.log.PrintText("WINBACKUP - Print - inside Collect data", Global.NORMAL_LEVEL);
 
                 string monitorActivated = DataCollection.GetJSONElementKey("WINBACKUP", "WINBACKUP", "MONITORACTIVATED");
                 AppPollInterval = Util.GetPollInterval("WINBACKUP", "WINBACKUP");
@@ -73,25 +73,25 @@ namespace GalreTix.Apps
 						string winbackupData = ScriptUtil.ExecuteScript(Global.scriptDir + "GetWindowsBackup.ps1", param, null, ref log);
                         if (!string.IsNullOrEmpty(log))
                         {
-                            Global.log.PrintText("WINBACKUP :: UpdateData :: error - " + log, 2);
+                            Global.log.PrintText("WINBACKUP :: UpdateData :: error - " + log, Global.NORMAL_LEVEL);
                             try
                             {
                                 winBackupApp.DCErrors.Add("GetWindowsBackup.ps1", (object)log);
                             }
                             catch (Exception ex)
                             {
-                                Global.log.PrintText("WINBACKUP CollectData :: DcError :: Exception - " + ex.Message, 2);
+                                Global.log.PrintText("WINBACKUP CollectData :: DcError :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
                             }
                         }
 
                         if (!string.IsNullOrEmpty(winbackupData))
                         {
-                            Global.log.PrintText("Print :: Data - " + winbackupData, 4);
+                            Global.log.PrintText("Print :: Data - " + winbackupData, Global.DEBUG_LEVEL);
                             Dictionary<string, object> currdic = Util.JSONStringToDictionary(winbackupData);
                             if (!Global.skipDC && (string.IsNullOrEmpty(prevDCVal) || !string.Equals(prevDCVal, winbackupData, StringComparison.OrdinalIgnoreCase)))
                             {
                                 prevDCVal = winbackupData;
-                                Global.log.PrintText("WINBACKUP :: UpdateData :: change in metric values - going to send complete data", 2);
+                                Global.log.PrintText("WINBACKUP :: UpdateData :: change in metric values - going to send complete data", Global.NORMAL_LEVEL);
                                 perfDataDic = Util.MergeDictionaries(perfDataDic, currdic);
                                 if (isAgentInstalledStart.Equals("TRUE"))
                                 {
@@ -113,27 +113,27 @@ namespace GalreTix.Apps
                     Util.MapIds(winBackupApp.name + "_ID.info", perfDataDic, DataCollection.GetJSONElementKey("WINBACKUP", "WINBACKUP", "MONKEY"), true);
                     perfDataDic.Add("DCError", (object)winBackupApp.DCErrors);
                     jsonString = JSONAdaptor.JSONFormatter.Instance.ToJSON(perfDataDic);
-                    Global.log.PrintText("Print - updated json - " + jsonString, 4);
+                    Global.log.PrintText("Print - updated json - " + jsonString, Global.DEBUG_LEVEL);
                     winBackupApp.WriteFile(jsonString, false);
-                    Global.log.PrintText("CollectData :: write data over", 2);
+                    Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
                     winBackupApp.ClearDCErrors();
                 }
                 else
                 {
-                    Global.log.PrintText("CollectData :: Monitor Activated is " + monitorActivated, 2);
+                    Global.log.PrintText("CollectData :: Monitor Activated is " + monitorActivated, Global.NORMAL_LEVEL);
                 }
 
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("CollectData :: Exception - " + ex.Message, 2);
+                Global.log.PrintText("CollectData :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
             }
 
         }
 
         public void UpdateAppConfig()
         {
-            Global.log.PrintText("UpdateAppConfig ...... WINBACKUP", 2);
+            Global.log.PrintText("UpdateAppConfig ...... WINBACKUP", Global.NORMAL_LEVEL);
         }
 
         private int AddServicesData(ref Dictionary<string, object> dataDic)
@@ -163,7 +163,7 @@ namespace GalreTix.Apps
                 }
 
                 Util.GetServicesStatus(serviceNameDic, serviceDic);
-                Global.log.PrintText("AddServicesData :: serviceStDic - " + serviceDic.Count, 2);
+                Global.log.PrintText("AddServicesData :: serviceStDic - " + serviceDic.Count, Global.NORMAL_LEVEL);
                 if (serviceDic.ContainsKey("ST") && Convert.ToInt32(serviceDic["ST"]) == 0)
                 {
                     serviceIsRunning = 0;
@@ -178,7 +178,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("AddServicesData ::  Exception - " + e.Message, 2);
+                Global.log.PrintText("AddServicesData ::  Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return serviceIsRunning;
         }
@@ -190,13 +190,13 @@ namespace GalreTix.Apps
             {
                 if (string.IsNullOrEmpty(key))
                 {
-                    Global.log.PrintText("Winbackup :: GetFromConfig :: key is null!!!", 2);
+                    Global.log.PrintText("Winbackup :: GetFromConfig :: key is null!!!", Global.NORMAL_LEVEL);
                     return retVal;
                 }
                 if (File.Exists(configFile))
                 {
                     string configData = File.ReadAllText(configFile);
-                    Global.log.PrintText("Winbackup :: GetFromConfig :: " + configData, 2);
+                    Global.log.PrintText("Winbackup :: GetFromConfig :: " + configData, Global.NORMAL_LEVEL);
                     Hashtable configHash = JSONAdaptor.JSONFormatter.Instance.ToObject(configData) as Hashtable;
 
                     if (configHash != null)
@@ -204,26 +204,26 @@ namespace GalreTix.Apps
                         if (configHash.Contains(key))
                         {
                             retVal = configHash[key].ToString();
-                            Global.log.PrintText("Winbackup :: GetFromConfig :: " + key + "- " + retVal, 2);
+                            Global.log.PrintText("Winbackup :: GetFromConfig :: " + key + "- " + retVal, Global.NORMAL_LEVEL);
                         }
                         else
                         {
-                            Global.log.PrintText("Winbackup :: GetFromConfig :: key not present", 2);
+                            Global.log.PrintText("Winbackup :: GetFromConfig :: key not present", Global.NORMAL_LEVEL);
                         }
                     }
                     else
                     {
-                        Global.log.PrintText("Winbackup :: GetFromConfig :: hash is null", 2);
+                        Global.log.PrintText("Winbackup :: GetFromConfig :: hash is null", Global.NORMAL_LEVEL);
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("config file - "+configFile+"not present!!!", 2);
+                    Global.log.PrintText("config file - "+configFile+"not present!!!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Winbackup :: GetFromConfig :: Exception ->" + e.Message, 2);
+                Global.log.PrintText("Winbackup :: GetFromConfig :: Exception ->" + e.Message, Global.NORMAL_LEVEL);
             }
             return retVal;
         }
@@ -235,7 +235,7 @@ namespace GalreTix.Apps
             {
                 if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(val))
                 {
-                    Global.log.PrintText("winbackup :: SetConfig :: key or val is empty!", 2);
+                    Global.log.PrintText("winbackup :: SetConfig :: key or val is empty!", Global.NORMAL_LEVEL);
                     return;
                 }
 
@@ -243,7 +243,7 @@ namespace GalreTix.Apps
                 if (File.Exists(configFile))
                 {
                     string configData = File.ReadAllText(configFile);
-                    Global.log.PrintText("winbackup :: SetConfig :: " + configData, 2);
+                    Global.log.PrintText("winbackup :: SetConfig :: " + configData, Global.NORMAL_LEVEL);
                     configDic = JSONAdaptor.JSONFormatter.Instance.ToObject(configData) as Hashtable;
                     if (configDic != null)
                     {
@@ -251,7 +251,7 @@ namespace GalreTix.Apps
                         jsonString = JSONAdaptor.JSONFormatter.Instance.ToJSON(configDic);
                         if (!string.IsNullOrEmpty(jsonString))
                         {
-                            Global.log.PrintText("winbackup :: SetConfig :: going to write - " + jsonString, 2);
+                            Global.log.PrintText("winbackup :: SetConfig :: going to write - " + jsonString, Global.NORMAL_LEVEL);
                             File.WriteAllText(configFile, jsonString);
                         }
                     }
@@ -259,7 +259,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("winbackup :: SetConfig :: Exception ->" + e.Message, 2);
+                Global.log.PrintText("winbackup :: SetConfig :: Exception ->" + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -267,29 +267,29 @@ namespace GalreTix.Apps
         {
             if (json == null)
             {
-                Global.log.PrintText("GetLatestVersionTime :: json is null", 2);
+                Global.log.PrintText("GetLatestVersionTime :: json is null", Global.NORMAL_LEVEL);
                 return;
             }
             string latestVersionTime = "NA";
             try
             {
                 ArrayList currList = json["VERSIONS"] as ArrayList;
-                Global.log.PrintText("GetLatestVersionTime :: count - " + currList.Count, 2);
+                Global.log.PrintText("GetLatestVersionTime :: count - " + currList.Count, Global.NORMAL_LEVEL);
                 if (currList.Count > 0)
                 {
                     Hashtable lastElement = currList[currList.Count - 1] as Hashtable;
-                    Global.log.PrintText("GetLatestVersionTime :: " + lastElement.ToString(), 2);
+                    Global.log.PrintText("GetLatestVersionTime :: " + lastElement.ToString(), Global.NORMAL_LEVEL);
                     latestVersionTime = lastElement["BaT"].ToString();
-                    Global.log.PrintText(latestVersionTime, 2);
+                    Global.log.PrintText(latestVersionTime, Global.NORMAL_LEVEL);
                 }
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("GetLatestVersionTime :: Exception ->" + ex.Message, 2);
+                Global.log.PrintText("GetLatestVersionTime :: Exception ->" + ex.Message, Global.NORMAL_LEVEL);
             }
             if(!string.IsNullOrEmpty(latestVersionTime) && latestVersionTime != "NA")
             {
-                Global.log.PrintText("GetLatestVersionTime :: latestVersionTime - " + latestVersionTime, 2);
+                Global.log.PrintText("GetLatestVersionTime :: latestVersionTime - " + latestVersionTime, Global.NORMAL_LEVEL);
                 prevVersionTime = latestVersionTime;
             }
         }

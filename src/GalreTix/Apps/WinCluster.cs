@@ -49,17 +49,17 @@ namespace GalreTix.Apps
                 {
                     Directory.CreateDirectory(clusterOnChangeDir);
                 }
-                Global.log.PrintText("WinCluster :: Going to create Cluster data directory.....", 2);
+                Global.log.PrintText("WinCluster :: Going to create Cluster data directory.....", Global.NORMAL_LEVEL);
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("WinCluster :: Exception - " + ex.Message, 2);
+                Global.log.PrintText("WinCluster :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
 
         public  bool Init()
         {
-            Global.log.PrintText("Init WinCluster....", 2);
+            Global.log.PrintText("Init WinCluster....", Global.NORMAL_LEVEL);
             try
             {
 
@@ -73,7 +73,7 @@ namespace GalreTix.Apps
             }
             catch(Exception ex)
             {
-                Global.log.PrintText("WinCluster :: Init :: Exception - "+ex.Message, 2);
+                Global.log.PrintText("WinCluster :: Init :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
             }
             return false;
         }
@@ -104,19 +104,19 @@ namespace GalreTix.Apps
                     }
                     else
                     {
-                        Global.log.PrintText("Wincluster :: GetResourcesList :: Resources not present .....", 2);
+                        Global.log.PrintText("Wincluster :: GetResourcesList :: Resources not present .....", Global.NORMAL_LEVEL);
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("Wincluster :: GetResourcesList :: File not present ..... ", 2);
+                    Global.log.PrintText("Wincluster :: GetResourcesList :: File not present ..... ", Global.NORMAL_LEVEL);
                 }
-                Global.log.PrintText("Wincluster :: ResourcesList :: " + resDetails, 2);
+                Global.log.PrintText("Wincluster :: ResourcesList :: " + resDetails, Global.NORMAL_LEVEL);
                 return resDetails;
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("WinCluster :: GetResourcesList :: Exception - "+ex.Message, 2);
+                Global.log.PrintText("WinCluster :: GetResourcesList :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
             }
             return string.Empty;
         }
@@ -140,11 +140,11 @@ namespace GalreTix.Apps
                     {
                         if (c != 0 && c != -1)
                         {
-                            Global.log.PrintText("CollectData :: Going to collect perf data.....",2);
+                            Global.log.PrintText("CollectData :: Going to collect perf data.....", Global.NORMAL_LEVEL);
                             string ResourcesList = GetResourcesList();
                             string perfError = string.Empty;
                             string configData = ScriptUtil.ExecuteScript(Global.scriptDir + "wincluster_config.vbs", "localhost 0 0 \"" + ResourcesList + "\"", string.Empty, ref perfError);
-                            Global.log.PrintText("Print :: configData - "+configData, 4);
+                            Global.log.PrintText("Print :: configData - "+configData, Global.DEBUG_LEVEL);
                             if (string.IsNullOrEmpty(perfError))
                             {
                                 resourcesDataDic = Util.JSONStringToDictionary(configData);
@@ -164,19 +164,19 @@ namespace GalreTix.Apps
                                 {
                                     if (!Global.skipDC && (string.IsNullOrEmpty(prevRG) || !string.Equals(moniJson, prevRG, StringComparison.OrdinalIgnoreCase)))
                                     {
-                                        Global.log.PrintText("Wincluster :: CollectData :: RG change has occurred.....", 2);
+                                        Global.log.PrintText("Wincluster :: CollectData :: RG change has occurred.....", Global.NORMAL_LEVEL);
                                         prevRG = moniJson;
                                     }
                                     else
                                     {
-                                        Global.log.PrintText("Wincluster :: CollectData :: no RG change has occurred......", 2);
+                                        Global.log.PrintText("Wincluster :: CollectData :: no RG change has occurred......", Global.NORMAL_LEVEL);
                                         resourcesDataDic.Remove("ResourceGroup");
                                     }
                                 }
                             }
                             else
                             {
-                                Global.log.PrintText("Wincluster :: CollectData :: ResourceGroup data not present!!!", 2);
+                                Global.log.PrintText("Wincluster :: CollectData :: ResourceGroup data not present!!!", Global.NORMAL_LEVEL);
                             }
                             FOClusterService.Start(winFoClusterApp.xmlName);
                             FOClusterService.RecordData();
@@ -189,12 +189,12 @@ namespace GalreTix.Apps
                         }
                         else
                         {
-                            Global.log.PrintText("Wincluster :: ClusSt is 0 || -1 !!!", 2);
+                            Global.log.PrintText("Wincluster :: ClusSt is 0 || -1 !!!", Global.NORMAL_LEVEL);
                         }
                     }
                     else
                     {
-                        Global.log.PrintText("Wincluster :: CollectData :: sendperf is not true - " + sendperf, 2);
+                        Global.log.PrintText("Wincluster :: CollectData :: sendperf is not true - " + sendperf, Global.NORMAL_LEVEL);
                     }
 
                     Util.MapIds(winFoClusterApp.name + "_ID.info", clusterDataDic, DataCollection.GetJSONElementKey("WINFOCLUSTER", "WINFOCLUSTER", "MONKEY"), true);
@@ -206,13 +206,13 @@ namespace GalreTix.Apps
                 }
                 else
                 {
-                    Global.log.PrintText("CollectData :: Monitor Activated is " + monitorActivated, 2);
+                    Global.log.PrintText("CollectData :: Monitor Activated is " + monitorActivated, Global.NORMAL_LEVEL);
                     StopConfigThread();
                 }
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("WinCluster :: CollectData :: Exception - "+ex.Message,2);
+                Global.log.PrintText("WinCluster :: CollectData :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -225,7 +225,7 @@ namespace GalreTix.Apps
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("WinCluster :: UpdateAppConfig :: Exception -> " + ex.Message, 2);
+                Global.log.PrintText("WinCluster :: UpdateAppConfig :: Exception -> " + ex.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -256,7 +256,7 @@ namespace GalreTix.Apps
             }
             catch (Exception ex)
             {
-                Global.log.PrintText("AddServicesData :: Exception - "+ex.Message, 2);
+                Global.log.PrintText("AddServicesData :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
             }
             return -1;
         }
@@ -277,11 +277,11 @@ namespace GalreTix.Apps
                     DateTime currTime = DateTime.Now;
                     if (sendconfig)
                     {
-                        Global.log.PrintText("ConfigOnChange :: going to collect configOnchange data!!!", 2);
+                        Global.log.PrintText("ConfigOnChange :: going to collect configOnchange data!!!", Global.NORMAL_LEVEL);
                         Dictionary<string, object> clsDataDic = null;
                         string clscfgLog = string.Empty;
                         string clsConfigData = ScriptUtil.ExecuteScript(Global.scriptDir + "wincluster_config.vbs", "localhost 1 0 \"\"\"\" ", "50", ref clscfgLog);
-                        Global.log.PrintText("Print :: configJson " + clsConfigData, 4);
+                        Global.log.PrintText("Print :: configJson " + clsConfigData, Global.DEBUG_LEVEL);
                         if (string.IsNullOrEmpty(clscfgLog))
                         {
                             clsDataDic = Util.JSONStringToDictionary(clsConfigData);
@@ -297,25 +297,25 @@ namespace GalreTix.Apps
                             {
                                 if (string.IsNullOrEmpty(prevConfigData) || !string.Equals(currConfigData, prevConfigData, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    Global.log.PrintText("ConfigOnChange :: config change has occurred ......", 2);
-                                    Global.log.PrintText("ConfigOnChange :: config change has occurred ......" + currConfigData, 4);
+                                    Global.log.PrintText("ConfigOnChange :: config change has occurred ......", Global.NORMAL_LEVEL);
+                                    Global.log.PrintText("ConfigOnChange :: config change has occurred ......" + currConfigData, Global.DEBUG_LEVEL);
                                     File.WriteAllText(currConfigdirPath, currConfigData, new System.Text.UnicodeEncoding(false,false));
                                     prevConfigData = currConfigData;
                                 }
                                 else
                                 {
-                                    Global.log.PrintText("ConfigOnChange :: no config change has occurred", 2);
+                                    Global.log.PrintText("ConfigOnChange :: no config change has occurred", Global.NORMAL_LEVEL);
                                 }
                             }
                             else
                             {
-                                Global.log.PrintText("ConfigOnChange :: current config data is NULL!!!", 2);
+                                Global.log.PrintText("ConfigOnChange :: current config data is NULL!!!", Global.NORMAL_LEVEL);
                             }
                          
                      }
                      else
                      {
-                         Global.log.PrintText("ConfigOnChange :: sendconfig is false - " + sendconfig, 2);
+                         Global.log.PrintText("ConfigOnChange :: sendconfig is false - " + sendconfig, Global.NORMAL_LEVEL);
                          prevConfigData = null;
                      }
                     double timeDiff = Convert.ToDouble(timeInMins) - DateTime.Now.Subtract(currTime).TotalSeconds;
@@ -325,16 +325,16 @@ namespace GalreTix.Apps
                     }
                     else
                     {
-                        Global.log.PrintText("ConfigOnChange :: Error :: timdiff is negative!!!", 2);
+                        Global.log.PrintText("ConfigOnChange :: Error :: timdiff is negative!!!", Global.NORMAL_LEVEL);
                     }
-                    Global.log.PrintHeader(" ConfigOnChange :: Next data Collection Started", 2);
+                    Global.log.PrintHeader(" ConfigOnChange :: Next data Collection Started", Global.NORMAL_LEVEL);
                 }
                 catch (Exception ex) 
                 {
-                    Global.log.PrintText("ConfigOnChange :: Exception - " + ex.Message, 2);
+                    Global.log.PrintText("ConfigOnChange :: Exception - " + ex.Message, Global.NORMAL_LEVEL);
                 } 
             }
-            Global.log.PrintText("ConfigOnChange :: terminated peacefully!!!", 2);
+            Global.log.PrintText("ConfigOnChange :: terminated peacefully!!!", Global.NORMAL_LEVEL);
         }
 
         private void CheckAndStartConfigThread()
@@ -345,7 +345,7 @@ namespace GalreTix.Apps
                 {
                     if (configOnChangeThread != null)
                     {
-                        Global.log.PrintText("CollectData :: Going to start config on change thread..... current state - " + configOnChangeThread.ThreadState, 2);
+                        Global.log.PrintText("CollectData :: Going to start config on change thread..... current state - " + configOnChangeThread.ThreadState, Global.NORMAL_LEVEL);
                     }
                     runConfigOnChange = true;
                     configOnChangeThread = new Thread(new ThreadStart(this.ConfigOnChange));
@@ -354,7 +354,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("WinCluster :: CollectData() :: StartConfigThread - Exception - " + e.Message, 2);
+                Global.log.PrintText("WinCluster :: CollectData() :: StartConfigThread - Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
         }
@@ -365,22 +365,22 @@ namespace GalreTix.Apps
             {
                 if (runConfigOnChange)
                 {
-                    Global.log.PrintText("StopConfigThread :: Going to stop onConfigChange thread!!!", 2);
+                    Global.log.PrintText("StopConfigThread :: Going to stop onConfigChange thread!!!", Global.NORMAL_LEVEL);
                     runConfigOnChange = false;
                     if (!configOnChangeThread.Join(5000))
                     {
-                        Global.log.PrintText("StopConfigThread :: Aborting onConfigChange thread!!!", 2);
+                        Global.log.PrintText("StopConfigThread :: Aborting onConfigChange thread!!!", Global.NORMAL_LEVEL);
                         configOnChangeThread.Abort();
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("StopConfigThread :: Already Stopped!!!", 2);
+                    Global.log.PrintText("StopConfigThread :: Already Stopped!!!", Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("StopConfigThread :: Exception - " + e.Message, 2);
+                Global.log.PrintText("StopConfigThread :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
     }

@@ -1,4 +1,3 @@
-using PerfMonitor;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -38,7 +37,7 @@ namespace GalreTix.Apps
         
         public bool Init()
         {
-            Global.log.PrintText("Init WinUpdate....", (int)LogLevelType.INFO);
+            Global.log.PrintText("Init WinUpdate....", Global.NORMAL_LEVEL);
             
             increasetimeout = true;
             pendingtimeout = Global.scriptTimeout;
@@ -69,7 +68,7 @@ namespace GalreTix.Apps
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("WinUpdate :: Init ::  Exception - " + e.Message, (int)LogLevelType.INFO);
+                    Global.log.PrintText("WinUpdate :: Init ::  Exception - " + e.Message, Global.NORMAL_LEVEL);
                     prevupdateDC = new Hashtable();
                 }
             }
@@ -87,7 +86,7 @@ namespace GalreTix.Apps
             }
             else
             {
-                Global.log.PrintText("WINUPDATE -- Print - returning false", (int)LogLevelType.INFO);
+                Global.log.PrintText("WINUPDATE -- Print - returning false", Global.NORMAL_LEVEL);
                 return false;
             }
         }
@@ -102,7 +101,7 @@ namespace GalreTix.Apps
 
                 Dictionary<string, object> dataDic = new Dictionary<string, object>();
 
-                Global.log.PrintText("WINUPDATE - Print - inside Collect data", (int)LogLevelType.INFO);
+                Global.log.PrintText("WINUPDATE - Print - inside Collect data", Global.NORMAL_LEVEL);
 
                 // check if a monitor is activated 
                 String bResult = DataCollection.GetJSONElementKey("WINUPDATE", "WINUPDATE", "MONITORACTIVATED");
@@ -122,17 +121,17 @@ namespace GalreTix.Apps
                         data = GalreTix.Script.ScriptUtil.ExecuteScript(Global.scriptDir + "GetWindowsUpdateHistory.ps1", null, null, ref stdout);
                         if (!String.IsNullOrEmpty(stdout))
                         {
-                            Global.log.PrintText("WINUPDATE :: UpdateData :: error - " + stdout, (int)LogLevelType.INFO);
+                            Global.log.PrintText("WINUPDATE :: UpdateData :: error - " + stdout, Global.NORMAL_LEVEL);
                             winUpdateApp.DCErrors.Add("GetWindowsUpdateHistory.ps1", stdout);
                         }
                         if (!String.IsNullOrEmpty(data))
                         {
-                            Global.log.PrintText("Print :: Data - " + data, (int)LogLevelType.INFO);
+                            Global.log.PrintText("Print :: Data - " + data, Global.NORMAL_LEVEL);
                             Hashtable ht = JSONAdaptor.JSONFormatter.Instance.ToObject(data) as Hashtable;
                             if (ht.ContainsKey("Time"))
                             {
                                 String lastupdatetime = ht["Time"].ToString();
-                                Global.log.PrintText("WinUpdate :: PrevLastupdatetime - " + prevlastupdatetime + ", lastupdatetime - " + lastupdatetime, (int)LogLevelType.INFO);
+                                Global.log.PrintText("WinUpdate :: PrevLastupdatetime - " + prevlastupdatetime + ", lastupdatetime - " + lastupdatetime, Global.NORMAL_LEVEL);
                                 if (String.IsNullOrEmpty(prevlastupdatetime) || prevlastupdatetime != lastupdatetime)
                                 {
                                     isAgentStart = "TRUE";
@@ -147,12 +146,12 @@ namespace GalreTix.Apps
                                     prevupdateDC["prevlastupdatetime"] = lastupdatetime;
                                     if (!String.IsNullOrEmpty(stdout))
                                     {
-                                        Global.log.PrintText("WINUPDATE :: UpdateData :: error - " + stdout, (int)LogLevelType.INFO);
+                                        Global.log.PrintText("WINUPDATE :: UpdateData :: error - " + stdout, Global.NORMAL_LEVEL);
                                         winUpdateApp.DCErrors["GetWindowsUpdateHistory.ps1"] = stdout;
                                     }
                                     if (!String.IsNullOrEmpty(data))
                                     {
-                                        Global.log.PrintText("Print :: Data 1 - " + data, (int)LogLevelType.DEBUG);
+                                        Global.log.PrintText("Print :: Data 1 - " + data, Global.DEBUG_LEVEL);
                                         Hashtable htCreateFailed = JSONAdaptor.JSONFormatter.Instance.ToObject(data) as Hashtable;
                                         Hashtable failedHashtbl = null;
                                         if (htCreateFailed != null)
@@ -195,7 +194,7 @@ namespace GalreTix.Apps
                                                 dataDic.Add("RR", "0");
                                             }
 
-                                            Global.log.PrintText("Print :: Data 1 - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(failedHashtbl), (int)LogLevelType.INFO);
+                                            Global.log.PrintText("Print :: Data 1 - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(failedHashtbl), Global.NORMAL_LEVEL);
                                         }
                                         else
                                             failedHashtbl = new Hashtable();
@@ -225,7 +224,7 @@ namespace GalreTix.Apps
                         data = GalreTix.Script.ScriptUtil.ExecuteScript(Global.scriptDir + "WindowsPendingUpdate.ps1", "'" + Global.agentInstallDir + "' '" + isAgentStart + "'", pendingtimeout.ToString(), ref stdout);
                         if (!String.IsNullOrEmpty(stdout))
                         {
-                            Global.log.PrintText("WINUPDATE :: UpdateData :: error - " + stdout, (int)LogLevelType.INFO);
+                            Global.log.PrintText("WINUPDATE :: UpdateData :: error - " + stdout, Global.NORMAL_LEVEL);
                             winUpdateApp.DCErrors.Add("WindowsPendingUpdate.ps1", stdout);
                             if (stdout.Equals("Script execution time was exceeded.Timeout has occurred!!!!") && pendingtimeout < Global.pollInterval && increasetimeout)
                             {
@@ -233,7 +232,7 @@ namespace GalreTix.Apps
                             }
                             if (pendingtimeout >= Global.pollInterval)
                             {
-                                Global.log.PrintText("WINUPDATE :: plugin time out reset", (int)LogLevelType.INFO);
+                                Global.log.PrintText("WINUPDATE :: plugin time out reset", Global.NORMAL_LEVEL);
                                 increasetimeout = false;
                                 pendingtimeout = Global.scriptTimeout;
                             }
@@ -245,7 +244,7 @@ namespace GalreTix.Apps
                             isAgentStart = "FALSE";
                             int allPageCount = 0;
                             Hashtable pendingHashtable = new Hashtable();
-                            Global.log.PrintText("Print :: Data - " + data, (int)LogLevelType.DEBUG);
+                            Global.log.PrintText("Print :: Data - " + data, Global.DEBUG_LEVEL);
                             Hashtable htPending = JSONAdaptor.JSONFormatter.Instance.ToObject(data) as Hashtable;
                             if (htPending != null && htPending.Count > 0)
                             {
@@ -259,7 +258,7 @@ namespace GalreTix.Apps
                                     }
                                     catch (Exception e)
                                     {
-                                        Global.log.PrintText("CollectData :: Exception -- On Update - " + e.Message, (int)LogLevelType.INFO);
+                                        Global.log.PrintText("CollectData :: Exception -- On Update - " + e.Message, Global.NORMAL_LEVEL);
                                     }
                                 }
                             }
@@ -267,7 +266,7 @@ namespace GalreTix.Apps
 
                             if ((prevPendingupdateCount == null) || !JToken.DeepEquals(JToken.FromObject(prevPendingupdateCount), htPending == null ? null : JToken.FromObject(htPending)))
                             {
-                                Global.log.PrintText("WinUpdate :: prevPendingupdateCount is diff", (int)LogLevelType.INFO);
+                                Global.log.PrintText("WinUpdate :: prevPendingupdateCount is diff", Global.NORMAL_LEVEL);
                                 prevPendingupdateCount = htPending;
 
                                 prevupdateDC["prevPendingupdates"] = htPending;
@@ -282,9 +281,9 @@ namespace GalreTix.Apps
 
                         }
 
-                        Global.log.PrintText("WinUpdate :: adding AddServicesData to dataDic ", (int)LogLevelType.INFO);
+                        Global.log.PrintText("WinUpdate :: adding AddServicesData to dataDic ", Global.NORMAL_LEVEL);
                         AddServicesData(ref dataDic);
-                        Global.log.PrintText("WinUpdate :: added AddServicesData to dataDic ", (int)LogLevelType.INFO);
+                        Global.log.PrintText("WinUpdate :: added AddServicesData to dataDic ", Global.NORMAL_LEVEL);
                         if (dataDic.Count > 0)
                         {
                             if (dataDic.ContainsKey("UpdateHistory") || dataDic.ContainsKey("PendingUpdates"))
@@ -305,22 +304,22 @@ namespace GalreTix.Apps
                             
                             dataDic.Add("DCError", winUpdateApp.DCErrors);
                             sJSON = JSONAdaptor.JSONFormatter.Instance.ToJSON(dataDic);
-                            Global.log.PrintText("CollectData :: write data over", (int)LogLevelType.INFO);
-                            Global.log.PrintText("CollectData :: write data over :: " + sJSON, (int)LogLevelType.DEBUG);
+                            Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
+                            Global.log.PrintText("CollectData :: write data over :: " + sJSON, Global.DEBUG_LEVEL);
                             winUpdateApp.WriteFile(sJSON, false);
                         }
-                        Global.log.PrintText("CollectData :: write data over", (int)LogLevelType.INFO);
+                        Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
                         winUpdateApp.ClearDCErrors();
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("CollectData :: Monitor Activated is " + bResult, (int)LogLevelType.INFO);
+                    Global.log.PrintText("CollectData :: Monitor Activated is " + bResult, Global.NORMAL_LEVEL);
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("CollectData :: Exception - " + e.ToString(), (int)LogLevelType.INFO);
+                Global.log.PrintText("CollectData :: Exception - " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -347,14 +346,14 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("AddServicesData ::  Exception - " + e.Message, (int)LogLevelType.INFO);
+                Global.log.PrintText("AddServicesData ::  Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return checkProcessStatus;
         }
 
         public void UpdateAppConfig() 
         { 
-            Global.log.PrintText("UpdateAppConfig ...... WINUPDATE", (int)LogLevelType.INFO);
+            Global.log.PrintText("UpdateAppConfig ...... WINUPDATE", Global.NORMAL_LEVEL);
         }
 
         #endregion

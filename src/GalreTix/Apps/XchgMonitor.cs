@@ -40,7 +40,7 @@ namespace GalreTix.Apps
 
         public bool Init()
         {
-            Global.log.PrintText("Init Xchg....", LogLevel.Error);
+            Global.log.PrintText("Init Xchg....", Global.NORMAL_LEVEL);
             xchgApp = new App();
             lastCreatedJSONNum = DataCollection.GetJSONElementKey("MSEXCHANGE", "MSEXCHANGE", "LastCreatedJSONNum");
             if (!string.IsNullOrEmpty(lastCreatedJSONNum))
@@ -69,23 +69,23 @@ namespace GalreTix.Apps
             AppPollInterval = Util.GetPollInterval("MSEXCHANGE", "MSEXCHANGE");
             if (activated.Equals("TRUE"))
             {
-                Global.log.PrintText("MSEXCHANGE DC started ", LogLevel.Data);
+                Global.log.PrintText("MSEXCHANGE DC started ", Global.DEBUG_LEVEL);
                 xchgService.Start(xchgApp.xmlName);
                 xchgService.RecordData();
                 string json = xchgService.Export();
-                Global.log.PrintText("MSEXCHANGE DC Ends", LogLevel.Data);
-                Global.log.PrintText(json, LogLevel.Data);
-                Global.log.PrintText("CollectData :: Record data over", LogLevel.Error);
+                Global.log.PrintText("MSEXCHANGE DC Ends", Global.DEBUG_LEVEL);
+                Global.log.PrintText(json, Global.DEBUG_LEVEL);
+                Global.log.PrintText("CollectData :: Record data over", Global.NORMAL_LEVEL);
                 if (!string.IsNullOrEmpty(json))
                 {
                     string DCData = UpdateData(json);
-                    Global.log.PrintText("json data updated .....", LogLevel.Error);
+                    Global.log.PrintText("json data updated .....", Global.NORMAL_LEVEL);
                     xchgApp.WriteFile(DCData, false);
-                    Global.log.PrintText("CollectData :: write data over", LogLevel.Error);
+                    Global.log.PrintText("CollectData :: write data over", Global.NORMAL_LEVEL);
                 }
                 else
                 {
-                    GalreTix.Global.log.PrintText("CollectData :: UpdateJson -> json is NULL", LogLevel.Error);
+                    GalreTix.Global.log.PrintText("CollectData :: UpdateJson -> json is NULL", Global.NORMAL_LEVEL);
                 }
                 xchgService.ResetData();
                 xchgApp.ClearDCErrors();
@@ -93,7 +93,7 @@ namespace GalreTix.Apps
             }
             else
             {
-                Global.log.PrintText("CollectData :: Monitor Activated is " + activated, LogLevel.Error);
+                Global.log.PrintText("CollectData :: Monitor Activated is " + activated, Global.NORMAL_LEVEL);
             }
         }
 
@@ -101,12 +101,12 @@ namespace GalreTix.Apps
         {
             xchgService.Stop();
             
-            Global.log.PrintText("Updated conf file for ...... XCHG", LogLevel.Error);
+            Global.log.PrintText("Updated conf file for ...... XCHG", Global.NORMAL_LEVEL);
         }
 
         private string UpdateData(string json)
         {
-            Global.log.PrintText("Updating json data .....", LogLevel.Error);
+            Global.log.PrintText("Updating json data .....", Global.NORMAL_LEVEL);
             Hashtable root = JSONAdaptor.JSONFormatter.Instance.ToObject(json) as Hashtable;
             xchgApp.DCErrors.Add("Perfmon", Util.GetPerfmonErrorFromPerfDic(Util.HashTableToDictionary(root)));
             try
@@ -117,7 +117,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("UpdateData :: " + e.Message, LogLevel.Error);
+                Global.log.PrintText("UpdateData :: " + e.Message, Global.NORMAL_LEVEL);
             }
             if (!root.Contains("mid") || root["mid"] == null)
                 root["mid"] = DataCollection.GetJSONElementKey("MSEXCHANGE", "MSEXCHANGE", "MONKEY");
@@ -132,7 +132,7 @@ namespace GalreTix.Apps
             {
                 if (root.Contains("XCHG"))
                 {
-                    Global.log.PrintText("insisde AddSumMetrics ......", LogLevel.Error);
+                    Global.log.PrintText("insisde AddSumMetrics ......", Global.NORMAL_LEVEL);
                     Hashtable xchg = root["XCHG"] as Hashtable;
                     Hashtable total = xchg["Total"] as Hashtable ?? xchg;
                     //Ex	RdQL	Add
@@ -159,7 +159,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("AddSumMetrics :: " + e.Message, LogLevel.Error);
+                Global.log.PrintText("AddSumMetrics :: " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -172,7 +172,7 @@ namespace GalreTix.Apps
                     String[] exdscFiles = Directory.GetFiles(Global.powershellTempDir, "XCHG*");
                     if (exdscFiles.Length > 0)
                     {
-                        Global.log.PrintText("AddAssetDetails :: Asset files found!!!", LogLevel.Error);
+                        Global.log.PrintText("AddAssetDetails :: Asset files found!!!", Global.NORMAL_LEVEL);
                         if (root == null)
                             root = new Hashtable();
                         Hashtable xchg = null;
@@ -187,7 +187,7 @@ namespace GalreTix.Apps
                         }
                         for (int i = 0; i < exdscFiles.Length; i++)
                         {
-                            Global.log.PrintText("AddAssetDetails :: xchg file - " + exdscFiles[i], LogLevel.Error);
+                            Global.log.PrintText("AddAssetDetails :: xchg file - " + exdscFiles[i], Global.NORMAL_LEVEL);
                             XmlDocument exdoc = new XmlDocument();
                             exdoc.XmlResolver = null;
                             exdoc.Load(exdscFiles[i]);
@@ -204,13 +204,13 @@ namespace GalreTix.Apps
                     }
                     else
                     {
-                        Global.log.PrintText("AddAssetDetails :: No asset files found!!!", LogLevel.Error);
+                        Global.log.PrintText("AddAssetDetails :: No asset files found!!!", Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("AddAssetDetails :: " + e.Message, LogLevel.Error);
+                Global.log.PrintText("AddAssetDetails :: " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -242,7 +242,7 @@ namespace GalreTix.Apps
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ParseObjects :: " + e.Message, LogLevel.Error);
+                Global.log.PrintText("ParseObjects :: " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 

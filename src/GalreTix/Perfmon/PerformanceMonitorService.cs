@@ -113,7 +113,7 @@ namespace GalreTix.Perfmon
                 xmlstring = String.Empty;
                 errorMsg = e.Message;
                 perfmonJson = JSONFormatter.Instance.ToJSON(new Hashtable { { "ErrCode", 1 }, { "Msg", errorMsg } });
-                Global.log.PrintText("Start :: " + config.xmlName + " :: " + e.Message, 2);
+                Global.log.PrintText("Start :: " + config.xmlName + " :: " + e.Message, Global.NORMAL_LEVEL);
             }
             if (previousCounterSample == null)
             {
@@ -190,7 +190,7 @@ namespace GalreTix.Perfmon
             catch (Exception e)
             {
                 errorMsg = e.Message;
-                Global.log.PrintText("  ParsePerfmonCollector.... :: " + e.ToString(), 2);
+                Global.log.PrintText("  ParsePerfmonCollector.... :: " + e.ToString(), Global.NORMAL_LEVEL);
 
             }
 
@@ -223,7 +223,7 @@ namespace GalreTix.Perfmon
             }
             catch (Exception e)
             {
-                Global.log.PrintText("  ParseGroup.... :: " + e.ToString(), 2);
+                Global.log.PrintText("  ParseGroup.... :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -271,7 +271,7 @@ namespace GalreTix.Perfmon
             }
             catch (Exception e)
             {
-                Global.log.PrintText("  ParseCategory.... :: " + e.ToString(), 2);
+                Global.log.PrintText("  ParseCategory.... :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -330,7 +330,7 @@ namespace GalreTix.Perfmon
             }
             catch (Exception e)
             {
-                Global.log.PrintText("  ParseCounter.... :: " + e.Message, 2);
+                Global.log.PrintText("  ParseCounter.... :: " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -346,7 +346,7 @@ namespace GalreTix.Perfmon
             }
             catch (Exception e)
             {
-                Global.log.PrintText("  ParseInstances.... :: " + e.ToString(), 2);
+                Global.log.PrintText("  ParseInstances.... :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -399,7 +399,7 @@ namespace GalreTix.Perfmon
             }
             catch (Exception e)
             {
-                Global.log.PrintText("  ParseInstance.... :: " + e.ToString() + "\n", 2);
+                Global.log.PrintText("  ParseInstance.... :: " + e.ToString() + "\n", Global.NORMAL_LEVEL);
             }
         }
 
@@ -444,7 +444,7 @@ namespace GalreTix.Perfmon
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("InstanceHashAdd(Total).... :: " + e.ToString(), 2);
+                    Global.log.PrintText("InstanceHashAdd(Total).... :: " + e.ToString(), Global.NORMAL_LEVEL);
                 }
             }
         }
@@ -469,7 +469,7 @@ namespace GalreTix.Perfmon
                         }
                         catch (Exception e)
                         {
-                            Global.log.PrintText("Adding Child ids ::" + e.Message + "   " + groupName, 2);
+                            Global.log.PrintText("Adding Child ids ::" + e.Message + "   " + groupName, Global.NORMAL_LEVEL);
                         }
                         try
                         {
@@ -478,14 +478,14 @@ namespace GalreTix.Perfmon
                         }
                         catch (Exception e)
                         {
-                            Global.log.PrintText("InstanceHashAdd.... :: " + e.ToString(), 2);
+                            Global.log.PrintText("InstanceHashAdd.... :: " + e.ToString(), Global.NORMAL_LEVEL);
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("AddInstanceHash.... :: " + e.ToString(), 2);
+                Global.log.PrintText("AddInstanceHash.... :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
             instanceCount = 0;
         }
@@ -502,7 +502,7 @@ namespace GalreTix.Perfmon
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GroupHashAdd.... :: " + e.ToString(), 2);
+                Global.log.PrintText("GroupHashAdd.... :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
         }
 
@@ -516,7 +516,7 @@ namespace GalreTix.Perfmon
             catch (Exception e)
             {
 
-                Global.log.PrintText("Adding mid perfmon ::" + e.ToString(), 2);
+                Global.log.PrintText("Adding mid perfmon ::" + e.ToString(), Global.NORMAL_LEVEL);
             }
             jsonHash["ErrCode"] = errorMsg == null ? (object)"-" : 1;
             jsonHash["Msg"] = errorMsg ?? "";
@@ -542,7 +542,7 @@ namespace GalreTix.Perfmon
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("GetInstanceNames.... :: " + e.Message+"   "+category, 2);
+                    Global.log.PrintText("GetInstanceNames.... :: " + e.Message+"   "+category, Global.NORMAL_LEVEL);
                 }
 
                 foreach (String instance in instances)
@@ -599,7 +599,7 @@ namespace GalreTix.Perfmon
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("CounterReadingWithoutInstances.... :: " + e.Message + " " + category, 2);
+                    Global.log.PrintText("CounterReadingWithoutInstances.... :: " + e.Message + " " + category, Global.NORMAL_LEVEL);
                 }
             }
 
@@ -642,7 +642,7 @@ namespace GalreTix.Perfmon
 
             catch (Exception e)
             {
-                Global.log.PrintText("CounterReadingWithInstances.... :: " + e.ToString(), 2);
+                Global.log.PrintText("CounterReadingWithInstances.... :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
 
         }
@@ -683,7 +683,7 @@ namespace GalreTix.Perfmon
             catch (Exception e)
             {
                 result = 0;
-                Global.log.PrintText("GetVolatileCounterValue.... :: " + e.Message, 2);
+                Global.log.PrintText("GetVolatileCounterValue.... :: " + e.Message, Global.NORMAL_LEVEL);
             }
             return result;
         }
@@ -757,7 +757,7 @@ namespace GalreTix.Perfmon
             catch (Exception e)
             {
                 result = 0;
-                Global.log.PrintText("GetRawCounterValue.... :: " + e.ToString(), 2);
+                Global.log.PrintText("GetRawCounterValue.... :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return result;
         }

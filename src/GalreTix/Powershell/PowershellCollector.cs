@@ -37,10 +37,10 @@ namespace GalreTix.Powershell
         internal Dictionary<string, object> ParsePSXML(string xmlFile, App app)
         {
             this.app = app;
-            Global.log.PrintText("ParsePSXML :: Inside ParsePSXML......", 2);
+            Global.log.PrintText("ParsePSXML :: Inside ParsePSXML......", Global.NORMAL_LEVEL);
             if (string.IsNullOrEmpty(xmlFile))
             {
-                Global.log.PrintText("ParsePSXML :: Xml File Name is empty!!!!", 2);
+                Global.log.PrintText("ParsePSXML :: Xml File Name is empty!!!!", Global.NORMAL_LEVEL);
                 return null;
             }
 
@@ -49,7 +49,7 @@ namespace GalreTix.Powershell
                 XmlDocument doc = new XmlDocument();
                 doc.Load(xmlFile);
 
-                Global.log.PrintText("ParsePSXML :: PSCollector.....", 2);
+                Global.log.PrintText("ParsePSXML :: PSCollector.....", Global.NORMAL_LEVEL);
                 XmlNode mainNode = doc.SelectSingleNode("PSCollector");
                 string xmlName = XMLUtil.GetAttributeValue(mainNode, "Name");
                 if (string.IsNullOrEmpty(xmlName))
@@ -60,13 +60,13 @@ namespace GalreTix.Powershell
                 string infoGroup = XMLUtil.GetAttributeValue(mainNode, "InfoGroup");
                 Hashtable appHash = Util.HashTableFromFile(infofilePath, Global.binAppDir);
 
-                Global.log.PrintText("ParsePSXML :: Replace Patterns.....", 2);
+                Global.log.PrintText("ParsePSXML :: Replace Patterns.....", Global.NORMAL_LEVEL);
                 XmlNode replacePatterns = mainNode.SelectSingleNode("ReplacePatterns");
                 Dictionary<string, string> replacedValueDic = GetReplaceDic(replacePatterns);
 
                 Dictionary<string, object> groupDic = new Dictionary<string, object>();
 
-                Global.log.PrintText("ParsePSXML :: Group.....", 2);
+                Global.log.PrintText("ParsePSXML :: Group.....", Global.NORMAL_LEVEL);
                 XmlNodeList groups = mainNode.SelectNodes("Group");
 
                 foreach (XmlNode group in groups)
@@ -76,14 +76,14 @@ namespace GalreTix.Powershell
                     bool showGrp = false;
                     Boolean.TryParse(XMLUtil.GetAttributeValue(group, "ShowGroup"), out showGrp);
 
-                    Global.log.PrintText("ParsePSXML :: PSScript.....", 2);
+                    Global.log.PrintText("ParsePSXML :: PSScript.....", Global.NORMAL_LEVEL);
                     XmlNodeList scriptList = group.SelectNodes("PSScript");
                     foreach (XmlNode script in scriptList)
                     {
                         ExecuteScript(script);
                     }
 
-                    Global.log.PrintText("ParsePSXML :: Category.....", 2);
+                    Global.log.PrintText("ParsePSXML :: Category.....", Global.NORMAL_LEVEL);
                     XmlNodeList categoryList = group.SelectNodes("Category");
                     foreach (XmlNode category in categoryList)
                     {
@@ -124,11 +124,11 @@ namespace GalreTix.Powershell
                                 }
                             }
 
-                            Global.log.PrintText("Print :: mapping ids.....", 2);
+                            Global.log.PrintText("Print :: mapping ids.....", Global.NORMAL_LEVEL);
                             Util.MapCategoryIds(appHash, categoryDic, catInfoGroup, true);
-                            Global.log.PrintText("ParsePSXML :: categoryDic - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(categoryDic), 2);
-                            Global.log.PrintText("Print - is hidden " + isHidden, 2);
-                            Global.log.PrintText("Print - suppress " + suppress, 2);
+                            Global.log.PrintText("ParsePSXML :: categoryDic - " + JSONAdaptor.JSONFormatter.Instance.ToJSON(categoryDic), Global.NORMAL_LEVEL);
+                            Global.log.PrintText("Print - is hidden " + isHidden, Global.NORMAL_LEVEL);
+                            Global.log.PrintText("Print - suppress " + suppress, Global.NORMAL_LEVEL);
 
                             if (suppress)
                             {
@@ -162,12 +162,12 @@ namespace GalreTix.Powershell
                     }
                 }
 
-                Global.log.PrintText("ParsePSXML :: " + JSONAdaptor.JSONFormatter.Instance.ToJSON(groupDic), 2);
+                Global.log.PrintText("ParsePSXML :: " + JSONAdaptor.JSONFormatter.Instance.ToJSON(groupDic), Global.NORMAL_LEVEL);
                 return groupDic;
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ParsePSXML :: Exception " + e.Message, 2);
+                Global.log.PrintText("ParsePSXML :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
             return null;
         }
@@ -194,7 +194,7 @@ namespace GalreTix.Powershell
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetReplaceDic :: Exception " + e.Message, 2);
+                Global.log.PrintText("GetReplaceDic :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
             return dictionary;
         }
@@ -213,7 +213,7 @@ namespace GalreTix.Powershell
 
                 string timeout = XMLUtil.GetAttributeValue(PSScript, "Timeout");
 
-                Global.log.PrintText("ParsePSXML :: Going to execute - " + fileName + "-" + scriptName, 2);
+                Global.log.PrintText("ParsePSXML :: Going to execute - " + fileName + "-" + scriptName, Global.NORMAL_LEVEL);
                 script.isPSV2 = isPSV2;
 
                 if (!isOutputRequired)
@@ -237,7 +237,7 @@ namespace GalreTix.Powershell
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ExecuteScript :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ExecuteScript :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -252,10 +252,10 @@ namespace GalreTix.Powershell
 
                 string name = XMLUtil.GetAttributeValue(category, "Name");
 
-                Global.log.PrintText("ParsePSXML - category File - " + fileName, 2);
+                Global.log.PrintText("ParsePSXML - category File - " + fileName, Global.NORMAL_LEVEL);
                 if (string.IsNullOrEmpty(fileName) || !File.Exists(fileName))
                 {
-                    Global.log.PrintText("ParsePSXML :: File not found for category - " + tempName, 2);
+                    Global.log.PrintText("ParsePSXML :: File not found for category - " + tempName, Global.NORMAL_LEVEL);
                     return null;
                 }
 
@@ -264,7 +264,7 @@ namespace GalreTix.Powershell
                 string fileType = XMLUtil.GetAttributeValue(category, "FileType");
                 if (fileType.Equals("xml", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    Global.log.PrintText("ParsePSXML :: Converting to List of Dictionaries.....", 2);
+                    Global.log.PrintText("ParsePSXML :: Converting to List of Dictionaries.....", Global.NORMAL_LEVEL);
                     returnDic = XMLUtil.ConvertPSXmlToDic(fileName, uniqueKeys, name);
                 }
                 else if (fileType.Equals("json", StringComparison.InvariantCultureIgnoreCase))
@@ -274,7 +274,7 @@ namespace GalreTix.Powershell
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ConvertScriptOutputToList :: Exception - " + e.Message, 2);
+                Global.log.PrintText("ConvertScriptOutputToList :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return returnDic;
         }
@@ -296,7 +296,7 @@ namespace GalreTix.Powershell
                     string name = XMLUtil.GetAttributeValue(counterNode, "Name");
                     if (string.IsNullOrEmpty(name))
                     {
-                        Global.log.PrintText("ParsePSXML :: Counter name is Empty!!!", 2);
+                        Global.log.PrintText("ParsePSXML :: Counter name is Empty!!!", Global.NORMAL_LEVEL);
                         continue;
                     }
 
@@ -315,7 +315,7 @@ namespace GalreTix.Powershell
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetCounterDetails :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetCounterDetails :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return counterDetail;
         }
@@ -328,13 +328,13 @@ namespace GalreTix.Powershell
                 string uniqueKey = XMLUtil.GetAttributeValue(category, "UniqueKeys");
                 if (!string.IsNullOrEmpty(uniqueKey))
                 {
-                    Global.log.PrintText("GetUniqueKeys :: Print - " + uniqueKey, 2);
+                    Global.log.PrintText("GetUniqueKeys :: Print - " + uniqueKey, Global.NORMAL_LEVEL);
                     uniqueKeys = new ArrayList(uniqueKey.Split(','));
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetUniqueKeys :: Exception - " + e.Message, 2);
+                Global.log.PrintText("GetUniqueKeys :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
             return uniqueKeys;
         }

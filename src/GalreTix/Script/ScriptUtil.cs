@@ -37,17 +37,17 @@ namespace GalreTix.Script
                     }
                     else
                     {
-                        Global.log.PrintText("GetScriptType :: extn is null or empty!!!", Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("GetScriptType :: extn is null or empty!!!", Global.NORMAL_LEVEL);
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("GetScriptType :: scriptFileName is null or empty!!!", Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("GetScriptType :: scriptFileName is null or empty!!!", Global.NORMAL_LEVEL);
                 }
             }
             catch(Exception e)
             {
-                Global.log.PrintText("GetScriptType :: Exception - " + e.Message, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("GetScriptType :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return scriptType;
@@ -68,11 +68,11 @@ namespace GalreTix.Script
                     }
                 }
 
-                Global.log.PrintText("ExecuteScript :: timeout - " + timeout, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("ExecuteScript :: timeout - " + timeout, Global.NORMAL_LEVEL);
             }
             catch(Exception e)
             {
-                Global.log.PrintText("GetTimeout :: Exception -> " + e.Message, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("GetTimeout :: Exception -> " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return timeout;
@@ -96,19 +96,19 @@ namespace GalreTix.Script
 
                 if (scriptFile == "-")
                 {
-                    Global.log.PrintText("ExecuteScript :: Going to execute powershell command.....", Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("ExecuteScript :: Going to execute powershell command.....", Global.NORMAL_LEVEL);
                     p.StartInfo.FileName = "Powershell.exe";
                     p.StartInfo.Arguments = "\"" + cmdArgs + "\"";
                 }
                 if (String.Equals(scriptType, "ps", StringComparison.OrdinalIgnoreCase))
                 {
-                    Global.log.PrintText("ExecuteScript :: Going to execute powershell script.....", Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("ExecuteScript :: Going to execute powershell script.....", Global.NORMAL_LEVEL);
                     string args = "&'" + scriptFile + "'";
 
                     if (! string.IsNullOrEmpty(cmdArgs))
                     {
                         args = args + " " + cmdArgs;
-                        Global.log.PrintText("ExecuteScript :: cmdArgs - " + args, Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("ExecuteScript :: cmdArgs - " + args, Global.NORMAL_LEVEL);
                     }
 
                     p.StartInfo.FileName = "Powershell.exe";
@@ -116,18 +116,18 @@ namespace GalreTix.Script
                 }
                 else if (string.Equals(scriptType, "vb", StringComparison.OrdinalIgnoreCase))
                 {
-                    Global.log.PrintText("ExecuteScript :: Going to execute vb script.....", Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("ExecuteScript :: Going to execute vb script.....", Global.NORMAL_LEVEL);
                     string args = "\"" + scriptFile + "\"";
                     if (!string.IsNullOrEmpty(cmdArgs))
                     {
                         args = args + " " + cmdArgs;
                     }
 
-                    Global.log.PrintText("Print :: args - " + args, Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("Print :: args - " + args, Global.NORMAL_LEVEL);
                     p.StartInfo.FileName = "cscript";
                     p.StartInfo.Arguments = "//Nologo //T:" + timeout + " " + args;
 
-                    Global.log.PrintText("ExecuteScript :: Arguments - " + p.StartInfo.Arguments, Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("ExecuteScript :: Arguments - " + p.StartInfo.Arguments, Global.NORMAL_LEVEL);
                 }
 
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -140,16 +140,16 @@ namespace GalreTix.Script
                 };
                 p.Start();
 
-                Global.log.PrintText("ExecuteScript :: script - " + scriptFile + " process id - " + p.Id, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("ExecuteScript :: script - " + scriptFile + " process id - " + p.Id, Global.NORMAL_LEVEL);
 
                 p.BeginOutputReadLine();
                 var errorRead = p.StandardError.ReadToEndAsync();
 
                 if (! p.WaitForExit(timeout * 1000))
                 {
-                    Global.log.PrintText("ExecuteScript :: TimeOut Occurred for script:: " + scriptFile, Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("ExecuteScript :: TimeOut Occurred for script:: " + scriptFile, Global.NORMAL_LEVEL);
                     p.Kill();
-                    Global.log.PrintText("ExecuteScript :: TimeOut Occurred and process killed", Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("ExecuteScript :: TimeOut Occurred and process killed", Global.NORMAL_LEVEL);
                     isTimeout = true;
                 }
                 else
@@ -161,17 +161,17 @@ namespace GalreTix.Script
 
                  if (error.Length > 0)
                 {
-                    Global.log.PrintText("ExecuteScript :: error for " + scriptFile + " is " + error, Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("ExecuteScript :: error for " + scriptFile + " is " + error, Global.NORMAL_LEVEL);
                 }
                 else if (output.IndexOf(Constants.SCRIPT_TIMEOUT_1, StringComparison.OrdinalIgnoreCase) >= 0 ||
                     output.IndexOf(Constants.SCRIPT_TIMEOUT_2, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    Global.log.PrintText("ExecuteScript :: execution timeout for " + scriptFile + Environment.NewLine + "error - " + output, Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("ExecuteScript :: execution timeout for " + scriptFile + Environment.NewLine + "error - " + output, Global.NORMAL_LEVEL);
                     error = Constants.STD_SCRIPT_TIMEOUT_ERR;
                 }
                 else if (output.IndexOf(Constants.STR_ERROR, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    Global.log.PrintText("ExecuteScript :: error in " + scriptFile + " error -> " + output, Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("ExecuteScript :: error in " + scriptFile + " error -> " + output, Global.NORMAL_LEVEL);
                 }
                 else if (isTimeout)
                 {
@@ -186,7 +186,7 @@ namespace GalreTix.Script
             }
             catch (Exception e)
             {
-                Global.log.PrintText("ExecuteScript :: " + e.ToString(), Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("ExecuteScript :: " + e.ToString(), Global.NORMAL_LEVEL);
             }
             finally
             {
@@ -229,7 +229,7 @@ namespace GalreTix.Script
             }
             catch (Exception e)
             {
-                Global.log.PrintText("GetScriptFile :: Exception " + e.Message, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("GetScriptFile :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return null;
@@ -244,11 +244,11 @@ namespace GalreTix.Script
                 if (! string.IsNullOrEmpty(scriptFile))
                 {
                     string scriptType = GetScriptType(scriptFile);
-                    Global.log.PrintText("GetArgs :: Script type - " + scriptType, Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("GetArgs :: Script type - " + scriptType, Global.NORMAL_LEVEL);
 
                     if (string.Equals(scriptType, "ps"))
                     {
-                        Global.log.PrintText("GetArgs :: Powershell script....", Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("GetArgs :: Powershell script....", Global.NORMAL_LEVEL);
 
                         if (! isPSV2)
                         {
@@ -264,7 +264,7 @@ namespace GalreTix.Script
                     }
                     else if (string.Equals(scriptType, "vb"))
                     {
-                        Global.log.PrintText("GetArgs :: vb script.....", Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("GetArgs :: vb script.....", Global.NORMAL_LEVEL);
 
                         args.Append(Constants.OS_CMD_AND_VBS);
                         args.Append(timeout);
@@ -284,7 +284,7 @@ namespace GalreTix.Script
             }
             catch(Exception e)
             {
-                Global.log.PrintText("GetArgs :: Exception " + e.Message, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("GetArgs :: Exception " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return null;
@@ -316,7 +316,7 @@ namespace GalreTix.Script
                     }
                 }
 
-                Global.log.PrintText("ExecutePowershellXmlScript :: cmdargs - " + cmdArgs, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("ExecutePowershellXmlScript :: cmdargs - " + cmdArgs, Global.NORMAL_LEVEL);
 
                 if (! string.IsNullOrEmpty(cmdArgs))
                 {
@@ -334,7 +334,7 @@ namespace GalreTix.Script
                     process.StartInfo = psi;
                     process.Start();
 
-                    Global.log.PrintText("ExecutePowershellXmlScript :: process id - " + process.Id, Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("ExecutePowershellXmlScript :: process id - " + process.Id, Global.NORMAL_LEVEL);
 
                     var errorRead = process.StandardError.ReadToEndAsync();
                     var outputRead = process.StandardOutput.ReadToEndAsync();
@@ -348,11 +348,11 @@ namespace GalreTix.Script
 
                     if (error.Length > 0)
                     {
-                        Global.log.PrintText("ExecutePowershellXmlScript :: " + scriptFile + " :: error - " + error, Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("ExecutePowershellXmlScript :: " + scriptFile + " :: error - " + error, Global.NORMAL_LEVEL);
                     }
                     if (isTimeout || ereader.Contains(Constants.SCRIPT_TIMEOUT_2))
                     {
-                        Global.log.PrintText("ExecutePowershellXmlScript :: " + scriptFile + " timeout has happened!!!", Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("ExecutePowershellXmlScript :: " + scriptFile + " timeout has happened!!!", Global.NORMAL_LEVEL);
                         error = Constants.STD_SCRIPT_TIMEOUT_ERR;
                     }
 
@@ -366,19 +366,19 @@ namespace GalreTix.Script
 
                     if (! string.IsNullOrEmpty(opFilePath) && File.Exists(opFilePath))
                     {
-                        Global.log.PrintText("ExecutePowershellXmlScript :: output file - " + opFilePath, Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("ExecutePowershellXmlScript :: output file - " + opFilePath, Global.NORMAL_LEVEL);
 
-                        Global.log.PrintText("ExecutePowershellXmlScript :: content - " + File.ReadAllText(opFilePath), Logger.LOG_LEVEL_DEBUG);
+                        Global.log.PrintText("ExecutePowershellXmlScript :: content - " + File.ReadAllText(opFilePath), Global.NORMAL_LEVEL);
                     }
                 }
                 else
                 {
-                    Global.log.PrintText("ExecutePowershellXmlScript :: Invalid cmdArgs!!!", Logger.LOG_LEVEL_DEBUG);
+                    Global.log.PrintText("ExecutePowershellXmlScript :: Invalid cmdArgs!!!", Global.NORMAL_LEVEL);
                 }
             }
             catch(Exception e)
             {
-                Global.log.PrintText("ExecutePowershellXmlScript :: Exception - " + e.Message, Logger.LOG_LEVEL_DEBUG);
+                Global.log.PrintText("ExecutePowershellXmlScript :: Exception - " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return error;

@@ -58,7 +58,7 @@ namespace GalreTix.Utils
             using (Rijndael rijAlg = Rijndael.Create())
             {
                 rijAlg.Key = CreateHashKey(key);
-                Global.log?.PrintText("key - " + rijAlg.Key + "size - " + rijAlg.KeySize, 2);
+                Global.log?.PrintText("key - " + rijAlg.Key + "size - " + rijAlg.KeySize, Global.NORMAL_LEVEL);
                 rijAlg.Mode = CipherMode.ECB;
                 rijAlg.Padding = PaddingMode.PKCS7;
                 ICryptoTransform encryptor = rijAlg.CreateEncryptor();
@@ -136,7 +136,7 @@ namespace GalreTix.Utils
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Encrypt - AES Encrypt....." + e.Message, 2);
+                Global.log.PrintText("Encrypt - AES Encrypt....." + e.Message, Global.NORMAL_LEVEL);
             }
             return encryptStr;
         }
@@ -176,7 +176,7 @@ namespace GalreTix.Utils
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Decrypt - AES Decrypt....." + e.Message, 2);
+                Global.log.PrintText("Decrypt - AES Decrypt....." + e.Message, Global.NORMAL_LEVEL);
             }
             return plaintext.TrimEnd('\0');
         }

@@ -14,7 +14,7 @@ namespace GalreTix.Utils
                 string cAlgoReg = Util.ReadReg(Global.monAgentKeyName , "CAlgo", false);
                 if (cAlgoReg != null)
                 {
-                    Global.log.PrintText("crypto algorithm entry present in registry - " + cAlgoReg, 2);
+                    Global.log.PrintText("crypto algorithm entry present in registry - " + cAlgoReg, Global.NORMAL_LEVEL);
                     switch (cAlgoReg)
                     {
                         case "L1000":
@@ -33,7 +33,7 @@ namespace GalreTix.Utils
                             dynamicCryptoInstance = new DynamicCrypto(DynamicCrypto.CryptoAlgorithms.DefaultAES);
                             break;
                         default:
-                            Global.log.PrintText("invalid algorithm entry in registry - " + cAlgoReg, 2);
+                            Global.log.PrintText("invalid algorithm entry in registry - " + cAlgoReg, Global.NORMAL_LEVEL);
                             break;
                     }
                 }
@@ -65,7 +65,7 @@ namespace GalreTix.Utils
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Exception while Loading Crypto Algorithm :: Error Message - " + e.Message, 2);
+                Global.log.PrintText("Exception while Loading Crypto Algorithm :: Error Message - " + e.Message, Global.NORMAL_LEVEL);
             }
         }
     }

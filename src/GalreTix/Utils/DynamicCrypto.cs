@@ -33,7 +33,7 @@ namespace GalreTix.Utils
             try
             {
                 currentCryptoAlgorithm = cAlgo;
-                Global.log.PrintText("Initializing DynamicCrypto :: algorithm set - " + currentCryptoAlgorithm.ToString(), 2);
+                Global.log.PrintText("Initializing DynamicCrypto :: algorithm set - " + currentCryptoAlgorithm.ToString(), Global.NORMAL_LEVEL);
                 if (CryptoAlgorithms.DefaultAES == cAlgo)
                 {
                     return;
@@ -41,7 +41,7 @@ namespace GalreTix.Utils
                 if (CryptoUtilAssembly == null || CryptoUtilAssembly.GetType(DynamicClasses[(int) cAlgo]) == null)
                 {
                     string fileName = Global.cryptoUtilDirPath + DynamicClasses[(int) cAlgo].Split('.')[0] + ".dll";
-                    Global.log.PrintText("DynamicCrypto :: CryptoUtil dll file path - " + fileName, 2);
+                    Global.log.PrintText("DynamicCrypto :: CryptoUtil dll file path - " + fileName, Global.NORMAL_LEVEL);
 
                     CryptoUtilAssembly = Assembly.LoadFile(fileName);
                 }
@@ -58,7 +58,7 @@ namespace GalreTix.Utils
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Exception while Initializing DynamicCrypto :: Error - " + e.Message, 2);
+                Global.log.PrintText("Exception while Initializing DynamicCrypto :: Error - " + e.Message, Global.NORMAL_LEVEL);
             }
             
         }
@@ -73,7 +73,7 @@ namespace GalreTix.Utils
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Exception while Loading Algorithm from assembly - " + e.Message, 2);
+                Global.log.PrintText("Exception while Loading Algorithm from assembly - " + e.Message, Global.NORMAL_LEVEL);
                 return null;
             }
         }
@@ -96,7 +96,7 @@ namespace GalreTix.Utils
                 }
                 if (LoadedCryptoUtilInstance == null)
                 {
-                    Global.log.PrintText("instance is null :: cryptoAlgorithm - " + currentCryptoAlgorithm.ToString(), 2);
+                    Global.log.PrintText("instance is null :: cryptoAlgorithm - " + currentCryptoAlgorithm.ToString(), Global.NORMAL_LEVEL);
                     return null;
                 }
                 KeyValuePair<Type, Object> typeObjectKVP = (KeyValuePair<Type, Object>)LoadedCryptoUtilInstance;
@@ -105,7 +105,7 @@ namespace GalreTix.Utils
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Exception in Encrypt - " + e.Message, 2);
+                Global.log.PrintText("Exception in Encrypt - " + e.Message, Global.NORMAL_LEVEL);
                 return null;
             }
         }
@@ -128,7 +128,7 @@ namespace GalreTix.Utils
                 }
                 if (LoadedCryptoUtilInstance == null)
                 {
-                    Global.log.PrintText("instance is null :: cryptoAlgorithm - " + currentCryptoAlgorithm.ToString(), 2);
+                    Global.log.PrintText("instance is null :: cryptoAlgorithm - " + currentCryptoAlgorithm.ToString(), Global.NORMAL_LEVEL);
                     return null;
                 }
 
@@ -138,7 +138,7 @@ namespace GalreTix.Utils
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Exception in Decrypt - " + e.Message, 2);
+                Global.log.PrintText("Exception in Decrypt - " + e.Message, Global.NORMAL_LEVEL);
                 return null;
             }
         }

@@ -36,7 +36,7 @@ namespace GalreTix.Utils
                                     }
                                     catch(Exception e)
                                     {
-                                        Global.log.PrintText("Adding key in MergeJson ::" + e.ToString(), Log.Level.DEBUG);
+                                        Global.log.PrintText("Adding key in MergeJson ::" + e.ToString(), Global.NORMAL_LEVEL);
                                     }
                                 }
                               
@@ -49,7 +49,7 @@ namespace GalreTix.Utils
                                 }
                                 catch (Exception e)
                                 {
-                                    Global.log.PrintText("Changing string in MergeJson ::" + e.ToString(), Log.Level.DEBUG);
+                                    Global.log.PrintText("Changing string in MergeJson ::" + e.ToString(), Global.NORMAL_LEVEL);
                                 }
                             }
                             }
@@ -63,7 +63,7 @@ namespace GalreTix.Utils
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("Merging in MergeJson ::" +e.ToString(), Log.Level.DEBUG);
+                    Global.log.PrintText("Merging in MergeJson ::" +e.ToString(), Global.NORMAL_LEVEL);
                 }
             }
             else
@@ -95,13 +95,13 @@ namespace GalreTix.Utils
                     }
                     catch (Exception e)
                     {
-                        Global.log.PrintText("Reading Json File Details..... " + e.Message, Log.Level.DEBUG);
+                        Global.log.PrintText("Reading Json File Details..... " + e.Message, Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Make info file Dictionary ..... " + e.Message, Log.Level.DEBUG);
+                Global.log.PrintText("Make info file Dictionary ..... " + e.Message, Global.NORMAL_LEVEL);
             }
 
             return jsonVal;

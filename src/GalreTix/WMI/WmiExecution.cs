@@ -149,7 +149,7 @@ namespace GalreTix.WMI
                         }
                         catch (Exception e)
                         {
-                            Global.log.PrintText("Adding string in MergeJson ::" + e.Message, LogLevel.Error);
+                            Global.log.PrintText("Adding string in MergeJson ::" + e.Message, Global.NORMAL_LEVEL);
                         }
                         HashUtil.AddtoHash(ref groupHash, instanceName, instanceHash);
                     }
@@ -160,7 +160,7 @@ namespace GalreTix.WMI
             }
             catch (Exception e)
             {
-                Global.log.PrintText("wmi Query Execution :: " + e.ToString(), LogLevel.Error);
+                Global.log.PrintText("wmi Query Execution :: " + e.ToString(), Global.NORMAL_LEVEL);
                 if (executionErrors.Length > 0)
                 {
                     executionErrors.Append(",");
@@ -186,13 +186,13 @@ namespace GalreTix.WMI
                     }
                     catch (Exception e)
                     {
-                        Global.log.PrintText("Reading Json File Details..... " + e.ToString(), LogLevel.Error);
+                        Global.log.PrintText("Reading Json File Details..... " + e.ToString(), Global.NORMAL_LEVEL);
                     }
                 }
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Make info file Dictionary ..... " + e.ToString(), LogLevel.Error);
+                Global.log.PrintText("Make info file Dictionary ..... " + e.ToString(), Global.NORMAL_LEVEL);
             }
             return infoFileJsonTable;
         }
@@ -216,7 +216,7 @@ namespace GalreTix.WMI
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Parse WMICollector in XML..... " + e.Message, LogLevel.Error);
+                Global.log.PrintText("Parse WMICollector in XML..... " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -235,7 +235,7 @@ namespace GalreTix.WMI
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Parse NameSpace in XML..... " + e.Message, LogLevel.Error);
+                Global.log.PrintText("Parse NameSpace in XML..... " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -250,7 +250,7 @@ namespace GalreTix.WMI
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("getting group ids wmi ::" + e.ToString(), LogLevel.Error);
+                    Global.log.PrintText("getting group ids wmi ::" + e.ToString(), Global.NORMAL_LEVEL);
                 }
                 foreach (XmlNode childnode in xmlnodes.ChildNodes)
                 {
@@ -263,7 +263,7 @@ namespace GalreTix.WMI
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Parse Group in XML..... " + e.Message, LogLevel.Error);
+                Global.log.PrintText("Parse Group in XML..... " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -297,7 +297,7 @@ namespace GalreTix.WMI
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Parse Class in XML..... " + e.Message, LogLevel.Error);
+                Global.log.PrintText("Parse Class in XML..... " + e.Message, Global.NORMAL_LEVEL);
             }
             finally
             {
@@ -341,7 +341,7 @@ namespace GalreTix.WMI
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Parse Counter in XML..... " + e.Message, LogLevel.Error);
+                Global.log.PrintText("Parse Counter in XML..... " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -353,7 +353,7 @@ namespace GalreTix.WMI
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Parse Value in XML..... " + e.Message, LogLevel.Error);
+                Global.log.PrintText("Parse Value in XML..... " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -372,7 +372,7 @@ namespace GalreTix.WMI
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Parse Instances in XML..... " + e.Message, LogLevel.Error);
+                Global.log.PrintText("Parse Instances in XML..... " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -389,7 +389,7 @@ namespace GalreTix.WMI
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Parse Instance in XML..... " + e.Message, LogLevel.Error);
+                Global.log.PrintText("Parse Instance in XML..... " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -405,7 +405,7 @@ namespace GalreTix.WMI
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Add Group Hash ..... " + e.Message, LogLevel.Error);
+                Global.log.PrintText("Add Group Hash ..... " + e.Message, Global.NORMAL_LEVEL);
             }
         }
 
@@ -417,7 +417,7 @@ namespace GalreTix.WMI
             }
             catch (Exception e)
             {
-                Global.log.PrintText("Adding mid wmi ::" + e.ToString(), LogLevel.Error);
+                Global.log.PrintText("Adding mid wmi ::" + e.ToString(), Global.NORMAL_LEVEL);
             }
 
             wmiJSon = JSONAdaptor.JSONFormatter.Instance.ToJSON(jsonHash);
@@ -479,7 +479,7 @@ namespace GalreTix.WMI
                 }
                 catch (Exception e)
                 {
-                    Global.log.PrintText("Adding Elements :: " + e.ToString(), LogLevel.Error);
+                    Global.log.PrintText("Adding Elements :: " + e.ToString(), Global.NORMAL_LEVEL);
                 }
             }
         }
