@@ -542,8 +542,8 @@ namespace GalreTix
             {
                 Global.log.PrintHeader("InitAllAppObjects :: " + instancesJson, Global.NORMAL_LEVEL);
                 configJSONObj = JSONFormatter.Instance.ToObject(instancesJson) as ArrayList;
-                apps = new IAPPMonitor[10];
-                appsInit = new bool[10];
+                apps = new IAPPMonitor[Global.appCount];
+                appsInit = new bool[Global.appCount];
                 appsCount = 0;
                 foreach (Hashtable applicationList in configJSONObj)
                 {

@@ -196,7 +196,7 @@ namespace GalreTix
                                 }
                             }
 
-                            conString += $"Max Pool Size={5};Connection Lifetime={60}";
+                            conString += $"Max Pool Size={Constants.ConnectionPoolConfiguration.MAX_POOL_SIZE};Connection Lifetime={Constants.ConnectionPoolConfiguration.CONNECTION_LIFETIME}";
 
                             Global.log.PrintText("ConstructMSSQLConnectionString :: connection string changed successfully " , Global.NORMAL_LEVEL);
                         }

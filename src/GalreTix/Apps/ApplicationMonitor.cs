@@ -315,43 +315,43 @@ namespace GalreTix.Apps
             return dataFound;
         }
 
-        private string UpdateData(string json, App Appsx)
+        private string UpdateData(string json, App app)
         {
             Global.log.PrintText("Updating json data .....", Global.NORMAL_LEVEL);
 
             Hashtable rootJson = JSONFormatter.Instance.ToObject(json) as Hashtable;
 
-            if (Appsx.AppName.Equals("BizTalk"))
+            if (app.AppName.Equals("BizTalk"))
             {
                 try
                 {
                     FilterBiztalkChild(rootJson);
-                    AddBiztalkStatusDetails(rootJson, Appsx);
+                    AddBiztalkStatusDetails(rootJson, app);
                 }
                 catch (Exception e)
                 {
                     Global.log.PrintText("UpdateData :: " + e.Message, Global.NORMAL_LEVEL);
                 }
             }
-            else if (Appsx.AppName.Equals("AD"))
+            else if (app.AppName.Equals("AD"))
             {
                 try
                 {
-                    AddADStatusDetails(rootJson, Appsx);
-                    rootJson = JSONFormatter.Instance.ToObject(AddADInventoryDetails(JSONFormatter.Instance.ToJSON(rootJson), Appsx)) as Hashtable;
+                    AddADStatusDetails(rootJson, app);
+                    rootJson = JSONFormatter.Instance.ToObject(AddADInventoryDetails(JSONFormatter.Instance.ToJSON(rootJson), app)) as Hashtable;
                 }
                 catch (Exception e)
                 {
                     Global.log.PrintText("UpdateData :: " + e.Message, Global.NORMAL_LEVEL);
                 }
             }
-            else if (Appsx.AppName.Equals("SKYPEB"))
+            else if (app.AppName.Equals("SKYPEB"))
             {
                 Global.log.PrintText("##TEST## :: skype1", Global.NORMAL_LEVEL);
                 try
                 {
                     Global.log.PrintText("##TEST## :: skype2", Global.NORMAL_LEVEL);
-                    rootJson = JSONFormatter.Instance.ToObject(GetSkypeBServiceDetails(JSONFormatter.Instance.ToJSON(rootJson), Appsx)) as Hashtable;
+                    rootJson = JSONFormatter.Instance.ToObject(GetSkypeBServiceDetails(JSONFormatter.Instance.ToJSON(rootJson), app)) as Hashtable;
                     Global.log.PrintText("##TEST## :: skype3", Global.NORMAL_LEVEL);
                 }
                 catch (Exception e)
@@ -365,7 +365,7 @@ namespace GalreTix.Apps
             return json2;
         }
 
-        private void AddBiztalkStatusDetails(Hashtable root, App Appsx)
+        private void AddBiztalkStatusDetails(Hashtable root, App app)
         {
             try
             {
@@ -391,7 +391,7 @@ namespace GalreTix.Apps
             }
         }
 
-        private void AddADStatusDetails(Hashtable root, App Appsx)
+        private void AddADStatusDetails(Hashtable root, App app)
         {
             try
             {
@@ -431,14 +431,14 @@ namespace GalreTix.Apps
             }
         }
 
-        private string AddADInventoryDetails(string rootJson, App Appsx)
+        private string AddADInventoryDetails(string rootJson, App app)
         {
             string returnJson = rootJson;
             string ERROR = string.Empty;
             string adInventoryJson = ScriptUtil.ExecuteScript(Global.scriptDir + "GetADInventoryDetails.vbs", null, "30", ref ERROR);
             if (!string.IsNullOrEmpty(ERROR))
             {
-                Appsx.DCErrors.Add("GetADInventoryDetails.vbs", ERROR);
+                app.DCErrors.Add("GetADInventoryDetails.vbs", ERROR);
             }
             else if(!string.IsNullOrEmpty(adInventoryJson))
             {
@@ -530,14 +530,14 @@ namespace GalreTix.Apps
             return rootJson;
         }
 
-        private string GetSkypeBServiceDetails(string rootJson, App Appsx)
+        private string GetSkypeBServiceDetails(string rootJson, App app)
         {
             string returnJson = rootJson;
             string ERROR = string.Empty;
             string skypebServiceJson = ScriptUtil.ExecuteScript(Global.scriptDir + "SkypeforBusinessServices.ps1", null, null, ref ERROR);
             if (!string.IsNullOrEmpty(ERROR))
             {
-                Appsx.DCErrors.Add("SkypeforBusinessServices.ps1", ERROR);
+                app.DCErrors.Add("SkypeforBusinessServices.ps1", ERROR);
             }
             else if (!string.IsNullOrEmpty(skypebServiceJson))
             {

@@ -76,7 +76,7 @@ namespace GalreTix.Apps
                             Global.log.PrintText("WINBACKUP :: UpdateData :: error - " + log, Global.NORMAL_LEVEL);
                             try
                             {
-                                winBackupApp.DCErrors.Add("GetWindowsBackup.ps1", (object)log);
+                                winBackupApp.DCErrors.Add("GetWindowsBackup.ps1", log);
                             }
                             catch (Exception ex)
                             {
@@ -111,7 +111,7 @@ namespace GalreTix.Apps
 
                     AddServicesData(ref perfDataDic);
                     Util.MapIds(winBackupApp.name + "_ID.info", perfDataDic, DataCollection.GetJSONElementKey("WINBACKUP", "WINBACKUP", "MONKEY"), true);
-                    perfDataDic.Add("DCError", (object)winBackupApp.DCErrors);
+                    perfDataDic.Add("DCError", winBackupApp.DCErrors);
                     jsonString = JSONAdaptor.JSONFormatter.Instance.ToJSON(perfDataDic);
                     Global.log.PrintText("Print - updated json - " + jsonString, Global.DEBUG_LEVEL);
                     winBackupApp.WriteFile(jsonString, false);

@@ -326,7 +326,7 @@ namespace GalreTix.Perfmon
                 {
                     counterDataType = dataType.InnerText;
                 }
-                Runcounter(categoryName, counterName, isRaw, isGlobal, isApplication);
+                RunCounter(categoryName, counterName, isRaw, isGlobal, isApplication);
             }
             catch (Exception e)
             {
@@ -523,7 +523,7 @@ namespace GalreTix.Perfmon
             return JSONFormatter.Instance.ToJSON(jsonHash);
         }
 
-        private void Runcounter(string category, string counter, bool raw, bool isGlobal, bool isApplication)
+        private void RunCounter(string category, string counter, bool raw, bool isGlobal, bool isApplication)
         {
 
 

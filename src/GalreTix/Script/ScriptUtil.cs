@@ -343,14 +343,14 @@ namespace GalreTix.Script
                     {
                         Util.KillProcessTree(process, true);
                     }
-                    string ereader = outputRead.Result;
+                    string output = outputRead.Result;
                     error = errorRead.Result;
 
                     if (error.Length > 0)
                     {
                         Global.log.PrintText("ExecutePowershellXmlScript :: " + scriptFile + " :: error - " + error, Global.NORMAL_LEVEL);
                     }
-                    if (isTimeout || ereader.Contains(Constants.SCRIPT_TIMEOUT_2))
+                    if (isTimeout || output.Contains(Constants.SCRIPT_TIMEOUT_2))
                     {
                         Global.log.PrintText("ExecutePowershellXmlScript :: " + scriptFile + " timeout has happened!!!", Global.NORMAL_LEVEL);
                         error = Constants.STD_SCRIPT_TIMEOUT_ERR;
