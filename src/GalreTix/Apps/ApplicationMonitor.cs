@@ -125,15 +125,14 @@ namespace GalreTix.Apps
                             jsonResult = JSONFormatter.Instance.ToJSON(root);
                             apps[i].WriteFile(jsonResult);
 
-                            wmiJson = string.Empty;
-                            perfmonJson = string.Empty;
-
                             Global.log.PrintText("CollectData :: write data over",Global.NORMAL_LEVEL);
                         }
                         else
                         {
                             Global.log.PrintText("CollectData :: UpdateJson -> json is NULL", Global.NORMAL_LEVEL);
                         }
+                        wmiJson = string.Empty;
+                        perfmonJson = string.Empty;
 
                         //Reset the appService to reuse for the next app
                         if (!Global.plusPerfmon)

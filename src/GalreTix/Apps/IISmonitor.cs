@@ -105,7 +105,7 @@ namespace GalreTix.Apps
                 Global.log.PrintText("UpdateData :: " + e.Message);
             }
             string iisappkey = DataCollection.GetJSONElementKey("IIS", "IISSERVER", "MONKEY");
-            if (!root.Contains("mid") || root["mid"] == null || root["mid"] != (object)iisappkey)
+            if (!root.Contains("mid") || root["mid"] == null || root["mid"] as string != iisappkey)
             {
                 Global.log.PrintText("IIS :: mid is missing and added manually");
                 root["mid"] = iisappkey;
@@ -219,7 +219,7 @@ namespace GalreTix.Apps
                     foreach (String line in sourceLines)
                     {
                         string string1 = line.Split('=')[0];
-                        if (!destFileContent.Contains(string1))
+                        if (!Array.Exists(destFileContent.Split('\r', '\n'), destLine => destLine.Split('=')[0] == string1))
                         {
                             Global.log.PrintText("RestoreIISConfFile :: appending - " + line);
                             File.AppendAllText(sourceFile, line + Environment.NewLine);

@@ -887,6 +887,7 @@ namespace GalreTix.Apps
                     else
                     {
                         Global.log.PrintText($"SQLAG :: CollectData :: sqlCon is null", Global.NORMAL_LEVEL);
+                        return;
                     }
                 }
                 else

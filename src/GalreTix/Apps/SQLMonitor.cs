@@ -164,6 +164,7 @@ namespace GalreTix.Apps
                     {
                         Dictionary<String, Object> perfmonHT = null;
                         strjson = "";
+                        sqlStatus = 0;
 
                         Global.jsonOuter.Clear();
                         //Clear last MSSQL

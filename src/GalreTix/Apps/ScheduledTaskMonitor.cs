@@ -68,6 +68,7 @@ namespace GalreTix.Apps
 			catch(Exception ex)
 			{
 				Global.log.PrintText("ScheduledTask :: Init :: Exception - "+ex.Message, Global.NORMAL_LEVEL);
+				return false;
 			}	
 			AppPollInterval = Global.pollInterval*1000;
 			return true;
@@ -119,7 +120,8 @@ namespace GalreTix.Apps
 					for (taskNumber = 0; taskNumber < scheduledTaskCount; taskNumber++) {
 						Dictionary<string, object> appendToTaskData = new Dictionary<string, object>();
 						ArrayList scheduledTaskData = new ArrayList();
-						scheduledTaskData =  jsonObj[scheduledTasks[taskNumber]] as ArrayList;
+						if (jsonObj.ContainsKey(scheduledTasks[taskNumber]))
+							scheduledTaskData =  jsonObj[scheduledTasks[taskNumber]] as ArrayList;
 						string tt_nrt = null;
 						string tt_lrt = null;
 						bool setNRT = true;

@@ -161,7 +161,7 @@ namespace GalreTix.Apps
                 AddServicesData(ref dataDic);
                 if (!dataDic.ContainsKey("mid") || dataDic["mid"] == null)
                 {
-                    dataDic.Add("mid", DataCollection.GetJSONElementKey(Constants.SHAREPOINT, Constants.SHAREPOINT, Constants.MONKEY));
+                    dataDic["mid"] = DataCollection.GetJSONElementKey(Constants.SHAREPOINT, Constants.SHAREPOINT, Constants.MONKEY);
                 }
                 dataDic.Add(Constants.DCERROR, sharepointApp.DCErrors);
 

@@ -122,7 +122,7 @@ namespace GalreTix.Apps
                         if (!String.IsNullOrEmpty(stdout))
                         {
                             Global.log.PrintText("WINUPDATE :: UpdateData :: error - " + stdout, Global.NORMAL_LEVEL);
-                            winUpdateApp.DCErrors.Add("GetWindowsUpdateHistory.ps1", stdout);
+                            winUpdateApp.DCErrors["GetWindowsUpdateHistory.ps1"] = stdout;
                         }
                         if (!String.IsNullOrEmpty(data))
                         {
@@ -142,12 +142,15 @@ namespace GalreTix.Apps
                                     else
                                         agentDir += "'" + prevlastupdatetime + "'";
                                     data = GalreTix.Script.ScriptUtil.ExecuteScript(Global.scriptDir + "GetWindowsUpdateHistory.ps1", agentDir, null, ref stdout);
-                                    prevlastupdatetime = lastupdatetime;
-                                    prevupdateDC["prevlastupdatetime"] = lastupdatetime;
                                     if (!String.IsNullOrEmpty(stdout))
                                     {
                                         Global.log.PrintText("WINUPDATE :: UpdateData :: error - " + stdout, Global.NORMAL_LEVEL);
                                         winUpdateApp.DCErrors["GetWindowsUpdateHistory.ps1"] = stdout;
+                                    }
+                                    else
+                                    {
+                                        prevlastupdatetime = lastupdatetime;
+                                        prevupdateDC["prevlastupdatetime"] = lastupdatetime;
                                     }
                                     if (!String.IsNullOrEmpty(data))
                                     {
@@ -225,7 +228,7 @@ namespace GalreTix.Apps
                         if (!String.IsNullOrEmpty(stdout))
                         {
                             Global.log.PrintText("WINUPDATE :: UpdateData :: error - " + stdout, Global.NORMAL_LEVEL);
-                            winUpdateApp.DCErrors.Add("WindowsPendingUpdate.ps1", stdout);
+                            winUpdateApp.DCErrors["WindowsPendingUpdate.ps1"] = stdout;
                             if (stdout.Equals("Script execution time was exceeded.Timeout has occurred!!!!") && pendingtimeout < Global.pollInterval && increasetimeout)
                             {
                                 pendingtimeout += 30;

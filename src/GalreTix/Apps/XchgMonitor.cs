@@ -190,9 +190,16 @@ namespace GalreTix.Apps
                             Global.log.PrintText("AddAssetDetails :: xchg file - " + exdscFiles[i], Global.NORMAL_LEVEL);
                             XmlDocument exdoc = new XmlDocument();
                             exdoc.XmlResolver = null;
-                            exdoc.Load(exdscFiles[i]);
-                            XmlNode objectsRoot = exdoc.SelectSingleNode("Objects");
-                            ParseObjects(objectsRoot, xchg);
+                            try
+                            {
+                                exdoc.Load(exdscFiles[i]);
+                                XmlNode objectsRoot = exdoc.SelectSingleNode("Objects");
+                                ParseObjects(objectsRoot, xchg);
+                            }
+                            catch (Exception e)
+                            {
+                                Global.log.PrintText("AddAssetDetails :: " + e.Message, Global.NORMAL_LEVEL);
+                            }
                             File.Delete(exdscFiles[i]);
                         }
                         if (root.Contains("XCHG"))
