@@ -32,7 +32,7 @@ namespace GalreTix.Utils
                                 {
                                     try
                                     {
-                                        json1.Add(key, json2[key].ToString());
+                                        json1.Add(key, json2[key]);
                                     }
                                     catch(Exception e)
                                     {
