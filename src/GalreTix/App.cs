@@ -147,7 +147,7 @@ namespace GalreTix
 
         private void GetFileName(bool isoffice365)
         {
-             if (fileCount == 3000)
+             if (fileCount >= 3000)
                 fileCount = 1;
             else
                 fileCount++;

@@ -36,7 +36,7 @@ namespace GalreTix
             Util.WriteReg(Global.regKeyName, "IsValidAppStop", "TRUE");
             runServiceThread = false;
             runWatcherThread = false;
-            this.dataCollection.FreeResources();
+            this.dataCollection?.FreeResources();
         }
 
         internal void RestartMonitoring()

@@ -82,7 +82,7 @@ namespace GalreTix
                         string clusterData = File.ReadAllText(clusterFilePath);
                         Global.log.PrintText("GetSQLClusterData :: cluster data - " + clusterData, Global.DEBUG_LEVEL);
                         File.Delete(clusterFilePath);
-                        Global.sqlClusterInfo.Add(instance, JSONFormatter.Instance.ToObject(clusterData) as Hashtable);
+                        Global.sqlClusterInfo[instance] = JSONFormatter.Instance.ToObject(clusterData) as Hashtable;
                     } else {
                         Global.log.PrintText("GetSQLClusterData :: Error :: Output file not found......" + instance, Global.NORMAL_LEVEL);
                     }
@@ -378,7 +378,7 @@ namespace GalreTix
                 Global.log.PrintText("Going to create threads for individual databases DC for instance - " + instanceName, Global.NORMAL_LEVEL);
                 for (i = 0; i < numThreads; i++) {
                     doneEvents[i] = new ManualResetEvent(false);
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(SingleThreadDC), new object[]{finalThreadData, exceptions, threadData[i], doneEvents[i]});
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(SingleThreadDC), new object[]{finalThreadData, exceptions, threadData[i], doneEvents[i], collectConfig});
                 }
 
                 Global.log.PrintText("Queued all the required thread for data collection :: instance - " + instanceName, Global.NORMAL_LEVEL);
@@ -410,7 +410,7 @@ namespace GalreTix
                 }
 
                 Global.log.PrintText("Thread ID - " + Thread.CurrentThread.ManagedThreadId + " :: instance name - " + instanceName + " :: databases - " + print, Global.NORMAL_LEVEL);
-                ConnectAndCollectData(ref tfinalData, ref texceptions, false, td, null);
+                ConnectAndCollectData(ref tfinalData, ref texceptions, (bool)genericObj[4], td, null);
                 Global.log.PrintText("Thread ended :: Thread ID - " + Thread.CurrentThread.ManagedThreadId, Global.NORMAL_LEVEL);
                 Interlocked.Decrement(ref inProgressThreads);               
                 tdoneEvents.Set();
@@ -648,6 +648,7 @@ namespace GalreTix
                 }
                 else
                 {
+                    SqlConnection reopenedCon = null;
                     try
                     {
                         if (sqlCon != null && query != null)
@@ -655,7 +656,7 @@ namespace GalreTix
                             if (sqlCon.State == ConnectionState.Broken || sqlCon.State == ConnectionState.Closed) {
                                 try {
                                     SQLCloseConnection(sqlCon);
-                                    sqlCon = SqlOpenConnection();
+                                    sqlCon = reopenedCon = SqlOpenConnection();
                                     Global.log.PrintText("ExecuteAndUpdateJSONString :: Reopening connection - "+ JSONKeyName, Global.NORMAL_LEVEL);
                                 } catch (Exception e) { 
                                     Global.log.PrintText("ExecuteAndUpdateJSONString :: Reopening connection - " + JSONKeyName + "...... " + e.ToString(), Global.NORMAL_LEVEL);
@@ -769,6 +770,11 @@ namespace GalreTix
                     {
                         Global.log.PrintText("ExecuteAndUpdateJSONString :: Exception - " + JSONKeyName + "...... " + e.ToString(), Global.NORMAL_LEVEL);
                         exceptions.Add(e.ToString());
+                    }
+                    finally
+                    {
+                        if (reopenedCon != null)
+                            SQLCloseConnection(reopenedCon);
                     }
                 }
             }

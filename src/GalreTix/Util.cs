@@ -199,7 +199,7 @@ namespace GalreTix
                 if (originalDictionary != null && newDictionary != null) {
                     mergedDic = new Dictionary<string, object>(originalDictionary);
 
-                    foreach (string key in newDictionary.Keys) {
+                    foreach (string key in new List<string>(newDictionary.Keys)) {
                         if (mergedDic.ContainsKey(key)) {
 
                             if (mergedDic[key] != null && mergedDic[key].GetType() == typeof(Hashtable)) {
@@ -380,7 +380,7 @@ namespace GalreTix
         {
             try {
 
-                Global.log.PrintText("idsHash count - "+ idsHash.Count + " data count - "+ categoryDic.Count +" idGroup - "+idGroup, Global.DEBUG_LEVEL);
+                Global.log.PrintText("idsHash count - "+ idsHash?.Count + " data count - "+ categoryDic?.Count +" idGroup - "+idGroup, Global.DEBUG_LEVEL);
 
                 if (idsHash == null || categoryDic == null || string.IsNullOrEmpty(idGroup)) {
                     Global.log.PrintText("MapCategoryIds :: one of the params is null.....", Global.NORMAL_LEVEL);

@@ -543,6 +543,7 @@ namespace GalreTix.Perfmon
                 catch (Exception e)
                 {
                     Global.log.PrintText("GetInstanceNames.... :: " + e.Message+"   "+category, Global.NORMAL_LEVEL);
+                    return;
                 }
 
                 foreach (String instance in instances)
@@ -643,6 +644,10 @@ namespace GalreTix.Perfmon
             catch (Exception e)
             {
                 Global.log.PrintText("CounterReadingWithInstances.... :: " + e.ToString(), Global.NORMAL_LEVEL);
+            }
+            finally
+            {
+                perfmonCounter?.Dispose();
             }
 
         }

@@ -187,6 +187,7 @@ namespace GalreTix.Script
             catch (Exception e)
             {
                 Global.log.PrintText("ExecuteScript :: " + e.ToString(), Global.NORMAL_LEVEL);
+                error = e.Message;
             }
             finally
             {
@@ -379,6 +380,7 @@ namespace GalreTix.Script
             catch(Exception e)
             {
                 Global.log.PrintText("ExecutePowershellXmlScript :: Exception - " + e.Message, Global.NORMAL_LEVEL);
+                error = e.Message;
             }
 
             return error;
