@@ -214,12 +214,12 @@ namespace GalreTix.Apps
                     Global.log.PrintText("IISMonitor :: going to append and replace iis.conf file.....");
                     string destFile = Global.monDir + "bin\\Appbin\\iis.conf";
                     Global.log.PrintText("IISMonitor :: destFile - " + destFile);
-                    string destFileContent = File.ReadAllText(sourceFile);
+                    String[] destFileLines = File.ReadAllLines(sourceFile);
                     String[] sourceLines = File.ReadAllLines(destFile);
                     foreach (String line in sourceLines)
                     {
                         string string1 = line.Split('=')[0];
-                        if (!Array.Exists(destFileContent.Split('\r', '\n'), destLine => destLine.Split('=')[0] == string1))
+                        if (!Array.Exists(destFileLines, destLine => destLine.Split('=')[0] == string1))
                         {
                             Global.log.PrintText("RestoreIISConfFile :: appending - " + line);
                             File.AppendAllText(sourceFile, line + Environment.NewLine);
